@@ -1,0 +1,9 @@
+namespace MWIntegration.Model.Enums
+{
+    public enum CreditStatusEnum
+    {
+        OK,
+        Warning,
+        Block
+    }
+}

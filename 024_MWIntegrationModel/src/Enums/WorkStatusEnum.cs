@@ -1,0 +1,9 @@
+namespace MWIntegration.Model.Enums
+{
+    public enum WorkStatusEnum
+    {
+        New,
+        InProgress,
+        Closed
+    }
+}

@@ -1,0 +1,9 @@
+namespace MWIntegration.Model
+{
+    public class UserCompanyModel
+    {
+        public int CompanyId { get; set; }
+        public string CompanyName { get; set; }
+        public string CompanyGUID { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using MWIntegration.Model.Enums;
+using MWIntegration.Model.Models;
+
+namespace MWIntegration.Model
+{
+    public class UserModel  : UserModelNoSupervisor
+    {
+
+        public bool? IsSupervisor { get; set; }
+    }
+}

@@ -1,0 +1,476 @@
+using Dapper;
+using Fennotor.Common.Utils.MSLog;
+using Fennotor.Connections.Uni.Extensions;
+using Fennotor.Sync.MWW.History;
+using Fennotor.Sync.MWW.Helpers;
+using Fennotor.Sync.MWW.UniModels;
+using MWIntegration.Model;
+using MWIntegrationClient;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RestSharp.Extensions;
+using static Fennotor.Sync.MWW.Helpers.HelpFunctions;
+using ExpenseTypeModel = MWIntegration.Model.ExpenseTypeModel;
+
+namespace Fennotor.Sync.MWW
+{
+    class MWWHoursTypesUploadSyncHandler : MWWSetupHandler
+    {
+        private const int HourTypeBridgeRef = 1;
+
+        public override int Type => 20;
+        public MWWHoursTypesUploadSyncHandler(ISyncManager syncManager) : base(syncManager)
+        {
+            Name = "MWWHoursTypesUploadSyncHandler";
+            DisplayName = "Timearter - Opplasting";
+            Description = DisplayName;
+        }
+
+        protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
+        {
+            var syncManager = SyncManager as MWWSyncManager;
+            SyncHandlerStatus status = SyncHandlerStatus.Success;
+            string statusDescription = "Status description";
+            var results = new List<SyncRecordResult>();
+            string sql = string.Empty;
+            string sqlWhere = string.Empty;
+            var zeroDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
+            DateTime lastSync = args.LastChange ?? DateTime.MinValue;
+            bool hasLastSync = true;
+            DateTime BiggestDT = DateTime.Now;
+            if (lastSync < zeroDate)
+            {
+                hasLastSync = false;
+                lastSync = zeroDate;
+            }
+
+            BiggestDT = lastSync;
+
+            int record = 0;
+
+            OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, 1, 1, DisplayName))); //Start the progress bar
+
+            var includedid = ((List<object>)args.IncludeIDs).Cast<SyncFailedRecord>().Select(x => (object)x.ID).ToList().DefaultIfEmpty(-1).ToList();
+            var IncludeIdsSql = "AND (convert(datetime,ac.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR ac.ActivityId IN @FailedIds)";
+            var TimeArtAsHourStatusesList = new List<int>();
+            if (syncManager.SyncConnectionInfo.TimeartsAsHourStatusesList != null && syncManager.SyncConnectionInfo.TimeartsAsHourStatusesList.Count > 0)
+            {
+                TimeArtAsHourStatusesList = syncManager.SyncConnectionInfo.TimeartsAsHourStatusesList;
+            }
+            else
+            {
+                TimeArtAsHourStatusesList.Add(0);
+            }
+
+            var TimeartAsExpenseTypeList = new List<int>();
+            if (syncManager.SyncConnectionInfo.TimeartAsExpenseTypeList != null && syncManager.SyncConnectionInfo.TimeartAsExpenseTypeList.Count > 0)
+            {
+                TimeartAsExpenseTypeList = syncManager.SyncConnectionInfo.TimeartAsExpenseTypeList;
+            }
+            else
+            {
+                TimeartAsExpenseTypeList.Add(0);
+            }
+            sql += $@"set dateformat dmy;
+select ActivityID
+    , ActivityName
+    , ActivityType
+    , ArticleRef
+    , ActivityGroups
+    , PriceCollectionRef
+    , ToInvoice
+    , GroupLevelInvoice
+    , abs(ISNULL(NotActive,0)) as NotActive
+    , PriceFromArticle
+    , NeedExplaination
+    , IsMachineActivity
+    , ISNULL(TimeartsHourStatuses.Enabled,0) as mw_is_hour_status
+    , ISNULL(TimeartsAsExpense.Enabled,0) as mw_is_expense_status
+    , rh.ID RegHistoryId
+    , rh.MwId
+    , ac.LastEdit
+from t..Activities ac
+left join t..MobileWorkerRegistryHistory rh on rh.IDRef = cast(ac.ActivityID as varchar) AND rh.TypeRef = {HourTypeBridgeRef}
+left join (select ActivityID as TID,1 as Enabled from t..Activities WHERE ActivityID IN @TimeArtAsHourStatusesList) as TimeartsHourStatuses on ac.ActivityID = TimeartsHourStatuses.TID
+left join (select ActivityID as TID,1 as Enabled from t..Activities WHERE ActivityID IN @TimeartAsExpenseTypeList) as TimeartsAsExpense on ac.ActivityID = TimeartsAsExpense.TID
+where 1=1
+AND ISNULL(rh.Deleted, 0) <> 1
+{IncludeIdsSql}";
+
+            if (!hasLastSync)
+            {
+                sql += @"
+and ISNULL(NotActive,0)=0 ";
+            }
+            try
+            {
+                var articleTypes = new List<string>();
+                var jobOrders = new List<UniHourTypeModel>();
+                using (var cnn = syncManager.UniConnectionInfo.OpenConnection())
+                {
+                    jobOrders = cnn.Query<UniHourTypeModel>(sql, new p<string, List<object>,List<int>,List<int>>(
+                        HelpFunctions.DateTime2CustomStringFormat(lastSync),
+                        includedid, TimeArtAsHourStatusesList,TimeartAsExpenseTypeList)).ToList();
+                    string sql_a = "select Varenr from c..varer where ArticleType = 3";
+                    articleTypes = cnn.Query<string>(sql_a).ToList();
+                }
+
+                if (jobOrders.Count > 0)
+                {
+                    var integrationClient = syncManager.integrationClient;
+                    var regHistoryHelpLib =
+                        new RegistryHistoryHelpLib(syncManager.Connection, integrationClient, syncManager.SyncConnectionInfo,
+                            syncManager.MobileWorker_CompanyNumber);
+                    //Do stuff for each ordertype
+                    foreach (var uniHourType in jobOrders)
+                    {
+                        record++;
+                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, record, jobOrders.Count, DisplayName)));
+
+                        if (articleTypes.Any(t => t.ToLower() == uniHourType.ActivityID.ToString().ToLower()))
+                        {
+                            OnMessage($"Timeart \"{uniHourType.ActivityID} - {uniHourType.ActivityName}\" har dårlig id.", MSLogType.Success);
+                            continue;
+                        }
+
+                        if (!uniHourType.ActivityName.HasValue())
+                        {
+                            OnMessage($"Timeart med id {uniHourType.ActivityID} mangler navn og vil ikke synkroniseres. For å synkronisere denne timearten, vennligst legg til navn.");
+                            continue;
+                        }
+
+                        string keyValue = uniHourType.ActivityID.ToString();
+                        int? mwId = uniHourType.MwId;
+
+                        
+                        var record1 = new SyncRecordResult { PK = keyValue, Status = SyncHandlerStatus.Warning, StatusDescription = "Failed!" };
+                        
+                        try
+                        {
+                            if (uniHourType.RegHistoryId != null && (mwId == null || mwId == 0))
+                            {
+                                var mappingResult = regHistoryHelpLib.MapMwId(keyValue, string.Empty, HourTypeBridgeRef);
+                                if (mappingResult.IsError)
+                                {
+                                    OnMessage(mappingResult.ErrorMessage);
+                                    record1.StatusDescription = mappingResult.ErrorMessage;
+                                    record1.Status = SyncHandlerStatus.Warning;
+                                    results.Add(record1);
+                                    continue;
+                                }
+
+                                if (mappingResult.IsNoDataReturned)
+                                {
+                                    regHistoryHelpLib.DeleteRegistryHistoryItem(keyValue, HourTypeBridgeRef);
+                                    var msg = $"FEIL: {keyValue} - {uniHourType.ActivityName} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
+                                    OnMessage(msg);
+                                    record1.StatusDescription = msg;
+                                    record1.Status = SyncHandlerStatus.Success;
+                                    results.Add(record1);
+                                    continue;
+                                }
+
+                                mwId = mappingResult.MwId;
+                            }
+
+                            ExecuteResult<object> ex;
+                            string idName;
+                            if (uniHourType.mw_is_hour_status)
+                            {
+                                var model = new HourTypeModel();
+                                model.HourTypeKey = keyValue;
+                                model.Name = uniHourType.ActivityName;
+                                model.Name = model.Name.Length > 128 ? model.Name.Substring(0, 128) : model.Name;
+                                model.IsActive = !uniHourType.NotActive;
+                                idName = "hourTypeId";
+                                if (uniHourType.RegHistoryId != null)
+                                {
+                                    ex = integrationClient.PATCH<object>($"HourTypes/{mwId}", model);
+                                }
+                                else
+                                {
+                                    model.IsWorkHour = true;
+                                    ex =  integrationClient.POST<object>($"HourTypes", model);
+
+                                    RegistryHistoryHelpLib.MappingResult mappingResult = default;
+                                    if (!ex.Success)
+                                    {
+                                        if (ex.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        {
+                                            OnMessage($"INFO: Prøvde å opprette {model.HourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
+
+                                            mappingResult = regHistoryHelpLib.MapMwIdFromKey(model.HourTypeKey, HourTypeBridgeRef);
+                                            if (mappingResult.IsError)
+                                            {
+                                                OnMessage(mappingResult.ErrorMessage);
+                                                record1.StatusDescription = mappingResult.ErrorMessage;
+                                                record1.Status = SyncHandlerStatus.Warning;
+                                                results.Add(record1);
+                                                continue;
+                                            }
+                                            else if (mappingResult.IsNoDataReturned)
+                                            {
+                                                var msg = $"FEIL: {model.HourTypeKey} - {model.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
+                                                OnMessage(msg);
+                                                record1.StatusDescription = msg;
+                                                record1.Status = SyncHandlerStatus.Success;
+                                                results.Add(record1);
+                                                continue;
+                                            }
+                                        }
+                                    }
+
+                                    if (ex.Success || mappingResult.IsRetrievedSuccessfully)
+                                    {
+                                        model.HourTypeExtId = HelpFunctions.MakeExtId(keyValue, syncManager.MobileWorker_CompanyNumber); //Setting ext_id is used for SyncPoint Integration
+
+                                        if (ex.Success)
+                                        {
+                                            (ex.Data as Dictionary<string, object>).TryGetValue(idName, out var x);
+                                            int.TryParse(x.ToString(), out var motmp);
+                                            mwId = motmp;
+                                        }
+                                        else
+                                        {
+                                            mwId = mappingResult.MwId;
+                                        }
+
+                                        var rt = integrationClient.PATCH<object>($"HourTypes/{mwId}", model);
+                                        if (ex.Success && !rt.Success)
+                                        {
+                                            OnMessage($"INFO: {model.HourTypeKey} - {model.Name} ble eksportert men feilet å sette ExtId for SyncPoint"); // Don't interupt
+                                        }
+                                        else if (rt.Success)
+                                        {
+                                            ex = rt;
+                                        }
+                                    }
+                                }
+                            }
+                            else if (uniHourType.mw_is_expense_status)
+                            {
+                                var model = new ExpenseTypeModel();
+                                model.ExpenseTypeKey = keyValue;
+                                model.Name = uniHourType.ActivityName;
+                                model.Name = model.Name.Length > 128 ? model.Name.Substring(0, 128) : model.Name;
+                                model.IsActive = !uniHourType.NotActive;
+                                idName = "expenseTypeId";
+
+                                if (uniHourType.RegHistoryId != null)
+                                {
+                                    ex = integrationClient.PATCH<object>($"ExpenseTypes/{mwId}", model);
+                                }
+                                else
+                                {
+                                    ex =  integrationClient.POST<object>($"ExpenseTypes", model);
+
+                                    RegistryHistoryHelpLib.MappingResult mappingResult = default;
+                                    if (!ex.Success)
+                                    {
+                                        if (ex.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        {
+                                            OnMessage($"INFO: Prøvde å opprette {model.ExpenseTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
+
+                                            mappingResult = regHistoryHelpLib.MapMwIdFromKey(model.ExpenseTypeKey, HourTypeBridgeRef);
+                                            if (mappingResult.IsError)
+                                            {
+                                                OnMessage(mappingResult.ErrorMessage);
+                                                record1.StatusDescription = mappingResult.ErrorMessage;
+                                                record1.Status = SyncHandlerStatus.Warning;
+                                                results.Add(record1);
+                                                continue;
+                                            }
+                                            else if (mappingResult.IsNoDataReturned)
+                                            {
+                                                var msg = $"FEIL: {model.ExpenseTypeKey} - {model.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
+                                                OnMessage(msg);
+                                                record1.StatusDescription = msg;
+                                                record1.Status = SyncHandlerStatus.Success;
+                                                results.Add(record1);
+                                                continue;
+                                            }
+                                        }
+                                    }
+                                    if (ex.Success || mappingResult.IsRetrievedSuccessfully)
+                                    {
+                                        model.ExpenseTypeExtId = HelpFunctions.MakeExtId(keyValue, syncManager.MobileWorker_CompanyNumber); //Setting ext_id is used for SyncPoint Integration
+
+                                        if (ex.Success)
+                                        {
+                                            (ex.Data as Dictionary<string, object>).TryGetValue(idName, out var x);
+                                            int.TryParse(x.ToString(), out var motmp);
+                                            mwId = motmp;
+                                        }
+                                        else
+                                        {
+                                            mwId = mappingResult.MwId;
+                                        }
+
+                                        var rt = integrationClient.PATCH<object>($"ExpenseTypes/{mwId}", model);
+                                        if (ex.Success && !rt.Success)
+                                        {
+                                            OnMessage($"INFO: {model.ExpenseTypeKey} - {model.Name} ble eksportert men feilet å sette ExtId for SyncPoint"); // Don't interupt
+                                        }
+                                        else if (rt.Success)
+                                        {
+                                            ex = rt;
+                                        }
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                var model = new AdditionalHourTypeModel();
+                                model.AdditionalHourTypeKey = keyValue;
+                                model.Name = uniHourType.ActivityName;
+                                model.Name = model.Name.Length > 128 ? model.Name.Substring(0, 128) : model.Name;
+                                model.IsActive = !uniHourType.NotActive;
+                                idName = "additionalHourTypeId";
+
+                                if (uniHourType.RegHistoryId != null)
+                                {
+                                    ex = integrationClient.PATCH<object>($"AdditionalHourTypes/{mwId}", model);
+                                }
+                                else
+                                {
+                                    ex =  integrationClient.POST<object>($"AdditionalHourTypes", model);
+
+                                    RegistryHistoryHelpLib.MappingResult mappingResult = default;
+                                    if (!ex.Success)
+                                    {
+                                        if (ex.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        {
+                                            OnMessage($"INFO: Prøvde å opprette {model.AdditionalHourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
+
+                                            mappingResult = regHistoryHelpLib.MapMwIdFromKey(model.AdditionalHourTypeKey, HourTypeBridgeRef);
+                                            if (mappingResult.IsError)
+                                            {
+                                                OnMessage(mappingResult.ErrorMessage);
+                                                record1.StatusDescription = mappingResult.ErrorMessage;
+                                                record1.Status = SyncHandlerStatus.Warning;
+                                                results.Add(record1);
+                                                continue;
+                                            }
+                                            else if (mappingResult.IsNoDataReturned)
+                                            {
+                                                var msg = $"FEIL: {model.AdditionalHourTypeKey} - {model.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
+                                                OnMessage(msg);
+                                                record1.StatusDescription = msg;
+                                                record1.Status = SyncHandlerStatus.Success;
+                                                results.Add(record1);
+                                                continue;
+                                            }
+                                        }
+                                    }
+                                    if (ex.Success || mappingResult.IsRetrievedSuccessfully)
+                                    {
+                                        model.AdditionalHourTypeExtId = HelpFunctions.MakeExtId(keyValue, syncManager.MobileWorker_CompanyNumber); //Setting ext_id is used for SyncPoint Integration
+
+                                        if (ex.Success)
+                                        {
+                                            (ex.Data as Dictionary<string, object>).TryGetValue(idName, out var x);
+                                            int.TryParse(x.ToString(), out var motmp);
+                                            mwId = motmp;
+                                        }
+                                        else
+                                        {
+                                            mwId = mappingResult.MwId;
+                                        }
+
+                                        var rt = integrationClient.PATCH<object>($"AdditionalHourTypes/{mwId}", model);
+                                        if (ex.Success && !rt.Success)
+                                        {
+                                            OnMessage($"INFO: {model.AdditionalHourTypeKey} - {model.Name} ble eksportert men feilet å sette ExtId for SyncPoint"); // Don't interupt
+                                        }
+                                        else if (rt.Success)
+                                        {
+                                            ex = rt;
+                                        }
+                                    }
+                                }
+                            }
+
+
+                            if (ex.Success)
+                            {
+                                OnMessage($"Timeart {keyValue} - {uniHourType.ActivityName} oppdatert.", MSLogType.Success);
+                                
+                                record1.Status = SyncHandlerStatus.Success;
+                                record1.StatusDescription = "OK";
+
+                                var responseObj = ex.Data as Dictionary<string, object>;
+                                responseObj.TryGetValue(idName,out var objId);
+                                int.TryParse(objId.ToString(), out var motmp);
+
+                                DateTimeOffset? modifyDate = null;
+                                if (responseObj.TryGetValue("ModifyDate", out var modifyDateObject))
+                                {
+                                    modifyDate = (DateTimeOffset)modifyDateObject;
+                                }
+
+                                regHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniHourType.ActivityID.ToString(), HourTypeBridgeRef, "1", "", UpdateRegistryHistoryOptions.UpdateOrInsert, motmp, modifyDate); //Update the Registry Bridge file. 
+                            }
+                            else
+                            {
+                                
+                                if (ex.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
+                                {
+                                    record1.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
+                                    OnMessage($"Opplasting av timeart {uniHourType.ActivityID} - {uniHourType.ActivityName} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
+                                    regHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniHourType.ActivityID.ToString(), HourTypeBridgeRef,"1","",UpdateRegistryHistoryOptions.None);
+                                }
+                                else
+                                {
+                                    OnMessage($"Timeart {keyValue} - {uniHourType.ActivityName} opplasting feilet: {ex.Message}", MSLogType.Error);
+                                    syncManager.DisableAllHandlersinThisSession = ex.FatalError;
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            string exMsg =
+                                $"FEIL: En generell feil oppstod under opplastning av ordre {uniHourType.ActivityID}: {ex.ToString()}";
+                            OnMessage(exMsg);
+                            record1.StatusDescription = ex.Message;
+                            record1.Status = SyncHandlerStatus.Warning;
+                        }
+
+                        results.Add(record1);
+
+                        if (record % 10 == 0)
+                        {
+                            try
+                            {
+                                syncManager.SettingProvider.GetLock();
+                            }
+                            catch (Exception ex)
+                            {
+                                OnMessage(ex.Message, MSLogType.Error);
+                            }
+                        }
+                    }
+
+                    var maxDate = jobOrders.Max(x => x.LastEdit ?? BiggestDT);
+                    BiggestDT = maxDate > BiggestDT ? maxDate : BiggestDT;
+                }
+            }
+            catch (Exception ex)
+            {
+                status = SyncHandlerStatus.Warning;
+                statusDescription = ex.Message.ToString();
+                OnMessage(ex.ToString(), MSLogType.Error);
+                syncManager.DisableAllHandlersinThisSession = true;
+                
+                BiggestDT = lastSync;
+            }
+            return new SyncRegisterResult() // Update all the values in the HandlerRegBridge
+            {
+                Status = status,
+                StatusDescription = statusDescription,
+                RecordResults = results,
+                LastChange = BiggestDT
+            };
+        }
+    }
+}
