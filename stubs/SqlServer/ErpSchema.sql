@@ -1,3 +1,93 @@
--- The ERP's tables (stand-in schema): the columns the integration reads and writes, per database
--- (c = uni_N company, t = unit_N integration, y = uni_N_Y year, ty = unit_N_Y, utool, uniadmin).
-CREATE TABLE t..MSSettings (SKey NVARCHAR(100) NOT NULL PRIMARY KEY, SValue NVARCHAR(MAX) NULL, Enabled BIT NULL, TimeStamp DATETIME NULL, Description NVARCHAR(255) NULL)
+-- The ERP's tables (stand-in schema): the columns the integration and its outside libraries read and write, per database:
+-- c = uni_N (company), t = unit_N (integration), y = uni_N_Y (year), ty = unit_N_Y, utool, uniadmin.
+-- Run by the stand-in when a database folder is first used. Tables that have LastEdit (DEBITOR: Sist_Oppdatert) get the ERP's
+-- update trigger. The program's own tables (MobileWorkerRegistryHistory, mw_OrdreHead, Reporting_MW_Order,
+-- MobileWorkerFieldMapperTemplate(Details)) are created by the scripts of the parts that own them.
+
+-- c: company
+CREATE TABLE c..ORDRE (Ordrenr INT NOT NULL PRIMARY KEY, Kundenr INT NULL, Kundenavn NVARCHAR(100) NULL, Kommentarer NVARCHAR(255) NULL,
+    Selgernr1 INT NULL, Levering NVARCHAR(255) NULL, Fritekst NVARCHAR(MAX) NULL, jobbBeskrivelse NVARCHAR(MAX) NULL,
+    Dim1 INT NULL, Dim2 INT NULL, Dim3 INT NULL, Dim4 INT NULL, Dim5 INT NULL, Dim6 INT NULL, Dim7 INT NULL, Dim8 INT NULL, Dim9 INT NULL, Dim10 INT NULL,
+    ms_avsluttet SMALLINT NULL, FinishedDate DATETIME NULL, Leveringsdato DATETIME NULL, Ordredato DATETIME NULL, Status INT NULL,
+    MS_PriceCollectionRef INT NULL, deres_ref NVARCHAR(50) NULL, vaar_ref NVARCHAR(50) NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..DEBITOR (Kontonr INT NOT NULL PRIMARY KEY, NameId INT NULL, MVANr NVARCHAR(30) NULL, Kommentar NVARCHAR(MAX) NULL,
+    Ikke_Aktiv SMALLINT NULL, OBS_Text NVARCHAR(MAX) NULL, KredittGrense DECIMAL(18,2) NULL, PriceCollectionRef INT NULL,
+    Sist_Oppdatert DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..c_Name (ID INT IDENTITY(1,1) PRIMARY KEY, Name NVARCHAR(255) NULL)
+CREATE TABLE c..C_Email (id INT IDENTITY(1,1) PRIMARY KEY, NameLink INT NULL, Standard SMALLINT NULL, MailAdr NVARCHAR(255) NULL)
+CREATE TABLE c..C_Phone (id INT IDENTITY(1,1) PRIMARY KEY, NameLink INT NULL, Phone NVARCHAR(50) NULL, phonetype INT NULL, Standard SMALLINT NULL)
+CREATE TABLE c..C_Address (id INT IDENTITY(1,1) PRIMARY KEY, NameLink INT NULL, Delivery SMALLINT NULL, mail SMALLINT NULL,
+    Address NVARCHAR(255) NULL, Address2 NVARCHAR(255) NULL, City NVARCHAR(100) NULL, Country NVARCHAR(100) NULL,
+    Postal_code NVARCHAR(20) NULL, Country_code NVARCHAR(10) NULL)
+CREATE TABLE c..c_Contacts (ID INT IDENTITY(1,1) PRIMARY KEY, FK_ID NVARCHAR(50) NULL, FK_Type NVARCHAR(50) NULL, standard SMALLINT NULL, Namelink INT NULL)
+CREATE TABLE c..Selger (Nr INT NOT NULL PRIMARY KEY, Ansatt_nr NVARCHAR(20) NULL, Navn NVARCHAR(100) NULL)
+CREATE TABLE c..tl_Employee (EmployeeNumber INT NOT NULL PRIMARY KEY, NameID INT NULL, TitleRef INT NULL, PID NVARCHAR(20) NULL, BirthDate DATETIME NULL,
+    Dim1 INT NULL, Dim2 INT NULL, Dim3 INT NULL, Dim4 INT NULL, Dim5 INT NULL, Dim6 INT NULL, Dim7 INT NULL, Dim8 INT NULL, Dim9 INT NULL, Dim10 INT NULL,
+    LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..tl_EmployeeTitles (ID INT IDENTITY(1,1) PRIMARY KEY, Description NVARCHAR(100) NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..VARER (Varenr NVARCHAR(50) NOT NULL PRIMARY KEY, Varenavn1 NVARCHAR(255) NULL, status INT NULL, ArticleType INT NULL,
+    enhet NVARCHAR(20) NULL, varegruppe INT NULL, pris1 DECIMAL(18,2) NULL, Innpris_selvkost DECIMAL(18,2) NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..VARELNORDRE (TrackingID INT IDENTITY(1,1) PRIMARY KEY, Ordrenr INT NULL, Linjenr INT NULL, Varenr NVARCHAR(50) NULL,
+    Varetekst NVARCHAR(255) NULL, Antall DECIMAL(18,4) NULL, enhet NVARCHAR(20) NULL, Pris DECIMAL(18,2) NULL, rabatt DECIMAL(18,2) NULL,
+    lager INT NULL, leveringsdato DATETIME NULL, plukkid INT NULL, itemnr NVARCHAR(50) NULL, anbudtype INT NULL,
+    LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..VareLager (ID INT IDENTITY(1,1) PRIMARY KEY, lager INT NULL, Vareident NVARCHAR(50) NULL, Antall DECIMAL(18,4) NULL)
+CREATE TABLE c..VareReservasjon (ID INT IDENTITY(1,1) PRIMARY KEY, LagerID INT NULL, plukkid INT NULL)
+CREATE TABLE c..leveringslinje (ID INT IDENTITY(1,1) PRIMARY KEY, VarelagerId INT NULL, pickid INT NULL)
+CREATE TABLE c..ean_nr (ean NVARCHAR(50) NOT NULL, varenr NVARCHAR(50) NULL)
+CREATE TABLE c..Lager (ID INT NOT NULL PRIMARY KEY, Navn NVARCHAR(100) NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..Notes (ID INT NOT NULL PRIMARY KEY, Title NVARCHAR(255) NULL, Message NVARCHAR(MAX) NULL, FK_ID NVARCHAR(50) NULL,
+    FK_Type NVARCHAR(50) NULL, Dato DATETIME NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..OrderContract (ID INT NOT NULL PRIMARY KEY, Name NVARCHAR(255) NULL, Description NVARCHAR(MAX) NULL, SystemStatus INT NULL,
+    DateCreated DATETIME NULL, StartDate DATETIME NULL, FinishDate DATETIME NULL, Ended SMALLINT NULL,
+    Dim1 INT NULL, Dim2 INT NULL, Dim3 INT NULL, Dim4 INT NULL, Dim5 INT NULL, Dim6 INT NULL, Dim7 INT NULL, Dim8 INT NULL, Dim9 INT NULL, Dim10 INT NULL,
+    MainCustomerNo INT NULL, CaseWorker INT NULL, MS_PriceCollectionRef INT NULL, maindiscountgroupno INT NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE c..syncUser (username NVARCHAR(50) NULL, stamp DATETIME NULL, register NVARCHAR(50) NULL, fkey INT NULL)
+CREATE TABLE c..userdefFields (ID INT NOT NULL PRIMARY KEY, Navn NVARCHAR(100) NULL, datatype INT NULL, tabell NVARCHAR(50) NULL)
+CREATE TABLE c..UserdefType (ID INT NOT NULL PRIMARY KEY, Type NVARCHAR(20) NULL)
+
+-- t: integration
+CREATE TABLE t..MSSettings (SKey NVARCHAR(100) NOT NULL, SValue NVARCHAR(MAX) NULL, Enabled BIT NULL, TimeStamp DATETIME NULL, Description NVARCHAR(255) NULL)
+CREATE TABLE t..SyncSettings (ID INT IDENTITY(1,1) PRIMARY KEY, SyncTypeRef INT NOT NULL, ConnectionInfo NVARCHAR(MAX) NULL, Enabled BIT NULL,
+    LockedBy NVARCHAR(100) NULL, LockedAt DATETIME NULL, AuthorizationRetryCount INT NULL)
+CREATE TABLE t..OrderLink (ID INT NOT NULL PRIMARY KEY, OrderRef INT NULL, MS_PriceCollectionRef INT NULL, OrderName NVARCHAR(255) NULL)
+CREATE TABLE t..Activities (ActivityID INT NOT NULL PRIMARY KEY, ActivityName NVARCHAR(100) NULL, ActivityType INT NULL, ArticleRef NVARCHAR(50) NULL,
+    ActivityGroups NVARCHAR(100) NULL, PriceCollectionRef INT NULL, ToInvoice SMALLINT NULL, GroupLevelInvoice SMALLINT NULL, NotActive SMALLINT NULL,
+    PriceFromArticle SMALLINT NULL, NeedExplaination SMALLINT NULL, IsMachineActivity SMALLINT NULL,
+    MW_ImportRateToInvoicePrice SMALLINT NULL, MW_ImportRateToSalaryRate SMALLINT NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE t..Import_Data (ID INT IDENTITY(1,1) PRIMARY KEY, ImportAgentRef INT NULL, Import_SourceRef NVARCHAR(100) NULL, Import_HandlerRef INT NULL,
+    ExternalID NVARCHAR(100) NULL, InternalID NVARCHAR(100) NULL, Data NVARCHAR(MAX) NULL, Status INT NULL, StatusText NVARCHAR(MAX) NULL,
+    RegDate DATETIME NULL DEFAULT GETDATE(), ImportDate DATETIME NULL)
+CREATE TABLE t..Import_TransMain (ID INT IDENTITY(1,1) PRIMARY KEY, ImportAgentRef INT NULL, AdmUserRef INT NULL, RegDate DATETIME NULL,
+    ImportExternalID NVARCHAR(100) NULL, ImportExternalBatchId NVARCHAR(100) NULL, EditDate DATETIME NULL, Status INT NULL, Date DATETIME NULL,
+    FromTime DATETIME NULL, ToTime DATETIME NULL, Amount DECIMAL(18,4) NULL, OrderRef INT NULL, EmployeeRef INT NULL, ExtRemark NVARCHAR(MAX) NULL,
+    Remark NVARCHAR(MAX) NULL, InvoicePrice DECIMAL(18,4) NULL, SalaryRate DECIMAL(18,4) NULL, ItemNo NVARCHAR(50) NULL, ArticleRef NVARCHAR(50) NULL,
+    HourActivityRef INT NULL, InvoiceAmount DECIMAL(18,4) NULL, TransMainRef INT NULL, Import_DutyRef INT NULL,
+    Dim1 INT NULL, Dim2 INT NULL, Dim3 INT NULL, Dim4 INT NULL, Dim5 INT NULL, Dim6 INT NULL, Dim7 INT NULL, Dim8 INT NULL, Dim9 INT NULL, Dim10 INT NULL)
+CREATE TABLE t..Import_Duty (ID INT IDENTITY(1,1) PRIMARY KEY, ImportAgentRef INT NULL, ImportExternalID NVARCHAR(100) NULL, EmployeeRef INT NULL,
+    RegTouchIn DATETIME NULL, RegTouchOut DATETIME NULL, Ended SMALLINT NULL, ActivityRef INT NULL, ActivityTypeRef INT NULL)
+CREATE TABLE t..Import_TransPayroll (ID INT IDENTITY(1,1) PRIMARY KEY, Import_TransMainRef INT NULL, Amount DECIMAL(18,4) NULL, GridColRef INT NULL,
+    Rate DECIMAL(18,4) NULL, Cost DECIMAL(18,4) NULL)
+CREATE TABLE t..Company (ID INT IDENTITY(1,1) PRIMARY KEY, CustomerOrderLike SMALLINT NULL, PublishingOn SMALLINT NULL,
+    ClientUseChangeStatusInTimeregForm SMALLINT NULL, BranchTypesRef INT NULL)
+CREATE TABLE t..MSLog (id INT IDENTITY(1,1) PRIMARY KEY, AgentID INT NULL, LogType INT NULL, Description NVARCHAR(255) NULL, Message NVARCHAR(MAX) NULL,
+    Workstation NVARCHAR(100) NULL, LogDate DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE t..Payroll (id INT NOT NULL PRIMARY KEY, activitiesref INT NULL, ActivityTypeRef INT NULL)
+
+-- y: accounting year
+CREATE TABLE y..Dimensjon (ID INT NOT NULL PRIMARY KEY, DimTall INT NULL, DimType INT NULL, Navn NVARCHAR(100) NULL, Ended SMALLINT NULL,
+    ParentID INT NULL, Path NVARCHAR(255) NULL, Notat NVARCHAR(MAX) NULL, FromDate DATETIME NULL, ToDate DATETIME NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE y..Dimensjonstype (ID INT NOT NULL PRIMARY KEY, Navn NVARCHAR(100) NULL, systemnavn NVARCHAR(100) NULL, LastEdit DATETIME NULL DEFAULT GETDATE())
+CREATE TABLE y..LN_EmployeeDetails (EmpNo INT NOT NULL PRIMARY KEY, EmpStatus INT NULL)
+
+-- ty: year (time registrations)
+CREATE TABLE ty..System (IsYearEnded SMALLINT NULL, HasImportedData SMALLINT NULL)
+CREATE TABLE ty..TransMain (Id INT IDENTITY(1,1) PRIMARY KEY, Date DATETIME NULL, FromTime DATETIME NULL, ToTime DATETIME NULL, Amount DECIMAL(18,4) NULL,
+    EmployeeRef INT NULL, OrderRef INT NULL, HourActivityRef INT NULL, ArticleRef NVARCHAR(50) NULL, ItemNo NVARCHAR(50) NULL, Remark NVARCHAR(MAX) NULL,
+    ExtRemark NVARCHAR(MAX) NULL, InvoicePrice DECIMAL(18,4) NULL, SalaryRate DECIMAL(18,4) NULL, InvoiceAmount DECIMAL(18,4) NULL, Import_TransMainRef INT NULL,
+    Dim1 INT NULL, Dim2 INT NULL, Dim3 INT NULL, Dim4 INT NULL, Dim5 INT NULL, Dim6 INT NULL, Dim7 INT NULL, Dim8 INT NULL, Dim9 INT NULL, Dim10 INT NULL,
+    LastEdit DATETIME NULL DEFAULT GETDATE())
+
+-- shared
+CREATE TABLE utool..Landkoder (Landkode NVARCHAR(10) NOT NULL PRIMARY KEY, Land NVARCHAR(100) NULL)
+CREATE TABLE uniadmin..adm_Client (number INT NOT NULL, year INT NOT NULL, Name NVARCHAR(100) NULL)

@@ -96,10 +96,10 @@ namespace SqlServerStandIn
             }
             _state = ConnectionState.Open;
             DateFormat = _initialDateFormat;
-            if (fresh || !HasTable("t", "MSSettings"))
+            if (fresh || !HasTable("uniadmin", "adm_Client"))
             {
                 var keep = _database;
-                new TSqlBatch(this, ErpSchema(), null).Run();
+                new TSqlBatch(this, ErpSchema(), null) { ErpSchema = true }.Run();
                 _database = keep;
                 DateFormat = _initialDateFormat;
             }

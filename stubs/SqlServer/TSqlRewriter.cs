@@ -63,9 +63,8 @@ namespace SqlServerStandIn
             var sb = new StringBuilder();
             for (var i = first; i <= last; i++)
             {
-                if (_removed.Contains(i)) continue;
                 if (_pre.TryGetValue(i, out var p)) sb.Append(p);
-                sb.Append(_repl.TryGetValue(i, out var r) ? r : _tokens[i].Text);
+                if (!_removed.Contains(i)) sb.Append(_repl.TryGetValue(i, out var r) ? r : _tokens[i].Text);
                 if (_post.TryGetValue(i, out var q)) sb.Append(q);
             }
             return sb.ToString();
