@@ -155,8 +155,8 @@ namespace SqlServerStandIn
                         if (value is double dd) r = dd.ToString("0.##############", Inv);
                         else if (value is byte[]) r = System.Text.Encoding.UTF8.GetString((byte[])value);
                         else r = System.Convert.ToString(value, Inv);
-                        if (st >= 0 && value is string && Regex.IsMatch(r, @"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}\.\d{3}$"))
-                            r = FormatStyle(ParseDate(r, "ymd").Value, st);
+                        if (value is string && Regex.IsMatch(r, @"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}\.\d{3}$"))
+                            r = FormatStyle(ParseDate(r, "ymd").Value, st < 0 ? 0 : st);
                         var len = args.Length > 0 && args[0] != "max" ? int.Parse(args[0], Inv) : (p < 0 ? 30 : int.MaxValue);
                         return r.Length > len ? r.Substring(0, len) : r;
                     default:
@@ -178,6 +178,8 @@ namespace SqlServerStandIn
                 case 108: return d.ToString("HH:mm:ss", Inv);
                 case 120: case 20: return d.ToString("yyyy-MM-dd HH:mm:ss", Inv);
                 case 126: return d.ToString("yyyy-MM-ddTHH:mm:ss.fff", Inv);
+                case 0: case 100:
+                    return $"{d.ToString("MMM", Inv)} {d.Day,2} {d.Year} {(d.Hour % 12 == 0 ? 12 : d.Hour % 12),2}:{d:mm}{(d.Hour < 12 ? "AM" : "PM")}";
                 default: return FormatDate(d);
             }
         }

@@ -267,7 +267,10 @@ namespace SqlServerStandIn
             {
                 var x = (e as SelectScalarExpression)?.Expression;
                 var dt = x is ConvertCall cv ? cv.DataType : x is CastCall ca ? ca.DataType : x is TryConvertCall tc ? tc.DataType : null;
-                return dt is SqlDataTypeReference sd && (sd.SqlDataTypeOption.ToString().Contains("Char") || sd.SqlDataTypeOption.ToString().Contains("Text")) ? typeof(string) : null;
+                if (!(dt is SqlDataTypeReference sd)) return null;
+                var name = sd.SqlDataTypeOption.ToString();
+                return name.Contains("Char") || name.Contains("Text") ? typeof(string) : name == "Bit" ? typeof(bool) : name.Contains("Date") ? typeof(DateTime)
+                    : name == "Int" || name == "SmallInt" || name == "TinyInt" ? typeof(int) : name == "Decimal" || name == "Numeric" || name.Contains("Money") ? typeof(decimal) : null;
             }).ToArray();
         }
 
