@@ -86,12 +86,15 @@ namespace SqlServerStandIn
             foreach (var d in Databases)
             {
                 var path = Path.Combine(_folder, d + ".db");
-                fresh |= !File.Exists(path);
+                var isNew = !File.Exists(path);
+                fresh |= isNew;
                 using (var cmd = Sqlite.CreateCommand())
                 {
                     cmd.CommandText = $"ATTACH DATABASE @p AS \"{d}\"";
                     cmd.Parameters.AddWithValue("@p", path);
                     cmd.ExecuteNonQuery();
+                    // other processes (the IPC sub-process, a host) may use the same files: readers then never wait for a writer
+                    if (isNew) { cmd.CommandText = $"PRAGMA \"{d}\".journal_mode = WAL"; cmd.ExecuteNonQuery(); }
                 }
             }
             _state = ConnectionState.Open;

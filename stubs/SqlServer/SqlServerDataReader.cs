@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.Linq;
@@ -75,6 +76,20 @@ namespace SqlServerStandIn
         public override long GetInt64(int ordinal) => Convert.ToInt64(Row[ordinal]);
         public override string GetString(int ordinal) => Convert.ToString(Row[ordinal], CultureInfo.InvariantCulture);
         public override IEnumerator GetEnumerator() => new DbEnumerator(this);
+
+        public override DataTable GetSchemaTable()
+        {
+            if (Current == null) return null;
+            var t = new DataTable("SchemaTable");
+            t.Columns.Add("ColumnName", typeof(string));
+            t.Columns.Add("ColumnOrdinal", typeof(int));
+            t.Columns.Add("ColumnSize", typeof(int));
+            t.Columns.Add("DataType", typeof(Type));
+            t.Columns.Add("AllowDBNull", typeof(bool));
+            t.Columns.Add("IsKey", typeof(bool));
+            for (var i = 0; i < FieldCount; i++) t.Rows.Add(GetName(i), i, -1, GetFieldType(i), true, false);
+            return t;
+        }
 
         public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length)
         {

@@ -227,8 +227,9 @@ namespace SqlServerStandIn
             var rw = Rewrite(s);
             var sql = rw.RenderStatement(s);
             var outputInto = rw.OutputInto;
-            if (outputInto != null)
-                sql += " RETURNING " + string.Join(", ", outputInto.SelectColumns.Select(c =>
+            var output = outputInto?.SelectColumns ?? rw.Output?.SelectColumns;
+            if (output != null)
+                sql += " RETURNING " + string.Join(", ", output.Select(c =>
                     c is SelectScalarExpression se && se.Expression is ColumnReferenceExpression cr ? "\"" + cr.MultiPartIdentifier.Identifiers.Last().Value + "\"" : rw.Render(c)));
             var rs = Sql(sql, rw.Variables, s is SelectStatement ss ? Hints(ss) : null);
             if (!(s is SelectStatement))
@@ -259,19 +260,65 @@ namespace SqlServerStandIn
             v.Value = Coerce(value is DBNull ? null : value, v.Type);
         }
 
-        /// <summary>Columns that a CONVERT/CAST to text makes strings even if they look like dates.</summary>
-        static Type[] Hints(SelectStatement s)
+        /// <summary>Result types SQL Server would give where SQLite has no declared type: CONVERT/CAST targets,
+        /// and ISNULL/COALESCE/MIN/MAX/SUM of a table column (the column's type).</summary>
+        Type[] Hints(SelectStatement s)
         {
             if (!(s.QueryExpression is QuerySpecification q) || q.SelectElements.Any(e => e is SelectStarExpression)) return null;
-            return q.SelectElements.Select(e =>
+            var tables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (q.FromClause != null)
             {
-                var x = (e as SelectScalarExpression)?.Expression;
-                var dt = x is ConvertCall cv ? cv.DataType : x is CastCall ca ? ca.DataType : x is TryConvertCall tc ? tc.DataType : null;
-                if (!(dt is SqlDataTypeReference sd)) return null;
+                var rw = new TSqlRewriter(this, _tokens);
+                foreach (var t in q.FromClause.TableReferences) CollectTables(t, tables, rw);
+            }
+            return q.SelectElements.Select(e => e is SelectScalarExpression se ? HintOf(se.Expression, tables) : null).ToArray();
+        }
+
+        static void CollectTables(TableReference t, Dictionary<string, string> tables, TSqlRewriter rw)
+        {
+            if (t is NamedTableReference n && n.SchemaObject.SchemaIdentifier?.Value?.ToLowerInvariant() != "sys")
+                tables[n.Alias?.Value ?? n.SchemaObject.BaseIdentifier.Value] = rw.TableName(n.SchemaObject);
+            else if (t is JoinTableReference j) { CollectTables(j.FirstTableReference, tables, rw); CollectTables(j.SecondTableReference, tables, rw); }
+            else if (t is JoinParenthesisTableReference p) CollectTables(p.Join, tables, rw);
+        }
+
+        readonly Dictionary<string, Dictionary<string, string>> _columnTypes = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+
+        Type HintOf(ScalarExpression x, Dictionary<string, string> tables)
+        {
+            while (x is ParenthesisExpression p) x = p.Expression;
+            DataTypeReference dt = x is ConvertCall cv ? cv.DataType : x is CastCall ca ? ca.DataType : x is TryConvertCall tc ? tc.DataType : x is TryCastCall tr ? tr.DataType : null;
+            if (dt is SqlDataTypeReference sd)
+            {
                 var name = sd.SqlDataTypeOption.ToString();
                 return name.Contains("Char") || name.Contains("Text") ? typeof(string) : name == "Bit" ? typeof(bool) : name.Contains("Date") ? typeof(DateTime)
                     : name == "Int" || name == "SmallInt" || name == "TinyInt" ? typeof(int) : name == "Decimal" || name == "Numeric" || name.Contains("Money") ? typeof(decimal) : null;
-            }).ToArray();
+            }
+            if (x is FunctionCall f && f.Parameters.Count > 0 && new[] { "ISNULL", "MIN", "MAX", "SUM" }.Contains(f.FunctionName.Value.ToUpperInvariant()))
+                return HintOf(f.Parameters[0], tables);
+            if (x is CoalesceExpression co && co.Expressions.Count > 0) return HintOf(co.Expressions[0], tables);
+            if (x is ColumnReferenceExpression cr && cr.MultiPartIdentifier != null && cr.MultiPartIdentifier.Count <= 2)
+            {
+                var ids = cr.MultiPartIdentifier.Identifiers;
+                var column = ids[ids.Count - 1].Value;
+                var candidates = ids.Count == 2 ? (tables.TryGetValue(ids[0].Value, out var one) ? new[] { one } : new string[0]) : tables.Values.ToArray();
+                foreach (var table in candidates)
+                {
+                    if (!table.Contains("\".\"")) continue;
+                    if (!_columnTypes.TryGetValue(table, out var cols))
+                    {
+                        var dot = table.IndexOf("\".\"", StringComparison.Ordinal);
+                        var db = table.Substring(0, dot + 1).Trim('"', '.');
+                        var name = table.Substring(dot + 2).Trim('"');
+                        cols = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        foreach (var row in SqlWith("SELECT name, type FROM pragma_table_info(@t, @d)", new[] { new KeyValuePair<string, object>("t", name), new KeyValuePair<string, object>("d", db) }).Rows)
+                            cols[(string)row[0]] = ((string)row[1]).Split('(')[0].ToUpperInvariant();
+                        _columnTypes[table] = cols;
+                    }
+                    if (cols.TryGetValue(column, out var decl)) return Values.DeclaredType(decl);
+                }
+            }
+            return null;
         }
 
         // ---- table variables, CREATE TABLE ----

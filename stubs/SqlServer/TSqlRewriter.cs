@@ -224,6 +224,13 @@ namespace SqlServerStandIn
             _currentSpec = outer;
         }
 
+        public OutputClause Output;
+        public override void ExplicitVisit(OutputClause node)
+        {
+            Output = node;
+            Remove(node.FirstTokenIndex, node.LastTokenIndex);
+        }
+
         public override void ExplicitVisit(OutputIntoClause node)
         {
             OutputInto = node;

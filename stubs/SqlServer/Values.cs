@@ -40,7 +40,10 @@ namespace SqlServerStandIn
             return set;
         }
 
-        static Type TypeOf(string decl, List<object> values)
+        static Type TypeOf(string decl, List<object> values) => DeclaredType(decl) ?? TypeOfValues(decl, values);
+
+        /// <summary>The .NET type of a declared column type (as the stand-in declares them), or null.</summary>
+        public static Type DeclaredType(string decl)
         {
             switch (decl)
             {
@@ -53,6 +56,11 @@ namespace SqlServerStandIn
                 case "NVARCHAR": return typeof(string);
                 case "VARBINARY": return typeof(byte[]);
             }
+            return null;
+        }
+
+        static Type TypeOfValues(string decl, List<object> values)
+        {
             // no declared type (expressions): judge by the values
             if (values.Count == 0) return decl == "INTEGER" ? typeof(int) : decl == "REAL" ? typeof(double) : typeof(string);
             if (values.All(v => v is long)) return values.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) ? typeof(int) : typeof(long);
