@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
@@ -24,6 +25,7 @@ namespace SqlServerStandIn
         string _connectionString;
         string _folder;
         string _database = "t";
+        string _initialDatabase = "t";
         string _initialDateFormat = "dmy";
         ConnectionState _state = ConnectionState.Closed;
         internal SqliteConnection Sqlite;
@@ -45,7 +47,7 @@ namespace SqlServerStandIn
                 _connectionString = value;
                 var b = new DbConnectionStringBuilder { ConnectionString = value ?? "" };
                 if (b.TryGetValue("Data Source", out var ds)) _folder = ds.ToString();
-                if (b.TryGetValue("Initial Catalog", out var ic) && !string.IsNullOrEmpty(ic.ToString())) _database = MapDatabase(ic.ToString());
+                if (b.TryGetValue("Initial Catalog", out var ic) && !string.IsNullOrEmpty(ic.ToString())) _database = MapDatabase(_initialDatabase = ic.ToString());
                 if (b.TryGetValue("DateFormat", out var df)) _initialDateFormat = df.ToString().ToLowerInvariant();
             }
         }
@@ -99,6 +101,7 @@ namespace SqlServerStandIn
             }
             _state = ConnectionState.Open;
             DateFormat = _initialDateFormat;
+            NoCount = false;
             if (fresh || !HasTable("uniadmin", "adm_Client"))
             {
                 var keep = _database;
@@ -106,7 +109,22 @@ namespace SqlServerStandIn
                 _database = keep;
                 DateFormat = _initialDateFormat;
             }
+            // The program's own tables: the parts copy their T-SQL scripts to sql\ beside the program; run once per process and folder.
+            lock (Prepared)
+            {
+                if (Prepared.Add(Path.GetFullPath(_folder)))
+                {
+                    var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sql");
+                    if (Directory.Exists(dir))
+                        foreach (var f in Directory.GetFiles(dir, "*.sql").OrderBy(f => f, StringComparer.Ordinal)) RunScript(f);
+                    _database = MapDatabase(_initialDatabase);
+                    DateFormat = _initialDateFormat;
+                }
+            }
         }
+
+        static readonly HashSet<string> Prepared = new HashSet<string>();
+        internal bool NoCount;
 
         public override void Close()
         {

@@ -149,6 +149,9 @@ namespace SqlServerStandIn
                         if (c.CommandType == GeneralSetCommandType.DateFormat)
                             Connection.DateFormat = (c.Parameter is StringLiteral sl ? sl.Value : c.Parameter is IdentifierLiteral il ? il.Value : Text(c.Parameter)).Trim('\'').ToLowerInvariant();
                     break;
+                case PredicateSetStatement ps when (ps.Options & SetOptions.NoCount) != 0:
+                    Connection.NoCount = ps.IsOn;
+                    break;
                 case PredicateSetStatement _:
                 case SetIdentityInsertStatement _:
                 case SetTransactionIsolationLevelStatement _:
@@ -232,7 +235,7 @@ namespace SqlServerStandIn
                 sql += " RETURNING " + string.Join(", ", output.Select(c =>
                     c is SelectScalarExpression se && se.Expression is ColumnReferenceExpression cr ? "\"" + cr.MultiPartIdentifier.Identifiers.Last().Value + "\"" : rw.Render(c)));
             var rs = Sql(sql, rw.Variables, s is SelectStatement ss ? Hints(ss) : null);
-            if (!(s is SelectStatement))
+            if (!(s is SelectStatement) && !Connection.NoCount)
                 RecordsAffected = (RecordsAffected < 0 ? 0 : RecordsAffected) + rs.Affected;
             if (outputInto != null)
             {

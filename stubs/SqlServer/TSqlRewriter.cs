@@ -168,6 +168,7 @@ namespace SqlServerStandIn
         {
             if (node.BinaryExpressionType != BinaryExpressionType.Add) return;
             var op = FindToken(node.FirstExpression.LastTokenIndex + 1, node.SecondExpression.FirstTokenIndex - 1, TSqlTokenType.Plus);
+            if (op < 0) return;
             Pre(node.FirstExpression.FirstTokenIndex, "TSQL_ADD(");
             _repl[op] = ",";
             Post(node.SecondExpression.LastTokenIndex, ")");
