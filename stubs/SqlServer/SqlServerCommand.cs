@@ -42,7 +42,7 @@ namespace SqlServerStandIn
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
             var b = Run();
-            return new SqlServerDataReader(b.Results, b.RecordsAffected);
+            return new SqlServerDataReader(b.Results, b.RecordsAffected, (behavior & CommandBehavior.CloseConnection) != 0 ? DbConnection : null);
         }
 
         public override int ExecuteNonQuery() => Run().RecordsAffected;

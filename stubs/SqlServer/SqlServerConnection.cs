@@ -112,7 +112,7 @@ namespace SqlServerStandIn
             // The program's own tables: the parts copy their T-SQL scripts to sql\ beside the program; run once per process and folder.
             lock (Prepared)
             {
-                if (Prepared.Add(Path.GetFullPath(_folder)))
+                if (Prepared.Add(Path.GetFullPath(_folder)) || fresh)
                 {
                     var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sql");
                     if (Directory.Exists(dir))

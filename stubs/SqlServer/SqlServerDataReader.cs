@@ -24,11 +24,13 @@ namespace SqlServerStandIn
         int _set;
         int _row = -1;
         bool _closed;
+        readonly DbConnection _closeWith;
 
-        internal SqlServerDataReader(List<ResultSet> sets, int affected)
+        internal SqlServerDataReader(List<ResultSet> sets, int affected, DbConnection closeWith = null)
         {
             _sets = sets.Where(s => s.Columns.Length > 0).ToList();
             _affected = affected;
+            _closeWith = closeWith;
         }
 
         ResultSet Current => _set < _sets.Count ? _sets[_set] : null;
@@ -44,7 +46,7 @@ namespace SqlServerStandIn
 
         public override bool NextResult() { _set++; _row = -1; return _set < _sets.Count; }
         public override bool Read() { if (Current == null) return false; _row++; return _row < Current.Rows.Count; }
-        public override void Close() { _closed = true; }
+        public override void Close() { _closed = true; _closeWith?.Close(); }
 
         public override string GetName(int ordinal) => Current.Columns[ordinal];
         public override int GetOrdinal(string name)
