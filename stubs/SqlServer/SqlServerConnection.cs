@@ -81,7 +81,7 @@ namespace SqlServerStandIn
             if (string.IsNullOrEmpty(_folder)) throw new InvalidOperationException("The connection string names no Data Source folder.");
             SQLitePCL.Batteries_V2.Init();
             Directory.CreateDirectory(_folder);
-            Sqlite = new SqliteConnection("Data Source=:memory:");
+            Sqlite = new SqliteConnection("Data Source=:memory:;Pooling=False");
             Sqlite.Open();
             SqlFunctions.Register(this);
             var fresh = false;
@@ -100,6 +100,7 @@ namespace SqlServerStandIn
                 }
             }
             _state = ConnectionState.Open;
+            _database = MapDatabase(_initialDatabase);
             DateFormat = _initialDateFormat;
             NoCount = false;
             if (fresh || !HasTable("uniadmin", "adm_Client"))
