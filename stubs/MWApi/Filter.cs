@@ -185,7 +185,10 @@ namespace MWApiStandIn
             {
                 var name = t.Substring(1);
                 if (!_lets.TryGetValue(name, out var literal)) throw new FormatException("No value given for $" + name);
-                return new ConstNode(Literal(literal));
+                var let = new Filter(_lets);
+                let.Tokenize(literal);
+                if (let._tokens.Count != 1 || Literal(let._tokens[0]) == NotALiteral) throw new FormatException("Not a value: $" + name + "=" + literal);
+                return new ConstNode(Literal(let._tokens[0]));
             }
             var value = Literal(t);
             if (value != NotALiteral) return new ConstNode(value);

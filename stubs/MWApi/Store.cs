@@ -392,7 +392,7 @@ namespace MWApiStandIn
             return NotFound(Camel(ts + (id > 0 ? "Id" : "ExtId")), "Type " + (id > 0 ? id.ToString(CultureInfo.InvariantCulture) : ext) + " does not exist");
         }
 
-        // ---------- PATCH / PUT ----------
+        // ---------- PATCH / PUT (a change sets the properties to which the body gives a value) ----------
 
         private StoreResponse Update()
         {
@@ -411,7 +411,7 @@ namespace MWApiStandIn
                 if (row == null) return NotFound(IdName(a), a + " " + id + " does not exist");
                 var candidate = (JObject)row.DeepClone();
                 foreach (var p in (_body as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
-                    if (!Is(p.Name, IdName(a))) Set(candidate, p.Name, p.Value.DeepClone());
+                    if (!Is(p.Name, IdName(a)) && p.Value.Type != JTokenType.Null) Set(candidate, p.Name, p.Value.DeepClone());
                 return Replace(a, rows, row, candidate);
             }
             return NotFound(null, "No such resource: " + string.Join("/", _segs));
