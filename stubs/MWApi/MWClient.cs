@@ -14,7 +14,7 @@ namespace MWIntegrationClient
     {
         private readonly string _folder;
 
-        /// <param name="host">The API address: a store folder (path or file: URI), or an http(s) URL whose host names a folder under MWAPI_STORE.</param>
+        /// <param name="host">The API address: a store folder (path or file: URI), or an http(s) URL, which stands for the store in setting MWAPI_STORE.</param>
         public MWClient(string host, string companyId, string apiKey)
         {
             _folder = MwStore.ResolveFolder(host);

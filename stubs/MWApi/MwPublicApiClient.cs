@@ -14,7 +14,7 @@ namespace MobileWorker.Api.Client
     {
         internal readonly string Folder;
 
-        /// <param name="baseUri">The API address: a store folder (file: URI or path), or an http(s) URL whose host names a folder under MWAPI_STORE.</param>
+        /// <param name="baseUri">The API address: a store folder (file: URI or path), or an http(s) URL, which stands for the store in setting MWAPI_STORE.</param>
         public MwEnvironment(Uri baseUri)
         {
             Folder = baseUri.IsFile ? baseUri.LocalPath : MwStore.ResolveFolder(baseUri.OriginalString);
@@ -25,10 +25,10 @@ namespace MobileWorker.Api.Client
             Folder = MwStore.ResolveFolder(address);
         }
 
-        /// <summary>The test environment: the address in setting MWAPI_SIT, else the store root (MWAPI_STORE).</summary>
+        /// <summary>The test environment: the address in setting MWAPI_SIT, else the store in setting MWAPI_STORE.</summary>
         public static MwEnvironment Sit => new MwEnvironment(Environment.GetEnvironmentVariable("MWAPI_SIT"));
 
-        /// <summary>The production environment: the address in setting MWAPI_PRODUCTION, else the store root (MWAPI_STORE).</summary>
+        /// <summary>The production environment: the address in setting MWAPI_PRODUCTION, else the store in setting MWAPI_STORE.</summary>
         public static MwEnvironment Production => new MwEnvironment(Environment.GetEnvironmentVariable("MWAPI_PRODUCTION"));
     }
 

@@ -45,7 +45,7 @@ namespace MWApiStandIn
             DateParseHandling = DateParseHandling.None
         });
 
-        /// <summary>Folder under which a host given as an http(s) URL gets its own store: setting MWAPI_STORE, else ./mwapi-store.</summary>
+        /// <summary>The store that an http(s) URL (and an unset environment) stands for: setting MWAPI_STORE, else ./mwapi-store.</summary>
         internal static string StoreRoot
         {
             get
@@ -55,14 +55,14 @@ namespace MWApiStandIn
             }
         }
 
-        /// <summary>The store folder for a host: a folder path or file: URI is the folder; an http(s) URL is StoreRoot/&lt;host name&gt;.</summary>
+        /// <summary>The store folder for a host: a folder path or file: URI is the folder; an http(s) URL is StoreRoot.</summary>
         internal static string ResolveFolder(string address)
         {
             if (string.IsNullOrWhiteSpace(address)) return StoreRoot;
             if (Uri.TryCreate(address, UriKind.Absolute, out var uri))
             {
                 if (uri.IsFile) return uri.LocalPath;
-                if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) return Path.Combine(StoreRoot, uri.Host);
+                if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) return StoreRoot;
             }
             return Path.GetFullPath(address);
         }
@@ -291,7 +291,7 @@ namespace MWApiStandIn
             Touch(row);
             rows.Add(row);
             Save(entity, rows);
-            return Ok(row, HttpStatusCode.Created);
+            return Ok(row);
         }
 
         private StoreResponse SetTaskExported(long taskId)
@@ -584,8 +584,7 @@ namespace MWApiStandIn
             File.WriteAllText(FileOf(entity), rows.ToString(Formatting.Indented));
         }
 
-        private static StoreResponse Ok(JToken data, HttpStatusCode status = HttpStatusCode.OK) =>
-            new StoreResponse { Status = status, Data = data.DeepClone() };
+        private static StoreResponse Ok(JToken data) => new StoreResponse { Data = data.DeepClone() };
 
         private static StoreResponse NotFound(string member, string message) =>
             MwStore.Fail(HttpStatusCode.NotFound, MwStore.ItemNotExists, member, message);
