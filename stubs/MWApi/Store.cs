@@ -34,7 +34,7 @@ namespace MWApiStandIn
     internal static class MwStore
     {
         // The MW error codes the callers test (the program's ValidationErrorCodeEnum: 10011, 10012; 10029 key in use).
-        internal const int ItemAlreadyExists = 10011, ItemNotExists = 10012, InvalidRequest = 10021, KeyAlreadyUsed = 10029;
+        internal const int Unknown = 10000, ItemAlreadyExists = 10011, ItemNotExists = 10012, InvalidRequest = 10021, KeyAlreadyUsed = 10029;
 
         private static readonly object Gate = new object();
         private static readonly Regex IsoDate = new Regex(@"^\d{4}-\d{2}-\d{2}T\d{2}:\d{2}");
@@ -78,6 +78,10 @@ namespace MWApiStandIn
                 catch (FormatException e)
                 {
                     return Fail(HttpStatusCode.BadRequest, InvalidRequest, null, e.Message);
+                }
+                catch (Exception e) when (e is JsonException || e is IOException || e is UnauthorizedAccessException || e is InvalidCastException)
+                {
+                    return Fail(HttpStatusCode.InternalServerError, Unknown, null, e.Message);
                 }
             }
         }
