@@ -210,14 +210,12 @@ namespace MWApiStandIn
                 var node = Filter.Parse(w, lets);
                 list = list.Where(r => FilterNode.Truth(node.Eval(r))).ToList();
             }
-            foreach (var p in _query)
-            {
-                string field = p.Value;
-                if (Is(p.Key, "orderby")) list = list.OrderBy(r => Value(r, field), ValueComparer.Instance).ToList();
-                else if (Is(p.Key, "orderbydesc")) list = list.OrderByDescending(r => Value(r, field), ValueComparer.Instance).ToList();
-                else if (Is(p.Key, "skip")) list = list.Skip(int.Parse(p.Value, CultureInfo.InvariantCulture)).ToList();
-                else if (Is(p.Key, "take")) list = list.Take(int.Parse(p.Value, CultureInfo.InvariantCulture)).ToList();
-            }
+            foreach (var p in _query.Where(p => Is(p.Key, "orderbydesc")).Reverse())
+                list = list.OrderByDescending(r => Value(r, p.Value), ValueComparer.Instance).ToList();
+            foreach (var p in _query.Where(p => Is(p.Key, "skip")))
+                list = list.Skip(int.Parse(p.Value, CultureInfo.InvariantCulture)).ToList();
+            foreach (var p in _query.Where(p => Is(p.Key, "take")))
+                list = list.Take(int.Parse(p.Value, CultureInfo.InvariantCulture)).ToList();
             var select = _query.Where(p => Is(p.Key, "select")).Select(p => p.Value).FirstOrDefault();
             if (!string.IsNullOrEmpty(select))
             {
