@@ -1,0 +1,120 @@
+using CefSharp;
+using CefSharp.WinForms;
+using MobileWorkerUniIntegration;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace BackEnd.Tests.WinClient
+{
+    /// <summary>
+    /// The WinForms client (018): what the window sends to the page, and the page's commands through the bound
+    /// object. The browser stand-in records the scripts; the user's folders go to a temporary folder.
+    /// </summary>
+    public class WinClientTests : IDisposable
+    {
+        private readonly string appData = Path.Combine(Path.GetTempPath(), "winclient-" + Guid.NewGuid().ToString("N"));
+        private readonly string savedAppData = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly List<Form> forms = new List<Form>();
+
+        public WinClientTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
+        }
+
+        public void Dispose()
+        {
+            forms.ForEach(f => f.Dispose());
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedAppData);
+            try { Directory.Delete(appData, true); } catch (IOException) { }
+        }
+
+        private MainForm NewWindow(string companyNo = "77", string companyGuid = "guid-77")
+        {
+            var form = new MainForm { CompanyNo = companyNo, CompanyMobileWorkerGUID = companyGuid, ExternalSystemId = 1 };
+            forms.Add(form);
+            form.InitializeForm();
+            return form;
+        }
+
+        private static ChromiumWebBrowser Page(Form form) => form.Controls.OfType<ChromiumWebBrowser>().Last();
+
+        private static WinNativeMethodsForJs PageObject(Form form) =>
+            (WinNativeMethodsForJs)Page(form).JavascriptObjectRepository.GetBoundObject("WrapperMethodsForJs");
+
+        /// <summary>Runs <paramref name="action"/> and closes each message box it opens; returns their captions.</summary>
+        private static List<string> ClosingDialogs(Action action)
+        {
+            var texts = new List<string>();
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    texts.Add(dialog.Text);
+                    dialog.Close();
+                }
+            };
+            timer.Start();
+            try { action(); } finally { timer.Stop(); timer.Dispose(); }
+            return texts;
+        }
+
+        [Fact]
+        public void SetOrderIsSentToThePageWhenItLoads()
+        {
+            MainForm form = NewWindow();
+            form.SetOrder(900);
+
+            Page(form).Load("https://mwwebapp.example/Assignments/Dispatcher");
+
+            Assert.Contains("Main.setOrder(0,'77:900',1);", Page(form).ExecutedScripts);
+        }
+
+        [Fact]
+        public void ChangedPasswordIsSavedAndUsedForAutoLoginAtNextStart()
+        {
+            MainForm first = NewWindow();
+            PageObject(first).ChangeCurrentUserPassword("anna", "p\"w");
+
+            MainForm next = NewWindow();
+            Page(next).Load("https://mwwebapp.example/Account/Login");
+
+            string login = Page(next).ExecutedScripts.Last();
+            Assert.Contains("$('#Username').val(\"anna\");", login);
+            Assert.Contains("$('#Password').val(\"p\\\"w\");", login);
+            Assert.Contains("$(\"form:first\").submit();", login);
+        }
+
+        [Fact]
+        public void EditFileUsesTheTokenAndLocalFolderAndIsRefusedWhileInProgress()
+        {
+            MainForm form = NewWindow();
+            WinNativeMethodsForJs page = PageObject(form);
+            page.SetDropBoxToken("token-1");
+            var file = new FileForManageInfo
+            {
+                RemoteFileToEdit = "/Projects/12 Hall/34 Roof/plan.docx", DropboxFileId = "id:1", StorageServer = "dropbox",
+                FileMwProjectNumber = "12", FileMwOrderNumber = "34", CallbackFunction = "cb"
+            };
+
+            // Under Mono the named-pipe duplex link to the file service can't connect: the client shows its error box
+            // ("Failed connect to integration service"), and the file stays in progress.
+            List<string> dialogs = ClosingDialogs(() =>
+            {
+                page.EditFileInDropBox(file);
+                page.EditFileInDropBox(new FileForManageInfo { RemoteFileToEdit = file.RemoteFileToEdit, DropboxFileId = "id:1" });
+            });
+
+            Assert.Equal("token-1", file.DropboxToken);
+            Assert.Equal("plan.docx", file.FileToEditName);
+            Assert.True(file.OpenForEdit);
+            Assert.EndsWith("Files" + "\\" + "dropbox" + "/Projects/12 Hall/34 Roof" + "\\" + "plan.docx", file.LocalFileFullPath);
+            Assert.True(Directory.Exists(file.LocalFilesRoot));
+            Assert.Equal(new[] { "Error" }, dialogs);
+        }
+    }
+}
