@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -45,8 +46,12 @@ namespace BackEnd.Tests.WinClient
         private static WinNativeMethodsForJs PageObject(Form form) =>
             (WinNativeMethodsForJs)Page(form).JavascriptObjectRepository.GetBoundObject("WrapperMethodsForJs");
 
-        /// <summary>Runs <paramref name="action"/> and closes each message box it opens; returns their captions.</summary>
-        private static List<string> ClosingDialogs(Action action)
+        /// <summary>
+        /// Runs <paramref name="action"/> and answers each dialog it opens: a folder dialog picks <paramref name="folder"/>
+        /// (through Mono's dialog form, whose field "owner" is the FolderBrowserDialog); message boxes are closed and
+        /// their captions returned.
+        /// </summary>
+        private static List<string> ClosingDialogs(Action action, string folder = null)
         {
             var texts = new List<string>();
             var timer = new Timer { Interval = 100 };
@@ -54,6 +59,13 @@ namespace BackEnd.Tests.WinClient
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
                 {
+                    var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog);
+                    if (owner is FolderBrowserDialog folderDialog)
+                    {
+                        folderDialog.SelectedPath = folder;
+                        dialog.DialogResult = DialogResult.OK;
+                        continue;
+                    }
                     texts.Add(dialog.Text);
                     dialog.Close();
                 }
@@ -114,6 +126,23 @@ namespace BackEnd.Tests.WinClient
             Assert.True(file.OpenForEdit);
             Assert.EndsWith("Files" + "\\" + "dropbox" + "/Projects/12 Hall/34 Roof" + "\\" + "plan.docx", file.LocalFileFullPath);
             Assert.True(Directory.Exists(file.LocalFilesRoot));
+            Assert.Equal(new[] { "Error" }, dialogs);
+        }
+
+        [Fact]
+        public void DownloadFileGoesToTheChosenFolder()
+        {
+            MainForm form = NewWindow();
+            WinNativeMethodsForJs page = PageObject(form);
+            page.SetDropBoxToken("token-2");
+            var file = new FileForManageInfo { RemoteFileToEdit = "/Projects/12 Hall/price.pdf", DropboxFileId = "id:2", CallbackFunction = "cb" };
+
+            List<string> dialogs = ClosingDialogs(() => page.DownloadFileFromDropBox(file), appData);
+
+            Assert.Equal("token-2", file.DropboxToken);
+            Assert.Equal(appData + "\\price.pdf", file.LocalFileFullPath);
+            Assert.Equal("/Projects/12 Hall", file.RemoteFileDirectoryName);
+            Assert.False(file.OpenForEdit);
             Assert.Equal(new[] { "Error" }, dialogs);
         }
     }
