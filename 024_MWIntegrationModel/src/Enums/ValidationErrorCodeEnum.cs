@@ -27,6 +27,7 @@ namespace MWIntegration.Model.Enums
         ValidationMsgInputMaskIsInvalid = 10020,
         ValidationMsgInvalidRequest = 10021,
         SyncPointNotFound = 10022,
+        ExtIdAlreadyUsed = 10029,
         CantStartMoreThanOneTask = 12001,
         TaskDateTooOld = 12002,
         ValidationMsgCustomerAlreadyUsed = 14000,
