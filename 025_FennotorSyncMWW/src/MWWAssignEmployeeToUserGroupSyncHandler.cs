@@ -54,8 +54,8 @@ select tle.EmployeeNumber
 , tle.LastEdit
 from c..tl_Employee tle
 inner join y..Dimensjon d2 ON d2.DimTall = tle.Dim2 AND d2.DimType = 2
-inner join t..MobileWorkerRegistryHistory Dim2RH on Dim2RH.IDRef = d2.ID AND Dim2RH.TypeRef = {(int)MWSyncItemTypeRef.EmployeeGroup}
-inner join t..MobileWorkerRegistryHistory EmpRH on EmpRH.IDRef = tle.EmployeeNumber AND EmpRH.TypeRef = {(int)MWSyncItemTypeRef.User}
+inner join t..MobileWorkerRegistryHistory Dim2RH on Dim2RH.IDRef = d2.ID AND Dim2RH.TypeRef = {(int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup}
+inner join t..MobileWorkerRegistryHistory EmpRH on EmpRH.IDRef = tle.EmployeeNumber AND EmpRH.TypeRef = {(int)Global.Common.RegistryHistoryTypes.Employee}
 where 1 = 1
 {updateIfStatement}";
 
@@ -87,11 +87,11 @@ where 1 = 1
                         resultRecord.Status = SyncHandlerStatus.Error;
 
                         var uploadItem = new UserAssignToUserGroupModel();
-                        int? employeeMwId = registryHelpLib.FindMwIdFromUniId(s.EmployeeNumber.ToString(), typeRef: (int)MWSyncItemTypeRef.User);
+                        int? employeeMwId = registryHelpLib.FindMwIdFromUniId(s.EmployeeNumber.ToString(), typeRef: (int)Global.Common.RegistryHistoryTypes.Employee);
 
                         if (!employeeMwId.HasValue)
                         {
-                            var failedDesc = registryHelpLib.FlagRecordForSync(s.EmployeeNumber.ToString(), typeRef: (int)MWSyncItemTypeRef.User);
+                            var failedDesc = registryHelpLib.FlagRecordForSync(s.EmployeeNumber.ToString(), typeRef: (int)Global.Common.RegistryHistoryTypes.Employee);
                             var descr = $"FEIL: Kunne ikke finne eller parse ansattnummer {s.EmployeeNumber} sin MwId for opplasting til ansattgruppe {s.Dim2GroupId}: {failedDesc}";
                             this.OnMessage(descr);
                             resultRecord.StatusDescription = descr;
@@ -102,11 +102,11 @@ where 1 = 1
 
                         uploadItem.UserId = employeeMwId;
 
-                        int? employeeGroupMwId = registryHelpLib.FindMwIdFromUniId(s.Dim2GroupId.ToString(), typeRef: (int)MWSyncItemTypeRef.EmployeeGroup);
+                        int? employeeGroupMwId = registryHelpLib.FindMwIdFromUniId(s.Dim2GroupId.ToString(), typeRef: (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup);
 
                         if (!employeeGroupMwId.HasValue)
                         {
-                            var failedDesc = registryHelpLib.FlagRecordForSync(s.Dim2GroupId.ToString(), typeRef: (int)MWSyncItemTypeRef.EmployeeGroup);
+                            var failedDesc = registryHelpLib.FlagRecordForSync(s.Dim2GroupId.ToString(), typeRef: (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup);
                             var descr = $"FEIL: Kunne ikke finne eller parse ansattgruppenummer {s.Dim2GroupId} sin MwId for opplasting for ansatt {s.EmployeeNumber}: {failedDesc}";
                             this.OnMessage(descr);
                             resultRecord.StatusDescription = descr;
@@ -125,7 +125,7 @@ where 1 = 1
 
                             this.OnMessage($"Ansatt {s.EmployeeNumber} til ansatt gruppe {s.Dim2GroupId} lastet opp ok", MSLogType.Info);
 
-                            registryHelpLib.UpdateOrInsertRegistryHistoryItem(s.Dim2GroupId.ToString(), (int)MWSyncItemTypeRef.EmployeeSubGroupFromDimension2, "1", "", updateValues: UpdateRegistryHistoryOptions.MarkAsActive);
+                            registryHelpLib.UpdateOrInsertRegistryHistoryItem(s.Dim2GroupId.ToString(), (int)Global.Common.RegistryHistoryTypes.EmployeeAssignToUserGroup, "1", "", options: UpdateRegistryHistoryOptions.SetUploadedAt);
                         }
                         else
                         {
@@ -134,7 +134,7 @@ where 1 = 1
                             {
                                 resultRecord.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                 this.OnMessage($"Opplasting av ansatt {s.EmployeeNumber} til ansatt gruppe {s.Dim2GroupId} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-                                registryHelpLib.UpdateOrInsertRegistryHistoryItem(s.Dim2GroupId.ToString(), (int)MWSyncItemTypeRef.EmployeeSubGroupFromDimension2, "1", "", updateValues: UpdateRegistryHistoryOptions.UpdateMwId);
+                                registryHelpLib.UpdateOrInsertRegistryHistoryItem(s.Dim2GroupId.ToString(), (int)Global.Common.RegistryHistoryTypes.EmployeeAssignToUserGroup, "1", "", options: UpdateRegistryHistoryOptions.None);
                             }
                             else
                             {

@@ -65,7 +65,7 @@ namespace Fennotor.Sync.MWW
             string statusDescription = "Status description";
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
 
-            var currentTasck = args.LastChange != null ? (DateTimeOffset)args.LastChange : DateTimeOffset.UtcNow;
+            var currentTasck = args.LastChange != null ? (DateTimeOffset)args.LastChange : new DateTime(1999, 1, 1);
             DateTimeOffset lastChange = currentTasck;
 
             var client = sm.integrationClient;
@@ -88,12 +88,12 @@ namespace Fennotor.Sync.MWW
                     foreach (var costCenterGroup in costCenterGroupList)
                     {
                         int dimensionId;
-                        if (int.TryParse(regHistoryHelpLib.FindUniIdFromMwId((int)costCenterGroup.CostCenterGroupId, DimensionTypeIdCostCenterGroupDownloadTo.ToString(), (int)RegistryHistoryTypes.CostCenterGroup), out dimensionId) || int.TryParse(HelpFunctions.ExtractIdFromExtId(costCenterGroup.CostCenterGroupExtId), out dimensionId))
+                        if (int.TryParse(regHistoryHelpLib.FindUniIdFromMwId((int)costCenterGroup.CostCenterGroupId, DimensionTypeIdCostCenterGroupDownloadTo.ToString(), (int)RegistryHistoryTypes.CostCenterGroupAsDimension), out dimensionId) || int.TryParse(HelpFunctions.ExtractIdFromExtId(costCenterGroup.CostCenterGroupExtId), out dimensionId))
                         {
                             ids.Add(dimensionId);
                         }
                     }
-                    var recordSyncInfos = _recordSyncInfoService.FetchRecordSyncInfosDimType(ids, RegistryHistoryTypes.CostCenterGroup, DimensionTypeIdCostCenterGroupDownloadTo);
+                    var recordSyncInfos = _recordSyncInfoService.FetchRecordSyncInfosDimType(ids, RegistryHistoryTypes.CostCenterGroupAsDimension, DimensionTypeIdCostCenterGroupDownloadTo);
 
                     ImportDataItem multiItem = new ImportDataItem();
                     multiItem.Connection = sm.Connection;
@@ -120,7 +120,7 @@ namespace Fennotor.Sync.MWW
                         dim.DimensionTypeId = DimensionTypeIdCostCenterGroupDownloadTo;
 
                         int DimensionId;
-                        if (int.TryParse(regHistoryHelpLib.FindUniIdFromMwId((int)currCostCenterGroup.CostCenterGroupId, DimensionTypeIdCostCenterGroupDownloadTo.ToString(), (int)RegistryHistoryTypes.CostCenterGroup), out DimensionId) || int.TryParse(HelpFunctions.ExtractIdFromExtId(currCostCenterGroup.CostCenterGroupExtId), out DimensionId))
+                        if (int.TryParse(regHistoryHelpLib.FindUniIdFromMwId((int)currCostCenterGroup.CostCenterGroupId, DimensionTypeIdCostCenterGroupDownloadTo.ToString(), (int)RegistryHistoryTypes.CostCenterGroupAsDimension), out DimensionId) || int.TryParse(HelpFunctions.ExtractIdFromExtId(currCostCenterGroup.CostCenterGroupExtId), out DimensionId))
                         {
                             dim.DimensionId = DimensionId;
                         }

@@ -66,7 +66,7 @@ namespace Fennotor.Sync.MWW
             string statusDescription = "Status description";
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
 
-            var currentTasck = args.LastChange != null ? (DateTime)args.LastChange : DateTime.Now.ToUniversalTime();
+            var currentTasck = args.LastChange != null ? (DateTime)args.LastChange : new DateTime(1999, 1, 1);
             DateTimeOffset lastChange = currentTasck;
 
             var client = sm.integrationClient;
@@ -93,7 +93,7 @@ namespace Fennotor.Sync.MWW
                             ids.Add(dimensionId);
                         }
                     }
-                    var recordSyncInfos = _recordSyncInfoService.FetchRecordSyncInfosDimType(ids, RegistryHistoryTypes.CostCenter, DimensionTypeIdCostCenterDownloadTo);
+                    var recordSyncInfos = _recordSyncInfoService.FetchRecordSyncInfosDimType(ids, RegistryHistoryTypes.CostCenterAsDimension, DimensionTypeIdCostCenterDownloadTo);
 
                     ImportDataItem multiItem = new ImportDataItem();
                     multiItem.Connection = sm.Connection;
@@ -135,7 +135,7 @@ namespace Fennotor.Sync.MWW
                                 var regHistoryHelpLib = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
 
 
-                                if (!int.TryParse(regHistoryHelpLib.FindUniIdFromMwId((int)currCostCenter.GroupId, DimensionTypeIdCostCenterDownloadTo.ToString(), (int)RegistryHistoryTypes.CostCenterGroup), out parentDimId) && !int.TryParse(HelpFunctions.ExtractIdFromExtId(currCostCenter.GroupExtId), out parentDimId))
+                                if (!int.TryParse(regHistoryHelpLib.FindUniIdFromMwId(currCostCenter.GroupId ?? 0, DimensionTypeIdCostCenterDownloadTo.ToString(), (int)RegistryHistoryTypes.CostCenterGroupAsDimension), out parentDimId) && !int.TryParse(HelpFunctions.ExtractIdFromExtId(currCostCenter.GroupExtId), out parentDimId))
                                 {
                                     sLastError = $"Cost center's {currCostCenter.CostCenterKey} - {currCostCenter.Name} group is not imported to Uni Økonomi yet! Skipping import, will try next time!";
                                     OnMessage(sLastError, MSLogType.Warning);

@@ -3,7 +3,6 @@ using Fennotor.Import.Data;
 using Fennotor.Import.MWW.Model;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.Global.Common;
-using Fennotor.Sync.MWW.Global.UserConnections;
 using MWIntegration.Model;
 using MWIntegrationClient;
 using System;
@@ -156,7 +155,7 @@ namespace Fennotor.Sync.MWW
                         }
                     }
 
-                    var recordSyncInfos = _recordSyncInfoService.FetchRecordSyncInfos(kontoIds, RegistryHistoryTypes.Customers);
+                    var recordSyncInfos = _recordSyncInfoService.FetchRecordSyncInfos(kontoIds, RegistryHistoryTypes.Customer);
 
                     var importDataItem = new ImportDataItem();
 

@@ -87,7 +87,7 @@ left join c..c_email demail ON demail.namelink = d.NameID and demail.standard <>
 left join c..c_contacts c ON c.FK_ID = d.KontoNr and c.standard <> 0
 left join c..c_Name cna ON cna.ID = c.Namelink
 left join utool..Landkoder land on land.Landkode Collate Database_Default = daddr.Country_code Collate Database_Default
-left join t..MobileWorkerRegistryHistory rh on rh.IDRef = d.Kontonr AND rh.TypeRef = {(int)MWSyncItemTypeRef.Customer}
+left join t..MobileWorkerRegistryHistory rh on rh.IDRef = d.Kontonr AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.Customer}
 WHERE 1=1
 AND ISNULL(rh.Deleted, 0) <> 1
 {updateIfStatement}
@@ -131,7 +131,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
                         uploadItem.Name = s.Name;
                         uploadItem.OrganizationNumber = s.MVANr;
                         uploadItem.Notes = s.Obs_Text;
-                        uploadItem.CreditStatus = s.CreditStatus == -1 ? CreditStatusEnum.OnStop : CreditStatusEnum.Ok;
+                        uploadItem.CreditStatus = s.CreditStatus == -1 ? CreditStatusEnum.Block : CreditStatusEnum.OK;
                         uploadItem.Phone = HelpFunctions.ValidatePhoneNumber(s.Phone) ? s.Phone : string.Empty;
                         uploadItem.MobilePhone = HelpFunctions.ValidatePhoneNumber(s.MobilePhone) ? s.MobilePhone : string.Empty;
                         uploadItem.Email = HelpFunctions.ValidateEmail(s.MailAdr) ? s.MailAdr : string.Empty;
@@ -155,7 +155,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
                         // HAS entry in reg history
                         if (regHistoryId != null && (mwId == null || mwId == 0))
                         {
-                            var mappingResult = registryHelpLib.MapMwId(s.Kontonr.ToString(), typeRef: (int)MWSyncItemTypeRef.Customer);
+                            var mappingResult = registryHelpLib.MapMwId(s.Kontonr.ToString(), typeRef: (int)Global.Common.RegistryHistoryTypes.Customer);
                             if (mappingResult.IsError)
                             {
                                 this.OnMessage(mappingResult.ErrorMessage);
@@ -167,7 +167,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
 
                             if (mappingResult.IsNoDataReturned)
                             {
-                                registryHelpLib.DeleteRegistryHistoryItem(s.Kontonr.ToString(), (int)MWSyncItemTypeRef.Customer);
+                                registryHelpLib.DeleteRegistryHistoryItem(s.Kontonr.ToString(), (int)Global.Common.RegistryHistoryTypes.Customer);
                                 var descr = $"FEIL: {uploadItem.CustomerKey} - {uploadItem.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                 this.OnMessage(descr);
                                 resultRecord.StatusDescription = descr;
@@ -201,7 +201,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
                                 {
                                     // restore
                                     this.OnMessage("INFO: Prøvde å opprette " + uploadItem.CustomerKey + " - " + uploadItem.Name + " men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
-                                    restoreDataResult = registryHelpLib.MapMwIdFromKey(uploadItem.CustomerKey, (int)MWSyncItemTypeRef.Customer);
+                                    restoreDataResult = registryHelpLib.MapMwIdFromKey(uploadItem.CustomerKey, (int)Global.Common.RegistryHistoryTypes.Customer);
                                     if (restoreDataResult.IsError)
                                     {
                                         this.OnMessage(restoreDataResult.ErrorMessage);
@@ -256,7 +256,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
                             resultRecord.Status = SyncHandlerStatus.Ok;
                             resultRecord.StatusDescription = "OK";
 
-                            registryHelpLib.UpdateOrInsertRegistryHistoryItem($"{s.Kontonr}", (int)MWSyncItemTypeRef.Customer, "1", "", updateValues: UpdateRegistryHistoryOptions.MarkAsActive, mwId: result.Data.CustomerId, lastModifed: result.Data.ModifyDate);
+                            registryHelpLib.UpdateOrInsertRegistryHistoryItem($"{s.Kontonr}", (int)Global.Common.RegistryHistoryTypes.Customer, "1", "", options: UpdateRegistryHistoryOptions.SetUploadedAt, mwId: result.Data.CustomerId, optionalDate: result.Data.ModifyDate);
                         }
                         else
                         {
@@ -265,7 +265,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
                             {
                                 resultRecord.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                 this.OnMessage($"Opplasting av kunde {s.Kontonr} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-                                registryHelpLib.UpdateOrInsertRegistryHistoryItem($"{s.Kontonr}", (int)MWSyncItemTypeRef.Customer, "1", "", updateValues: UpdateRegistryHistoryOptions.UpdateMwId);
+                                registryHelpLib.UpdateOrInsertRegistryHistoryItem($"{s.Kontonr}", (int)Global.Common.RegistryHistoryTypes.Customer, "1", "", options: UpdateRegistryHistoryOptions.None);
                             }
                             else
                             {

@@ -17,7 +17,7 @@ namespace Fennotor.Sync.MWW
 {
     public class MWWDepartmentToUserGroupUploadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type { get { return (int)MWSHandlersType.DepartmentToUserGroup_Upload; } }
+        public override int Type { get { return (int)RegistryTypes.MWWDepartmentToUserGroupUpload; } }
 
         public MWWDepartmentToUserGroupUploadSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -73,7 +73,7 @@ left join t..MobileWorkerRegistryHistory rh on rh.IDRef = d.ID AND rh.TypeRef = 
 where d.DimType = 2
 AND ISNULL(rh.Deleted, 0) <> 1
 {1}
-ORDER BY d.DimType, d.DimTall ", (int)MWSynchronizationTypes.DepartmentToUserGroup, filter);
+ORDER BY d.DimType, d.DimTall ", (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup, filter);
 
             try
             {
@@ -121,7 +121,7 @@ ORDER BY d.DimType, d.DimTall ", (int)MWSynchronizationTypes.DepartmentToUserGro
                         {
                             if (registryHistoryMWId == null || registryHistoryMWId == 0)
                             {
-                                var registryItemCheck = registryHistoryHelper.MapMwId(item.Id.ToString(), string.Empty, (int)MWSynchronizationTypes.DepartmentToUserGroup);
+                                var registryItemCheck = registryHistoryHelper.MapMwId(item.Id.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup);
 
                                 if (registryItemCheck.IsError)
                                 {
@@ -134,7 +134,7 @@ ORDER BY d.DimType, d.DimTall ", (int)MWSynchronizationTypes.DepartmentToUserGro
                                 }
                                 else if (registryItemCheck.IsNoDataReturned)
                                 {
-                                    registryHistoryHelper.DeleteRegistryHistoryItem(item.Id.ToString(), (int)MWSynchronizationTypes.DepartmentToUserGroup);
+                                    registryHistoryHelper.DeleteRegistryHistoryItem(item.Id.ToString(), (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup);
                                     var msg2 = $"FEIL: {item.DimTall} - {mo.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                     OnMessage(msg2);
 
@@ -163,10 +163,10 @@ ORDER BY d.DimType, d.DimTall ", (int)MWSynchronizationTypes.DepartmentToUserGro
                             OnMessage($"Avdeling till ansatt gruppe {item.DimTall} - {item.Navn} lastet opp ok", MSLogType.Info);
                             registryHistoryHelper.UpdateOrInsertRegistryHistoryItem(
                                   item.Id.ToString()
-                                , (int)MWSynchronizationTypes.DepartmentToUserGroup
+                                , (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup
                                 , "1"
                                 , ""
-                                , UpdateRegistryHistoryOptions.DontRecieveData | UpdateRegistryHistoryOptions.UpdateDownloadTime
+                                , UpdateRegistryHistoryOptions.SetDownloadedAt
                                 , executeResult.Data.UserGroupId
 
                                 , executeResult.Data.ModifyDate
@@ -180,7 +180,7 @@ ORDER BY d.DimType, d.DimTall ", (int)MWSynchronizationTypes.DepartmentToUserGro
                                 OnMessage($"Opplasting av avdeling til ansatt gruppe {item.DimTall} - {item.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
                                 registryHistoryHelper.UpdateOrInsertRegistryHistoryItem(
                                 item.Id.ToString()
-                                , (int)MWSynchronizationTypes.DepartmentToUserGroup
+                                , (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup
                                 , "1"
                                 , ""
                                 , UpdateRegistryHistoryOptions.None);

@@ -18,7 +18,7 @@ namespace Fennotor.Sync.MWW
 {
     internal class MWWDimensionToCostCenterGroupUploadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type { get { return (int)MWSHandlersType.Dimension_To_CostCenterGroup_Upload; } }
+        public override int Type { get { return (int)RegistryTypes.MWWDimensionAsCostCenterGroupUpload; } }
 
         public MWWDimensionToCostCenterGroupUploadSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -140,7 +140,7 @@ namespace Fennotor.Sync.MWW
                             OnMessage(currentItemText + " oppdatert.", MSLogType.Info);
                             recordResult.Status = SyncHandlerStatus.OK;
                             recordResult.StatusDescription = "OK";
-                            registryHistoryHelper.UpdateOrInsertRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(), 21, "1", "", UpdateRegistryHistoryOptions.DontRecieveData | UpdateRegistryHistoryOptions.UpdateDownloadTime, executeResult.Data.CostCenterGroupId, executeResult.Data.ModifyDate);
+                            registryHistoryHelper.UpdateOrInsertRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(), 21, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, executeResult.Data.CostCenterGroupId, executeResult.Data.ModifyDate);
                         }
                         else
                         {
@@ -211,9 +211,9 @@ Select
     , rh.MwId
 FROM y..Dimensjon d
 LEFT JOIN t..MobileWorkerRegistryHistory rh
-    ON rh.IDRef = d.DimTall AND rh.IDRef2 = d.DimType AND rh.TypeRef = {(int)MWSynchronizationTypes.Dimension_AS_CostCenterGroup}
+    ON rh.IDRef = d.DimTall AND rh.IDRef2 = d.DimType AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension}
 LEFT JOIN t..MobileWorkerRegistryHistory rh2
-    ON rh2.IDRef = d.DimTall AND rh2.IDRef2 = d.DimType AND rh2.TypeRef = {(int)MWSynchronizationTypes.Dimension_AS_CostCenter}
+    ON rh2.IDRef = d.DimTall AND rh2.IDRef2 = d.DimType AND rh2.TypeRef = {(int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension}
 WHERE d.DimType = @DimType AND
     ISNULL(d.ParentID,0) = 0
     AND ISNULL(rh.Deleted, 0) <> 1

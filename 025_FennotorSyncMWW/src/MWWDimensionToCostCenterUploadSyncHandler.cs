@@ -2,10 +2,8 @@ using Dapper;
 using Fennotor.Sync;
 using Fennotor.Sync.MWW.History;
 using Fennotor.Sync.MWW.Helpers;
-using Fennotor.Sync.MWW.Sync;
 using Fennotor.Sync.MWW.UniModels;
 using Fennotor.Sync.MWW.HelpClasses;
-using Fennotor.Sync.MWW.SyncHistorie;
 using MWIntegrationClient;
 using MWIntegration.Model;
 using Fennotor.Connections.Uni.Extensions;
@@ -15,7 +13,7 @@ using System.Linq;
 
 namespace Fennotor.Sync.MWW {
     class MWWDimensionToCostCenterUploadSyncHandler : MWSyncCommonHandler {
-        public override int Type => (int)MSyncHandlerType.eMWWDimensionToCostCenterUpload;
+        public override int Type => (int)RegistryTypes.MWWDimensionAsCostCenterUpload;
 
         public MWWDimensionToCostCenterUploadSyncHandler(ISyncManager syncManager)
             : base(syncManager) {
@@ -87,9 +85,9 @@ namespace Fennotor.Sync.MWW {
                         if (sm.SyncConnectionInfo.DimensionAsCostCenter.FixedMWCostCenterGroup) {
                             costCenter.GroupId = sm.SyncConnectionInfo.DimensionAsCostCenter.MobileWorkerCostCenterGroupId;
                         } else {
-                            int? groupMwId = helpLib.FindMwIdFromUniId(dimensionCostCenter.DimensionParentDimTall.ToString(), DimensionTypeId.ToString(), (int)PTypeRef.eCostCenterGroup);
+                            int? groupMwId = helpLib.FindMwIdFromUniId(dimensionCostCenter.DimensionParentDimTall.ToString(), DimensionTypeId.ToString(), (int)Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension);
                             if (groupMwId == null) {
-                                var flagResult = helpLib.FlagRecordForSync(dimensionCostCenter.DimensionParentDimTall.ToString(), DimensionTypeId.ToString(), (int)PTypeRef.eCostCenterGroup);
+                                var flagResult = helpLib.FlagRecordForSync(dimensionCostCenter.DimensionParentDimTall.ToString(), DimensionTypeId.ToString(), (int)Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension);
 
                                 var message = $"FEIL: Kunne ikke finne eller parse Kostsenetergruppe {dimensionCostCenter.DimensionParentDimTall} sin MwId for kostnadssted {costCenter.CostCenterKey} - {costCenter.Name}: {flagResult}";
                                 OnMessage(message);
@@ -118,7 +116,7 @@ namespace Fennotor.Sync.MWW {
                             if (mwId == null || mwId == 0) {
                                 //Get Mw Id
 
-                                var getMwIdResult = helpLib.MapMwId($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)PTypeRef.eCostCenter);
+                                var getMwIdResult = helpLib.MapMwId($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension);
                                 if (getMwIdResult.IsError) {
                                     OnMessage(getMwIdResult.ErrorMessage);
                                     recResult.StatusDescription = getMwIdResult.ErrorMessage;
@@ -126,7 +124,7 @@ namespace Fennotor.Sync.MWW {
                                     recordResults.Add(recResult);
                                     continue;
                                 } else if (getMwIdResult.IsNoDataReturned) {
-                                    helpLib.DeleteRegistryHistoryItem2($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)PTypeRef.eCostCenter);
+                                    helpLib.DeleteRegistryHistoryItem2($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension);
 
                                     var message = $"FEIL: {dimensionCostCenter.DimTall} - {costCenter.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                     OnMessage(message);
@@ -154,7 +152,7 @@ namespace Fennotor.Sync.MWW {
                                 OnMessage("INFO: Prøvde å opprette " + costCenter.CostCenterKey + " - " + costCenter.Name + " men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
                                 //Get the existing Id based on matching Key
 
-                                fromKeyResult = helpLib.MapMwIdFromKey(costCenter.CostCenterKey, (int)PTypeRef.eCostCenter);
+                                fromKeyResult = helpLib.MapMwIdFromKey(costCenter.CostCenterKey, (int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension);
                                 if (fromKeyResult.IsError) {
                                     OnMessage(fromKeyResult.ErrorMessage);
                                     recResult.StatusDescription = fromKeyResult.ErrorMessage;
@@ -204,7 +202,7 @@ namespace Fennotor.Sync.MWW {
                             recResult.Status = SyncHandlerStatus.Ok;
                             recResult.StatusDescription = "OK";
 
-                            helpLib.UpdateOrInsertRegistryHistoryItem2($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)PTypeRef.eCostCenter, "1", "", UpdateRegistryHistoryOptions.UpdateDownloadedDuplicates, executeResult.Data.CostCenterId, executeResult.Data.ModifyDate);
+                            helpLib.UpdateOrInsertRegistryHistoryItem2($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, executeResult.Data.CostCenterId, executeResult.Data.ModifyDate);
 
                         } else {
                             //error
@@ -214,7 +212,7 @@ namespace Fennotor.Sync.MWW {
 
                                 OnMessage($"Opplasting av dimensjon some kostnadsted {dimensionCostCenter.DimTall} - {dimensionCostCenter.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
 
-                                helpLib.UpdateOrInsertRegistryHistoryItem2($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)PTypeRef.eCostCenter, "1", "", UpdateRegistryHistoryOptions.DoNothing);
+                                helpLib.UpdateOrInsertRegistryHistoryItem2($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension, "1", "", UpdateRegistryHistoryOptions.None);
                             } else {
                                 OnMessage(item + " opplasting feilet: " + executeResult.Message, Fennotor.Common.Utils.MSLog.MSLogType.Exception);
                                 recResult.StatusDescription = executeResult.Message;
@@ -286,9 +284,9 @@ Select
     ,dp.DimTall DimensionParentDimTall
 FROM y..Dimensjon d
 LEFT JOIN t..MobileWorkerRegistryHistory rh
-    ON rh.IDRef = d.DimTall AND rh.IDRef2 = d.DimType AND rh.TypeRef = {(int)PTypeRef.eCostCenter}
+    ON rh.IDRef = d.DimTall AND rh.IDRef2 = d.DimType AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension}
 LEFT JOIN t..MobileWorkerRegistryHistory rh2
-    ON rh2.IDRef = d.DimTall AND rh2.IDRef2 = d.DimType AND rh2.TypeRef = {(int)PTypeRef.eCostCenterGroup}
+    ON rh2.IDRef = d.DimTall AND rh2.IDRef2 = d.DimType AND rh2.TypeRef = {(int)Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension}
 LEFT JOIN y..Dimensjon dp ON dp.ID = d.ParentID
 WHERE d.DimType = @DimType
     AND ISNULL(rh2.Deleted, 0) <> 1

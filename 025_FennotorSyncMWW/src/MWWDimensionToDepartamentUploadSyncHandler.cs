@@ -208,7 +208,7 @@ namespace Fennotor.Sync.MWW
                                                                           DimensionRegHistType,
                                                                           "1",
                                                                           "",
-                                                                          UpdateRegistryHistoryOptions.NoPull,
+                                                                          UpdateRegistryHistoryOptions.SetDownloadedAt,
                                                                           MwApiResponse.Data.DepartmentId,
                                                                           MwApiResponse.Data.ModifyDate);
                         }
@@ -224,7 +224,7 @@ namespace Fennotor.Sync.MWW
                                                                                 DimensionRegHistType,
                                                                                 "1",
                                                                                 "",
-                                                                                UpdateRegistryHistoryOptions.Default);
+                                                                                UpdateRegistryHistoryOptions.None);
                             }
                             else
                             {

@@ -189,7 +189,7 @@ ORDER BY d.ID
 							recordResult.Status = SyncHandlerStatus.OK;
 							recordResult.StatusDescription = "OK";
 
-							helper.UpdateOrInsertRegistryHistoryItem(uniDimension.ID.ToString(), 17, "1", "", UpdateRegistryHistoryOptions.AllGiven, result.Data.TagGroupId, result.Data.ModifyDate);
+							helper.UpdateOrInsertRegistryHistoryItem(uniDimension.ID.ToString(), 17, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, result.Data.TagGroupId, result.Data.ModifyDate);
 						}
 						else
 						{

@@ -200,7 +200,7 @@ ORDER BY d.DimType,d.DimTall";
 							recordResult.Status = SyncHandlerStatus.OK;
 							recordResult.StatusDescription = "OK";
 
-							helper.UpdateOrInsertRegistryHistoryItem2(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), 18, "1", "", UpdateRegistryHistoryOptions.AllGiven, result.Data.TagId, result.Data.ModifyDate);
+							helper.UpdateOrInsertRegistryHistoryItem2(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), 18, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, result.Data.TagId, result.Data.ModifyDate);
 						}
 						else
 						{

@@ -83,7 +83,7 @@ namespace Fennotor.Sync.MWW
                             // Mapping to MobileWorker ID if it is missing for an existing item.
                             if (!newItem && (userId == null || userId == 0))
                             {
-                                MWW.History.RegistryHistoryHelpLib.MappingResult mapping = historyItemHelper.MapMwId(employee.EmployeeNumber.ToString(), string.Empty, (int)MobileWorkerRegistry.TypeRef.Employee);
+                                MWW.History.RegistryHistoryHelpLib.MappingResult mapping = historyItemHelper.MapMwId(employee.EmployeeNumber.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Employee);
                                 if (mapping.IsError)
                                 {
                                     OnMessage(mapping.ErrorMessage);
@@ -92,7 +92,7 @@ namespace Fennotor.Sync.MWW
                                 }
                                 else if (mapping.IsNoDataReturned)
                                 {
-                                    historyItemHelper.DeleteRegistryHistoryItem(employee.EmployeeNumber.ToString(), (int)MobileWorkerRegistry.TypeRef.Employee);
+                                    historyItemHelper.DeleteRegistryHistoryItem(employee.EmployeeNumber.ToString(), (int)Global.Common.RegistryHistoryTypes.Employee);
                                     string msg = $"FEIL: {employee.EmployeeNumber} - {employee.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                     OnMessage(msg);
                                     AddRecordResult(employee.EmployeeNumber.ToString(), true);
@@ -107,7 +107,7 @@ namespace Fennotor.Sync.MWW
                             {
                                 OnMessage($"Ansatt {employee.EmployeeNumber} - {employee.Name} - {employee.MailAdr} oppdatert.", MSLogType.Information);
                                 
-                                historyItemHelper.UpdateOrInsertRegistryHistoryItem(employee.EmployeeNumber.ToString(), (int)MobileWorkerRegistry.TypeRef.Employee, "1", "", MWW.History.UpdateRegistryHistoryOptions.InsertOrUpdate,
+                                historyItemHelper.UpdateOrInsertRegistryHistoryItem(employee.EmployeeNumber.ToString(), (int)Global.Common.RegistryHistoryTypes.Employee, "1", "", MWW.History.UpdateRegistryHistoryOptions.SetUploadedAt,
                                     result.Data.UserId, result.Data.ModifyDate);
 
 
@@ -116,7 +116,7 @@ namespace Fennotor.Sync.MWW
                             else if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
                             {
                                 OnMessage($"Opplasting av ansatt {employee.EmployeeNumber} - {employee.Name} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-                                historyItemHelper.UpdateOrInsertRegistryHistoryItem(employee.EmployeeNumber.ToString(), (int)MobileWorkerRegistry.TypeRef.Employee, "1", "");
+                                historyItemHelper.UpdateOrInsertRegistryHistoryItem(employee.EmployeeNumber.ToString(), (int)Global.Common.RegistryHistoryTypes.Employee, "1", "");
                             }
                             else
                             {

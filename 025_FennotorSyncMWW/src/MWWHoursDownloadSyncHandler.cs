@@ -160,7 +160,7 @@ namespace Fennotor.Sync.MWW
                         }
                         //
                         int employeeId;
-                        if (!int.TryParse(regHistService.FindUniIdFromMwId(task.UserId, String.Empty, (int)MWWerpIntegrationObjectMobileWorkerTypes.Employee), out employeeId))
+                        if (!int.TryParse(regHistService.FindUniIdFromMwId(task.UserId, String.Empty, (int)Global.Common.RegistryHistoryTypes.Employee), out employeeId))
                         {
                             if (!int.TryParse(Helpers.HelpFunctions.ExtractIdFromExtId(task.UserExtId), out employeeId))
                             {
@@ -214,7 +214,7 @@ namespace Fennotor.Sync.MWW
                         foreach (TaskEventModel te in task.TaskEvents) // antall timelinjer, med qty, hr, (alle per dag)
                         {
                             string hourTypeRef = string.Empty;
-                            string hTypeRef = regHistService.FindUniIdFromMwId(te.TaskEventTypeId, String.Empty, (int)MWWerpIntegrationObjectMobileWorkerTypes.TimeInvoicing);
+                            string hTypeRef = regHistService.FindUniIdFromMwId(te.TaskEventTypeId, String.Empty, (int)Global.Common.RegistryHistoryTypes.HourType);
                             string hTypeExtRef = Helpers.HelpFunctions.ExtractIdFromExtId(te.TaskEventTypeExtId);
                             hourTypeRef = string.IsNullOrWhiteSpace(hTypeRef) ? hTypeExtRef : hTypeRef;
                             if (string.IsNullOrWhiteSpace(hourTypeRef))
@@ -353,19 +353,19 @@ namespace Fennotor.Sync.MWW
                             // set Tag info
                             foreach (KeyValuePair<string, object> item in dictionaryToFillUp1)
                             {
-                                fields.Add(item.Key, item.Value);
+                                fields[item.Key] = item.Value;
                             }
 
                             // insert kostsenter som timedimensjon og avdeling
                             foreach (KeyValuePair<string, int> item in dictionaryToFillUpTagAsDim)
                             {
-                                fields.Add(item.Key, item.Value);
+                                fields[item.Key] = item.Value;
                             }
 
                             // insert avdeling som timedimensjon
                             foreach (KeyValuePair<string, int> item in dictionaryToFillUpDepartament)
                             {
-                                fields.Add(item.Key, item.Value);
+                                fields[item.Key] = item.Value;
                             }
 
                             if (SaveHourRow(fields, sm))
@@ -388,7 +388,7 @@ namespace Fennotor.Sync.MWW
                         }
 
                         // 0 startsiden, 100 = total antall.
-                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, processCounter, hoursList.Count, "1")));
+                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, processCounter, hoursList.Count, DisplayName)));
                     }
                 }
             }
@@ -505,11 +505,12 @@ namespace Fennotor.Sync.MWW
                     return new ProccesResult { IsSuccess = false, Message = "Failed retrieve CostCenter. CostCenterId " + costCenterId.Value.ToString() + ". " + ((String.IsNullOrEmpty(costResult.Message)) ? "Returned data object is null" : costResult.Message) };
                 }
 
+                if (costResult.Data.Count < 1) return new ProccesResult() { IsSuccess = true };
                 string dimType = $"Dim{confDimensionTypeId}";
                 var c = costResult.Data.First();
 
                 int dimValue = 0;
-                string idFromRegistry = registryHistory.FindUniIdFromMwId(costCenterId.Value, confDimensionTypeId.ToString(), (int)MWWerpIntegrationObjectMobileWorkerTypes.Dimension);
+                string idFromRegistry = registryHistory.FindUniIdFromMwId(costCenterId.Value, confDimensionTypeId.ToString(), (int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension);
                 string idFromExt = Helpers.HelpFunctions.ExtractIdFromExtId(c.CostCenterExtId);
                 if (int.TryParse(idFromRegistry, out dimValue) || int.TryParse(idFromExt, out dimValue))
                 {
@@ -537,7 +538,7 @@ namespace Fennotor.Sync.MWW
 
                 string dimType = $"Dim{confDimensionTypeId}";
                 int dimValue = 0;
-                string idFromRegistry = registryHistory.FindUniIdFromMwId(dep.DepartmentId.Value, String.Empty, (int)MWWerpIntegrationObjectMobileWorkerTypes.WorkDepartment);
+                string idFromRegistry = registryHistory.FindUniIdFromMwId(dep.DepartmentId.Value, String.Empty, (int)Global.Common.RegistryHistoryTypes.DepartamentAsDimension);
                 string idFromExt = Helpers.HelpFunctions.ExtractIdFromExtId(dep.DepartmentExtId);
 
                 if (int.TryParse(idFromRegistry, out dimValue) || int.TryParse(idFromExt, out dimValue))
@@ -659,7 +660,7 @@ namespace Fennotor.Sync.MWW
                 cmd.Parameters.AddWithValue("@ID", lastId);
                 foreach (KeyValuePair<string, Object> pair in fieldExpressions)
                 {
-                    cmd.Parameters.AddWithValue(pair.Key, pair.Value);
+                    cmd.Parameters.AddWithValue(pair.Key, pair.Value ?? DBNull.Value);
                 }
                 int rows = cmd.ExecuteNonQuery();
                 if (rows > 0)

@@ -68,10 +68,10 @@ select vr.Varenr
     , rh.ID RegHistoryId
     , rh.MwId
 from c..varer vr
-left join t..MobileWorkerRegistryHistory rh on rh.IDRef COLLATE DATABASE_DEFAULT = vr.Varenr COLLATE DATABASE_DEFAULT AND rh.TypeRef = {(int)MobileWorkerRegistry.TypeRef.MachineArticle}
+left join t..MobileWorkerRegistryHistory rh on rh.IDRef COLLATE DATABASE_DEFAULT = vr.Varenr COLLATE DATABASE_DEFAULT AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.HourType}
 where ISNULL(vr.ArticleType,-1)=3
     and vr.Varenr not in (select cast(ActivityID as varchar(25)) from t..Activities)
-    AND ISNULL(rh.Deleted, 0) <> {(int)MobileWorkerRegistry.DeletedStatus.Deleted}
+    AND ISNULL(rh.Deleted, 0) <> {1}
     {sqlWhere}
 order by vr.LastEdit asc;";
 
@@ -131,7 +131,7 @@ order by vr.LastEdit asc;";
                         {
                             if(!id.HasValue || id == 0)
                             {
-                                MWW.History.RegistryHistoryHelpLib.MappingResult mapping = historyItemHelper.MapMwId(row.Varenr, string.Empty, (int)MobileWorkerRegistry.TypeRef.MachineArticle);
+                                MWW.History.RegistryHistoryHelpLib.MappingResult mapping = historyItemHelper.MapMwId(row.Varenr, string.Empty, (int)Global.Common.RegistryHistoryTypes.HourType);
                                 if (mapping.IsError)
                                 {
                                     OnMessage(mapping.ErrorMessage);
@@ -142,7 +142,7 @@ order by vr.LastEdit asc;";
                                 }
                                 else if (mapping.IsNoDataReturned)
                                 {
-                                    historyItemHelper.DeleteRegistryHistoryItem(row.Varenr, (int)MobileWorkerRegistry.TypeRef.MachineArticle);
+                                    historyItemHelper.DeleteRegistryHistoryItem(row.Varenr, (int)Global.Common.RegistryHistoryTypes.HourType);
                                     string msg = $"FEIL: {row.Varenr} - {model.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                     OnMessage(msg);
                                     recordResult.StatusDescription = msg;
@@ -162,7 +162,7 @@ order by vr.LastEdit asc;";
                             if (!hourTypeResult.Success && hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
                             {
                                 OnMessage($"INFO: Prøvde å opprette {model.AdditionalHourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
-                                mwIdFromKey = historyItemHelper.MapMwIdFromKey(model.AdditionalHourTypeKey, (int)MobileWorkerRegistry.TypeRef.MachineArticle);
+                                mwIdFromKey = historyItemHelper.MapMwIdFromKey(model.AdditionalHourTypeKey, (int)Global.Common.RegistryHistoryTypes.HourType);
                                 if (mwIdFromKey.IsError)
                                 {
                                     OnMessage(mwIdFromKey.ErrorMessage);
@@ -205,13 +205,13 @@ order by vr.LastEdit asc;";
                             OnMessage($"Maskinvare " + row.Varenr + " - " + row.Varenavn1 + " oppdatert.", MSLogType.Information);
                             recordResult.Status = SyncHandlerStatus.Success;
                             recordResult.StatusDescription = "OK";
-                            historyItemHelper.UpdateOrInsertRegistryHistoryItem(row.Varenr, (int)MobileWorkerRegistry.TypeRef.MachineArticle, "1", "", MWW.History.UpdateRegistryHistoryOptions.InsertOrUpdate,
+                            historyItemHelper.UpdateOrInsertRegistryHistoryItem(row.Varenr, (int)Global.Common.RegistryHistoryTypes.HourType, "1", "", MWW.History.UpdateRegistryHistoryOptions.SetUploadedAt,
                                 hourTypeResult.Data.AdditionalHourTypeId, hourTypeResult.Data.ModifyDate);
                         } else if (hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
                         {
                             recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                             OnMessage($"Opplasting av maskinvare {row.Varenr} - {row.Varenavn1} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-                            historyItemHelper.UpdateOrInsertRegistryHistoryItem(row.Varenr, (int)MobileWorkerRegistry.TypeRef.MachineArticle, "1", "");
+                            historyItemHelper.UpdateOrInsertRegistryHistoryItem(row.Varenr, (int)Global.Common.RegistryHistoryTypes.HourType, "1", "");
                         }
                         else 
                         {

@@ -109,9 +109,9 @@ and ISNULL(NotActive,0)=0 ";
                 var jobOrders = new List<UniHourTypeModel>();
                 using (var cnn = syncManager.UniConnectionInfo.OpenConnection())
                 {
-                    jobOrders = cnn.Query<UniHourTypeModel>(sql, new p<string, List<object>,List<int>,List<int>>(
-                        HelpFunctions.DateTime2CustomStringFormat(lastSync),
-                        includedid, TimeArtAsHourStatusesList,TimeartAsExpenseTypeList)).ToList();
+                    jobOrders = cnn.Query<UniHourTypeModel>(sql, new {
+                        LastRegisterCompleted = HelpFunctions.DateTime2CustomStringFormat(lastSync),
+                        FailedIds = includedid, TimeArtAsHourStatusesList,TimeartAsExpenseTypeList}).ToList();
                     string sql_a = "select Varenr from c..varer where ArticleType = 3";
                     articleTypes = cnn.Query<string>(sql_a).ToList();
                 }
@@ -409,7 +409,7 @@ and ISNULL(NotActive,0)=0 ";
                                     modifyDate = (DateTimeOffset)modifyDateObject;
                                 }
 
-                                regHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniHourType.ActivityID.ToString(), HourTypeBridgeRef, "1", "", UpdateRegistryHistoryOptions.UpdateOrInsert, motmp, modifyDate); //Update the Registry Bridge file. 
+                                regHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniHourType.ActivityID.ToString(), HourTypeBridgeRef, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, motmp, modifyDate); //Update the Registry Bridge file. 
                             }
                             else
                             {

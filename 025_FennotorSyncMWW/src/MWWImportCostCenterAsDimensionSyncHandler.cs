@@ -14,7 +14,7 @@ namespace Fennotor.Sync.MWW
     {
         public override int Type
         {
-            get { return (int)SyncHandlerTypes.ImportDimensionAsCostCenterSyncHandlerType; }
+            get { return (int)RegistryTypes.MWWImportCostCenterAsDimension; }
         }
 
         public MWWImportCostCenterAsDimensionSyncHandler(ISyncManager syncManager)
@@ -71,7 +71,7 @@ namespace Fennotor.Sync.MWW
 
                 List<string> additonalFilters = new List<string>();
                 additonalFilters.Add(String.Format("Import_SourceRef = {0}", sm.ImportSourceRef));
-                additonalFilters.Add("Import_HandlerRef = " + (int)SyncHandlerTypes.CostCenterAsDimensionImportHandlerType);
+                additonalFilters.Add("Import_HandlerRef = " + (int)Global.ImportHandlersEnum.ImportCostCenterAsDimension);
 
                 dataImporter.AdditionalFilter = additonalFilters;
 

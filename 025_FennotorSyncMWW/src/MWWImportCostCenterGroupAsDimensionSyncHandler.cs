@@ -14,7 +14,7 @@ namespace Fennotor.Sync.MWW
     {
         public override int Type
         {
-            get { return (int)SyncHandlerTypes.ImportDimensionAsCostCenterGroupSyncHandlerType; }
+            get { return (int)RegistryTypes.MWWImportCostCenterGroupAsDimension; }
         }
 
         public MWWImportCostCenterGroupAsDimensionSyncHandler(ISyncManager syncManager)
@@ -73,7 +73,7 @@ namespace Fennotor.Sync.MWW
 
                 List<string> additonalFilters = new List<string>();
                 additonalFilters.Add(String.Format("Import_SourceRef = {0}", sm.ImportSourceRef));
-                additonalFilters.Add("Import_HandlerRef = " + (int)SyncHandlerTypes.CostCenterGroupAsDimensionImportHandlerType);
+                additonalFilters.Add("Import_HandlerRef = " + (int)Global.ImportHandlersEnum.ImportCostCenterGroupAsDimension);
 
                 dataImporter.AdditionalFilter = additonalFilters;
 

@@ -14,7 +14,7 @@ namespace Fennotor.Sync.MWW
     {
         public override int Type
         {
-            get { return (int)SyncHandlerTypes.ImportCustomerSyncHandlerType; }
+            get { return (int)RegistryTypes.MWWCustomersImport; }
         }
 
         public MWWImportCustomerSyncHandler(ISyncManager syncManager)
@@ -82,7 +82,7 @@ namespace Fennotor.Sync.MWW
 
                 List<string> additonalFilters = new List<string>();
                 additonalFilters.Add(String.Format("Import_SourceRef = {0}", sm.ImportSourceRef));
-                additonalFilters.Add("Import_HandlerRef = " + (int)SyncHandlerTypes.CustomerImportHandlerType);
+                additonalFilters.Add("Import_HandlerRef = " + (int)Global.ImportHandlersEnum.ImportCustomer);
 
                 dataImporter.AdditionalFilter = additonalFilters;
 

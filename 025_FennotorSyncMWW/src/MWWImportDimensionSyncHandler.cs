@@ -69,7 +69,7 @@ namespace Fennotor.Sync.MWW
                 //Legger til filter for dimensjoner.
                 List<string> additionalFilter = new List<string>();
                 additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
-                additionalFilter.Add("Import_HandlerRef = " + ((int)Global.Enum.SyncHandlerType.ImportFromMWDimensionsSyncHandler).ToString());
+                additionalFilter.Add("Import_HandlerRef = " + ((int)Global.ImportHandlersEnum.ImportTagAsDimension).ToString());
                 di.AdditionalFilter = (IList<string>)additionalFilter;
 
                 di.RowImported += di_RowImported;

@@ -76,7 +76,7 @@ namespace Fennotor.Sync.MWW
                 //Setter opp filtre til kun å kjøre denne handleren for gule lapper.
                 List<string> additionalFilter = new List<string>();
                     additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
-                    additionalFilter.Add("Import_HandlerRef = " + ((int)Global.Enum.SyncHandlerType.ImportFromMWOrderNoteSyncHandler).ToString());
+                    additionalFilter.Add("Import_HandlerRef = " + ((int)Global.ImportHandlersEnum.ImportOrderNote).ToString());
                     di.AdditionalFilter = (IList<string>)additionalFilter;
 
                     di.RowImported += di_RowImported;

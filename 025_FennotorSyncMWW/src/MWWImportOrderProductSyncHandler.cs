@@ -53,13 +53,13 @@ namespace Fennotor.Sync.MWW
             }
 
             int orderProductHandlerId = 0;
-            if (sm.SyncConnectionInfo.OrderProductMobileWorkerSource == OrderProductMobileWorkerSourceEnum.ProductUsageOnOrder)
+            if (sm.SyncConnectionInfo.OrderProductMobileWorkerSource == OrderProductMobileWorkerSourceEnum.ProductRegistration)
             {
-                orderProductHandlerId = ((int)SyncHandlerType.ImportFromMWOrderProductSyncHandlerOrderId);//2008
+                orderProductHandlerId = ((int)Global.ImportHandlersEnum.ImportProductRegistration);//2008
             }
             else
             {
-                orderProductHandlerId = ((int)SyncHandlerType.ImportFromMWOrderProductSyncHandler);//2001
+                orderProductHandlerId = ((int)Global.ImportHandlersEnum.ImportOrderProduct);//2001
             }
 
             try
@@ -98,6 +98,7 @@ namespace Fennotor.Sync.MWW
                 statusDescription = ex.Message.ToString();
 
                 OnMessage(ex.ToString(), MSLogType.Error);
+                return new SyncRegisterResult() { Status = SyncHandlerStatus.Error, StatusDescription = statusDescription, RecordResults = em, LastChange = DateTime.Now };
             }
 
             return EmptySyncRegisterResult();

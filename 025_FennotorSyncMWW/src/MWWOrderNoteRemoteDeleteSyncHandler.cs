@@ -89,7 +89,7 @@ namespace Fennotor.Sync.MWW
                                     continue;
                                 }
 
-                                registryHistoryHelpLib.DeleteRegistryHistoryItem(uniRegistryId.ToString(), TimeRegLibraryHistoryType.OrderNote);
+                                registryHistoryHelpLib.DeleteRegistryHistoryItem(uniRegistryId.ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote);
                                 DeleteOrderNoteInUni(uniRegistryId);
                                 OnMessage($"Håndtering av gul notat {uniRegistryId} - {deletedOrderNote.Title} - OK");
                             }

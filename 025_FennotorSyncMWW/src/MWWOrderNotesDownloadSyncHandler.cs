@@ -116,7 +116,7 @@ namespace Fennotor.Sync.MWW
                                 else
                                 {
                                     OnMessage($"Ordre notat med MWId {orderNote.OrderNoteId} - {orderNote.Title} nedlastet for import feilet. {importToBufferResult.Message}", MSLogType.Error);
-                                    sm.DisableAllHandlersinThisSession = importToBufferResult.FatalError;
+                                    sm.DisableAllHandlersinThisSession |= importToBufferResult.FatalError;
                                     recordResult.Status = SyncHandlerStatus.Failed;
                                     recordResult.StatusDescription = importToBufferResult.Message;
                                 }
@@ -143,6 +143,7 @@ namespace Fennotor.Sync.MWW
             {
                 OnMessage(exception.ToString(), MSLogType.Error);
                 sm.DisableAllHandlersinThisSession = true;
+                return new SyncRegisterResult { Status = SyncHandlerStatus.Failed, StatusDescription = exception.Message, RecordResults = recordResults, LastChange = args.LastChange };
             }
 
             return new SyncRegisterResult

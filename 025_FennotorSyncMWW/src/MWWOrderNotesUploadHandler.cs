@@ -5,7 +5,6 @@ using System.Linq;
 using Fennotor.Common.Utils;
 using Fennotor.Sync.MWW.Data.Repositories;
 using Fennotor.Sync.MWW.History;
-using MWIntegration.Model.V2_0.GetMobileWorkerData;
 using OrderNoteSyncService = Fennotor.Sync.MWW.SyncService.OrderNoteSyncService;
 
 namespace Fennotor.Sync.MWW
@@ -80,7 +79,7 @@ namespace Fennotor.Sync.MWW
 
                     var orderNoteSyncService = new OrderNoteSyncService(syncManager.Connection, syncManager.SyncConnectionInfo, syncManager.integrationClient,
                         syncManager.MobileWorker_CompanyNumber, syncManager.MobileWorker_CompanyID,
-                        logger: null);
+                        importData: null);
                     int count = 0;
 
                     foreach (var on in orderNotes)
@@ -102,7 +101,7 @@ namespace Fennotor.Sync.MWW
                         if (on.RegHistoryId != null && (orderNoteMobileWorkerId == null || orderNoteMobileWorkerId == 0))
                         {
                             // Register history is present but order note does not have mobileworkerid, get from MW
-                            var mappingResult = rhHelpLib.MapMwId(orderNoteId.ToString(), string.Empty, (int)MappingEntities.MappingOrderNote);
+                            var mappingResult = rhHelpLib.MapMwId(orderNoteId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.OrderNote);
 
                             if (mappingResult.IsError == true)
                             {
@@ -114,7 +113,7 @@ namespace Fennotor.Sync.MWW
                             if (mappingResult.IsNoDataReturned == true)
                             {
                                 // Data does not exist anymore - delete from register history and continue
-                                rhHelpLib.DeleteRegistryHistoryItem(orderNoteId.ToString(), (int)MappingEntities.MappingOrderNote);
+                                rhHelpLib.DeleteRegistryHistoryItem(orderNoteId.ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote);
 
                                 string errorString = $"FEIL: {orderNoteId} - {orderNoteTitle} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                 OnMessage(errorString);
@@ -135,12 +134,12 @@ namespace Fennotor.Sync.MWW
 
                             // if everything went ok update registry history.
                             rhHelpLib.UpdateOrInsertRegistryHistoryItem(
-                                orderNoteId.ToString(), (int)MappingEntities.MappingOrderNote, "1", "",
-                                UpdateRegistryHistoryOptions.UploadDateAndMobileWorkerId, uploadData.Data.OrderNoteId, uploadData.Data.ModifyDate);
+                                orderNoteId.ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote, "1", "",
+                                UpdateRegistryHistoryOptions.SetUploadedAt, uploadData.Data.OrderNoteId, uploadData.Data.ModifyDate);
                         }
                         else
                         {
-                            bool mappingExceptionHadError = uploadData.Exception?.Errors?.Exists(x => x.ErrorCode == (int) MappingCustomCodes.RegistryHistoryIsMissing) == true;
+                            bool mappingExceptionHadError = uploadData.Exception?.Errors?.Exists(x => x.ErrorCode == (int) MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true;
                             if (mappingExceptionHadError == true)
                             {
                                 // If we got an exception during mapping, don't raise an error but just continue and try to upload next time.
@@ -148,7 +147,7 @@ namespace Fennotor.Sync.MWW
                                     "Opplasting av gule lapper " + orderNoteId + " - "
                                     + orderNoteTitle + " feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
 
-                                rhHelpLib.UpdateOrInsertRegistryHistoryItem(orderNoteId.ToString(), (int)MappingEntities.MappingOrderNote, "1");
+                                rhHelpLib.UpdateOrInsertRegistryHistoryItem(orderNoteId.ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote, "1");
                             }
                             else
                             {
@@ -183,7 +182,7 @@ namespace Fennotor.Sync.MWW
                 {
                     Status = SyncHandlerStatus.SyncException,
                     StatusDescription = ex.Message.ToString(),
-                    RecordResults = RecordResults,
+                    RecordResults = em,
                     LastChange = date
                 };
             }
@@ -192,7 +191,7 @@ namespace Fennotor.Sync.MWW
             {
                 Status = SyncHandlerStatus.SyncDone,
                 StatusDescription = "",
-                RecordResults = RecordResults,
+                RecordResults = em,
                 LastChange = biggestDT
             };
         }

@@ -30,7 +30,7 @@ namespace Fennotor.Sync.MWW
             var recordResults = new List<SyncRecordResult>();
 
             if (!sm.SyncConnectionInfo.ProductsRegisteringActivated || 
-                sm.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.Notes)
+                sm.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.OrderProduct)
             {
                 statusDescription = "Handler ikke aktivert!";
                 OnMessage(statusDescription);

@@ -33,7 +33,7 @@ namespace Fennotor.Sync.MWW
             string statusDescription = "Status description";
 
             if (!sm.SyncConnectionInfo.ProductsRegisteringActivated ||
-                sm.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.Custom)
+                sm.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.ProductRegistration)
             {
                 statusDescription = "Handler ikke aktivert!";
                 OnMessage(statusDescription);

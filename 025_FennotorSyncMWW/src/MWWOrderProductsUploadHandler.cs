@@ -36,7 +36,7 @@ namespace Fennotor.Sync.MWW
             // Handler not in use or product registration is not activated.
             if (!syncManager.SyncConnectionInfo.ProductsRegisteringActivated ||
                 !syncManager.SyncConnectionInfo.UploadOrderProductsToMobileWorker ||
-                syncManager.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.V1)
+                syncManager.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.OrderProduct)
             {
                 uploadString = "Handler ikke aktivert!";
             }

@@ -16,7 +16,6 @@ using Fennotor.Connections.Uni;
 using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Sync.MWW.Helpers;
 using Fennotor.Sync.MWW.Global.Common;
-using FennotorSyncServiceModel = global::Fennotor.Sync.MWW.SyncService.Model;
 using Fennotor.Sync.MWW.History;
 
 namespace Fennotor.Sync.MWW
@@ -50,7 +49,7 @@ namespace Fennotor.Sync.MWW
             string statusDesc = "Status description";
             List<SyncRecordResult> results = new List<SyncRecordResult>();
             DateTime lastchangedin = args.LastChange ?? new DateTime(1999, 1, 1);
-            DateTimeOffset lastChangeOut = DateTimeOffset.UtcNow;
+            DateTimeOffset lastChangeOut = lastchangedin;
 
             try
             {
@@ -109,7 +108,7 @@ namespace Fennotor.Sync.MWW
 
                     if (args.IncludeIDs.Count > 0)
                     {
-                        foreach (FennotorSyncServiceModel.Base.SyncFailedRecord failed in args.IncludeIDs)
+                        foreach (SyncFailedRecord failed in args.IncludeIDs)
                         {
                             int failId = 0;
                             if (int.TryParse(failed.ID.ToString(), out failId))
@@ -152,7 +151,7 @@ namespace Fennotor.Sync.MWW
                             ids.Add(orderId);
                         }
                     }
-                    RecordSyncInfo[] recordSyncInfos = _recordSyncInfoService.FetchRecordSyncInfos(ids, RegistryHistoryTypes.order);
+                    RecordSyncInfo[] recordSyncInfos = _recordSyncInfoService.FetchRecordSyncInfos(ids, RegistryHistoryTypes.Order);
 
                     int count = 0;
                     int total = ordersList.Count;
@@ -198,7 +197,7 @@ namespace Fennotor.Sync.MWW
                         {
                             if (recordSyncInfos.Any(x => x.Id == UOOrderNr && ((x.DownloadedAt >= order.ModifyDate || (x.UploadedAt >= order.ModifyDate)))))
                             {
-                                if (order.WorkStatus != WorkStatusEnum.Finished)
+                                if (order.WorkStatus != WorkStatusEnum.Closed)
                                 {
                                     continue;
                                 }
@@ -209,7 +208,7 @@ namespace Fennotor.Sync.MWW
 
 
                         if (!manager.SyncConnectionInfo.EnableDownloadOrderNewAndUpdatesFromMW 
-                            && String.IsNullOrEmpty(registryHistoryHelpLib.FindUniIdFromMwId((int)order.OrderId, string.Empty, (int)RegistryHistoryTypes.order)))
+                            && String.IsNullOrEmpty(registryHistoryHelpLib.FindUniIdFromMwId((int)order.OrderId, string.Empty, (int)RegistryHistoryTypes.Order)))
                         {
                             OnMessage($"Ordre UO: {(UOOrderNr > 0 ? UOOrderNr.ToString() : "NEW!!!")} MW: {order.OrderId.ToString()} integration is not configured to import new orders created on Mobile Worker!", MSLogType.Information);
                             continue;
@@ -224,7 +223,7 @@ namespace Fennotor.Sync.MWW
                         #region Get id from history
 
                         // get proj
-                        if (int.TryParse(registryHistoryHelpLib.FindUniIdFromMwId((int)order.ProjectId, string.Empty, (int)RegistryHistoryTypes.project), out appProjectId) || int.TryParse(HelpFunctions.ExtractIdFromExtId(order.ProjectExtId), out appProjectId))
+                        if (int.TryParse(registryHistoryHelpLib.FindUniIdFromMwId(order.ProjectId ?? 0, string.Empty, (int)RegistryHistoryTypes.Project), out appProjectId) || int.TryParse(HelpFunctions.ExtractIdFromExtId(order.ProjectExtId), out appProjectId))
                         {
                             order_.dim1 = appProjectId;
                         }
@@ -245,7 +244,7 @@ namespace Fennotor.Sync.MWW
                         //get cust
                         if (addToImportData)
                         {
-                            if (int.TryParse(registryHistoryHelpLib.FindUniIdFromMwId((int)order.CustomerId, string.Empty, (int)RegistryHistoryTypes.customer), out appCustomerId) || int.TryParse(HelpFunctions.ExtractIdFromExtId(order.CustomerExtId), out appCustomerId))
+                            if (int.TryParse(registryHistoryHelpLib.FindUniIdFromMwId(order.CustomerId ?? 0, string.Empty, (int)RegistryHistoryTypes.Customer), out appCustomerId) || int.TryParse(HelpFunctions.ExtractIdFromExtId(order.CustomerExtId), out appCustomerId))
                             {
                                 order_.kundenr = appCustomerId;
                             }
@@ -319,7 +318,7 @@ WHERE ID = @OrderContractId
                                             new
                                             {
                                                 OrderContractId = order_.dim1
-                                            });
+                                            }) ?? new DefaultOrderValuesFromProject();
                                     }
 
                                     order_.dim2 = defaultOrderValuesFromProject.dim2;
@@ -430,7 +429,7 @@ SELECT (SELECT top 1 ISNULL(CustomerOrderLike, 0) FROM t..Company) AS SetDiscoun
 
                             if (order.SupervisorId != null)
                             {
-                                string idCompare = registryHistoryHelpLib.FindUniIdFromMwId((int)order.SupervisorId, string.Empty, (int)RegistryHistoryTypes.employee);
+                                string idCompare = registryHistoryHelpLib.FindUniIdFromMwId((int)order.SupervisorId, string.Empty, (int)RegistryHistoryTypes.Employee);
                                 order_.SupervisorId = HelpFunctions.StringToInt(idCompare);
                             }
 

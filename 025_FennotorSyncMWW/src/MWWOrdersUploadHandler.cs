@@ -147,9 +147,9 @@ order by o.Ordrenr asc; ",
 sm.SyncConnectionInfo.ClientNotUseContractingModule ? 
  "inner join y..Dimensjon oc on oc.DimTall = o.Dim1 and oc.DimType = 1" :
  "left join c..OrderContract oc on o.Dim1=oc.ID",
-(int)MobileWorkerRegistryHistorySyncTypes.Order,
-(int)MobileWorkerRegistryHistorySyncTypes.Project,
-(int)MobileWorkerRegistryHistorySyncTypes.Employee,
+(int)Global.Common.RegistryHistoryTypes.Order,
+(int)Global.Common.RegistryHistoryTypes.Project,
+(int)Global.Common.RegistryHistoryTypes.Employee,
 projectStatuses
 );
 
@@ -240,10 +240,10 @@ projectStatuses
                             model.Start = item.Ordredato;
                             model.Start = (model.Start == null ? null : new DateTime?(model.Start.Value.ToUniversalTime()));
 
-                            int? projectId = objRhhl.FindMwIdFromUniId(item.ProjectID.ToString(), string.Empty, (int)MobileWorkerRegistryHistorySyncTypes.Project);
+                            int? projectId = objRhhl.FindMwIdFromUniId(item.ProjectID.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Project);
                             if (projectId == null)
                             {
-                                string outt = objRhhl.FlagRecordForSync(item.ProjectID.ToString(), string.Empty, (int)MobileWorkerRegistryHistorySyncTypes.Project);
+                                string outt = objRhhl.FlagRecordForSync(item.ProjectID.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Project);
                                 string text = string.Format("FEIL: Kunne ikke finne eller parse prosjekt {0} sin MwId for Ordre {1} - {2}: {3}", item.ProjectID, model.OrderKey, model.Name, outt);
                                 OnMessage(text);
                                 recResItem.StatusDescription = text;
@@ -253,11 +253,11 @@ projectStatuses
                             }
                             model.ProjectId = projectId;
 
-                            int? customerId = objRhhl.FindMwIdFromUniId(item.Kundenr.ToString(), string.Empty, (int)MobileWorkerRegistryHistorySyncTypes.Customer);
+                            int? customerId = objRhhl.FindMwIdFromUniId(item.Kundenr.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Customer);
                             if (customerId == null)
                             {
-                                string outt = objRhhl.FlagRecordForSync(item.Kundenr.ToString(), string.Empty, (int)MobileWorkerRegistryHistorySyncTypes.Customer);
-                                string text = string.Format("FEIL: Kunne ikke finne eller parse prosjekt {0} sin MwId for Ordre {1} - {2}: {3}", item.Kundenr, model.OrderKey, model.Name, outt);
+                                string outt = objRhhl.FlagRecordForSync(item.Kundenr.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Customer);
+                                string text = string.Format("FEIL: Kunne ikke finne eller parse kunde {0} sin MwId for Ordre {1} - {2}: {3}", item.Kundenr, model.OrderKey, model.Name, outt);
                                 OnMessage(text);
                                 recResItem.StatusDescription = text;
                                 recResItem.Status = SyncHandlerStatus.Error;
@@ -270,10 +270,10 @@ projectStatuses
                             {
                                 if (item.RegHistoryId == null && item.DepartmentId != null)
                                 {
-                                    int? departmentUserGroupId = objRhhl.FindMwIdFromUniId(item.DepartmentId.ToString(), string.Empty, (int)MobileWorkerRegistryHistorySyncTypes.UserGroup);
+                                    int? departmentUserGroupId = objRhhl.FindMwIdFromUniId(item.DepartmentId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup);
                                     if (departmentUserGroupId == null)
                                     {
-                                        string outt = objRhhl.FlagRecordForSync(item.DepartmentId.ToString(), string.Empty, (int)MobileWorkerRegistryHistorySyncTypes.UserGroup);
+                                        string outt = objRhhl.FlagRecordForSync(item.DepartmentId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.DepartmentToUserGroup);
                                         string text = string.Format("FEIL: Kunne ikke finne eller parse avdeling {0} sin MwId for Ordre {1} - {2}: {3}", item.DepartmentId, model.OrderKey, model.Name, outt);
                                         OnMessage(text);
                                         recResItem.StatusDescription = text;
@@ -328,11 +328,11 @@ projectStatuses
 
                                 if (dimensionId > 0)
                                 {
-                                    int? dimensionMwId = objRhhl.FindMwIdFromUniId(dimensionId.ToString(), dimensionTypeAsOrderDepartamentId.ToString(), (int)MobileWorkerRegistryHistorySyncTypes.Dimensions);
+                                    int? dimensionMwId = objRhhl.FindMwIdFromUniId(dimensionId.ToString(), dimensionTypeAsOrderDepartamentId.ToString(), (int)Global.Common.RegistryHistoryTypes.DepartamentAsDimension);
 
                                     if (dimensionMwId == null)
                                     {
-                                        string outt = objRhhl.FlagRecordForSync(dimensionId.ToString(), dimensionTypeAsOrderDepartamentId.ToString(), (int)MobileWorkerRegistryHistorySyncTypes.Dimensions);
+                                        string outt = objRhhl.FlagRecordForSync(dimensionId.ToString(), dimensionTypeAsOrderDepartamentId.ToString(), (int)Global.Common.RegistryHistoryTypes.DepartamentAsDimension);
                                         string text = string.Format("FEIL: Kunne ikke finne eller parse DimensionsTypeId til MW Avdeling {0} sin MwId for Dimensjon {1} for Ordre {2} - {3}: {4}", dimensionId, dimensionTypeAsOrderDepartamentId, model.OrderKey, model.Name, outt);
                                         OnMessage(text);
                                         recResItem.StatusDescription = text;
@@ -362,7 +362,7 @@ projectStatuses
                             {
                                 if (orderMWID == null || orderMWID == 0)
                                 {
-                                    var mapRes = objRhhl.MapMwId(model.OrderKey, string.Empty, (int)MobileWorkerRegistryHistorySyncTypes.Order);
+                                    var mapRes = objRhhl.MapMwId(model.OrderKey, string.Empty, (int)Global.Common.RegistryHistoryTypes.Order);
 
                                     if (mapRes.IsError)
                                     {
@@ -374,7 +374,7 @@ projectStatuses
                                     }
                                     else if (mapRes.IsNoDataReturned)
                                     {
-                                        objRhhl.DeleteRegistryHistoryItem(model.OrderKey, (int)MobileWorkerRegistryHistorySyncTypes.Order);
+                                        objRhhl.DeleteRegistryHistoryItem(model.OrderKey, (int)Global.Common.RegistryHistoryTypes.Order);
                                         string outt = $"FEIL: {model.OrderKey} - {model.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                         OnMessage(outt);
                                         recResItem.StatusDescription = outt;
@@ -405,7 +405,7 @@ projectStatuses
                                     {
                                         OnMessage($"INFO: Prøvde å opprette {model.OrderKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 
-                                        res = objRhhl.MapMwIdFromKey(model.OrderKey, (int)MobileWorkerRegistryHistorySyncTypes.Order);
+                                        res = objRhhl.MapMwIdFromKey(model.OrderKey, (int)Global.Common.RegistryHistoryTypes.Order);
 
                                         if (res.IsError)
                                         {
@@ -471,7 +471,7 @@ projectStatuses
                                 regValuesReporting.Add("Status", result.Data.WorkStatus);
                                 if (result.Data.SupervisorId.HasValue)
                                 {
-                                    int.TryParse(objRhhl.FindUniIdFromMwId(result.Data.SupervisorId.Value, string.Empty, (int)MobileWorkerRegistryHistorySyncTypes.Employee), out int UniId);
+                                    int.TryParse(objRhhl.FindUniIdFromMwId(result.Data.SupervisorId.Value, string.Empty, (int)Global.Common.RegistryHistoryTypes.Employee), out int UniId);
                                     if (UniId > 0)
                                     {
                                         regValuesReporting.Add("ResponsibleEmpNo", UniId);
@@ -480,7 +480,7 @@ projectStatuses
 
                                 sm.Connection.UpdateOrInsert("t..Reporting_MW_Order", "UniOrderNo", item.Ordrenr, regValuesReporting);
 
-                                objRhhl.UpdateOrInsertRegistryHistoryItem(item.Ordrenr.ToString(), (int)MobileWorkerRegistryHistorySyncTypes.Order, "1", "", UpdateRegistryHistoryOptions.UploadToMobileWorker, result.Data.OrderId, result.Data.ModifyDate);
+                                objRhhl.UpdateOrInsertRegistryHistoryItem(item.Ordrenr.ToString(), (int)Global.Common.RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, result.Data.OrderId, result.Data.ModifyDate);
 
                                 if (item.ms_avsluttet)
                                 {
@@ -494,13 +494,13 @@ projectStatuses
                                 {
                                     recResItem.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                     OnMessage($"Opplasting av ordre {item.Ordrenr} - {item.Name} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-                                    objRhhl.UpdateOrInsertRegistryHistoryItem(item.Ordrenr.ToString(), (int)MobileWorkerRegistryHistorySyncTypes.Order, "1", "");
+                                    objRhhl.UpdateOrInsertRegistryHistoryItem(item.Ordrenr.ToString(), (int)Global.Common.RegistryHistoryTypes.Order, "1", "");
                                 }
                                 else if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
                                 {
                                     recResItem.StatusDescription = "Item is deleted on MobileWorker and is marked as deleted in Uni";
                                     OnMessage($"Opplasting av ordre {item.Ordrenr} - {model.Name} feilet på grun av orderen er slettet på MobileWorker. Da orderen er også merket som slettet i Uni blir den herved bli eksludert fra synkronisering.");
-                                    objRhhl.DeleteRegistryHistoryItem(item.Ordrenr.ToString(), (int)MobileWorkerRegistryHistorySyncTypes.Order);
+                                    objRhhl.DeleteRegistryHistoryItem(item.Ordrenr.ToString(), (int)Global.Common.RegistryHistoryTypes.Order);
                                 }
                                 else
                                 {

@@ -15,7 +15,7 @@ namespace Fennotor.Sync.MWW
     {
         public override int Type
         {
-            get { return (int)MWWSyncHandlerType.StillingUpload; }
+            get { return (int)RegistryTypes.MWWPositionsUpload; }
         }
 
         public MWWPositionsUploadHandler(ISyncManager syncManager) : base(syncManager)
@@ -55,7 +55,7 @@ select et.ID
     , rh.ID RegHistoryId
     , rh.MwId
 from c..tl_EmployeeTitles et
-left join t..MobileWorkerRegistryHistory rh on rh.IDRef = et.ID AND rh.TypeRef = {(int)MWWSyncRegisterRefType.Stilling}
+left join t..MobileWorkerRegistryHistory rh on rh.IDRef = et.ID AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.Position}
 WHERE 1=1
     AND ISNULL(rh.Deleted, 0) <> 1
     {whereIn}";
@@ -92,7 +92,7 @@ WHERE 1=1
 
                         if (p.RegHistoryId != null && (p.MwId == null || p.MwId == 0))
                         {
-                            var historyResult = historyHelper.MapMwId(p.ID.ToString(), string.Empty, (int)MWWSyncRegisterRefType.Stilling);
+                            var historyResult = historyHelper.MapMwId(p.ID.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Position);
 
                             if (historyResult.IsError)
                             {
@@ -105,7 +105,7 @@ WHERE 1=1
 
                             if (historyResult.IsNoDataReturned)
                             {
-                                historyHelper.DeleteRegistryHistoryItem(p.ID.ToString(), (int)MWWSyncRegisterRefType.Stilling);
+                                historyHelper.DeleteRegistryHistoryItem(p.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.Position);
 
                                 var historyNotDeletedError = $"FEIL: {p.ID} - {mwPosition.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                 OnMessage(historyNotDeletedError);
@@ -127,19 +127,19 @@ WHERE 1=1
                             syncRecordResult.Status = SyncHandlerStatus.OK;
                             syncRecordResult.StatusDescription = "OK";
                             // Update the registry history table
-                            historyHelper.UpdateOrInsertRegistryHistoryItem(p.ID.ToString(), 16, "1", "", UpdateRegistryHistoryOptions.UpdateUploadedDate, result.Data.PositionId, result.Data.ModifyDate);
+                            historyHelper.UpdateOrInsertRegistryHistoryItem(p.ID.ToString(), 16, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, result.Data.PositionId, result.Data.ModifyDate);
                         }
                         else
                         {
                             /// failed MW refhistory foreign key mapping 
                             /// the item might exist in t..MobileWorkerRegistryHistory table, 
                             /// but one of the items might be missing on the other side (mw, uni)
-                            var recordNoLongerExists = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIErrorCodes.EntityKeyError || x.ErrorCode == (int)MWIErrorCodes.ExtIDDuplicationError) == true;
+                            var recordNoLongerExists = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists || x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true;
                             if (recordNoLongerExists)
                             {
                                 syncRecordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                 OnMessage($"Opplasting av stillinger {p.ID} - {mwPosition.Name} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-                                historyHelper.UpdateOrInsertRegistryHistoryItem(p.ID.ToString(), (int)MWWSyncRegisterRefType.Stilling, "1", "", UpdateRegistryHistoryOptions.UpdateMw, null);
+                                historyHelper.UpdateOrInsertRegistryHistoryItem(p.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.Position, "1", "", UpdateRegistryHistoryOptions.None, null);
                             }
                             else
                             {

@@ -16,7 +16,7 @@ namespace Fennotor.Sync.MWW
     {
         public override int Type
         {
-            get { return (int)MWWSyncHandlerType.VarerUpload; }
+            get { return (int)RegistryTypes.MWWProductsUpload; }
         }
 
         public MWWProductUploadHandler(ISyncManager syncManager) : base(syncManager)
@@ -126,7 +126,7 @@ SELECT vr.varenr ProductID
     , rh.DownloadedAt
     , vr.LastEdit AS LastEdit
 FROM c..Varer as vr
-left join t..MobileWorkerRegistryHistory rh on rh.IDRef COLLATE DATABASE_DEFAULT = vr.varenr COLLATE DATABASE_DEFAULT AND rh.TypeRef = {(int)MWWSyncRegisterRefType.Vare}
+left join t..MobileWorkerRegistryHistory rh on rh.IDRef COLLATE DATABASE_DEFAULT = vr.varenr COLLATE DATABASE_DEFAULT AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.Product}
 where (1=1)
     AND ISNULL(rh.Deleted, 0) <> 1
     {whereIn}
@@ -197,7 +197,7 @@ where (1=1)
 
                         if (p.RegHistoryId != null && (p.MwId == null || p.MwId == 0))
                         {
-                            var historyResult = historyHelper.MapMwId(mwvare.ProductTypeNumber, string.Empty, (int)MWWSyncRegisterRefType.Vare);
+                            var historyResult = historyHelper.MapMwId(mwvare.ProductTypeNumber, string.Empty, (int)Global.Common.RegistryHistoryTypes.Product);
 
                             if (historyResult.IsError)
                             {
@@ -210,7 +210,7 @@ where (1=1)
 
                             if (historyResult.IsNoDataReturned)
                             {
-                                historyHelper.DeleteRegistryHistoryItem(mwvare.ProductTypeNumber, (int)MWWSyncRegisterRefType.Vare);
+                                historyHelper.DeleteRegistryHistoryItem(mwvare.ProductTypeNumber, (int)Global.Common.RegistryHistoryTypes.Product);
 
                                 var historyNotDeletedError = $"FEIL: {mwvare.ProductTypeNumber} - {mwvare.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                 OnMessage(historyNotDeletedError);
@@ -235,10 +235,10 @@ where (1=1)
                             var keyIssue = new RegistryHistoryHelpLib.MappingResult() { };
 
                             // If it failes because key is already in use, let's try to map existing data
-                            if (!result.Success && result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIErrorCodes.ExtIDDuplicationError) == true)
+                            if (!result.Success && result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true)
                             {
                                 OnMessage($"INFO: Prøvde å opprette {mwvare.ProductTypeNumber} - {mwvare.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
-                                keyIssue = historyHelper.MapMwIdFromKey(mwvare.ProductTypeNumber, (int)MWWSyncRegisterRefType.Vare);
+                                keyIssue = historyHelper.MapMwIdFromKey(mwvare.ProductTypeNumber, (int)Global.Common.RegistryHistoryTypes.Product);
 
                                 if (keyIssue.IsError)
                                 {
@@ -292,7 +292,7 @@ where (1=1)
                             syncRecordResult.StatusDescription = "OK";
                             OnMessage($"Varer {p.ProductID} lastet opp ok", MSLog.MSLogType.Informational);
                             // Update the registry history table
-                            historyHelper.UpdateOrInsertRegistryHistoryItem(p.ProductID, (int)MWWSyncRegisterRefType.Vare, "1", "", UpdateRegistryHistoryOptions.UpdateUploadedDate, result.Data.ProductTypeId, result.Data.ModifyDate);
+                            historyHelper.UpdateOrInsertRegistryHistoryItem(p.ProductID, (int)Global.Common.RegistryHistoryTypes.Product, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, result.Data.ProductTypeId, result.Data.ModifyDate);
                         }
                         else
                         {
@@ -300,12 +300,12 @@ where (1=1)
                             /// failed MW refhistory foreign key mapping 
                             /// the item might exist in t..MobileWorkerRegistryHistory table, 
                             /// but one of the items might be missing on the other side (mw, uni)
-                            var recordNoLongerExists = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIErrorCodes.EntityKeyError) != false;
+                            var recordNoLongerExists = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true;
                             if (recordNoLongerExists)
                             {
                                 syncRecordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                 OnMessage($"Opplasting av vare {p.ProductID} failet på grun av Register historie mangler. Prøver igjen ved neste synk");
-                                historyHelper.UpdateOrInsertRegistryHistoryItem(p.ProductID, (int)MWWSyncRegisterRefType.Vare, "1", "", UpdateRegistryHistoryOptions.UpdateMw, null);
+                                historyHelper.UpdateOrInsertRegistryHistoryItem(p.ProductID, (int)Global.Common.RegistryHistoryTypes.Product, "1", "", UpdateRegistryHistoryOptions.None, null);
                             }
                             else
                             {

@@ -105,8 +105,8 @@ namespace Fennotor.Sync.MWW
  from c..OrderContract oc
  left join c..Selger s on oc.CaseWorker=s.Nr
  left join t..MobileWorkerRegistryHistory rh on rh.IDRef = oc.ID AND rh.TypeRef = {0}
- where (isnull((select count(0) from c..Ordre o inner join t..mw_OrdreHead oh on o.Ordrenr = oh.Ordrenr where o.Dim1 = oc.ID and oh.Export <> 0),0)>0
-    AND ISNULL(rh.Deleted, 0) <> 1 OR rh.MWId IS NOT NULL)
+ where ((isnull((select count(0) from c..Ordre o inner join t..mw_OrdreHead oh on o.Ordrenr = oh.Ordrenr where o.Dim1 = oc.ID and oh.Export <> 0),0)>0
+    OR rh.MWId IS NOT NULL) AND ISNULL(rh.Deleted, 0) <> 1)
     {1}", 15, failedClause);
 				}
 				else
@@ -202,7 +202,7 @@ namespace Fennotor.Sync.MWW
 
 						if (rec.SystemStatus == 111209)
 						{
-							projectModel.WorkStatus = WorkStatusEnum.Done;
+							projectModel.WorkStatus = WorkStatusEnum.Closed;
 						}
 
 						if (rec.CaseWorker > 0 && mwwSyncManager.SyncConnectionInfo.SyncProjectResponsible)
@@ -350,12 +350,12 @@ namespace Fennotor.Sync.MWW
 							OnMessage($"Prosjekt {rec.ID} - {name} oppdatert.", MSLogType.Information);
 							currSyncRecordResult.Status = SyncHandlerStatus.DONE_WITHOUT_ERROR;
 							currSyncRecordResult.StatusDescription = "OK";
-							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), 15, "1", "", UpdateRegistryHistoryOptions.withMwId, executeResult.Data.ProjectId, executeResult.Data.ModifyDate);
+							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), 15, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, executeResult.Data.ProjectId, executeResult.Data.ModifyDate);
 						} else if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
 						{
 							currSyncRecordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 							OnMessage($"Opplasting av prosjekt {rec.ID} - {name} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), 15, "1", "", UpdateRegistryHistoryOptions.onlyVersion, null, null);
+							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), 15, "1", "", UpdateRegistryHistoryOptions.None, null, null);
 						} else
 						{
 							OnMessage($"Prosjekt \"{rec.ID} - {name}\" opplasting feilet: " + executeResult.Message, MSLogType.Error);

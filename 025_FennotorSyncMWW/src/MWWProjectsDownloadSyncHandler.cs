@@ -47,7 +47,7 @@ namespace Fennotor.Sync.MWW
             DateTime lastChange;
             DateTimeOffset outMaxModifiedDate;
             lastChange = args.LastChange ?? new DateTime(1999, 1, 1);
-            outMaxModifiedDate = new DateTimeOffset(DateTime.UtcNow);
+            outMaxModifiedDate = lastChange;
 
             if (!sm.SyncConnectionInfo.EnableDownloadProjectNewAndUpdatesFromMW)
             {
@@ -221,7 +221,7 @@ namespace Fennotor.Sync.MWW
                         if (!sm.SyncConnectionInfo.ClientNotUseContractingModule && project.CustomerId != null)
                         {
                             int customerNr;
-                            if (Int32.TryParse(_registryHistory.FindUniIdFromMwId((long)project.CustomerId, "", (int)RegistryHistoryTypes.Customer), out customerNr) ||
+                            if (Int32.TryParse(_registryHistory.FindUniIdFromMwId((int)project.CustomerId, "", (int)RegistryHistoryTypes.Customer), out customerNr) ||
                                 Int32.TryParse(HelpFunctions.ExtractIdFromExtId(project.CustomerExtId), out customerNr))
                             {
                                 objProject.maincustomerno = customerNr;

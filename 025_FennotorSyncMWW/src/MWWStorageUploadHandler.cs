@@ -79,7 +79,7 @@ from c..Lager AS la
 left join t..MobileWorkerRegistryHistory rh on rh.IDRef = la.ID AND rh.TypeRef = {1}
 WHERE 1=1
     AND ISNULL(rh.Deleted, 0) <> 1
-    {2}", SQL, (int)RegistryHistoryRefType.Storage, dtqry);
+    {2}", SQL, (int)Global.Common.RegistryHistoryTypes.Storage, dtqry);
 
             try
             {
@@ -130,7 +130,7 @@ WHERE 1=1
                             // NOT FOUND ON MOBILE WORKER, LOOKUP USING LOCATION KEY AS FALLBACK
                             if (mwId is null || mwId == 0)
                             {
-                                var mr = regHelp.MapMwId(mwItem.LocationKey, String.Empty, (int)RegistryHistoryRefType.Storage);
+                                var mr = regHelp.MapMwId(mwItem.LocationKey, String.Empty, (int)Global.Common.RegistryHistoryTypes.Storage);
                                 if (mr.IsError)
                                 {
                                     OnMessage(mr.ErrorMessage);
@@ -143,7 +143,7 @@ WHERE 1=1
                                 }
                                 else if (mr.IsNoDataReturned)
                                 {
-                                    regHelp.DeleteRegistryHistoryItem(mwItem.LocationKey, (int)RegistryHistoryRefType.Storage);
+                                    regHelp.DeleteRegistryHistoryItem(mwItem.LocationKey, (int)Global.Common.RegistryHistoryTypes.Storage);
 
                                     var msg = $"FEIL: {mwItem.LocationKey} - {mwItem.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                     OnMessage(msg);
@@ -171,7 +171,7 @@ WHERE 1=1
                                 // MOBILE WORKER REPLIED LOCATION KEY CONFLICT.
                                 // RETRIEVE THE REMOTE DATASET VIA ITS LOCATION KEY AND MAP THE RETRIEVED MWID
                                 OnMessage($"INFO: Prøvde å opprette {mwItem.LocationKey} - {mwItem.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
-                                mr = regHelp.MapMwIdFromKey(mwItem.LocationKey, (int)RegistryHistoryRefType.Storage);
+                                mr = regHelp.MapMwIdFromKey(mwItem.LocationKey, (int)Global.Common.RegistryHistoryTypes.Storage);
                                 if (mr.IsError)
                                 {
                                     OnMessage(mr.ErrorMessage);
@@ -224,12 +224,12 @@ WHERE 1=1
 
                             regHelp.UpdateOrInsertRegistryHistoryItem(
                                 item.ID.ToString()
-                                , (int)RegistryHistoryRefType.Storage
+                                , (int)Global.Common.RegistryHistoryTypes.Storage
                                 , "1"
                                 , String.Empty
-                                , UpdateRegistryHistoryOptions.PutIdIfFound | UpdateRegistryHistoryOptions.PutDateIfFound
-                                , mwLocationId: eRes.Data.LocationId
-                                , mwDateModified: eRes.Data.ModifyDate
+                                , UpdateRegistryHistoryOptions.SetUploadedAt
+                                , mwId: eRes.Data.LocationId
+                                , optionalDate: eRes.Data.ModifyDate
                             );
                         }
                         else if ((eRes.Exception?.Errors?.Exists(x => x.ErrorCode == 10011)) is true)
@@ -239,7 +239,7 @@ WHERE 1=1
                             OnMessage($"Opplasting av lager {item.ID} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
                             regHelp.UpdateOrInsertRegistryHistoryItem(
                                 item.ID.ToString()
-                                , (int)RegistryHistoryRefType.Storage
+                                , (int)Global.Common.RegistryHistoryTypes.Storage
                                 , "1"
                                 , ""
                                 , UpdateRegistryHistoryOptions.None

@@ -2,7 +2,6 @@ using Fennotor.Common.Utils.MSLog;
 using Fennotor.Connections.Uni;
 using Fennotor.Sync.MWW.Global.Common;
 using Fennotor.Sync.MWW.Download;
-using Fennotor.Sync.MWW.Import;
 using Fennotor.Sync.MWW.Upload;
 
 namespace Fennotor.Sync.MWW
@@ -85,6 +84,7 @@ namespace Fennotor.Sync.MWW
                 113,
                 114,
                 115,
+                250,
                 };
         }
 
@@ -95,111 +95,111 @@ namespace Fennotor.Sync.MWW
                 case 10:
                     return new MWWSetupHandler(this);
                 case 20:
-                    return new Upload.MWWHoursTypesUploadSyncHandler(this);
+                    return new MWWHoursTypesUploadSyncHandler(this);
 
                 case 40:
-                    return new Upload.MWWCustomersUploadHandler(this);
+                    return new MWWCustomersUploadHandler(this);
                 case 45:
-                    return new Download.MWWCustomersDownloadSyncHandler(this);
+                    return new MWWCustomersDownloadSyncHandler(this);
                 case 47:
-                    return new Import.MWWImportCustomerSyncHandler(this);
+                    return new MWWImportCustomerSyncHandler(this);
 
                 case 50:
-                    return new Upload.MWWPositionsUploadHandler(this);
+                    return new MWWPositionsUploadHandler(this);
 
                 case 53:
-                    return new Upload.MWWDepartmentToUserGroupUploadSyncHandler(this);
+                    return new MWWDepartmentToUserGroupUploadSyncHandler(this);
 
                 case 60:
-                    return new Upload.MWWEmployeesUploadHandler(this);
+                    return new MWWEmployeesUploadHandler(this);
                 case 65:
-                    return new Upload.MWWAssignEmployeeToUserGroupSyncHandler(this);
+                    return new MWWAssignEmployeeToUserGroupSyncHandler(this);
 
                 case 75:
                     return new MWWAutoCheckOrdersForUploadHandler(this);
 
                 case 94:
-                    return new Upload.MWWProductUploadHandler(this);
+                    return new MWWProductUploadHandler(this);
                 case 92:
-                    return new Upload.MWWStorageUploadHandler(this);
+                    return new MWWStorageUploadHandler(this);
 
                 case 80:
-                    return new Upload.MWWProjectUploadHandler(this);
+                    return new MWWProjectUploadHandler(this);
                 case 90:
-                    return new Upload.MWWOrdersUploadHandler(this);
+                    return new MWWOrdersUploadHandler(this);
                 case 100:
-                    return new Download.MWWHoursDownloadSyncHandler(this);
+                    return new MWWHoursDownloadSyncHandler(this);
                 case 110:
-                    return new Import.TransImportSyncHandler(this);
+                    return new TransImportSyncHandler(this);
 
                 case 111:
-                    return new Upload.MWWOrderProductsUploadHandler(this);
+                    return new MWWOrderProductsUploadHandler(this);
                 case 300:
                     return new Upload.MWWOrderProductRegistrationUploadHandler(this);
                 case 116:
-                    return new Upload.MWWOrderProductDeleteSyncHandler(this);
+                    return new MWWOrderProductDeleteSyncHandler(this);
                 case 112:
-                    return new Download.MWWOrderProductDownloadSyncHandler(this);
+                    return new MWWOrderProductDownloadSyncHandler(this);
                 case 113:
                     return new Download.MWWOrderProductRegistrationDownloadSyncHandlerV2(this);
                 case 114:
                     return new MWWOrderProductRegistrationDownloadSyncHandler(this);
                 case 115:
-                    return new Import.MWWImportOrderProductSyncHandler(this);
+                    return new MWWImportOrderProductSyncHandler(this);
 
                 case 30:
-                    return new Upload.MWWHoursTypesMashineArticlesUploadHandler(this);
+                    return new MWWHoursTypesMashineArticlesUploadHandler(this);
                 case 117:
-                    return new Download.MWWProjectsDownloadSyncHandler(this);
+                    return new MWWProjectsDownloadSyncHandler(this);
                 case 119:
-                    return new Import.MWWImportOrderContractSyncHandler(this);
+                    return new MWWImportOrderContractSyncHandler(this);
                 case 120:
-                    return new Download.MWWOrdersDownloadSyncHandler(this);
+                    return new MWWOrdersDownloadSyncHandler(this);
                 case 125:
-                    return new Import.MWWImportOrderSyncHandler(this);
+                    return new MWWImportOrderSyncHandler(this);
 
                 case 130:
                     return new MWWDimensjonAsTagGroupUploadHandler(this);
                 case 140:
                     return new MWWDimensjonAsTagUploadHandler(this);
                 case 160:
-                    return new Download.MWWTagToDimensionDownloadSyncHandler(this);
+                    return new MWWTagToDimensionDownloadSyncHandler(this);
                 case 170:
-                    return new Import.MWWImportDimensionSyncHandler(this);
+                    return new MWWImportDimensionSyncHandler(this);
                 case 220:
-                    return new Upload.MWWDimensionToCostCenterGroupUploadSyncHandler(this);
+                    return new MWWDimensionToCostCenterGroupUploadSyncHandler(this);
                 case 230:
-                    return new Upload.MWWDimensionToCostCenterUploadSyncHandler(this);
+                    return new MWWDimensionToCostCenterUploadSyncHandler(this);
 
                 case 180:
-                    return new Download.MWWCostCenterGroupToDimensionDownloadSyncHandler(this);
+                    return new MWWCostCenterGroupToDimensionDownloadSyncHandler(this);
                 case 190:
-                    return new Import.MWWImportCostCenterGroupAsDimensionSyncHandler(this);
+                    return new MWWImportCostCenterGroupAsDimensionSyncHandler(this);
 
                 case 200:
-                    return new Download.MWWCostCenterToDimensionDownloadSyncHandler(this);
+                    return new MWWCostCenterToDimensionDownloadSyncHandler(this);
                 case 210:
-                    return new Import.MWWImportCostCenterAsDimensionSyncHandler(this);
+                    return new MWWImportCostCenterAsDimensionSyncHandler(this);
                 case 240:
-                    return new Upload.MWWDimensionToDepartamentUploadSyncHandler(this);
+                    return new MWWDimensionToDepartamentUploadSyncHandler(this);
 
                 case 95:
-                    return new Upload.MWWProductDeleteSyncHandler(this);
+                    return new MWWProductDeleteSyncHandler(this);
                 case 93:
-                    return new Upload.MWWStorageDeleteSyncHandler(this);
+                    return new MWWStorageDeleteSyncHandler(this);
                 case 250:
                     return new MWWSettingsUploadHandler(this);
 
                 case 260:
-                    return new Upload.MWWOrderNotesUploadHandler(this);
+                    return new MWWOrderNotesUploadHandler(this);
                 case 270:
-                    return new Download.MWWOrderNotesDownloadSyncHandler(this);
+                    return new MWWOrderNotesDownloadSyncHandler(this);
                 case 280:
-                    return new Import.MWWImportOrderNoteSyncHandler(this);
+                    return new MWWImportOrderNoteSyncHandler(this);
                 case 290:
                     return new MWWOrderNoteDeleteSyncHandler(this);
                 case 291:
-                    return new Upload.MWWOrderNoteRemoteDeleteSyncHandler(this);
+                    return new MWWOrderNoteRemoteDeleteSyncHandler(this);
                 default:
                     throw new SyncHandlerTypeNotSupportedException();
             }

@@ -28,7 +28,7 @@ namespace Fennotor.Sync.MWW
         private readonly RecordSyncInfoService _recordSyncInfoService;
         public override int Type
         {
-            get { return (int)SyncHandlerTypes.TagAsDimensionSyncHandler; }
+            get { return (int)RegistryTypes.MWWDimensionAsTagDownload; }
         }
 
         public MWWTagToDimensionDownloadSyncHandler(ISyncManager syncManager)
@@ -210,8 +210,8 @@ namespace Fennotor.Sync.MWW
                     ImportDataItem iDataItem = new ImportDataItem();
                     iDataItem.Connection = sm.Connection;
                     iDataItem.Import_SourceRef = sm.ImportSourceRef;
-                    iDataItem.ImportAgentRef = (int)SyncHandlerTypes.ImportAgentRef;
-                    iDataItem.Import_HandlerRef = (int)SyncHandlerTypes.DimensionAsTagImportHandlerRef;
+                    iDataItem.ImportAgentRef = (int)Global.Constants.MobileWorkerIntegrationImportAgent;
+                    iDataItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportTagAsDimension;
 
                     int i = 0;
                     int zeResults = tagList.Count();
@@ -262,7 +262,7 @@ namespace Fennotor.Sync.MWW
                             }
 
 
-                            RecordSyncInfo[] data = _recordSyncInfoService.FetchRecordSyncInfosDimType(tempIdList, RegistryHistoryTypes.DimensionsAsTags, dimensionTypeInt);
+                            RecordSyncInfo[] data = _recordSyncInfoService.FetchRecordSyncInfosDimType(tempIdList, RegistryHistoryTypes.Dimension, dimensionTypeInt);
 
                             if (DimensionId != 0 && data.Any(x => x.Id == DimensionId && (x.DownloadedAt >= currTag.ModifyDate || x.UploadedAt >= currTag.ModifyDate)))
                             {

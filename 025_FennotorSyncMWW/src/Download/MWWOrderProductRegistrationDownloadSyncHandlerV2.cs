@@ -14,6 +14,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using Fennotor.Connections.Uni;
+using Dapper;
 
 namespace Fennotor.Sync.MWW.Download
 {
@@ -72,7 +73,7 @@ namespace Fennotor.Sync.MWW.Download
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
             DateTime lastChange = args.LastChange ?? new DateTime(1999, 1, 1, 0, 0, 0, 0);
 
-            if (!sm.SyncConnectionInfo.ProductsRegisteringActivated || sm.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.Registry)
+            if (!sm.SyncConnectionInfo.ProductsRegisteringActivated || sm.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.ProductRegistrationV2)
             {
                 statusdescription = "Handler ikke aktivert!";
                 OnMessage(statusdescription, MSLogType.Information);
@@ -161,7 +162,7 @@ namespace Fennotor.Sync.MWW.Download
                 {
                     OnMessage($"Nedlasting Vare Ln Ordre registre startet.", MSLogType.Information);
 
-                    productRegistrationList.OrderByDescending(t => t.ProductRegistrationId);
+                    productRegistrationList = productRegistrationList.OrderByDescending(t => t.ProductRegistrationId).ToList();
 
                     DateTimeOffset? lastChangeDtOffset = productRegistrationList.Max(x => x.AuditModifyDate);
                     lastChange = lastChangeDtOffset.Value.LocalDateTime;
@@ -169,8 +170,8 @@ namespace Fennotor.Sync.MWW.Download
                     ImportDataItem importData = new ImportDataItem();
                     importData.Connection = sm.Connection;
                     importData.Import_SourceRef = sm.ImportSourceRef;
-                    importData.ImportAgentRef = (int)ImportAgentEnum.MobileWorker;
-                    importData.Import_HandlerRef = (int)ImportHandlerEnum.OrdrelinjeImport;
+                    importData.ImportAgentRef = (int)Global.Constants.MobileWorkerIntegrationImportAgent;
+                    importData.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderProduct;
                     importData.Description = $"Mobile Worker -> Uni order product import V2.";
 
                     int counter = 0;
@@ -203,10 +204,10 @@ AND ExternalID=@ExternalId";
                                 orderProductExists = connection.QueryFirst<int>(data,
                                     new
                                     {
-                                        ImportAgentRef = (int)ImportAgentEnum.MobileWorker,
+                                        ImportAgentRef = (int)Global.Constants.MobileWorkerIntegrationImportAgent,
                                         Import_SourceRef = sm.ImportSourceRef,
-                                        Import_HandlerRef = (int)ImportHandlerEnum.OrdrelinjeImport,
-                                        Import_HandlerRef2 = (int)ImportHandlerEnum.NoeOrdereLinje,
+                                        Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderProduct,
+                                        Import_HandlerRef2 = (int)Global.ImportHandlersEnum.ImportProductRegistration,
                                         ExternalId = orderProduct.ProductRegistrationId
                                     }) > 0;
                             }
@@ -218,7 +219,7 @@ AND ExternalID=@ExternalId";
                                 continue;
                             }
 
-                            OrderProductModel importOrderProduct = new OrderProductModel();
+                            Fennotor.Import.MWW.Model.OrderProductModel importOrderProduct = new Fennotor.Import.MWW.Model.OrderProductModel();
 
                             var registryHistoryHelp = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
 
@@ -381,7 +382,7 @@ AND ExternalID=@ExternalId";
             return description;
         }
 
-        private void SetOrderLineItemNr(MWWSyncManager sm, ref OrderProductModel orderProduct)
+        private void SetOrderLineItemNr(MWWSyncManager sm, ref Fennotor.Import.MWW.Model.OrderProductModel orderProduct)
         {
             string itemnr = string.Empty;
             string query = @"

@@ -39,7 +39,7 @@ namespace Fennotor.Sync.MWW.Upload
 
             if(!mwwSyncManager.SyncConnectionInfo.ProductsRegisteringActivated
                 || !mwwSyncManager.SyncConnectionInfo.UploadOrderProductsToMobileWorker 
-                || mwwSyncManager.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.MWREGPRD_WithoutDate)
+                || mwwSyncManager.SyncConnectionInfo.OrderProductMobileWorkerSource != OrderProductMobileWorkerSourceEnum.ProductRegistrationV2)
             {
                 skipSyncDueToNotActive = true;
                 comment = "Handler ikke aktivert!";
@@ -118,7 +118,7 @@ namespace Fennotor.Sync.MWW.Upload
                         if (storageId != null && storageId >= 0)
                         {
 
-                            int? locationId = registryHistoryHelpLib.FindMwIdFromUniId(storageId.ToString(), string.Empty, (int)RegistryTypes.LCN);
+                            int? locationId = registryHistoryHelpLib.FindMwIdFromUniId(storageId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Storage);
 
                             if (locationId == null)
                             {
@@ -130,7 +130,7 @@ namespace Fennotor.Sync.MWW.Upload
                                 }
                                 else
                                 {
-                                    string errorMessage = registryHistoryHelpLib.FlagRecordForSync(storageId.ToString(), string.Empty, (int)RegistryTypes.LCN);
+                                    string errorMessage = registryHistoryHelpLib.FlagRecordForSync(storageId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Storage);
 
                                     width = string.Format("FEIL: Kunne ikke finne eller parse lager {0} sin MwId for varelinje med TrackingId {1} som ligger på Ordrenummer {2}: {3}", storageId, trackingId, uniOrderProduct.Ordrenr, errorMessage);
                                 }
@@ -146,10 +146,10 @@ namespace Fennotor.Sync.MWW.Upload
 
 
                         // 1. orderID
-                        int? orderId = registryHistoryHelpLib.FindMwIdFromUniId(orderNum.ToString(), string.Empty, (int)RegistryTypes.ODR);
+                        int? orderId = registryHistoryHelpLib.FindMwIdFromUniId(orderNum.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Order);
                         if (orderId == null)
                         {
-                            string errorMessage = registryHistoryHelpLib.FlagRecordForSync(orderNum.ToString(), string.Empty, (int)RegistryTypes.ODR);
+                            string errorMessage = registryHistoryHelpLib.FlagRecordForSync(orderNum.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Order);
 
                             string width = string.Format("FEIL: Kunne ikke finne eller parse ordre {0} sin MwId for varelinje med TrackingId {1}: {2}", orderNum, trackingId, errorMessage);
 
@@ -162,10 +162,10 @@ namespace Fennotor.Sync.MWW.Upload
                         apiModel.OrderId = orderId.Value;
 
                         // 2. ProductType i MW
-                        int? productTypeIdMW = registryHistoryHelpLib.FindMwIdFromUniId(productTypeId, string.Empty, (int)RegistryTypes.ART);
+                        int? productTypeIdMW = registryHistoryHelpLib.FindMwIdFromUniId(productTypeId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Product);
                         if (productTypeIdMW == null)
                         {
-                            string errorMessage = registryHistoryHelpLib.FlagRecordForSync(productTypeId, string.Empty, (int)RegistryTypes.ART);
+                            string errorMessage = registryHistoryHelpLib.FlagRecordForSync(productTypeId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Product);
                             string width = string.Format("FEIL: Kunne ikke finne eller parse varenr {0} sin MwId for varelinje med TrackingId {1} som ligger på Ordrenummer {2}: {3}", productTypeId, trackingId, orderNum, errorMessage);
 
                             OnMessage(width);
@@ -206,7 +206,7 @@ namespace Fennotor.Sync.MWW.Upload
                                 }
                                 else if (mapping.IsNoDataReturned)
                                 {
-                                    registryHistoryHelpLib.DeleteRegistryHistoryItem(trackingId.ToString(), (int)RegistryTypes.ODRLINE);
+                                    registryHistoryHelpLib.DeleteRegistryHistoryItem(trackingId.ToString(), (int)Global.Common.RegistryHistoryTypes.OrderProduct);
 
                                     string errorMessage = String.Format("FEIL: {0} - {1} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.", trackingId, uniOrderProduct.Varetekst);
 
@@ -240,7 +240,7 @@ namespace Fennotor.Sync.MWW.Upload
 
                             recordResult.Status = SyncHandlerStatus.OK;
                             OnMessage($"Vare ln ordre med Tracking Id {trackingId} for Ordrenr {orderNum} lastet opp ok", MSLogType.Informative);
-                            registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniOrderProduct.TrackingID.ToString(), (int)RegistryTypes.ODRLINE, "1", "", UpdateRegistryHistoryOptions.SetMwIdAndLastChange, result.Data.ProductRegistrationId, result.Data.AuditModifyDate);
+                            registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniOrderProduct.TrackingID.ToString(), (int)Global.Common.RegistryHistoryTypes.OrderProduct, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, result.Data.ProductRegistrationId, result.Data.AuditModifyDate);
                         }
                         else
                         {
@@ -251,7 +251,7 @@ namespace Fennotor.Sync.MWW.Upload
                                 OnMessage(message);
                                 recordResult.Status = SyncHandlerStatus.Error;
                                 recordResult.StatusDescription = message;
-                                registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(trackingId.ToString(), (int)RegistryTypes.ODRLINE, "1", "", UpdateRegistryHistoryOptions.None, null, null);
+                                registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(trackingId.ToString(), (int)Global.Common.RegistryHistoryTypes.OrderProduct, "1", "", UpdateRegistryHistoryOptions.None, null, null);
                             }
                             else
                             {
