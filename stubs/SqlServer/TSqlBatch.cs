@@ -176,6 +176,13 @@ namespace SqlServerStandIn
                 case CreateTableStatement ct:
                     CreateTable(ct);
                     break;
+                case AlterTableAddTableElementStatement at:
+                    // e.g. a user-defined field of the ERP (userdefFields) added to a table
+                    var target = new TSqlRewriter(this, _tokens).TableName(at.SchemaObjectName);
+                    foreach (var c in at.Definition.ColumnDefinitions)
+                        Sql($"ALTER TABLE {target} ADD COLUMN \"{c.ColumnIdentifier.Value}\" {SqliteType(c.DataType)}"
+                            + (c.DefaultConstraint != null ? " DEFAULT " + DefaultSql(c.DefaultConstraint.Expression) : ""));
+                    break;
                 case ExecuteStatement ex:
                     Execute(ex);
                     break;
