@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.Global.Common;
-using Fennotor.Sync.MWW.Global.MWApiClasses;
 using Fennotor.Sync.MWW.Helpers;
 using MWIntegrationClient;
 using RestSharp.Extensions;
@@ -37,7 +36,7 @@ namespace Fennotor.Sync.MWW.History
             _companyNumber = companyNumber;
         }
 
-        public int UpdateOrInsertRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription, UpdateRegistryHistoryOptions options, int? mwId, DateTimeOffset? optionalDate = null)
+        public int UpdateOrInsertRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription, UpdateRegistryHistoryOptions options, int? mwId = null, DateTimeOffset? optionalDate = null)
         {
             ErrorMessage = "";
 
@@ -49,7 +48,7 @@ namespace Fennotor.Sync.MWW.History
             
             try
             {
-                var values = new Dictionary<string, object> {{"LastEdit", "GETUTCDATE()"}};
+                var values = new Dictionary<string, object> {{"LastEdit", "GETUTCDATE()"}, {"Deleted", "0"}};
 
                 if ((options & UpdateRegistryHistoryOptions.SetDownloadedAt) == UpdateRegistryHistoryOptions.SetDownloadedAt)
                 {
@@ -156,7 +155,7 @@ END
 
             try
             {
-                var values = new Dictionary<string, object> {{"LastEdit", "GETUTCDATE()"}};
+                var values = new Dictionary<string, object> {{"LastEdit", "GETUTCDATE()"}, {"Deleted", "0"}};
 
                 if ((options & UpdateRegistryHistoryOptions.SetDownloadedAt) == UpdateRegistryHistoryOptions.SetDownloadedAt)
                 {
@@ -192,7 +191,7 @@ END
                 
                 var update = $@"
 DECLARE @ID INT;
-SET @ID = (SELECT TOP 1 ID FROM {HistoryTableName} WHERE IDRef = @1 AND TypeRef = @3);
+SET @ID = (SELECT TOP 1 ID FROM {HistoryTableName} WHERE IDRef = @1 AND IDRef2 = @2 AND TypeRef = @3);
 
 IF @ID IS NULL
 BEGIN
@@ -480,7 +479,7 @@ SELECT TOP 1 MwId FROM t..MobileWorkerRegistryHistory
             return mwId;
         }
 
-        public string FindUniIdFromMwId(int mwId, string idRef2, int typeRef)
+        public string FindUniIdFromMwId(int mwId, string idRef2 = "", int typeRef = (int)RegistryHistoryTypes.Order)
         {
             var whereClause = @"
 WHERE TypeRef = @1

@@ -11,7 +11,7 @@ using MobileWorker.Api.Models;
 
 namespace Fennotor.Sync.MWW.Helpers
 {
-    public class HelpFunctions
+    public static class HelpFunctions
     {
         public static string DateTime2CustomStringFormat(DateTime dt)
         {
@@ -21,9 +21,9 @@ namespace Fennotor.Sync.MWW.Helpers
             return dt.ToString("m", myDTFI);
         }
 
-        public bool DTString2DateTime_ParsingError;
+        public static bool DTString2DateTime_ParsingError;
 
-        public DateTime DTString2DateTime(string inDTString)
+        public static DateTime DTString2DateTime(string inDTString)
         {
             string DTString = inDTString; 
 
@@ -86,9 +86,9 @@ namespace Fennotor.Sync.MWW.Helpers
             return DT;
         }
 
-        public bool DTString2DateTime2_ParsingError;
+        public static bool DTString2DateTime2_ParsingError;
 
-        public DateTime DTString2DateTime2(string inDTString)
+        public static DateTime DTString2DateTime2(string inDTString)
         {
             string DTString = inDTString; 
 
@@ -194,7 +194,7 @@ namespace Fennotor.Sync.MWW.Helpers
             return Regex.IsMatch(email, MatchEmailPattern);
         }
 
-        public static string MakeExtId(object id, string prefix)
+        public static string MakeExtId(this object id, string prefix)
         {
             if (id == null)
             {
@@ -204,7 +204,7 @@ namespace Fennotor.Sync.MWW.Helpers
             return $"{prefix}:{id}";
         }
 
-        public static string ExtractIdFromExtId(string extId)
+        public static string ExtractIdFromExtId(this string extId)
         {
             if (string.IsNullOrEmpty(extId))
             {
@@ -265,7 +265,7 @@ namespace Fennotor.Sync.MWW.Helpers
             return string.Join("\n", listMessages);
         }
 
-        public static string TruncateString(string value, int lenght)
+        public static string TruncateString(this string value, int lenght)
         {
             if(value == null)
             {
@@ -280,7 +280,7 @@ namespace Fennotor.Sync.MWW.Helpers
             return value;
         }
 
-        public static string RemoveSQLNotCompatableSymbols(string value)
+        public static string RemoveSQLNotCompatableSymbols(this string value)
         {
             return value.Replace("'", "''");
         }

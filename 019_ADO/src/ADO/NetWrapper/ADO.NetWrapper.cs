@@ -19,7 +19,7 @@ namespace ADO.NetWrapper
             string sql = "UPDATE {0} SET {1} WHERE [{2}] = ?";
             string fields = "";
             object recsAffected;
-            ADODB.Command cmd = (ADODB.Command)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00000507-0000-0010-8000-00AA006D2EA4")));
+            ADODB.Command cmd = new ADODB.Command();
             cmd.ActiveConnection = this._connection;
             cmd.CommandType = ADODB.CommandTypeEnum.adCmdText;
             foreach (KeyValuePair<string, object> kvp in parameters)
@@ -72,7 +72,7 @@ namespace ADO.NetWrapper
             string fields = "";
             string values = "";
             object recsAffected;
-            ADODB.Command cmd = (ADODB.Command)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00000507-0000-0010-8000-00AA006D2EA4")));
+            ADODB.Command cmd = new ADODB.Command();
             cmd.ActiveConnection = this._connection;
             cmd.CommandType = ADODB.CommandTypeEnum.adCmdText;
             foreach (KeyValuePair<string, object> kvp in parameters)
