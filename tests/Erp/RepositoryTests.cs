@@ -27,15 +27,18 @@ namespace BackEnd.Tests.Erp
             Sql("INSERT INTO c..C_Phone (NameLink, phonetype, Phone) VALUES (1, '150102', '99999999')");
             Sql("INSERT INTO c..Selger (Nr, Ansatt_nr) VALUES (3, '10')");
             Sql("INSERT INTO y..LN_EmployeeDetails (EmpNo, empstatus) VALUES (12, 1)");
-            Sql("INSERT INTO c..tl_Employee (EmployeeNumber, NameID, TitleRef) VALUES (10, 1, 2), (11, 2, NULL), (12, 3, NULL), (13, 3, NULL)");
+            Sql("INSERT INTO y..Dimensjon (ID, DimTall, DimType, Navn) VALUES (1, 7, 2, 'Avdeling 7')");
+            Sql("INSERT INTO c..tl_Employee (EmployeeNumber, NameID, TitleRef, Dim2) VALUES (10, 1, 2, 7), (11, 2, NULL, NULL), (12, 3, NULL, NULL), (13, 3, NULL, NULL)");
             Sql("UPDATE c..tl_Employee SET LastEdit = '2001-01-01' WHERE EmployeeNumber IN (11, 13)");
             Mapped(3, "10", 500);
 
-            var rows = new EmployeeRepository(_db.Client, _db.Info).GetSyncData(_lastSync, new List<object> { 11 }, new MWWSyncConnectionInfo { ExcludeAllInactiveEmployees = true });
+            var repository = new EmployeeRepository(_db.Client, _db.Info) { DimensionTypeAsDepartamentId = 2 };
+            var rows = repository.GetSyncData(_lastSync, new List<object> { 11 }, new MWWSyncConnectionInfo { ExcludeAllInactiveEmployees = true });
 
             Assert.Equal(new[] { 10, 11 }, rows.Select(r => r.EmployeeNumber).OrderBy(n => n));
             var ola = rows.Single(r => r.EmployeeNumber == 10);
-            Assert.Equal(("Ola Nordmann", "ola@example.no", "99999999", 3, 500), (ola.Name, ola.MailAdr, ola.MobilePhone, ola.SelgerNr.Value, ola.MwId.Value));
+            Assert.Equal(("Ola Nordmann", "ola@example.no", "99999999", 3, 500, 7), (ola.Name, ola.MailAdr, ola.MobilePhone, ola.SelgerNr.Value, ola.MwId.Value, ola.DepartmentId.Value));
+            Assert.Equal(2, repository.GetCountEmployeesWithoutMail(_lastSync, new List<object> { 11 }));
         }
 
         [Fact]
