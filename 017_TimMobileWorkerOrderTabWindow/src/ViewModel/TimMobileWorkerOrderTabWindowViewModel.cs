@@ -201,7 +201,7 @@ FROM
     INNER JOIN c..c_Name na
         ON em.NameID = na.ID
     INNER JOIN t..MobileWorkerRegistryHistory rh
-        ON rh.IDRef = em.EmployeeNumber AND rh.TypeRef = {(int) MobileWorkerRegistryHistoryTypeEnum.CONTACTS}
+        ON rh.IDRef = em.EmployeeNumber AND rh.TypeRef = {(int) RegistryHistoryTypes.Employee}
     WHERE NOT EXISTS(SELECT * FROM y..LN_EmployeeDetails ed1 WHERE ed1.EmpNo = EmployeeNumber AND ed1.EmpStatus <> 0)
     ) m ORDER BY Name
 ";
@@ -338,7 +338,7 @@ FROM c..Ordre AS o
 INNER JOIN c..Selger AS s
     ON o.Selgernr1 = s.Nr
 INNER JOIN t..MobileWorkerRegistryHistory rhe
-    ON rhe.IDRef collate Danish_Norwegian_CI_AS = s.Ansatt_nr collate Danish_Norwegian_CI_AS AND rhe.TypeRef = {(int) MobileWorkerRegistryHistoryTypeEnum.CONTACTS}
+    ON rhe.IDRef collate Danish_Norwegian_CI_AS = s.Ansatt_nr collate Danish_Norwegian_CI_AS AND rhe.TypeRef = {(int) RegistryHistoryTypes.Employee}
 WHERE o.OrdreNr = @Ordernr";
 
                 using (var connection = _uniConnectionInfo.OpenConnection())
