@@ -37,13 +37,30 @@ namespace BackEnd.Tests.Ipc
         public void Dispose()
         {
             Trace.Listeners.Remove(log);
-            try { Directory.Delete(dir, true); } catch (IOException) { }
+            try { Directory.Delete(dir, true); } catch (IOException) { File.Delete(dir); }
         }
 
         private static bool Eventually(Func<bool> condition)
         {
             for (var i = 0; i < 200 && !condition(); i++) Thread.Sleep(100);
             return condition();
+        }
+
+        /// <summary>The processes that <paramref name="pid"/> started (Linux: from /proc/N/stat, "pid (name) state ppid ...").</summary>
+        private static List<Process> ChildrenOf(int pid)
+        {
+            var children = new List<Process>();
+            foreach (var dir in Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(char.IsDigit)))
+            {
+                try
+                {
+                    var stat = File.ReadAllText(Path.Combine(dir, "stat"));
+                    if (int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]) == pid)
+                        children.Add(Process.GetProcessById(int.Parse(Path.GetFileName(dir))));
+                }
+                catch (Exception e) when (e is IOException || e is ArgumentException) { }
+            }
+            return children;
         }
 
         [Fact]
@@ -61,10 +78,34 @@ namespace BackEnd.Tests.Ipc
             Assert.True(Eventually(() => log.Has("[Debug] SetCurrent(1234) handled.")));
 
             var master = (SubProcessIpcMaster)typeof(ContractingTab).GetField("_ipcMaster", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tab);
-            var exited = new ManualResetEventSlim();
-            master.SubProcessExited += (s, e) => exited.Set();
-            master.Dispose();
-            Assert.True(exited.Wait(TimeSpan.FromSeconds(20)));
+            var subProcess = (Process)typeof(SubProcessIpcMaster).GetField("_process", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(master);
+            // The window starts the file service 006, whose stop can't reach it under Mono (named-pipe duplex): ended here.
+            var fileService = ChildrenOf(subProcess.Id);
+            try
+            {
+                var exited = new ManualResetEventSlim();
+                master.SubProcessExited += (s, e) => exited.Set();
+                master.Dispose();
+                Assert.True(exited.Wait(TimeSpan.FromSeconds(20)));
+            }
+            finally
+            {
+                fileService.ForEach(p => p.Kill());
+            }
+        }
+
+        [Fact]
+        public void A_sub_process_that_fails_before_its_window_logs_the_error_back_and_ActivateForDx_throws()
+        {
+            var us = new UniConnectionInfo { DataSource = dir, ClientNo = 1 }.CreateUS();
+            // The sub-process can't open the ERP's databases: the folder is now a file.
+            Directory.Delete(dir, true);
+            File.WriteAllText(dir, "");
+            var tab = new ContractingTab { us = us };
+
+            Assert.Throws<InvalidOperationException>(() => tab.ActivateForDx());
+            Assert.True(log.Has("[Error] An error occurred"));
+            Assert.True(log.Has("[Info] Subprocess completed."));
         }
     }
 }
