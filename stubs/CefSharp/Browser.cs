@@ -47,18 +47,14 @@ namespace CefSharp
 
     public class DownloadItem
     {
-        public string Url { get; set; }
-        public string SuggestedFileName { get; set; }
     }
 
     public interface IBeforeDownloadCallback
     {
-        void Continue(string downloadPath, bool showDialog);
     }
 
     public interface IDownloadItemCallback
     {
-        void Cancel();
     }
 
     public interface IDownloadHandler
@@ -69,13 +65,11 @@ namespace CefSharp
 
     public class LoadingStateChangedEventArgs : EventArgs
     {
-        public LoadingStateChangedEventArgs(IBrowser browser, bool isLoading)
+        public LoadingStateChangedEventArgs(IBrowser browser)
         {
             Browser = browser;
-            IsLoading = isLoading;
         }
         public IBrowser Browser { get; }
-        public bool IsLoading { get; }
     }
 
     public class ConsoleMessageEventArgs : EventArgs
@@ -92,14 +86,12 @@ namespace CefSharp
     public class JavascriptResponse
     {
         public bool Success { get; set; }
-        public string Message { get; set; }
         public object Result { get; set; }
     }
 
     public interface IJavascriptObjectRepository
     {
         void Register(string name, object objectToBind, bool isAsync = false, BindingOptions options = null);
-        bool IsBound(string name);
         /// <summary>The object bound under <paramref name="name"/>, as the page reaches it.</summary>
         object GetBoundObject(string name);
     }
@@ -112,8 +104,6 @@ namespace CefSharp
         {
             objects[name] = objectToBind;
         }
-
-        public bool IsBound(string name) => objects.ContainsKey(name);
 
         public object GetBoundObject(string name) => objects.TryGetValue(name, out var o) ? o : null;
     }
@@ -130,7 +120,7 @@ namespace CefSharp
         public static Task<JavascriptResponse> EvaluateScriptAsync(this IWebBrowser browser, string script)
         {
             ExecuteScriptAsync(browser, script);
-            return Task.FromResult(new JavascriptResponse { Success = false, Message = "No script engine" });
+            return Task.FromResult(new JavascriptResponse { Success = false });
         }
     }
 }

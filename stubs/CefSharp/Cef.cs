@@ -1,16 +1,13 @@
 // Stands in for the CefSharp renderer (CefSharp.Common): the global start-up of the embedded browser engine.
-// No engine is started; the settings are kept.
+// No engine is started.
 namespace CefSharp
 {
     public static class Cef
     {
         public static bool IsInitialized { get; private set; }
 
-        public static CefSettings Settings { get; private set; }
-
         public static bool Initialize(CefSettings settings)
         {
-            Settings = settings;
             IsInitialized = true;
             return true;
         }

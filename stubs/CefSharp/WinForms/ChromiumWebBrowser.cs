@@ -16,7 +16,6 @@ namespace CefSharp.WinForms
 
         public string Address { get; private set; }
         public IRequestHandler RequestHandler { get; set; }
-        public IDownloadHandler DownloadHandler { get; set; }
         public IJavascriptObjectRepository JavascriptObjectRepository { get; } = new JavascriptObjectRepository();
         public IList<string> ExecutedScripts { get; } = new List<string>();
 
@@ -29,7 +28,7 @@ namespace CefSharp.WinForms
             if (RequestHandler != null && RequestHandler.OnBeforeBrowse(this, frame, frame, frame, true, false))
                 return;
             Address = url;
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(frame, false));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(frame));
         }
 
         protected override void OnHandleCreated(EventArgs e)
