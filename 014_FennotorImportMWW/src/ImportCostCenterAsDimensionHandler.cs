@@ -228,7 +228,7 @@ AND DimTall = {objDim.DimensionId}
                     InternalID = internalId.ToString();
 
                     // Opprett eller oppdater mapping for kostnadsstedet
-                    var m_retVal2 = objUnit4RegistryHistory.UpdateOrInsertRegistryHistoryItem2(tmpDimTall.ToString(), dimTypeId.ToString(), 22, "1", "", UpdateRegistryHistoryOptions.DontRestoreIfDeleted, mwId);
+                    var m_retVal2 = objUnit4RegistryHistory.UpdateOrInsertRegistryHistoryItem2(tmpDimTall.ToString(), dimTypeId.ToString(), 22, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, mwId);
                     if(m_retVal2 <= 0)
                     {
                         Error = $"Import feilet å lagre mapping for kostnadssted {tmpDimTall} under dimensjonstype {dimTypeId}. Avbryter import";

@@ -168,7 +168,7 @@ namespace Fennotor.Import.MWW
                     //opprett/update history
                     var lib = new Fennotor.Sync.MWW.History.RegistryHistoryHelpLib(Connection, integrationClient, settingHandler.Setting, settingHandler.MobileWorker_CompanyNumber);
                     int _ret = lib.UpdateOrInsertRegistryHistoryItem2(UniDimCode.ToString(), DimensionTypeID.ToString(), 21, "1", "",
-                        Fennotor.Sync.MWW.History.UpdateRegistryHistoryOptions.UpdateOnlyTypeArea, MwId, null);
+                        Fennotor.Sync.MWW.History.UpdateRegistryHistoryOptions.SetDownloadedAt, MwId, null);
 
                     if (_ret <= 0)
                     {

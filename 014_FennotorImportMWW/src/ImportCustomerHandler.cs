@@ -3,7 +3,6 @@ using System.Data;
 using System.Text;
 using System.Xml.Serialization;
 using Fennotor.Import.Data;
-using Fennotor.Import.MWW.Api.Helpers.Models.MWW;
 using Fennotor.Import.MWW.HelpClasses;
 using Fennotor.Import.MWW.Model;
 using Fennotor.Interop.UniV3.UserConnections;
@@ -104,7 +103,7 @@ namespace Fennotor.Import.MWW
                         customer.NumberSerie = mwwConfigWrapper.Setting.CustomerNumberSerie;
                     }
 
-                    string uniIdFromMapping = rgHistLib.FindUniIdFromMwId(mWId: mwWId, UniId: string.Empty, ImportedType: 12);
+                    string uniIdFromMapping = rgHistLib.FindUniIdFromMwId(mwId: mwWId, idRef2: string.Empty, typeRef: 12);
                     if (!string.IsNullOrWhiteSpace(uniIdFromMapping))
                     {
                         if (int.TryParse(uniIdFromMapping, out var uniIdKey))
@@ -350,7 +349,7 @@ WHERE Kontonr = {m.Kontonr}
                             customer.SaveContact();
                         }
 
-                        if (rgHistLib.UpdateOrInsertRegistryHistoryItem(InternalID, 12, "1", String.Empty, UpdateRegistryHistoryOptions.Default, UniId: mwWId) <= 0)
+                        if (rgHistLib.UpdateOrInsertRegistryHistoryItem(InternalID, 12, "1", String.Empty, UpdateRegistryHistoryOptions.SetDownloadedAt, mwId: mwWId) <= 0)
                         {
                             Error = $"Import feilet å lagre mapping for kundenr {m.Kontonr}. Avbryter import";
                             tr.rollbackTransaction();
@@ -366,8 +365,6 @@ WHERE Kontonr = {m.Kontonr}
                                     CustomerKey = InternalID
                                 });
                         }
-
-                        tr.commitTransaction();
                     }
                     catch (Fennotor.Import.Data.UniV3.Customers.UniCustomerException e)
                     {

@@ -161,7 +161,7 @@ namespace Fennotor.Import.MWW
                           18,
                           "1",
                           "",
-                          UpdateRegistryHistoryOptions.CheckOnlyIsConnected,
+                          UpdateRegistryHistoryOptions.SetDownloadedAt,
                           mwId,
                           null);
 

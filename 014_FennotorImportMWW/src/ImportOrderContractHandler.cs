@@ -177,7 +177,7 @@ namespace Fennotor.Import.MWW
                 {
 
                     //sjekk uni først
-                    var uniId = rhistory.FindUniIdFromMwId(mwId, "", (int)RegHistoryType.ProjectContract);
+                    var uniId = rhistory.FindUniIdFromMwId(mwId, "", (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Project);
                     if (!string.IsNullOrWhiteSpace(uniId))
                     {
                         int existingID = 0;
@@ -302,7 +302,7 @@ AND DimType = 1
                     }
 
 
-                    var resRegistryHistory  = rhistory.UpdateOrInsertRegistryHistoryItem(InternalID, (int)RegHistoryType.ProjectContract, "1", "", UpdateRegistryHistoryOptions.UpdateOnlyMw, mwId, null);
+                    var resRegistryHistory  = rhistory.UpdateOrInsertRegistryHistoryItem(InternalID, (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Project, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, mwId, null);
                     if(resRegistryHistory <= 0)
                     {
                         Error = $"Import feilet å lagre mapping for prosjektnummer {this.InternalID}. Avbryter import";

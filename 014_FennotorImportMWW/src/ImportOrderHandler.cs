@@ -1,5 +1,4 @@
 using Fennotor.Import.Data;
-using Fennotor.Sync.MWW.Service;
 using System;
 using System.Collections.Generic;
 using Fennotor.Interop.UniV3.UserConnections;
@@ -282,7 +281,7 @@ namespace Fennotor.Import.MWW
                 }
 
                 //Add to reference
-                if (objRHHL.UpdateOrInsertRegistryHistoryItem(InternalID, EntityTypes.EntityType.order, "1", "", UpdateRegistryHistoryOptions.Update, mwId) <= 0)
+                if (objRHHL.UpdateOrInsertRegistryHistoryItem(InternalID, (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, mwId) <= 0)
                 {
                     Error = string.Format("Import feilet å lagre mapping for ordrenummer {0}. Avbryter import", objOrderModel.ordrenr);
                     u.rollbackTransaction();
@@ -475,13 +474,13 @@ namespace Fennotor.Import.MWW
 
             switch (SyncSettings.Setting.OrderNumberStyle)
             {
-                case Fennotor.Sync.MWW.Global.Enum.OrderNumberStyle.Uniorder:
+                case Fennotor.Sync.MWW.Global.Enum.OrderNumberStyle.Standard:
                     {
                         orderNumberMW.OrderNumberProvider = new Fennotor.Import.Data.UniV3.Orders.OrderNumberProviders.NullOrderNumberProvider();
                         break;
                     }
 
-                case Fennotor.Sync.MWW.Global.Enum.OrderNumberStyle.Table:
+                case Fennotor.Sync.MWW.Global.Enum.OrderNumberStyle.Contracting:
                     {
                         break;
                     }
@@ -571,7 +570,7 @@ namespace Fennotor.Import.MWW
             }
 
             //Add InternalID as refrense
-            if (objRHHL.UpdateOrInsertRegistryHistoryItem(InternalID, EntityTypes.EntityType.order, "1", "", UpdateRegistryHistoryOptions.Update, mwId) <= 0)
+            if (objRHHL.UpdateOrInsertRegistryHistoryItem(InternalID, (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, mwId) <= 0)
             {
                 Error = string.Format("Import feilet å lagre mapping for ordrenummer {0}. Avbryter import", objOrderModel.ordrenr);
                 u.rollbackTransaction();

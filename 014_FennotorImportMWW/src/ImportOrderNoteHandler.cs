@@ -145,7 +145,7 @@ namespace Fennotor.Import.MWW
                         return false;
                     }
 
-                    if (registryHistoryHelp.UpdateOrInsertRegistryHistoryItem(InternalID, (int)MWSyncSettings.MobileWorkerHistoryTypes.OrderNote, "1", "", Sync.MWW.History.UpdateRegistryHistoryOptions.CreateIfNotExists, MwId) <= 0)
+                    if (registryHistoryHelp.UpdateOrInsertRegistryHistoryItem(InternalID, (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.OrderNote, "1", "", Sync.MWW.History.UpdateRegistryHistoryOptions.SetDownloadedAt, MwId) <= 0)
                     {
                         Error = $"Import feilet å lagre mapping for Notat med MWId {ExternalID} som tilhører ordre {orderNote.FK_ID}. Avbryter import";
                         manageTransaction.rollbackTransaction();

@@ -42,7 +42,7 @@ namespace Fennotor.Import.MWW
             result = true;
             try
             {
-                var data = StringsSerializationMethods.DeserializeFromString<OrderProductModel>(this.Data);
+                var data = StringsSerializationMethods.DeserializeFromString<Fennotor.Import.MWW.Model.OrderProductModel>(this.Data);
                 if (data != null)
                 {
                     if (data.ordrenr == null)
@@ -133,7 +133,7 @@ namespace Fennotor.Import.MWW
             try
             {
 
-                var data = StringsSerializationMethods.DeserializeFromString<OrderProductModel>(this.Data);
+                var data = StringsSerializationMethods.DeserializeFromString<Fennotor.Import.MWW.Model.OrderProductModel>(this.Data);
                 if (data != null)
                 {
                     var impManager = new ImportOrderProductManager(Connection, syncSettings);
@@ -200,7 +200,7 @@ namespace Fennotor.Import.MWW
 
 
                     // Set order product as imported in Mww
-                    if (syncSettings.Setting.OrderProductMobileWorkerSource == Fennotor.Sync.MWW.Global.Enum.OrderProductMobileWorkerSourceEnum.ApplicationRegistration)
+                    if (syncSettings.Setting.OrderProductMobileWorkerSource == Fennotor.Sync.MWW.Global.Enum.OrderProductMobileWorkerSourceEnum.OrderProduct)
                     {
                         var res = await apiClient.PatchAsync<ProductRegistrationModel, object>("v2", $"Products/{mwId}", new OrderMaterialExt
                         {
@@ -271,21 +271,21 @@ namespace Fennotor.Import.MWW
             var result = 0;
             // Log order material
             result = helpLib.UpdateOrInsertRegistryHistoryItem(InternalID,
-                (byte)HistoryTypeEnum.OrderMaterial, "1", "", UpdateRegistryHistoryOptions.SetIsExportedSetMwIdSetExternalId,
+                (byte)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.OrderProduct, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt,
                 mwId) > 0
                 ? 1
                 : 0;
 
             //Log order
             result = helpLib.UpdateOrInsertRegistryHistoryItem(orderNr.ToString(),
-                (byte)HistoryTypeEnum.Order, "1", "", UpdateRegistryHistoryOptions.SetIsExportedSetMwIdSetExternalId) > 0
+                (byte)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt) > 0
                 ? 1
                 : 0;
 
             // Update product
             if (!string.IsNullOrWhiteSpace(orderProductNr))
                 result = helpLib.UpdateOrInsertRegistryHistoryItem(orderProductNr,
-                    (byte)HistoryTypeEnum.Product, "1", "", UpdateRegistryHistoryOptions.SetIsExportedSetMwIdSetExternalId) > 0
+                    (byte)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Product, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt) > 0
                     ? 1
                     : 0;
 
