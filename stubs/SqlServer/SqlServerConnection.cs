@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
@@ -24,6 +25,7 @@ namespace SqlServerStandIn
         string _connectionString;
         string _folder;
         string _database = "t";
+        string _initialDatabase = "t";
         string _initialDateFormat = "dmy";
         ConnectionState _state = ConnectionState.Closed;
         internal SqliteConnection Sqlite;
@@ -45,7 +47,7 @@ namespace SqlServerStandIn
                 _connectionString = value;
                 var b = new DbConnectionStringBuilder { ConnectionString = value ?? "" };
                 if (b.TryGetValue("Data Source", out var ds)) _folder = ds.ToString();
-                if (b.TryGetValue("Initial Catalog", out var ic) && !string.IsNullOrEmpty(ic.ToString())) _database = MapDatabase(ic.ToString());
+                if (b.TryGetValue("Initial Catalog", out var ic) && !string.IsNullOrEmpty(ic.ToString())) _database = MapDatabase(_initialDatabase = ic.ToString());
                 if (b.TryGetValue("DateFormat", out var df)) _initialDateFormat = df.ToString().ToLowerInvariant();
             }
         }
@@ -79,31 +81,51 @@ namespace SqlServerStandIn
             if (string.IsNullOrEmpty(_folder)) throw new InvalidOperationException("The connection string names no Data Source folder.");
             SQLitePCL.Batteries_V2.Init();
             Directory.CreateDirectory(_folder);
-            Sqlite = new SqliteConnection("Data Source=:memory:");
+            Sqlite = new SqliteConnection("Data Source=:memory:;Pooling=False");
             Sqlite.Open();
             SqlFunctions.Register(this);
             var fresh = false;
             foreach (var d in Databases)
             {
                 var path = Path.Combine(_folder, d + ".db");
-                fresh |= !File.Exists(path);
+                var isNew = !File.Exists(path);
+                fresh |= isNew;
                 using (var cmd = Sqlite.CreateCommand())
                 {
                     cmd.CommandText = $"ATTACH DATABASE @p AS \"{d}\"";
                     cmd.Parameters.AddWithValue("@p", path);
                     cmd.ExecuteNonQuery();
+                    // other processes (the IPC sub-process, a host) may use the same files: readers then never wait for a writer
+                    if (isNew) { cmd.CommandText = $"PRAGMA \"{d}\".journal_mode = WAL"; cmd.ExecuteNonQuery(); }
                 }
             }
             _state = ConnectionState.Open;
+            _database = MapDatabase(_initialDatabase);
             DateFormat = _initialDateFormat;
-            if (fresh || !HasTable("t", "MSSettings"))
+            NoCount = false;
+            if (fresh || !HasTable("uniadmin", "adm_Client"))
             {
                 var keep = _database;
-                new TSqlBatch(this, ErpSchema(), null).Run();
+                new TSqlBatch(this, ErpSchema(), null) { ErpSchema = true }.Run();
                 _database = keep;
                 DateFormat = _initialDateFormat;
             }
+            // The program's own tables: the parts copy their T-SQL scripts to sql\ beside the program; run once per process and folder.
+            lock (Prepared)
+            {
+                if (Prepared.Add(Path.GetFullPath(_folder)) || fresh)
+                {
+                    var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sql");
+                    if (Directory.Exists(dir))
+                        foreach (var f in Directory.GetFiles(dir, "*.sql").OrderBy(f => f, StringComparer.Ordinal)) RunScript(f);
+                    _database = MapDatabase(_initialDatabase);
+                    DateFormat = _initialDateFormat;
+                }
+            }
         }
+
+        static readonly HashSet<string> Prepared = new HashSet<string>();
+        internal bool NoCount;
 
         public override void Close()
         {

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.Linq;
@@ -23,11 +24,13 @@ namespace SqlServerStandIn
         int _set;
         int _row = -1;
         bool _closed;
+        readonly DbConnection _closeWith;
 
-        internal SqlServerDataReader(List<ResultSet> sets, int affected)
+        internal SqlServerDataReader(List<ResultSet> sets, int affected, DbConnection closeWith = null)
         {
             _sets = sets.Where(s => s.Columns.Length > 0).ToList();
             _affected = affected;
+            _closeWith = closeWith;
         }
 
         ResultSet Current => _set < _sets.Count ? _sets[_set] : null;
@@ -43,7 +46,7 @@ namespace SqlServerStandIn
 
         public override bool NextResult() { _set++; _row = -1; return _set < _sets.Count; }
         public override bool Read() { if (Current == null) return false; _row++; return _row < Current.Rows.Count; }
-        public override void Close() { _closed = true; }
+        public override void Close() { _closed = true; _closeWith?.Close(); }
 
         public override string GetName(int ordinal) => Current.Columns[ordinal];
         public override int GetOrdinal(string name)
@@ -75,6 +78,20 @@ namespace SqlServerStandIn
         public override long GetInt64(int ordinal) => Convert.ToInt64(Row[ordinal]);
         public override string GetString(int ordinal) => Convert.ToString(Row[ordinal], CultureInfo.InvariantCulture);
         public override IEnumerator GetEnumerator() => new DbEnumerator(this);
+
+        public override DataTable GetSchemaTable()
+        {
+            if (Current == null) return null;
+            var t = new DataTable("SchemaTable");
+            t.Columns.Add("ColumnName", typeof(string));
+            t.Columns.Add("ColumnOrdinal", typeof(int));
+            t.Columns.Add("ColumnSize", typeof(int));
+            t.Columns.Add("DataType", typeof(Type));
+            t.Columns.Add("AllowDBNull", typeof(bool));
+            t.Columns.Add("IsKey", typeof(bool));
+            for (var i = 0; i < FieldCount; i++) t.Rows.Add(GetName(i), i, -1, GetFieldType(i), true, false);
+            return t;
+        }
 
         public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length)
         {

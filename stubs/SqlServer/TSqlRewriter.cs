@@ -63,9 +63,8 @@ namespace SqlServerStandIn
             var sb = new StringBuilder();
             for (var i = first; i <= last; i++)
             {
-                if (_removed.Contains(i)) continue;
                 if (_pre.TryGetValue(i, out var p)) sb.Append(p);
-                sb.Append(_repl.TryGetValue(i, out var r) ? r : _tokens[i].Text);
+                if (!_removed.Contains(i)) sb.Append(_repl.TryGetValue(i, out var r) ? r : _tokens[i].Text);
                 if (_post.TryGetValue(i, out var q)) sb.Append(q);
             }
             return sb.ToString();
@@ -169,6 +168,7 @@ namespace SqlServerStandIn
         {
             if (node.BinaryExpressionType != BinaryExpressionType.Add) return;
             var op = FindToken(node.FirstExpression.LastTokenIndex + 1, node.SecondExpression.FirstTokenIndex - 1, TSqlTokenType.Plus);
+            if (op < 0) return;
             Pre(node.FirstExpression.FirstTokenIndex, "TSQL_ADD(");
             _repl[op] = ",";
             Post(node.SecondExpression.LastTokenIndex, ")");
@@ -223,6 +223,13 @@ namespace SqlServerStandIn
             _currentSpec = node;
             base.ExplicitVisit(node);
             _currentSpec = outer;
+        }
+
+        public OutputClause Output;
+        public override void ExplicitVisit(OutputClause node)
+        {
+            Output = node;
+            Remove(node.FirstTokenIndex, node.LastTokenIndex);
         }
 
         public override void ExplicitVisit(OutputIntoClause node)
