@@ -19,6 +19,7 @@ namespace MWUniIntegrationSubProcess.Ipc
         private readonly TcpListener _listener;
         private readonly Process _process;
         private readonly TaskCompletionSource<SubProcessGreeting> _greeting = new TaskCompletionSource<SubProcessGreeting>();
+        private readonly object _sending = new object();
         private TcpClient _client;
         private BinaryWriter _writer;
 
@@ -51,7 +52,7 @@ namespace MWUniIntegrationSubProcess.Ipc
 
         public void SetCurrent(int no)
         {
-            lock (_greeting)
+            lock (_sending)
             {
                 _writer.Write(IpcChannel.SetCurrent);
                 _writer.Write(no);
@@ -73,7 +74,7 @@ namespace MWUniIntegrationSubProcess.Ipc
                 _client = _listener.AcceptTcpClient();
                 _listener.Stop();
                 var stream = _client.GetStream();
-                lock (_greeting)
+                lock (_sending)
                 {
                     _writer = new BinaryWriter(stream);
                     _writer.Write(IpcChannel.Arguments);
