@@ -1,5 +1,7 @@
 using CefSharp;
 using CefSharp.WinForms;
+using Fennotor.Connections.Uni;
+using Fennotor.Sync.MWW.Global.Common;
 using MobileWorkerUniIntegration;
 using System;
 using System.Collections.Generic;
@@ -7,6 +9,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml.Serialization;
+using SqlServerStandIn;
 using Xunit;
 
 namespace BackEnd.Tests.WinClient
@@ -73,6 +77,52 @@ namespace BackEnd.Tests.WinClient
             timer.Start();
             try { action(); } finally { timer.Stop(); timer.Dispose(); }
             return texts;
+        }
+
+        /// <summary>The ERP object `us` of a client whose Mobile Worker company and web app are set up.</summary>
+        private object Erp()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(appData, "erp")).FullName;
+            var sync = new StringWriter();
+            new XmlSerializer(typeof(MWWSyncConnectionInfo)).Serialize(sync, new MWWSyncConnectionInfo { MobileWorkerWebSiteURL = "https://mw.example" });
+            using (var connection = new SqlServerConnection("Data Source=" + folder + ";Initial Catalog=t"))
+            {
+                connection.Open();
+                foreach (var row in new[] { ("MobileWorker_CompanyNumber", "77"), ("MobileWorker_CompanyGUID", "guid-77"), ("MobileWorker_CompanyID", "7") })
+                    Execute(connection, "INSERT INTO t..MSSettings (SKey, SValue) VALUES (@1, @2)", row.Item1, row.Item2);
+                Execute(connection, "INSERT INTO t..SyncSettings (SyncTypeRef, ConnectionInfo) VALUES (200, @1)", sync.ToString());
+            }
+            return new UniConnectionInfo { DataSource = folder, ClientNo = 1 }.CreateUS();
+        }
+
+        private static void Execute(System.Data.Common.DbConnection connection, string sql, params object[] values)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                {
+                    var parameter = command.CreateParameter();
+                    parameter.ParameterName = "@" + (i + 1);
+                    parameter.Value = values[i];
+                    command.Parameters.Add(parameter);
+                }
+                command.ExecuteNonQuery();
+            }
+        }
+
+        [Fact]
+        public void SetCurrentSelectsTheProjectOfTheCompanyReadFromTheErp()
+        {
+            var integration = new MobileWorkerUniIntegration.MobileWorkerUniIntegration { us = Erp() };
+            integration.Setup();
+            Form form = integration.CreateWindow();
+            forms.Add(form);
+
+            integration.SetCurrent(42);
+
+            Assert.Equal("https://mw.example/Account/Login", Page(form).Address);
+            Assert.Contains("Main.setProject(0,'77:42',1);", Page(form).ExecutedScripts);
         }
 
         [Fact]
