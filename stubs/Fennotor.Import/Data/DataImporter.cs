@@ -1,5 +1,6 @@
 // Stand-in for the import framework's importer (Fennotor.Import.Data.DataImporter): reads the t..Import_Data rows its filters select,
 // hands each to the handler class that t..Import_Handler registers for the row's Import_HandlerRef, and writes back status and error (StatusText).
+// Its progress event and exception are also those of Fennotor.Import.TransImport (one declaration, so files that use both namespaces stay unambiguous).
 using System;
 using System.Collections.Generic;
 using System.Data;
