@@ -267,14 +267,14 @@ namespace Fennotor.Import.MWW
                     }
                 }
 
-                if (SaveToMW_OrdreHead(objOrderModel, (int)objOrderModel.ordrenr) == false)
+                if (SaveToMW_OrdreHead(objOrderModel, int.Parse(InternalID)) == false)
                 {
                     u.rollbackTransaction();
                     return false;
                 }
 
                 //Save to mw reporting table
-                if (SaveToMW_Reporting(objOrderModel, (int)objOrderModel.ordrenr, mwId) == false)
+                if (SaveToMW_Reporting(objOrderModel, int.Parse(InternalID), mwId) == false)
                 {
                     u.rollbackTransaction();
                     return false;
