@@ -3,7 +3,7 @@ using System;
 
 namespace Fennotor.Sync
 {
-    public abstract class SyncHandler : ISyncHandler
+    public class SyncHandler : ISyncHandler
     {
         protected SyncHandler(ISyncManager syncManager)
         {
@@ -12,12 +12,18 @@ namespace Fennotor.Sync
 
         public ISyncManager SyncManager { get; }
 
-        public abstract int Type { get; }
+        public virtual int Type
+        {
+            get { return 0; }
+        }
         public string Name { get; set; }
         public string DisplayName { get; set; }
         public string Description { get; set; }
 
-        protected abstract SyncRegisterResult DoSync(SyncRegisterArgs args);
+        protected virtual SyncRegisterResult DoSync(SyncRegisterArgs args)
+        {
+            return new SyncRegisterResult { Status = SyncHandlerStatus.Idle, StatusDescription = "Nothing to do", LastChange = args.LastChange };
+        }
 
         internal SyncRegisterResult Run(SyncRegisterArgs args)
         {

@@ -71,7 +71,7 @@ namespace Fennotor.Sync
                 return new SyncRegisterResult { Status = SyncHandlerStatus.Idle, StatusDescription = "Handlers disabled in this session", LastChange = lastChange };
 
             var handler = (SyncHandler)GetSyncRegisterHandler(type);
-            return handler.Run(new SyncRegisterArgs { LastChange = lastChange, IncludeIDs = includeIDs ?? new List<object>() });
+            return handler.Run(new SyncRegisterArgs { LastChange = lastChange, IncludeIDs = includeIDs ?? new List<dynamic>() });
         }
 
         internal void RaiseMessage(SyncHandler handler, string message)

@@ -47,8 +47,8 @@ namespace Fennotor.Sync
         /// <summary>When the handler last ran; null on the first run.</summary>
         public DateTime? LastChange { get; set; }
 
-        /// <summary>The records that failed last time (<see cref="SyncFailedRecord"/>), to be taken again.</summary>
-        public List<object> IncludeIDs { get; set; } = new List<object>();
+        /// <summary>The records that failed last time (<see cref="SyncFailedRecord"/>), to be taken again; callers read them as objects or late-bound.</summary>
+        public List<dynamic> IncludeIDs { get; set; } = new List<dynamic>();
     }
 
     public class SyncFailedRecord
