@@ -36,7 +36,7 @@ namespace Fennotor.Sync.MWW.History
             _companyNumber = companyNumber;
         }
 
-        public int UpdateOrInsertRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription, UpdateRegistryHistoryOptions options, int? mwId = null, DateTimeOffset? optionalDate = null)
+        public int UpdateOrInsertRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription = "", UpdateRegistryHistoryOptions options = UpdateRegistryHistoryOptions.None, int? mwId = null, DateTimeOffset? optionalDate = null)
         {
             ErrorMessage = "";
 
@@ -141,7 +141,7 @@ END
             return "-1";
         }
 
-        public int UpdateOrInsertRegistryHistoryItem2(string inIdRef, string inIdRef2, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription, UpdateRegistryHistoryOptions options, int? mwId, DateTimeOffset? optionalDate = null)
+        public int UpdateOrInsertRegistryHistoryItem2(string inIdRef, string inIdRef2, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription = "", UpdateRegistryHistoryOptions options = UpdateRegistryHistoryOptions.None, int? mwId = null, DateTimeOffset? optionalDate = null)
         {
             ErrorMessage = "";
 
@@ -342,7 +342,7 @@ END
             public static MappingResult Error(string errorMessage) => new MappingResult(MappingResultType.Error, -1, errorMessage);
         }
 
-        public MappingResult MapMwId(string idRef, string idRef2, int typeRef)
+        public MappingResult MapMwId(string idRef, string idRef2 = "", int typeRef = 0)
         {
             var ep = fetchEndpointInfoFromType(typeRef, idRef);
             var endpointName = ep.EndpointName;
@@ -353,11 +353,11 @@ END
 
             if (typeRef == 17)
             {
-                extId = HelpFunctions.MakeExtId("dimType" + idRef, _companyNumber);
+                extId = HelpFunctions.MakeExtId("dimtype" + idRef, _companyNumber);
             }
             else if (typeRef == 18)
             {
-                extId = HelpFunctions.MakeExtId("dimType" + idRef2 + "dim" + idRef, _companyNumber);
+                extId = HelpFunctions.MakeExtId("dimtype" + idRef2 + "dim" + idRef, _companyNumber);
             }
 
             var q = OQuery
@@ -459,7 +459,7 @@ END
             return EndpointByTypeRef[typeRef];
         }
 
-        public int? FindMwIdFromUniId(string idRef, string idRef2, int typeRef)
+        public int? FindMwIdFromUniId(string idRef, string idRef2 = "", int typeRef = 0)
         {
             var whereClause = @"
 WHERE TypeRef = @1
@@ -499,7 +499,7 @@ SELECT TOP 1 IdRef FROM t..MobileWorkerRegistryHistory
             return uniId;
         }
 
-        public string FlagRecordForSync(string uniId, string dimType, int typeRef)
+        public string FlagRecordForSync(string uniId, string dimType = "", int typeRef = 0)
         {
             var ep = fetchEndpointInfoFromType(typeRef, uniId);
 

@@ -2,7 +2,7 @@ using Fennotor.Import.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Fennotor.Common.Utils;
+using MSLog = Fennotor.Common.Utils.MSLog;
 using Fennotor.Sync.MWW.Data.Repositories;
 using Fennotor.Sync.MWW.History;
 using OrderNoteSyncService = Fennotor.Sync.MWW.SyncService.OrderNoteSyncService;

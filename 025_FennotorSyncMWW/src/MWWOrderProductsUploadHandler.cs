@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Fennotor.Common.Utils;
+using MSLog = Fennotor.Common.Utils.MSLog;
 using Fennotor.Sync.MWW.Data.Repositories;
 using Fennotor.Sync.MWW.Global.Enum;
 using Fennotor.Sync.MWW.History;

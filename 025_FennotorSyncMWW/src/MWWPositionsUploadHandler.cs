@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Dapper;
-using Fennotor.Common.Utils;
+using MSLog = Fennotor.Common.Utils.MSLog;
 using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Sync.MWW.Helpers;
 using Fennotor.Sync.MWW.History;

@@ -4,7 +4,7 @@ using System.Data;
 using System.Linq;
 using Dapper;
 using MWIntegrationClient;
-using Fennotor.Common.Utils;
+using MSLog = Fennotor.Common.Utils.MSLog;
 using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Sync.MWW.Helpers;
 using Fennotor.Sync.MWW.History;

@@ -1,4 +1,5 @@
 using Fennotor.Import;
+using Fennotor.Import.Data;
 using Fennotor.Sync;
 using System;
 using System.Collections.Generic;
