@@ -1,6 +1,7 @@
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.DimensionSettings.CostCenter;
 using Fennotor.Sync.MWW.DimensionSettings.Models;
+using Fennotor.Sync.MWW.Global.Common;
 using Fennotor.Sync.MWW.Global.Model;
 using System.Collections.Generic;
 using System.Linq;
@@ -287,7 +288,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
         /// <returns></returns>
         private bool CkeckDimensionTypeAsCosCenterAlreadyInUse()
         {
-            return _conn.GetSQL<int>($"select count(0) from t..MobileWorkerRegistryHistory WHERE TypeRef = {(int)MobileWorkerIntegrationConsts.MobileWorkerIntegrationTypes.DimensionAsCostCenter}") > 0;
+            return _conn.GetSQL<int>($"select count(0) from t..MobileWorkerRegistryHistory WHERE TypeRef = {(int)RegistryHistoryTypes.CostCenterAsDimension}") > 0;
         }
 
         /// <summary>
@@ -296,7 +297,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
         /// <returns></returns>
         private bool CheckDimensionsSyncedAsCostCenter()
         {
-            return _conn.GetSQL<int>($"select count(0) from t..MobileWorkerRegistryHistory WHERE TypeRef = {(int)MobileWorkerIntegrationConsts.MobileWorkerIntegrationTypes.CostCenterGroup}") > 0;
+            return _conn.GetSQL<int>($"select count(0) from t..MobileWorkerRegistryHistory WHERE TypeRef = {(int)RegistryHistoryTypes.CostCenterGroupAsDimension}") > 0;
         }
     }
 }

@@ -1,5 +1,6 @@
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.DimensionSettings.Models;
+using Fennotor.Sync.MWW.Global.Common;
 using Fennotor.Sync.MWW.Global.Model;
 using System.Collections.Generic;
 using System.Linq;
@@ -242,7 +243,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
         /// <returns></returns>
         private bool CkeckDimensionTypeAsDepartamentAlreadyInUse()
         {
-            return _conn.GetSQL<int>($"select count(0) from t..MobileWorkerRegistryHistory WHERE TypeRef = {(int)MobileWorkerIntegrationConsts.MobileWorkerIntegrationTypes.DimensionAsDepartment}") > 0;
+            return _conn.GetSQL<int>($"select count(0) from t..MobileWorkerRegistryHistory WHERE TypeRef = {(int)RegistryHistoryTypes.DepartamentAsDimension}") > 0;
         }
 
     }

@@ -13,7 +13,7 @@ namespace MobileWorkerFieldMapper
             {
                 FieldLabel  =  model.Name,
                 FieldName = model.FieldId.ToString(),
-                FieldType = model.Type
+                FieldType = (FieldTypeEnum)model.Type
             };
             return result;
         }

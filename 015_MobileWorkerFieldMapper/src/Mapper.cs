@@ -14,9 +14,8 @@ namespace MobileWorkerFieldMapper
     {
         private IUniClientConnection _connection;
         private MWClient _client;
-        
-        private MapperWindow window;
-        private TemplateWindow templateWindow;
+        // The two windows are locals of ShowMapperWindow/ShowTempateWindow: a field of a WPF type would keep Mapper
+        // from loading where there is no WPF (Mono), and MapValues runs there.
 
         private List<Model.MapFieldModel> _mappedFields;
         private UniFieldsBuilder _uoFieldsBuilder;
@@ -63,7 +62,7 @@ namespace MobileWorkerFieldMapper
         /// <param name="source">Source fields</param>
         /// <param name="destination">Destination fields</param>
         private void ShowMapperWindow(List<Model.FieldModel> source, List<Model.MapFieldModel> destination) {
-            window = new MapperWindow(source, destination);
+            var window = new MapperWindow(source, destination);
             window.SaveMapFieldsInvoke += OnSaveMapFields;
             window.ShowDialog();
         }
@@ -73,7 +72,7 @@ namespace MobileWorkerFieldMapper
         /// </summary>
         private void ShowTempateWindow() {
             var items = GetTemplates();
-            templateWindow = new TemplateWindow(items);
+            var templateWindow = new TemplateWindow(items);
             templateWindow.MapTemplateInvoke += OnMapTemplateSelected;
             templateWindow.ShowDialog();
         }

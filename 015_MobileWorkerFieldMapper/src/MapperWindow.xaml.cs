@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using MobileWorkerFieldMapper.Enum;
 using MobileWorkerFieldMapper.Model;
 using Telerik.Windows.DragDrop;
-using Telerik.Windows.DragDrop.Behaviors;
 
 namespace MobileWorkerFieldMapper
 {

@@ -40,11 +40,11 @@ namespace MobileWorkerFieldMapper
             {
                 result = fields.Data.Where(t=> 
                 t.Type == MWIntegration.Model.Enums.FieldTypeEnum.Date ||
-                t.Type == MWIntegration.Model.Enums.FieldTypeEnum.Decimal ||
-                t.Type == MWIntegration.Model.Enums.FieldTypeEnum.Integer ||
+                t.Type == MWIntegration.Model.Enums.FieldTypeEnum.Number ||
+                t.Type == MWIntegration.Model.Enums.FieldTypeEnum.Number ||
                 t.Type == MWIntegration.Model.Enums.FieldTypeEnum.Text ||
                 t.Type == MWIntegration.Model.Enums.FieldTypeEnum.List ||
-                t.Type == MWIntegration.Model.Enums.FieldTypeEnum.Bool
+                t.Type == MWIntegration.Model.Enums.FieldTypeEnum.CheckBox
                 ).ToList().Select(t => convert(t)).ToList();
             }
             else {

@@ -164,13 +164,13 @@ ORDER BY ActivityID ASC;", 1);
                         {
                             switch(_TimeartsAsTypesDictionary[hType.HourTypeId])
                             {
-                                case TimeartTypeGroupEnum.MWEvent:
+                                case TimeartTypeGroupEnum.EventType:
                                     hType.TimeartIsMwEventType = true;
                                     break;
-                                case TimeartTypeGroupEnum.MWHour:
+                                case TimeartTypeGroupEnum.HourType:
                                     hType.TimeartIsMwHourStatus = true;
                                     break;
-                                case TimeartTypeGroupEnum.MWExpense:
+                                case TimeartTypeGroupEnum.ExpenseType:
                                     hType.TimeartIsMwExpenseType = true;
                                     break;
                                 default:
@@ -204,19 +204,19 @@ ORDER BY ActivityID ASC;", 1);
         private void RadioButtonEvent_Checked(object sender, RoutedEventArgs e)
         {
             var ID = ((RadioButton)sender).GroupName;
-            ManageTimeartAsTypeDictionary(TimeartItemList.First(x => x.HourTypeId == StringToInt(ID)), TimeartTypeGroupEnum.MWEvent);
+            ManageTimeartAsTypeDictionary(TimeartItemList.First(x => x.HourTypeId == StringToInt(ID)), TimeartTypeGroupEnum.EventType);
         }
 
         private void RadioButtonHour_Checked(object sender, RoutedEventArgs e)
         {
             var ID = ((RadioButton)sender).GroupName;
-            ManageTimeartAsTypeDictionary(TimeartItemList.First(x => x.HourTypeId == StringToInt(ID)), TimeartTypeGroupEnum.MWHour);
+            ManageTimeartAsTypeDictionary(TimeartItemList.First(x => x.HourTypeId == StringToInt(ID)), TimeartTypeGroupEnum.HourType);
         }
 
         private void RadioButtonExpense_Checked(object sender, RoutedEventArgs e)
         {
             var ID = ((RadioButton)sender).GroupName;
-            ManageTimeartAsTypeDictionary(TimeartItemList.First(x => x.HourTypeId == StringToInt(ID)), TimeartTypeGroupEnum.MWExpense);
+            ManageTimeartAsTypeDictionary(TimeartItemList.First(x => x.HourTypeId == StringToInt(ID)), TimeartTypeGroupEnum.ExpenseType);
         }
 
         /// <summary>
@@ -272,9 +272,12 @@ ORDER BY ActivityID ASC;", 1);
         {
             if (string.IsNullOrEmpty(conf_CompanyMwExternalStringId)
                 || string.IsNullOrEmpty(IntegrationCompanyId))
+            {
+              LoadDataFromUni();
               return false;
+            }
 
-            TimeartTypeGroupEnum currentTypeGroup = TimeartsAsTypesListDictionary.ContainsKey(hourType.HourTypeId) ? TimeartsAsTypesListDictionary[hourType.HourTypeId] : TimeartTypeGroupEnum.MWEvent;            
+            TimeartTypeGroupEnum currentTypeGroup = TimeartsAsTypesListDictionary.ContainsKey(hourType.HourTypeId) ? TimeartsAsTypesListDictionary[hourType.HourTypeId] : TimeartTypeGroupEnum.EventType;            
 
             var response = FetchTypeChangeStatistics(hourType, currentTypeGroup);
             
@@ -304,11 +307,11 @@ ORDER BY ActivityID ASC;", 1);
             
             string queryUrl;
             
-            if (typeGroup == TimeartTypeGroupEnum.MWHour)
+            if (typeGroup == TimeartTypeGroupEnum.HourType)
             {
                 queryUrl = "HourTypes/Statistics";
             } 
-            else if (typeGroup == TimeartTypeGroupEnum.MWExpense)
+            else if (typeGroup == TimeartTypeGroupEnum.ExpenseType)
             {
                 queryUrl = "ExpenseTypes/Statistics";
             }
@@ -341,7 +344,7 @@ ORDER BY ActivityID ASC;", 1);
                 ExecuteResult<Object> response;
                 switch (typeGroup)
                 {
-                    case TimeartTypeGroupEnum.MWHour:
+                    case TimeartTypeGroupEnum.HourType:
                         HourTypeModel hourTypeUpdate = new HourTypeModel();
                         if(hourType.MwId > 0)
                         {
@@ -361,7 +364,7 @@ ORDER BY ActivityID ASC;", 1);
                             response = client.PATCH($"HourTypes/{response.Data}", hourTypeUpdate);
                         }
                         break;
-                    case TimeartTypeGroupEnum.MWExpense:
+                    case TimeartTypeGroupEnum.ExpenseType:
                         ExpenseTypeModel expenseTypeUpdate = new ExpenseTypeModel();
                         if (hourType.MwId > 0)
                         {

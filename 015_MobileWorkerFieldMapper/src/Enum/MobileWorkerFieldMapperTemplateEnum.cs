@@ -1,0 +1,10 @@
+namespace MobileWorkerFieldMapper.Enum
+{
+    /// <summary>
+    /// Template ids of t..MobileWorkerFieldMapperTemplate.
+    /// </summary>
+    public enum MobileWorkerFieldMapperTemplateEnum
+    {
+        Order = 1
+    }
+}
