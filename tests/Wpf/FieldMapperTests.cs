@@ -7,7 +7,6 @@ using MobileWorkerFieldMapper;
 using MobileWorkerFieldMapper.Enum;
 using MobileWorkerFieldMapper.Model;
 using MWIntegrationClient;
-using SqlServerStandIn;
 using Xunit;
 
 namespace BackEnd.Tests.Wpf
@@ -26,8 +25,7 @@ namespace BackEnd.Tests.Wpf
 
         public FieldMapperTests()
         {
-            foreach (var script in new[] { "MobileWorkerFieldMapperTemplate.sql", "MobileWorkerFieldMapperTemplateFields.sql" })
-                SqlServerConnection.RunScript($"Data Source={Dir};Initial Catalog=t", RepoFile("015_MobileWorkerFieldMapper", "sql", script));
+            // The tables and the Order template come from 015's sql script, which the database stand-in runs.
             _mapper = new Mapper(new UniClientConnection(Info), new MWClient(Dir, "", ""));
             // What TemplateWindow raises when the user picks the Order template.
             Call("OnMapTemplateSelected", new MobileWorkerFieldMapperTemplateTypeModel { MobileWorkerFieldMapperTemplateId = 1, Name = "Order", ApiUrl = "ProductRegistrationFields" });

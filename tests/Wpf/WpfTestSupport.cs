@@ -8,20 +8,12 @@ namespace BackEnd.Tests.Wpf
 {
     /// <summary>
     /// What the WPF parts' tests share: a fresh database folder for the SQL Server stand-in, which is also the MW stand-in's
-    /// store folder, and the repository folder (for the parts' SQL scripts).
+    /// store folder.
     /// </summary>
     public abstract class WpfTestBase : IDisposable
     {
         protected readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wpf-tests-" + Guid.NewGuid().ToString("N"))).FullName;
         protected UniConnectionInfo Info => new UniConnectionInfo { DataSource = Dir };
-
-        protected static string RepoFile(params string[] path)
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "tests")) || !File.Exists(Path.Combine(dir.FullName, "Directory.Build.props")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, Path.Combine(path));
-        }
 
         protected void StoreFile(string entity, string json) => File.WriteAllText(Path.Combine(Dir, entity + ".json"), json);
 
