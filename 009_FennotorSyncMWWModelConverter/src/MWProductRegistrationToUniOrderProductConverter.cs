@@ -49,9 +49,9 @@ namespace Fennotor.Sync.MWW.ModelConverter
             {
                 case OrderLineTextSource.Description:
                     modelConvert.varetekst = string.IsNullOrWhiteSpace(item.Description) ? null : item.Description; break;
-                case OrderLineTextSource.ProductType:
+                case OrderLineTextSource.ProductName:
                     modelConvert.varetekst = item.ProductType; break;
-                case OrderLineTextSource.Both:
+                case OrderLineTextSource.ProductNameAndDescription:
                     modelConvert.varetekst = string.IsNullOrWhiteSpace(item.Description) ? item.ProductType : (item.ProductType + " - " + item.Description); break;
             }
             modelConvert.varetekst = HelpFunctions.TruncateString(modelConvert.varetekst, 150);

@@ -33,7 +33,7 @@ namespace Fennotor.Sync.MWW.ModelConverter
             converted.IsSupervisor = uniEmployee.SelgerNr != null;
 
             converted.Status = uniEmployee.NotActive ? UserStatusEnum.Inactive :
-                (uniEmployee.RegHistoryId != null) ? converted.Status : UserStatusEnum.NotInvited;
+                (uniEmployee.RegHistoryId != null) ? converted.Status : UserStatusEnum.New;
 
             converted.HomePhoneNumber = HelpFunctions.ValidatePhoneNumber(uniEmployee.Telephone) ? uniEmployee.Telephone.Trim() : null;
             converted.WorkMobilePhoneNumber = HelpFunctions.ValidatePhoneNumber(uniEmployee.MobilePhone) ? uniEmployee.MobilePhone.Trim() : null;

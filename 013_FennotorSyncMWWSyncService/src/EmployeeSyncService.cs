@@ -16,7 +16,6 @@ using Fennotor.Sync.MWW.ModelConverter;
 using Fennotor.Sync.MWW.ModelValidator;
 using MWIntegration.Model;
 using MWIntegration.Model.Models;
-using Fennotor.Sync.MWW.Data.UniTables;
 using Fennotor.Sync.MWW.History;
 using Fennotor.Sync.MWW.Helpers;
 

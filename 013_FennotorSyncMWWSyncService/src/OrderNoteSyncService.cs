@@ -15,7 +15,6 @@ using Fennotor.Sync.MWW.Data.UniModels;
 using Fennotor.Sync.MWW.ModelConverter;
 using Fennotor.Sync.MWW.ModelValidator;
 using MWIntegration.Model;
-using Fennotor.Sync.MWW.Data.UniTables;
 using Fennotor.Import.Data;
 using Fennotor.Sync.MWW.History;
 using Fennotor.Sync.MWW.Helpers;
@@ -99,7 +98,7 @@ namespace Fennotor.Sync.MWW.SyncService
             var model = _modelConverter.ConvertForDelete(drItem);
             var result = _client.DELETE("OrderNotes", model);
 
-            DeleteFromHistory(drItem["TrackingID"].ToString(), result, RegistryHistoryTypes.OrderNote);
+            DeleteFromHistory(drItem["ID"].ToString(), result, RegistryHistoryTypes.OrderNote);
 
             return result;
         }

@@ -102,10 +102,10 @@ namespace Fennotor.Sync.MWW.SyncService
             }
             item.OrderId = orderId;
 
-            int? userId = objRHHL.FindMwIdFromUniId(_employeeNumber.ToString(), "", (int)RegistryHistoryTypes.User);
+            int? userId = objRHHL.FindMwIdFromUniId(_employeeNumber.ToString(), "", (int)RegistryHistoryTypes.Employee);
             if (userId == null)
             {
-                string resultFlag = objRHHL.FlagRecordForSync(_employeeNumber.ToString(), "", (int)RegistryHistoryTypes.User);
+                string resultFlag = objRHHL.FlagRecordForSync(_employeeNumber.ToString(), "", (int)RegistryHistoryTypes.Employee);
                 string resultMessage = string.Format("FEIL: Kunne ikke finne eller parse ansatt {0} sin MwId for varelinje med TrackingId {1} som ligger på Ordrenummer {2}: {3}", _employeeNumber, uniOrderProduct.TrackingID, uniOrderProduct.Ordrenr, resultFlag);
 
                 result.Success = false;
