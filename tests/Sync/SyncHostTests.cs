@@ -117,6 +117,23 @@ namespace BackEnd.Tests.Sync
             Assert.Equal("Kunde Endret AS", _erp.GetSQL<string>("SELECT n.Name FROM c..DEBITOR d INNER JOIN c..c_Name n ON n.ID = d.NameId WHERE d.Kontonr = 1001"));
         }
 
+        [Theory]
+        [InlineData("UPDATE ty..System SET IsYearEnded = 1")]
+        [InlineData("INSERT INTO uniadmin..adm_Client (number, year) VALUES (1, 2025)")]
+        public void ImportStopsUnlessTheClientsOpenYearIsTheCurrentOne(string yearChange)
+        {
+            Store("Customers", "[{\"customerId\":900,\"customerKey\":\"1001\",\"name\":\"Kunde Endret AS\",\"modifyDate\":\"2025-03-01T10:00:00+00:00\"}]");
+            var manager = Host();
+            manager.RunSyncHandler(10);
+            manager.RunSyncHandler(45);
+            _erp.Execute(yearChange);
+
+            var import = manager.RunSyncHandler(47);
+
+            Assert.Equal(SyncHandlerStatus.Failed, import.Status);
+            Assert.Equal("Kunde AS", _erp.GetSQL<string>("SELECT n.Name FROM c..DEBITOR d INNER JOIN c..c_Name n ON n.ID = d.NameId WHERE d.Kontonr = 1001"));
+        }
+
         [Fact]
         public void CustomerJustUploadedIsNotDownloadedBack()
         {
