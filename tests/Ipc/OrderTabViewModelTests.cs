@@ -20,7 +20,7 @@ namespace BackEnd.Tests.Ipc
 
         public OrderTabViewModelTests()
         {
-            WpfMessageBoxStandIn.Install();
+            Wpf.WpfMessageBoxShim.Install();
             var settings = new StringWriter();
             new XmlSerializer(typeof(MWWSyncConnectionInfo)).Serialize(settings, new MWWSyncConnectionInfo { EnableSetExportOrderDefaultOn = true });
             Execute("INSERT INTO t..SyncSettings (SyncTypeRef, ConnectionInfo) VALUES (200, @Xml)", new { Xml = settings.ToString() });
