@@ -151,6 +151,23 @@ namespace BackEnd.Tests.WinClient
             Assert.Contains("$(\"form:first\").submit();", login);
         }
 
+        [Theory]
+        [InlineData(1, true)]
+        [InlineData(2, false)]
+        public void WithoutCompanyKeyTheOnlySavedLoginOfTheCompanyIsUsed(int savedLogins, bool autoLogin)
+        {
+            for (int i = 1; i <= savedLogins; i++)
+                PageObject(NewWindow(companyGuid: "guid-" + i)).ChangeCurrentUserPassword("user" + i, "pw" + i);
+
+            MainForm next = NewWindow(companyGuid: "");
+            Page(next).Load("https://mwwebapp.example/Account/Login");
+
+            string login = Page(next).ExecutedScripts.Last();
+            Assert.Equal(autoLogin, login.Contains("$('#Username').val(\"user1\");$('#Password').val(\"pw1\");"));
+            Assert.Equal(autoLogin, login.Contains("$('#CompanyGuid').val(\"guid-1\");"));
+            Assert.Equal(autoLogin, login.Contains("submit()"));
+        }
+
         [Fact]
         public void EditFileUsesTheTokenAndLocalFolderAndIsRefusedWhileInProgress()
         {
