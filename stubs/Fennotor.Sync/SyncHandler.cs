@@ -1,5 +1,4 @@
 // Stands in for the outside sync framework (Fennotor.Sync): the base class of every sync handler a plug-in offers.
-using System;
 
 namespace Fennotor.Sync
 {
