@@ -79,12 +79,18 @@ namespace BackEnd.Tests.WinClient
             return texts;
         }
 
-        /// <summary>The ERP object `us` of a client whose Mobile Worker company and web app are set up.</summary>
+        /// <summary>
+        /// The ERP object `us` of a client whose Mobile Worker company and web app are set up; the MW API stand-in's
+        /// store answers for another company (5, not 7), so a sync stops after its setup handler.
+        /// </summary>
         private object Erp()
         {
             string folder = Directory.CreateDirectory(Path.Combine(appData, "erp")).FullName;
+            string mwStore = Directory.CreateDirectory(Path.Combine(appData, "mw")).FullName;
+            File.WriteAllText(Path.Combine(mwStore, "Configuration.json"), "{\"companyId\":5,\"externalSystemId\":1}");
             var sync = new StringWriter();
-            new XmlSerializer(typeof(MWWSyncConnectionInfo)).Serialize(sync, new MWWSyncConnectionInfo { MobileWorkerWebSiteURL = "https://mw.example" });
+            new XmlSerializer(typeof(MWWSyncConnectionInfo)).Serialize(sync, new MWWSyncConnectionInfo
+                { MobileWorkerWebSiteURL = "https://mw.example", CompanyMwwGUID = new Uri(mwStore).AbsoluteUri, ApiKey = "key-5" });
             using (var connection = new SqlServerConnection("Data Source=" + folder + ";Initial Catalog=t"))
             {
                 connection.Open();
@@ -123,6 +129,20 @@ namespace BackEnd.Tests.WinClient
 
             Assert.Equal("https://mw.example/Account/Login", Page(form).Address);
             Assert.Contains("Main.setProject(0,'77:42',1);", Page(form).ExecutedScripts);
+        }
+
+        [Fact]
+        public void SyncCommandOfThePageRunsTheIntegrationsSync()
+        {
+            var integration = new MobileWorkerUniIntegration.MobileWorkerUniIntegration { us = Erp() };
+            Form form = integration.CreateWindow();
+            forms.Add(form);
+
+            PageObject(form).InvokeExternalSyncSystem();
+
+            Assert.True(integration.Sync.Wait(TimeSpan.FromMinutes(2)));
+            Assert.Equal(1, Convert.ToInt32(((dynamic)integration.us).db.GetSql(
+                "SELECT COUNT(0) AS it FROM t..MSLog WHERE Message = 'Mobile Worker integration library version'", "it", 0)));
         }
 
         [Fact]
