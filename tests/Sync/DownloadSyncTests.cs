@@ -37,7 +37,7 @@ namespace BackEnd.Tests.Sync
         }
 
         [Fact]
-        public void WithProductRegistrationAsSourceOnlyTheRegistrationsBufferedFor2008AreImported()
+        public void WithProductRegistrationAsSourceTheRowsBufferedFor2008AreImported()
         {
             var manager = OrderLineHost(OrderProductMobileWorkerSourceEnum.ProductRegistration);
             Store("ProductRegistration", "[{\"productRegistrationId\":1,\"orderId\":30,\"productTypeId\":40,\"quantity\":3,\"isExported\":false,\"isSynchronized\":true}]");
