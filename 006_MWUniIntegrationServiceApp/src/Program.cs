@@ -143,7 +143,7 @@ namespace MWUniIntegrationServiceApp {
 				var dbx = new DropboxClient(args.Token);
 
 				using(FileStream stream = new FileStream(args.LocalFile, FileMode.Open)) {
-					int numChunks = (int)Math.Ceiling((double)stream.Length / 1024);
+					int numChunks = Math.Max(1, (int)Math.Ceiling((double)stream.Length / 1024));
 					byte[] buffer = new byte[1024];
 					string sessionId = null;
 

@@ -16,6 +16,7 @@ using Fennotor.Sync.MWW.ModelConverter;
 using Fennotor.Sync.MWW.ModelValidator;
 using MWIntegration.Model;
 using MWIntegration.Model.Models;
+using MWIntegration.Model.Enums;
 using Fennotor.Sync.MWW.History;
 using Fennotor.Sync.MWW.Helpers;
 
@@ -179,6 +180,7 @@ namespace Fennotor.Sync.MWW.SyncService
                     user.Email = user.EmployeeEmail;
                     user.UserName = user.Email;
                     user.IsUser = true;
+                    user.Status = UserStatusEnum.New;
 
                     result = _client.POST("Users", user);
 

@@ -219,11 +219,11 @@ WHERE SKey IN (@CompanyIdKey, @CompanyGuidKey, @CompanyNumberKey)
                 //this relies on this being called early in the workflow and before actual sync.
 
                 var mwCompanyIdSetting = _msSettings
-                            .First(x => x.SKey == "MobileWorker_CompanyID");
+                            .FirstOrDefault(x => x.SKey == "MobileWorker_CompanyID");
 
                 // Compares as strings: a stored "42" matches company id 42, but a stored value
                 // with padding or leading zeros would not.
-                if (mwCompanyIdSetting.SValue != this.CompanyId.ToString())
+                if (mwCompanyIdSetting != null && mwCompanyIdSetting.SValue != this.CompanyId.ToString())
                 {
                     // If there is no existing company id stored - we simply want to lock the mapping to the id specified by the api key
                     // If there is an existing company id stored - we want to throw an exception to prevent uploading data to the wrong company on mobile worker.

@@ -84,7 +84,6 @@ namespace Fennotor.Sync.MWW
                 113,
                 114,
                 115,
-                250,
                 };
         }
 

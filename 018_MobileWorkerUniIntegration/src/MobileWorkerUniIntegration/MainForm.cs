@@ -300,6 +300,7 @@ namespace MobileWorkerUniIntegration
                 objFileForManageInfo.DropboxToken = objFileForManageInfo.DropboxToken = this.conf_DropBoxToken;
                 listFileForManageInfo.Add(objFileForManageInfo);
                 objFileForManageInfo.FileDownloadPercent = 0;
+                FilesProgressListNewEditBegin(objFileForManageInfo.StorageServer, objFileForManageInfo.RemoteFileToEdit);
                 objFilesManage.EditFile(objFileForManageInfo);
             }
             else
@@ -327,6 +328,7 @@ namespace MobileWorkerUniIntegration
                 objFileForManageInfo.RemoteFileDirectoryName = Path.GetDirectoryName(objFileForManageInfo.RemoteFileToEdit).Replace("\\", "/");
                 objFileForManageInfo.FileDownloadPercent = 0;
                 objFileForManageInfo.FileUploadPercent = 0;
+                FilesProgressListNewEditBegin(objFileForManageInfo.StorageServer, objFileForManageInfo.RemoteFileToEdit);
                 objFilesManage.DownloadFile(objFileForManageInfo);
             }
         }

@@ -85,7 +85,7 @@ namespace MWIntegration.Model.Models
         /// <summary>
         /// Status
         /// </summary>
-        public UserStatusEnum Status { get; set; } // Status
+        public UserStatusEnum? Status { get; set; } // Status
 
         /// <summary>
         /// DepartmentId
