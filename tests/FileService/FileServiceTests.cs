@@ -119,6 +119,23 @@ namespace BackEnd.Tests.FileService
             Assert.Equal(result.Revision, Await(revision).Revision);
         }
 
+        [Fact]
+        public void EmptyFileUploadsAsAnEmptyRemoteFile()
+        {
+            string local = Path.Combine(_dir, "empty.txt");
+            File.WriteAllBytes(local, new byte[0]);
+            var uploaded = new Callback();
+            _client.FileUploadedInvoke += uploaded.Set;
+            _client.ErrorFiredInvoke += uploaded.Set;
+
+            _client.UploadFile(new FileManageArgs { Token = "t", RemoteFile = "/empty.txt", LocalFile = local });
+
+            FileManageArgs result = Await(uploaded);
+            Assert.Null(result.Error);
+            Assert.Equal(Hash(new byte[0]), result.Revision);
+            Assert.Empty(File.ReadAllBytes(Path.Combine(_remoteRoot, "empty.txt")));
+        }
+
         [Theory]
         [InlineData(nameof(ServiceClient.DownloadFile))]
         [InlineData(nameof(ServiceClient.GetFileRevision))]

@@ -217,6 +217,28 @@ namespace BackEnd.Tests.WinClient
         }
 
         [Fact]
+        public void EditThatBeginsIsListedInProgressAndItsDownloadProgressShown()
+        {
+            MainForm form = NewWindow();
+            var file = new FileForManageInfo { RemoteFileToEdit = "/Projects/12 Hall/plan.docx", DropboxFileId = "id:3", StorageServer = "dropbox", CallbackFunction = "cb" };
+            ClosingDialogs(() => PageObject(form).EditFileInDropBox(file));
+
+            var rows = ((EXListView)typeof(MainForm).GetField("objEXListView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Items;
+            Assert.Equal(new[] { "0 %", "Opening file from dropbox", file.RemoteFileToEdit }, new[] { 1, 3, 4 }.Select(i => rows[0].SubItems[i].Text));
+
+            // Under Mono the file service can't be reached: the file is taken into the list as a connected EditFile takes
+            // it, and the service's progress comes through the 003 client's callback.
+            object files = typeof(MainForm).GetField("objFilesManage", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            ((List<FileForManageInfo>)typeof(FilesManage).GetField("FileForManageList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(files)).Add(file);
+            ((MWUniIntegrationServiceClient.MWUniIntegrationServiceClient)typeof(FilesManage).GetField("integrationService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(files))
+                .FileDownloadProgressChanged(new MWUniIntegrationService.FileManageArgs { DropboxFileId = "id:3", Percentage = 50 });
+
+            Assert.Equal(new[] { "50 %", "Downloading..." }, new[] { 1, 3 }.Select(i => rows[0].SubItems[i].Text));
+            Assert.Equal(50, ((ProgressBar)((EXControlListViewSubItem)rows[0].SubItems[2]).MyControl).Value);
+            Assert.Contains("cb('002',{fileId:'id:3',currentProgress:50});", Page(form).ExecutedScripts);
+        }
+
+        [Fact]
         public void DownloadFileGoesToTheChosenFolder()
         {
             MainForm form = NewWindow();

@@ -42,6 +42,17 @@ namespace BackEnd.Tests.Wpf
         }
 
         [Fact]
+        public void Stored_company_number_and_guid_without_company_id_are_no_conflict()
+        {
+            using (var cn = Info.OpenConnection())
+                cn.Execute("INSERT INTO t..MSSettings (SKey, SValue, Enabled) VALUES ('MobileWorker_CompanyNumber', 'guid-42', 1), ('MobileWorker_CompanyGUID', 'guid-42', 1)");
+
+            var viewModel = CheckKey(Key, 1, null);
+
+            Assert.Equal(("42 - Demo", "OK", true), (viewModel.CompanyName, viewModel.Status, viewModel.IsApiKeyValid));
+        }
+
+        [Fact]
         public void First_setup_saves_the_company_and_later_keys_are_held_to_it()
         {
             var viewModel = CheckKey(Key, 1, null);
