@@ -144,6 +144,29 @@ namespace MWApiStandIn
         private readonly List<KeyValuePair<string, string>> _query = new List<KeyValuePair<string, string>>();
         private readonly JToken _body;
 
+        /// <summary>The ext id that the MW gives a row of the row it refers to: resource, id field, resource referred to
+        /// (the answer's field is the id field's name with ExtId for Id; its value the referred row's own ext id).</summary>
+        private static readonly string[][] References =
+        {
+            new[] { "Tags", "tagGroupId", "TagGroups" },
+            new[] { "CostCenters", "groupId", "CostCenterGroups" },
+            new[] { "Departments", "parentDepartmentId", "Departments" },
+            new[] { "OrderNotes", "orderId", "Orders" }
+        };
+
+        /// <summary>What the MW gives a new row where the client sends no value.</summary>
+        private static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "ProductRegistration", "{\"isSynchronized\":false}" },
+            { "Orders", "{\"workStatus\":0}" } // WorkStatusEnum.New
+        };
+
+        /// <summary>Resources that hold the same rows by ext id: the v1 Products (order lines) are the v2 ProductRegistration.</summary>
+        private static readonly Dictionary<string, string> SameRows = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "Products", "ProductRegistration" }
+        };
+
         public StoreRequest(string folder, string method, string pathAndQuery, object body)
         {
             _folder = folder;
@@ -190,12 +213,28 @@ namespace MWApiStandIn
             if (_segs.Length >= 2 && long.TryParse(last, out var id))
             {
                 string entity = _segs[_segs.Length - 2];
-                var row = Find(Load(entity), entity, id);
+                var row = Find(WithReferences(entity, Load(entity)), entity, id);
                 return row == null ? NotFound(IdName(entity), entity + " " + id + " does not exist") : Ok(row);
             }
             var stored = LoadToken(last);
             if (stored is JObject single) return Ok(single);
-            return Ok(Query((JArray)stored ?? new JArray()));
+            return Ok(Query(WithReferences(last, (JArray)stored ?? new JArray())));
+        }
+
+        /// <summary>Gives the rows the ext ids of the rows they refer to (References), as the MW answers them.</summary>
+        private JArray WithReferences(string entity, JArray rows)
+        {
+            foreach (var r in References.Where(x => Is(x[0], entity)))
+            {
+                var targets = Load(r[2]);
+                foreach (var row in rows.OfType<JObject>())
+                {
+                    var id = Get(row, r[1]);
+                    var target = id?.Type == JTokenType.Integer ? targets.OfType<JObject>().FirstOrDefault(t => IdOf(t, r[2]) == (long)id) : null;
+                    if (target != null) Set(row, r[1].Substring(0, r[1].Length - 2) + "ExtId", Get(target, Singular(r[2]) + "ExtId")?.DeepClone());
+                }
+            }
+            return rows;
         }
 
         private JArray Query(JArray rows)
@@ -290,6 +329,9 @@ namespace MWApiStandIn
             if (fail != null) return fail;
             long next = rows.OfType<JObject>().Select(r => IdOf(r, entity) ?? 0).DefaultIfEmpty(0).Max() + 1;
             Set(row, IdName(entity), next);
+            if (Defaults.TryGetValue(entity, out var defaults))
+                foreach (var p in JObject.Parse(defaults).Properties())
+                    if (Get(row, p.Name) == null || Get(row, p.Name).Type == JTokenType.Null) Set(row, p.Name, p.Value.DeepClone());
             Touch(row);
             rows.Add(row);
             Save(entity, rows);
@@ -394,7 +436,8 @@ namespace MWApiStandIn
             return NotFound(Camel(ts + (id > 0 ? "Id" : "ExtId")), "Type " + (id > 0 ? id.ToString(CultureInfo.InvariantCulture) : ext) + " does not exist");
         }
 
-        // ---------- PATCH / PUT (a change sets the properties to which the body gives a value) ----------
+        // ---------- PATCH / PUT (a change sets the properties to which the body gives a value; with syncKey true,
+        // internalId is the row's ext id) ----------
 
         private StoreResponse Update()
         {
@@ -412,20 +455,41 @@ namespace MWApiStandIn
                 var row = Find(rows, a, id);
                 if (row == null) return NotFound(IdName(a), a + " " + id + " does not exist");
                 var candidate = (JObject)row.DeepClone();
+                bool syncKey = (bool?)Get(_body as JObject, "syncKey") == true;
                 foreach (var p in (_body as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
-                    if (!Is(p.Name, IdName(a)) && p.Value.Type != JTokenType.Null) Set(candidate, p.Name, p.Value.DeepClone());
+                    if (!Is(p.Name, IdName(a)) && p.Value.Type != JTokenType.Null && !(syncKey && Is(p.Name, "syncKey")))
+                        Set(candidate, syncKey && Is(p.Name, "internalId") ? Singular(a) + "ExtId" : p.Name, p.Value.DeepClone());
                 return Replace(a, rows, row, candidate);
             }
             return NotFound(null, "No such resource: " + string.Join("/", _segs));
         }
 
-        // ---------- DELETE ----------
+        // ---------- DELETE (by id, or by the ext id in the body, which also deletes that row of SameRows) ----------
 
         private StoreResponse Delete()
         {
             string a = _segs[0];
-            if (_segs.Length == 2 && long.TryParse(_segs[1], out var id)) return Change(a, id, r => Set(r, "auditDeleteDate", Now()));
-            return ChangeBy(a, r => Set(r, "auditDeleteDate", Now()));
+            if (_segs.Length == 2 && long.TryParse(_segs[1], out var id)) return Change(a, id, MarkDeleted);
+            var result = ChangeBy(a, MarkDeleted);
+            string ext = (string)Get(_body as JObject, Singular(a) + "ExtId");
+            if (SameRows.TryGetValue(a, out var same) && !string.IsNullOrEmpty(ext))
+            {
+                var rows = Load(same);
+                var row = FindBy(rows, same, new JObject(new JProperty(Singular(same) + "ExtId", ext)));
+                if (row == null) return result;
+                MarkDeleted(row);
+                Touch(row);
+                Save(same, rows);
+                if (!result.Ok) result = Ok(row);
+            }
+            return result;
+        }
+
+        private static void MarkDeleted(JObject row)
+        {
+            string now = Now();
+            Set(row, "auditDeleteDate", now);
+            Set(row, "deleteDate", now);
         }
 
         // ---------- rows ----------
