@@ -1,7 +1,8 @@
 // Stands in for the outside sync framework (Fennotor.Sync): the base class of a sync plug-in, and the host's way of running
-// one handler type on a sync setting (a row of t..SyncSettings).
+// one handler type on a sync setting (a row of t..SyncSettings), keeping what each run hands to the next (t..SyncHandlerRuns).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Fennotor.Common.Utils.MSLog;
 using Fennotor.Interop.UniV3.UserConnections;
 
@@ -56,7 +57,9 @@ namespace Fennotor.Sync
             SettingProvider = new SettingProvider(connection, ImportSourceRef);
         }
 
-        /// <summary>Runs one handler type as the host does: SyncStarting once per session, then the handler's DoSync.</summary>
+        /// <summary>Runs one handler type as the host does: SyncStarting once per session, then the handler's DoSync. What the caller
+        /// does not give, the handler gets from this setting's last run of the type (t..SyncHandlerRuns): that result's LastChange and
+        /// the records that failed in it; the result is kept there for the next run.</summary>
         public SyncRegisterResult RunSyncHandler(int type, DateTime? lastChange = null, List<object> includeIDs = null)
         {
             if (Array.IndexOf(GetSupportedSyncHandlerTypes(), type) < 0)
@@ -71,7 +74,14 @@ namespace Fennotor.Sync
                 return new SyncRegisterResult { Status = SyncHandlerStatus.Idle, StatusDescription = "Handlers disabled in this session", LastChange = lastChange };
 
             var handler = (SyncHandler)GetSyncRegisterHandler(type);
-            return handler.Run(new SyncRegisterArgs { LastChange = lastChange, IncludeIDs = includeIDs ?? new List<dynamic>() });
+            lastChange = lastChange ?? Connection.GetSQL<DateTime?>("SELECT LastChange FROM t..SyncHandlerRuns WHERE SyncSettingsRef = @1 AND HandlerType = @2", ImportSourceRef, type);
+            includeIDs = includeIDs ?? (Connection.GetSQL<string>("SELECT FailedIDs FROM t..SyncHandlerRuns WHERE SyncSettingsRef = @1 AND HandlerType = @2", ImportSourceRef, type) ?? "")
+                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(id => (object)new SyncFailedRecord { ID = id }).ToList();
+            var result = handler.Run(new SyncRegisterArgs { LastChange = lastChange, IncludeIDs = includeIDs });
+            var failed = string.Join("\n", result.RecordResults.Where(r => r.Status == SyncHandlerStatus.Error && r.PK != null).Select(r => r.PK.ToString()).Distinct());
+            if (Connection.Execute("UPDATE t..SyncHandlerRuns SET LastChange = @3, FailedIDs = @4 WHERE SyncSettingsRef = @1 AND HandlerType = @2", ImportSourceRef, type, result.LastChange, failed) == 0)
+                Connection.Execute("INSERT INTO t..SyncHandlerRuns (SyncSettingsRef, HandlerType, LastChange, FailedIDs) VALUES (@1, @2, @3, @4)", ImportSourceRef, type, result.LastChange, failed);
+            return result;
         }
 
         internal void RaiseMessage(SyncHandler handler, string message)

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Data.SqlClient;
 using System.Linq;
 using Fennotor.Connections.Uni;
 
@@ -111,8 +110,8 @@ namespace Fennotor.Interop.UniV3.UserConnections
             return ExecuteDataTable(sql).Rows.Cast<DataRow>().Select(r => r[0] is DBNull ? default(T) : To<T>(r[0])).ToList();
         }
 
-        /// <summary>A SQL Server command in the open transaction; it needs a real SQL Server to run.</summary>
-        public SqlCommand GetCommand(string sql, CommandType type) => new SqlCommand(sql) { CommandType = type };
+        /// <summary>A SQL Server command (<see cref="Fennotor.SqlCommand"/>) in the open transaction.</summary>
+        public SqlCommand GetCommand(string sql, CommandType type) => new SqlCommand(Command(sql, null)) { CommandType = type };
 
         public void BeginTransaction() => _us.db.beginTrans();
         public void CommitTransaction() => _us.db.commitTrans();

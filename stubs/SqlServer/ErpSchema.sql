@@ -50,6 +50,9 @@ CREATE TABLE c..UserdefType (ID INT NOT NULL PRIMARY KEY, Type NVARCHAR(20) NULL
 CREATE TABLE t..MSSettings (SKey NVARCHAR(100) NOT NULL, SValue NVARCHAR(MAX) NULL, Enabled BIT NULL, TimeStamp DATETIME NULL, Description NVARCHAR(255) NULL)
 CREATE TABLE t..SyncSettings (ID INT IDENTITY(1,1) PRIMARY KEY, SyncTypeRef INT NOT NULL, ConnectionInfo NVARCHAR(MAX) NULL, Enabled BIT NULL,
     LockedBy NVARCHAR(100) NULL, LockedAt DATETIME NULL, AuthorizationRetryCount INT NULL)
+-- the sync host's memory between runs of a handler type on a setting: the last result's LastChange and its failed records' ids (one a line)
+CREATE TABLE t..SyncHandlerRuns (SyncSettingsRef INT NOT NULL, HandlerType INT NOT NULL, LastChange DATETIME NULL, FailedIDs NVARCHAR(MAX) NULL,
+    PRIMARY KEY (SyncSettingsRef, HandlerType))
 CREATE TABLE t..OrderLink (ID INT NOT NULL PRIMARY KEY, OrderRef INT NULL, MS_PriceCollectionRef INT NULL, OrderName NVARCHAR(255) NULL)
 CREATE TABLE t..Activities (ActivityID INT NOT NULL PRIMARY KEY, ActivityName NVARCHAR(100) NULL, ActivityType INT NULL, ArticleRef NVARCHAR(50) NULL,
     ActivityGroups NVARCHAR(100) NULL, PriceCollectionRef INT NULL, ToInvoice SMALLINT NULL, GroupLevelInvoice SMALLINT NULL, NotActive SMALLINT NULL,

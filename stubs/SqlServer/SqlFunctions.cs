@@ -1,5 +1,5 @@
 // Stand-in for SQL Server's built-in functions and conversions, registered on the SQLite connection:
-// GETDATE, GETUTCDATE, CONVERT/CAST/TRY_CONVERT (TSQL_CONVERT), + (TSQL_ADD), ISNUMERIC, OBJECT_ID, and the case-insensitive collation.
+// GETDATE, GETUTCDATE, CONVERT/CAST/TRY_CONVERT (TSQL_CONVERT), + (TSQL_ADD), comparisons with ISNULL (TSQL_COMPARE), ISNUMERIC, OBJECT_ID, and the case-insensitive collation.
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -22,6 +22,7 @@ namespace SqlServerStandIn
             s.CreateFunction("TSQL_CONVERT", (string type, object value, object style, long isTry) => Convert(type, value, style, isTry != 0, c.DateFormat), false);
             s.CreateFunction("TSQL_DATE", (object value) => value is string str && ParseDate(str, c.DateFormat) is DateTime d ? FormatDate(d) : value, false);
             s.CreateFunction("TSQL_ADD", (object a, object b) => Add(a, b), true);
+            s.CreateFunction("TSQL_COMPARE", (object a, object b) => Compare(a, b), true);
             s.CreateFunction("ISNUMERIC", (object a) => IsNumeric(a) ? 1L : 0L, true);
             s.CreateFunction("TSQL_LEFT", (string a, long n) => a == null ? null : a.Substring(0, (int)Math.Min(Math.Max(n, 0), a.Length)), true);
             s.CreateFunction("TSQL_RIGHT", (string a, long n) => a == null ? null : a.Substring(a.Length - (int)Math.Min(Math.Max(n, 0), a.Length)), true);
@@ -50,9 +51,21 @@ namespace SqlServerStandIn
             return System.Convert.ToDouble(a, Inv) + System.Convert.ToDouble(b, Inv);
         }
 
+        /// <summary>-1, 0 or 1 as SQL Server compares a with b (NULL if either is NULL): a string with a number as a number
+        /// (data type precedence), two strings case-insensitively with trailing spaces ignored.</summary>
+        static object Compare(object a, object b)
+        {
+            if (a == null || b == null || a is DBNull || b is DBNull) return null;
+            if (a is string sa && b is string sb) return (long)Math.Sign(string.Compare(sa.TrimEnd(' '), sb.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
+            if (a is string) a = ToNumber(a);
+            if (b is string) b = ToNumber(b);
+            return (long)System.Convert.ToDouble(a, Inv).CompareTo(System.Convert.ToDouble(b, Inv));
+        }
+
         static object ToNumber(object v)
         {
             var s = ((string)v).Trim();
+            if (s.Length == 0) return 0L;
             if (long.TryParse(s, NumberStyles.Integer, Inv, out var l)) return l;
             if (double.TryParse(s, NumberStyles.Float, Inv, out var d)) return d;
             throw new SqlServerException($"Conversion failed when converting the varchar value '{v}' to data type int.");

@@ -85,7 +85,7 @@ namespace SqlServerStandIn
             {
                 var limit = " LIMIT " + Render(q.TopRowFilter.Expression.FirstTokenIndex, q.TopRowFilter.Expression.LastTokenIndex);
                 Remove(q.TopRowFilter.FirstTokenIndex, q.TopRowFilter.LastTokenIndex);
-                Post(q.LastTokenIndex, limit);
+                _post[q.LastTokenIndex] = (_post.TryGetValue(q.LastTokenIndex, out var x) ? x : "") + limit; // after what the query's own parts put there
             }
         }
 
@@ -190,7 +190,23 @@ namespace SqlServerStandIn
             if (node.Collation != null) _repl[node.Collation.FirstTokenIndex] = "NOCASE";
         }
 
-        public override void Visit(BooleanComparisonExpression node) { }
+        // ISNULL's result has the type of its first argument, and SQL Server compares a string with a number as a number (data type
+        // precedence); SQLite's IFNULL gives a value without a type, so a comparison with ISNULL on one side runs through TSQL_COMPARE.
+        public override void Visit(BooleanComparisonExpression node)
+        {
+            if (!IsNullCall(node.FirstExpression) && !IsNullCall(node.SecondExpression)) return;
+            int first = node.FirstExpression.LastTokenIndex + 1, last = node.SecondExpression.FirstTokenIndex - 1;
+            var op = string.Concat(_tokens.Skip(first).Take(last - first + 1).Select(t => t.Text)).Trim();
+            Pre(node.FirstExpression.FirstTokenIndex, "TSQL_COMPARE(");
+            Replace(first, last, ", ");
+            Post(node.SecondExpression.LastTokenIndex, ") " + op + " 0");
+        }
+
+        static bool IsNullCall(ScalarExpression e)
+        {
+            while (e is ParenthesisExpression p) e = p.Expression;
+            return e is FunctionCall f && f.FunctionName.Value.Equals("ISNULL", StringComparison.OrdinalIgnoreCase);
+        }
 
         // ---- select / dml ----
 

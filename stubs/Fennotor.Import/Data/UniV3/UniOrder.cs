@@ -36,7 +36,7 @@ namespace Fennotor.Import.Data.UniV3.Orders
             get { return _rows ?? (_rows = _conn.ExecuteDataTable("SELECT * FROM c..VARELNORDRE WHERE 1=0")); }
         }
 
-        /// <summary>Creates (next free Ordrenr) or updates the order header.</summary>
+        /// <summary>Creates (next free Ordrenr; the customer's name as Kundenavn) or updates the order header.</summary>
         public bool Save()
         {
             try
@@ -44,7 +44,11 @@ namespace Fennotor.Import.Data.UniV3.Orders
                 object nr;
                 Header.TryGetValue("ordrenr", out nr);
                 OrderNumber = nr != null && nr.ToString() != "" ? Convert.ToInt32(nr) : TableWriter.NextId(_conn, "c..ORDRE", "Ordrenr");
-                TableWriter.Upsert(_conn, "c..ORDRE", "Ordrenr", OrderNumber, Header);
+                var values = new Dictionary<string, object>(Header, StringComparer.OrdinalIgnoreCase);
+                object customer;
+                if (!TableWriter.Exists(_conn, "c..ORDRE", "Ordrenr", OrderNumber) && !values.ContainsKey("kundenavn") && values.TryGetValue("kundenr", out customer))
+                    values["kundenavn"] = _conn.GetSQL<string>("SELECT n.Name FROM c..DEBITOR d INNER JOIN c..c_Name n ON n.ID = d.NameId WHERE d.Kontonr = @1", customer);
+                TableWriter.Upsert(_conn, "c..ORDRE", "Ordrenr", OrderNumber, values);
                 return true;
             }
             catch (Exception e)

@@ -24,7 +24,7 @@ namespace Fennotor.Import.Data.UniV3.OrderContracts
         public string m_error;
         public int OrderContractNumber { get; private set; }
 
-        /// <summary>Creates (next free ID) or updates the project.</summary>
+        /// <summary>Creates (next free ID; status open, 111200) or updates the project.</summary>
         public bool Save()
         {
             try
@@ -34,6 +34,8 @@ namespace Fennotor.Import.Data.UniV3.OrderContracts
                 OrderContractNumber = id != null ? Convert.ToInt32(id) : TableWriter.NextId(_conn, "c..OrderContract", "ID");
                 var values = new Dictionary<string, object>(Header, StringComparer.OrdinalIgnoreCase);
                 values["LastEdit"] = DateTime.Now;
+                if (!TableWriter.Exists(_conn, "c..OrderContract", "ID", OrderContractNumber) && !values.ContainsKey("SystemStatus"))
+                    values["SystemStatus"] = 111200; // the ERP opens a new project
                 TableWriter.Upsert(_conn, "c..OrderContract", "ID", OrderContractNumber, values);
                 return true;
             }
