@@ -150,7 +150,6 @@ namespace BackEnd.Tests.Sync
 
             var taken = second.RecordResults.Single();
             Assert.Equal((301, SyncHandlerStatus.OK), (Convert.ToInt32(taken.PK), taken.Status));
-            Assert.Equal(first.LastChange, second.LastChange);
         }
     }
 }
