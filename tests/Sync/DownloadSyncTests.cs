@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Fennotor.Common.Utils;
 using Fennotor.Import.Data;
 using Fennotor.Sync;
 using Fennotor.Sync.MWW;
@@ -13,6 +12,7 @@ using Xunit;
 namespace BackEnd.Tests.Sync
 {
     /// <summary>The handlers that bring order lines, projects, dimensions and order notes between MW and the ERP, run as the host runs them.</summary>
+    [Collection("MWAPI_PRODUCTION")] // the order lines' MW client finds its store by that process-wide variable: one class at a time
     public class DownloadSyncTests : SyncHostTestBase, IDisposable
     {
         private const string Modified = "\"modifyDate\":\"2025-03-01T10:00:00+00:00\"";
@@ -195,19 +195,8 @@ namespace BackEnd.Tests.Sync
             Dispose();
         }
 
-        private void Settings(Action<MWWSyncConnectionInfo> change)
-        {
-            var settings = SerializeUtils.FromXmlString<MWWSyncConnectionInfo>(_erp.GetSQL<string>("SELECT ConnectionInfo FROM t..SyncSettings WHERE SyncTypeRef = 200"));
-            change(settings);
-            _erp.Execute("UPDATE t..SyncSettings SET ConnectionInfo = @1 WHERE SyncTypeRef = 200", SerializeUtils.ToXmlString(settings));
-        }
-
         private void Dimension(int id, int number, int type, string name, int? parentId) =>
             _erp.Execute("INSERT INTO y..Dimensjon (ID, DimTall, DimType, Navn, ParentID) VALUES (@1, @2, @3, @4, @5)", id, number, type, name, parentId);
 
-        private JObject[] StoreRows(string entity) => JArray.Parse(StoreText(entity)).Cast<JObject>().ToArray();
-
-        private int? MwId(RegistryHistoryTypes type, object erpId) =>
-            _erp.GetSQL<int?>("SELECT MWId FROM t..MobileWorkerRegistryHistory WHERE TypeRef = @1 AND IDRef = @2", (int)type, erpId.ToString());
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using Fennotor.Common.Utils;
 using Fennotor.Sync;
-using Fennotor.Sync.MWW;
 using Fennotor.Sync.MWW.Global.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -16,22 +14,8 @@ namespace BackEnd.Tests.Sync
             "\"start\":\"2025-03-03T07:00:00\",\"end\":\"2025-03-03T11:00:00\",\"tags\":[{\"tagId\":5}],\"taskEvents\":[{\"taskEventId\":501,\"taskEventTypeId\":90," +
             "\"taskEventTypeExtId\":\"77:300\",\"quantity\":4,\"isHours\":true,\"isWorkHours\":true}";
 
-        void Settings(Action<MWWSyncConnectionInfo> change)
-        {
-            var settings = new MWWSyncConnectionInfo { CompanyMwwGUID = new Uri(_mw).AbsoluteUri, ApiKey = "key-5", LogErrorsToDB = true, EnableDownloadCustomerNewAndUpdatesFromMW = true };
-            change(settings);
-            _erp.Execute("UPDATE t..SyncSettings SET ConnectionInfo = @1", SerializeUtils.ToXmlString(settings));
-        }
-
         void Registry(int id, RegistryHistoryTypes type, string erpId, int mwId) =>
             _erp.Execute("INSERT INTO t..MobileWorkerRegistryHistory (ID, IDRef, TypeRef, MWId) VALUES (@1, @2, @3, @4)", id, erpId, (int)type, mwId);
-
-        MWWSyncManager Started()
-        {
-            var manager = Host();
-            Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(10).Status);
-            return manager;
-        }
 
         [Fact]
         public void ApprovedTasksAreBufferedMarkedExportedThenImportedAsHours()

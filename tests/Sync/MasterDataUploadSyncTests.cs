@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Fennotor.Common.Utils;
 using Fennotor.Sync;
 using Fennotor.Sync.MWW;
 using Fennotor.Sync.MWW.Global.Common;
@@ -193,12 +192,8 @@ namespace BackEnd.Tests.Sync
         /// <summary>The host after setup (handler 10), on the sync setting changed as given.</summary>
         private MWWSyncManager Started(Action<MWWSyncConnectionInfo> change)
         {
-            var settings = SerializeUtils.FromXmlString<MWWSyncConnectionInfo>(_erp.GetSQL<string>("SELECT ConnectionInfo FROM t..SyncSettings WHERE SyncTypeRef = 200"));
-            change(settings);
-            _erp.Execute("UPDATE t..SyncSettings SET ConnectionInfo = @1 WHERE SyncTypeRef = 200", SerializeUtils.ToXmlString(settings));
-            var manager = Host();
-            manager.RunSyncHandler(10);
-            return manager;
+            Settings(change);
+            return Started();
         }
 
         private static string[] Uploaded(SyncRegisterResult result)
@@ -210,8 +205,5 @@ namespace BackEnd.Tests.Sync
 
         private JObject Row(string entity, string field, string value) =>
             JArray.Parse(StoreText(entity)).Cast<JObject>().Single(r => (string)r[field] == value);
-
-        private int MwId(RegistryHistoryTypes type, string idRef) =>
-            _erp.GetSQL<int>("SELECT MWId FROM t..MobileWorkerRegistryHistory WHERE TypeRef = @1 AND IDRef = @2", (int)type, idRef);
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Fennotor.Common.Utils;
 using Fennotor.Sync;
 using Fennotor.Sync.MWW.Global.Common;
 using Fennotor.Sync.MWW.Global.Model;
@@ -11,6 +10,7 @@ using Xunit;
 namespace BackEnd.Tests.Sync
 {
     /// <summary>Order notes, order lines and dimensions as tags between the ERP and MW, run as the host runs the handlers.</summary>
+    [Collection("MWAPI_PRODUCTION")] // the order lines' MW client finds its store by that process-wide variable: one class at a time
     public class MwNotesAndDimensionsSyncTests : SyncHostTestBase
     {
         private readonly MWClient _mwUser;
@@ -20,20 +20,12 @@ namespace BackEnd.Tests.Sync
             _mwUser = new MWClient(_mw, null, null);
         }
 
-        /// <summary>Changes the sync setting (type 200) as its settings window would.</summary>
-        private void Configure(Action<MWWSyncConnectionInfo> change)
-        {
-            var settings = _erp.GetSQL<string>("SELECT ConnectionInfo FROM t..SyncSettings WHERE SyncTypeRef = 200").FromXmlString<MWWSyncConnectionInfo>();
-            change(settings);
-            _erp.Execute("UPDATE t..SyncSettings SET ConnectionInfo = @1 WHERE SyncTypeRef = 200", SerializeUtils.ToXmlString(settings));
-        }
-
         private JObject MwRow(string entity, string idName, int id) =>
             JArray.Parse(StoreText(entity)).OfType<JObject>().Single(r => (int)r[idName] == id);
 
         private void NotesMadeInMw(int count)
         {
-            Configure(s => s.SyncOrderNotes = true);
+            Settings(s => s.SyncOrderNotes = true);
             Store("Orders", "[{\"orderId\":1,\"orderExtId\":\"77:5001\",\"orderKey\":\"5001\"}]");
             for (int i = 0; i < count; i++)
                 _mwUser.POST("OrderNotes", new { orderId = 1, title = "Lapp " + i, note = "Ring kunden", userId = 3, modifyTimestamp = DateTimeOffset.Now });
@@ -82,7 +74,7 @@ namespace BackEnd.Tests.Sync
         [Fact]
         public void OrderLineDeletedInTheErpIsGoneFromMw()
         {
-            Configure(s => { s.ProductsRegisteringActivated = true; s.UploadOrderProductsToMobileWorker = true; });
+            Settings(s => { s.ProductsRegisteringActivated = true; s.UploadOrderProductsToMobileWorker = true; });
             _erp.Execute("INSERT INTO c..VARER (Varenr, Varenavn1) VALUES ('V1', 'Kabel')");
             _erp.Execute("INSERT INTO c..VARELNORDRE (Ordrenr, Varenr, Varetekst, Antall, enhet) VALUES (5001, 'V1', 'Kabel', 2, 'm')");
             _erp.Execute("INSERT INTO t..mw_OrdreHead (OrdreNr, Export, ExportOrderLines) VALUES (5001, 1, 1)");
@@ -114,7 +106,7 @@ namespace BackEnd.Tests.Sync
         [Fact]
         public void TagMadeInMwInAnUploadedGroupBecomesADimensionAndItsRenameFollows()
         {
-            Configure(s => s.DimensionAsTagGroupUploadList = new System.Collections.Generic.List<DimensionAsTagGroupIntegrationSettingModel>
+            Settings(s => s.DimensionAsTagGroupUploadList = new System.Collections.Generic.List<DimensionAsTagGroupIntegrationSettingModel>
                 { new DimensionAsTagGroupIntegrationSettingModel { DimensionTypeId = 2, DownloadToUni = true } });
             _erp.Execute("INSERT INTO y..Dimensjonstype (ID, Navn) VALUES (2, 'Prosjekt')");
             _erp.Execute("INSERT INTO y..Dimensjon (ID, DimTall, DimType, Navn, Ended) VALUES (1, 1, 2, 'Bygg', 0)");
@@ -123,18 +115,18 @@ namespace BackEnd.Tests.Sync
             manager.RunSyncHandler(130);
             manager.RunSyncHandler(140);
             int groupId = (int)JArray.Parse(StoreText("TagGroups")).Single()["tagGroupId"];
-            Configure(s => s.DimensionAsTagGroupUploadList[0].TagGroupId = groupId); // the settings window links the uploaded group
+            Settings(s => s.DimensionAsTagGroupUploadList[0].TagGroupId = groupId); // the settings window links the uploaded group
             manager = Host();
             manager.RunSyncHandler(10);
             int tagId = (int)_mwUser.POST<MWIntegration.Model.TagModel>("Tags", new { tagGroupId = groupId, name = "Anlegg", isActive = true }).Data.TagId;
 
-            var first = manager.RunSyncHandler(160);
+            manager.RunSyncHandler(160);
             Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(170).Status);
             Assert.Equal("Anlegg", _erp.GetSQL<string>("SELECT Navn FROM y..Dimensjon WHERE DimType = 2 AND DimTall = 2"));
             Assert.Equal("77:dimtype2dim2", (string)MwRow("Tags", "tagId", tagId)["tagExtId"]);
 
             _mwUser.PATCH("Tags/" + tagId, new { name = "Anlegg Nord" });
-            manager.RunSyncHandler(160, first.LastChange);
+            manager.RunSyncHandler(160); // the host hands in the first run's LastChange
             manager.RunSyncHandler(170);
 
             Assert.Equal("Anlegg Nord", _erp.GetSQL<string>("SELECT Navn FROM y..Dimensjon WHERE DimType = 2 AND DimTall = 2"));

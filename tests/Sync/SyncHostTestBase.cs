@@ -1,10 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using Fennotor.Common.Utils;
 using Fennotor.Connections.Uni;
 using Fennotor.Interop.UniV3.UserConnections;
+using Fennotor.Sync;
 using Fennotor.Sync.MWW;
 using Fennotor.Sync.MWW.Global.Common;
+using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace BackEnd.Tests.Sync
 {
@@ -48,5 +52,26 @@ namespace BackEnd.Tests.Sync
             manager.OpenSetting(_erp, 200);
             return manager;
         }
+
+        /// <summary>The host after setup (handler 10).</summary>
+        protected MWWSyncManager Started()
+        {
+            var manager = Host();
+            Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(10).Status);
+            return manager;
+        }
+
+        /// <summary>Changes the sync setting (type 200) as its settings window would.</summary>
+        protected void Settings(Action<MWWSyncConnectionInfo> change)
+        {
+            var settings = SerializeUtils.FromXmlString<MWWSyncConnectionInfo>(_erp.GetSQL<string>("SELECT ConnectionInfo FROM t..SyncSettings WHERE SyncTypeRef = 200"));
+            change(settings);
+            _erp.Execute("UPDATE t..SyncSettings SET ConnectionInfo = @1 WHERE SyncTypeRef = 200", SerializeUtils.ToXmlString(settings));
+        }
+
+        protected JObject[] StoreRows(string entity) => JArray.Parse(StoreText(entity)).Cast<JObject>().ToArray();
+
+        protected int? MwId(RegistryHistoryTypes type, object erpId) =>
+            _erp.GetSQL<int?>("SELECT MWId FROM t..MobileWorkerRegistryHistory WHERE TypeRef = @1 AND IDRef = @2", (int)type, erpId.ToString());
     }
 }
