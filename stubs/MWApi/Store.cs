@@ -474,13 +474,8 @@ namespace MWApiStandIn
             string ext = (string)Get(_body as JObject, Singular(a) + "ExtId");
             if (SameRows.TryGetValue(a, out var same) && !string.IsNullOrEmpty(ext))
             {
-                var rows = Load(same);
-                var row = FindBy(rows, same, new JObject(new JProperty(Singular(same) + "ExtId", ext)));
-                if (row == null) return result;
-                MarkDeleted(row);
-                Touch(row);
-                Save(same, rows);
-                if (!result.Ok) result = Ok(row);
+                var other = ChangeBy(same, MarkDeleted, new JObject(new JProperty(Singular(same) + "ExtId", ext)));
+                if (!result.Ok && other.Ok) result = other;
             }
             return result;
         }
@@ -505,11 +500,11 @@ namespace MWApiStandIn
             return Ok(row);
         }
 
-        /// <summary>Changes the row that the body names by its id (or, without one, by its ext id).</summary>
-        private StoreResponse ChangeBy(string entity, Action<JObject> change)
+        /// <summary>Changes the row that the body (or <paramref name="by"/>) names by its id (or, without one, by its ext id).</summary>
+        private StoreResponse ChangeBy(string entity, Action<JObject> change, JObject by = null)
         {
             var rows = Load(entity);
-            var row = FindBy(rows, entity, _body as JObject);
+            var row = FindBy(rows, entity, by ?? _body as JObject);
             if (row == null) return NotFound(IdName(entity), entity + " row given does not exist");
             change(row);
             Touch(row);

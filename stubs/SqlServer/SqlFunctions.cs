@@ -15,7 +15,7 @@ namespace SqlServerStandIn
         {
             var s = c.Sqlite;
             // SQL Server's *_CI_AS collations: case-insensitive, trailing spaces ignored.
-            s.CreateCollation("NOCASE", (a, b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
+            s.CreateCollation("NOCASE", CompareText);
             s.CreateFunction("GETDATE", () => FormatDate(DateTime.Now), false);
             s.CreateFunction("SYSDATETIME", () => FormatDate(DateTime.Now), false);
             s.CreateFunction("GETUTCDATE", () => FormatDate(DateTime.UtcNow), false);
@@ -56,11 +56,14 @@ namespace SqlServerStandIn
         static object Compare(object a, object b)
         {
             if (a == null || b == null || a is DBNull || b is DBNull) return null;
-            if (a is string sa && b is string sb) return (long)Math.Sign(string.Compare(sa.TrimEnd(' '), sb.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
+            if (a is string sa && b is string sb) return (long)Math.Sign(CompareText(sa, sb));
             if (a is string) a = ToNumber(a);
             if (b is string) b = ToNumber(b);
             return (long)System.Convert.ToDouble(a, Inv).CompareTo(System.Convert.ToDouble(b, Inv));
         }
+
+        /// <summary>SQL Server's default collation: case-insensitive, trailing spaces ignored.</summary>
+        static int CompareText(string a, string b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase);
 
         static object ToNumber(object v)
         {

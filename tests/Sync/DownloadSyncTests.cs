@@ -60,8 +60,7 @@ namespace BackEnd.Tests.Sync
             _erp.Execute("INSERT INTO c..OrderContract (ID, Name, MainCustomerNo) VALUES (7001, 'Gammelt navn', 1001)");
             Store("Projects", "[{\"projectId\":11,\"name\":\"Nytt prosjekt\",\"customerId\":900,\"customerExtId\":\"77:1001\"," + Modified + "}," +
                 "{\"projectId\":12,\"projectKey\":\"7001\",\"projectExtId\":\"77:7001\",\"name\":\"Nytt navn\",\"customerId\":900,\"customerExtId\":\"77:1001\"," + Modified + "}]");
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
 
             Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(117).Status);
             manager.RunSyncHandler(119);
@@ -79,8 +78,7 @@ namespace BackEnd.Tests.Sync
             Settings(s => s.DimensionAsCostCenter = new DimensionAsCostCenterIntegrationSettingModel { DimensionTypeId = 3 });
             Dimension(1, 10, 3, "Region Nord", null);
             Dimension(2, 11, 3, "Tromsø", 1);
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
 
             Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(220).Status);
             Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(230).Status);
@@ -98,8 +96,7 @@ namespace BackEnd.Tests.Sync
         {
             DownloadedCostCenters();
             Store("CostCenterGroups", "[{\"costCenterGroupId\":5,\"name\":\"Region Vest\",\"isActive\":true," + Modified + "}]");
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
 
             Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(180).Status);
             manager.RunSyncHandler(190);
@@ -115,8 +112,7 @@ namespace BackEnd.Tests.Sync
             DownloadedCostCenters();
             Store("CostCenters", "[{\"costCenterId\":8,\"costCenterKey\":\"B1\",\"name\":\"Bergen\",\"groupId\":5,\"groupExtId\":\"77:10\",\"isActive\":true," + Modified + "}," +
                 "{\"costCenterId\":9,\"costCenterKey\":\"X1\",\"name\":\"Uten gruppe\",\"groupId\":99,\"isActive\":true," + Modified + "}]");
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
 
             var download = manager.RunSyncHandler(200);
             manager.RunSyncHandler(210);
@@ -135,8 +131,7 @@ namespace BackEnd.Tests.Sync
             Settings(s => s.DimensionAsDepartament = new DimensionAsDepartamentIntegrationSettingModel { DimensionTypeId = 4 });
             Dimension(4, 40, 4, "Drift", null);
             Dimension(5, 41, 4, "Service", 4);
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
 
             Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(240).Status);
 
@@ -155,8 +150,7 @@ namespace BackEnd.Tests.Sync
             _erp.Execute("INSERT INTO t..MobileWorkerRegistryHistory (ID, IDRef, IDRef2, TypeRef, MWId) VALUES (1, '5', '', 3, 50), (2, '5001', '', 8, 30)");
             _erp.Execute("INSERT INTO t..mw_OrdreHead (OrdreNr, Export, Exported) VALUES (5001, 1, 1), (5002, 1, 0)");
             _erp.Execute("INSERT INTO c..Notes (ID, Title, Message, FK_ID, FK_Type, Dato) VALUES (1, 'Nøkkel', 'Under matta', '5001', 'ordre.ordrenr', '2025-03-01'), (2, 'Ikke sendt', 'x', '5002', 'ordre.ordrenr', '2025-03-01')");
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
 
             var first = manager.RunSyncHandler(260);
             var note = StoreRows("OrderNotes").Single();
@@ -176,8 +170,7 @@ namespace BackEnd.Tests.Sync
             _erp.Execute("INSERT INTO c..ORDRE (Ordrenr, Kundenr) VALUES (5001, 1001)");
             _erp.Execute("INSERT INTO c..VARER (Varenr, Varenavn1) VALUES ('V1', 'Rør')");
             Environment.SetEnvironmentVariable("MWAPI_PRODUCTION", _mw); // the MW client of order lines reads its store by environment
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
             return manager;
         }
 

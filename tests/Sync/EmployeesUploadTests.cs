@@ -16,8 +16,7 @@ namespace BackEnd.Tests.Sync
             _erp.Execute("INSERT INTO c..c_Name (Name) VALUES ('Ola Nordmann')");
             _erp.Execute("INSERT INTO c..C_Email (NameLink, Standard, MailAdr) VALUES (2, 1, 'ola@firma.no')");
             _erp.Execute("INSERT INTO c..tl_Employee (EmployeeNumber, NameID) VALUES (10, 2)");
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
             var first = manager.RunSyncHandler(60);
             Assert.Equal(SyncHandlerStatus.Success, first.Status);
 
@@ -27,12 +26,11 @@ namespace BackEnd.Tests.Sync
             Store("Users", users.ToString());
             _erp.Execute("UPDATE c..c_Name SET Name = 'Ola Berg' WHERE ID = 2");
             _erp.Execute("UPDATE c..tl_Employee SET LastEdit = @1 WHERE EmployeeNumber = 10", first.LastChange.Value.AddSeconds(1));
-            manager = Host();
-            manager.RunSyncHandler(10);
+            manager = Started();
             var second = manager.RunSyncHandler(60, first.LastChange);
 
             Assert.Equal(new[] { "10:" + SyncHandlerStatus.Success }, second.RecordResults.Select(r => r.PK + ":" + r.Status));
-            var user = JArray.Parse(StoreText("Users")).OfType<JObject>().Single(u => u["auditDeleteDate"] == null || u["auditDeleteDate"].Type == JTokenType.Null);
+            var user = StoreRows("Users").Single(u => u["auditDeleteDate"] == null || u["auditDeleteDate"].Type == JTokenType.Null);
             Assert.Equal(("Ola", "Berg", status), ((string)user["firstName"], (string)user["lastName"], (int)user["status"]));
             Assert.Equal((int)user["userId"], _erp.GetSQL<int>("SELECT MWId FROM t..MobileWorkerRegistryHistory WHERE TypeRef = 3 AND IDRef = '10'"));
         }

@@ -204,6 +204,6 @@ namespace BackEnd.Tests.Sync
         }
 
         private JObject Row(string entity, string field, string value) =>
-            JArray.Parse(StoreText(entity)).Cast<JObject>().Single(r => (string)r[field] == value);
+            StoreRows(entity).Single(r => (string)r[field] == value);
     }
 }

@@ -21,7 +21,7 @@ namespace BackEnd.Tests.Sync
         }
 
         private JObject MwRow(string entity, string idName, int id) =>
-            JArray.Parse(StoreText(entity)).OfType<JObject>().Single(r => (int)r[idName] == id);
+            StoreRows(entity).Single(r => (int)r[idName] == id);
 
         private void NotesMadeInMw(int count)
         {
@@ -35,8 +35,7 @@ namespace BackEnd.Tests.Sync
         public void NoteMadeInMwIsImportedOnceAndGetsTheErpIdAsExtId()
         {
             NotesMadeInMw(1);
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
 
             for (int run = 0; run < 2; run++)
             {
@@ -53,8 +52,7 @@ namespace BackEnd.Tests.Sync
         public void NoteDeletedOnOneSideIsDeletedOnTheOther()
         {
             NotesMadeInMw(2);
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
             manager.RunSyncHandler(270);
             manager.RunSyncHandler(280);
             string erpIdOfFirst = ((string)MwRow("OrderNotes", "orderNoteId", 1)["orderNoteExtId"]).Substring(3);
@@ -80,8 +78,7 @@ namespace BackEnd.Tests.Sync
             _erp.Execute("INSERT INTO t..mw_OrdreHead (OrdreNr, Export, ExportOrderLines) VALUES (5001, 1, 1)");
             _erp.Execute("INSERT INTO t..MobileWorkerRegistryHistory (ID, IDRef, TypeRef, MWId) VALUES (1, '5001', @1, 1), (2, 'V1', @2, 4)",
                 (int)RegistryHistoryTypes.Order, (int)RegistryHistoryTypes.Product);
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
             var previousStore = Environment.GetEnvironmentVariable("MWAPI_PRODUCTION");
             Environment.SetEnvironmentVariable("MWAPI_PRODUCTION", _mw);
             try
@@ -110,14 +107,12 @@ namespace BackEnd.Tests.Sync
                 { new DimensionAsTagGroupIntegrationSettingModel { DimensionTypeId = 2, DownloadToUni = true } });
             _erp.Execute("INSERT INTO y..Dimensjonstype (ID, Navn) VALUES (2, 'Prosjekt')");
             _erp.Execute("INSERT INTO y..Dimensjon (ID, DimTall, DimType, Navn, Ended) VALUES (1, 1, 2, 'Bygg', 0)");
-            var manager = Host();
-            manager.RunSyncHandler(10);
+            var manager = Started();
             manager.RunSyncHandler(130);
             manager.RunSyncHandler(140);
             int groupId = (int)JArray.Parse(StoreText("TagGroups")).Single()["tagGroupId"];
             Settings(s => s.DimensionAsTagGroupUploadList[0].TagGroupId = groupId); // the settings window links the uploaded group
-            manager = Host();
-            manager.RunSyncHandler(10);
+            manager = Started();
             int tagId = (int)_mwUser.POST<MWIntegration.Model.TagModel>("Tags", new { tagGroupId = groupId, name = "Anlegg", isActive = true }).Data.TagId;
 
             manager.RunSyncHandler(160);
