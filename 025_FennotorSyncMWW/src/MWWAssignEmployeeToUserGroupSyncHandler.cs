@@ -140,7 +140,7 @@ where 1 = 1
                             {
                                 resultRecord.StatusDescription = "failed!";
                                 this.OnMessage($"FEIL: Opplasting av ansatt {s.EmployeeNumber} til ansatt gruppe id {s.Dim2GroupId}: {result.Message}", MSLogType.Error);
-                                syncManager.DisableAllHandlersinThisSession = result.FatalError;
+                                syncManager.DisableAllHandlersinThisSession |= result.FatalError;
                             }
                         }
 

@@ -270,7 +270,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
                             else
                             {
                                 this.OnMessage($"Kunde {s.Kontonr} - {s.Name}  opplasting feilet: " + result.Message, MSLogType.Error);
-                                syncManager.DisableAllHandlersinThisSession = result.FatalError;
+                                syncManager.DisableAllHandlersinThisSession |= result.FatalError;
                             }
                         }
 

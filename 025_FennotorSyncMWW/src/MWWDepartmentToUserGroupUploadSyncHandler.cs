@@ -189,7 +189,7 @@ ORDER BY d.DimType, d.DimTall ", (int)Global.Common.RegistryHistoryTypes.Departm
                             {
                                 recordResult.StatusDescription = "failed!";
                                 OnMessage($"Error syncronizing department to user group ID: {item.DimTall} - {item.Navn}: " + executeResult.Message, MSLogType.Error);
-                                syncManager.DisableAllHandlersinThisSession = executeResult.FatalError;
+                                syncManager.DisableAllHandlersinThisSession |= executeResult.FatalError;
                             }
 
                         }

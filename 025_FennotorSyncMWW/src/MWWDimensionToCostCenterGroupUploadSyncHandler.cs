@@ -154,7 +154,7 @@ namespace Fennotor.Sync.MWW
                             {
                                 OnMessage(currentItemText + " opplasting feilet: " + executeResult.Message, MSLogType.Error);
                                 recordResult.StatusDescription = executeResult.Message;
-                                syncManager.DisableAllHandlersinThisSession = executeResult.FatalError;
+                                syncManager.DisableAllHandlersinThisSession |= executeResult.FatalError;
                             }
                         }
                         results.Add(recordResult);

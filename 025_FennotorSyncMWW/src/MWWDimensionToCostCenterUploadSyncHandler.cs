@@ -217,7 +217,7 @@ namespace Fennotor.Sync.MWW {
                                 OnMessage(item + " opplasting feilet: " + executeResult.Message, Fennotor.Common.Utils.MSLog.MSLogType.Exception);
                                 recResult.StatusDescription = executeResult.Message;
 
-                                sm.DisableAllHandlersinThisSession = executeResult.FatalError;
+                                sm.DisableAllHandlersinThisSession |= executeResult.FatalError;
                             }
                         }
 

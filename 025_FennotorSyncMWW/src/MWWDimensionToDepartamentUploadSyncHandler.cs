@@ -230,7 +230,7 @@ namespace Fennotor.Sync.MWW
                             {
                                 OnMessage(logPrefix + " opplasting feilet: " + MwApiResponse.Message, MSLogType.Error);
                                 rs.StatusDescription = MwApiResponse.Message;
-                                sm.DisableAllHandlersinThisSession = MwApiResponse.FatalError;
+                                sm.DisableAllHandlersinThisSession |= MwApiResponse.FatalError;
                             }
                         }
                         rr.Add(rs);

@@ -204,7 +204,7 @@ ORDER BY d.ID
 							{
 								OnMessage($"{errorMsg} opplasting feilet: {result.Message}", MSLogType.Error);
 								recordResult.StatusDescription = result.Message;
-								sm.DisableAllHandlersinThisSession = result.FatalError;
+								sm.DisableAllHandlersinThisSession |= result.FatalError;
 							}
 						}
 

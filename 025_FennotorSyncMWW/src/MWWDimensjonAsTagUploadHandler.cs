@@ -214,7 +214,7 @@ ORDER BY d.DimType,d.DimTall";
 							else
 							{
 								OnMessage($"{errorMsg} opplasting feilet: {result.Message}", MSLogType.Error);
-								sm.DisableAllHandlersinThisSession = result.FatalError;
+								sm.DisableAllHandlersinThisSession |= result.FatalError;
 								recordResult.StatusDescription = result.Message;
 							}
 						}

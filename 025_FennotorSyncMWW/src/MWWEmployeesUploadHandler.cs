@@ -30,6 +30,7 @@ namespace Fennotor.Sync.MWW
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             MWWSyncManager sm = this.SyncManager as MWWSyncManager;
+            recordResults = new List<SyncRecordResult>();
             var _repoEmployee = new Fennotor.Sync.MWW.Data.Repositories.EmployeeRepository(sm.Connection, sm.UniConnectionInfo);
             _repoEmployee.ExcludeNotValidRecords = !sm.SyncConnectionInfo.ShowSeparateMessagesForNotHandledRecords && !sm.SyncConnectionInfo.UploadEmployeesWithoutEMail;
             if(sm.SyncConnectionInfo.UploadEmployeeDepartment && sm.SyncConnectionInfo.DimensionAsDepartament != null && !sm.SyncConnectionInfo.DimensionAsDepartament.Deactivated)
@@ -128,7 +129,7 @@ namespace Fennotor.Sync.MWW
                                 }
 
                                 OnMessage($"Ansatt {employee.EmployeeNumber} - {employee.Name} opplasting feilet. {result.Message}", MSLogType.Error);
-                                sm.DisableAllHandlersinThisSession = result.FatalError;
+                                sm.DisableAllHandlersinThisSession |= result.FatalError;
                             }
 
                             AddRecordResult(employee.EmployeeNumber.ToString(), result.Success);

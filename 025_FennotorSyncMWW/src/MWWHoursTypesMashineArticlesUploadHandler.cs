@@ -216,7 +216,7 @@ order by vr.LastEdit asc;";
                         else 
                         {
                             OnMessage("Maskin vare " + row.Varenr + " - " + row.Varenavn1 + " opplasting feilet. " + hourTypeResult.Message, MSLogType.Error);
-                            sm.DisableAllHandlersinThisSession = hourTypeResult.FatalError;
+                            sm.DisableAllHandlersinThisSession |= hourTypeResult.FatalError;
                         }
 
                         recordResults.Add(recordResult);

@@ -423,7 +423,7 @@ and ISNULL(NotActive,0)=0 ";
                                 else
                                 {
                                     OnMessage($"Timeart {keyValue} - {uniHourType.ActivityName} opplasting feilet: {ex.Message}", MSLogType.Error);
-                                    syncManager.DisableAllHandlersinThisSession = ex.FatalError;
+                                    syncManager.DisableAllHandlersinThisSession |= ex.FatalError;
                                 }
                             }
                         }

@@ -27,6 +27,7 @@ namespace Fennotor.Sync.MWW
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             MWWSyncManager syncManager = SyncManager as MWWSyncManager;
+            em = new List<SyncRecordResult>();
             OrderNoteRepository orderNoteRepository = new OrderNoteRepository(syncManager.Connection, syncManager.UniConnectionInfo);
             DateTime date = orderNoteRepository.GetNormalizedLastModifyDate(args.LastChange);
             DateTime biggestDT = date;
@@ -152,7 +153,7 @@ namespace Fennotor.Sync.MWW
                             else
                             {
                                 OnMessage($"FEIL: Ordre gule lapper med ID {orderNoteId} og tittel '{orderNoteTitle}' under ordre {on.OrderRef} opplasting feilet: {uploadData.Message}", MSLog.MSLogType.Error);
-                                syncManager.DisableAllHandlersinThisSession = uploadData.FatalError;
+                                syncManager.DisableAllHandlersinThisSession |= uploadData.FatalError;
                             }
                         }
                         AddRecordResult(orderNoteId.ToString(), uploadData.Success);

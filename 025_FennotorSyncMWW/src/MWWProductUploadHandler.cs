@@ -310,7 +310,7 @@ where (1=1)
                             else
                             {
                                 OnMessage($"Error syncronizing product ID: {p.ProductID} {result.Message}", MSLog.MSLogType.Error);
-                                MWWSyncManager.DisableAllHandlersinThisSession = result.FatalError;
+                                MWWSyncManager.DisableAllHandlersinThisSession |= result.FatalError;
                             }
                         }
 

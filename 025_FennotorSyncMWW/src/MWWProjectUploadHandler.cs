@@ -359,7 +359,7 @@ namespace Fennotor.Sync.MWW
 						} else
 						{
 							OnMessage($"Prosjekt \"{rec.ID} - {name}\" opplasting feilet: " + executeResult.Message, MSLogType.Error);
-							mwwSyncManager.DisableAllHandlersinThisSession = executeResult.FatalError;
+							mwwSyncManager.DisableAllHandlersinThisSession |= executeResult.FatalError;
 						}
 						recordResults.Add(currSyncRecordResult);
 						if (counter%10==0) {

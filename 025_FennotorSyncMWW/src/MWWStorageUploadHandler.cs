@@ -250,7 +250,7 @@ WHERE 1=1
                             result.StatusDescription = $"failed!";
 
                             OnMessage($"Error syncronizing storage ID:{item.ID} {eRes.Message}", Fennotor.Common.Utils.MSLog.MSLogType.Error);
-                            manager.DisableAllHandlersinThisSession = eRes.FatalError;
+                            manager.DisableAllHandlersinThisSession |= eRes.FatalError;
                         }
 
                         results.Add(result);
