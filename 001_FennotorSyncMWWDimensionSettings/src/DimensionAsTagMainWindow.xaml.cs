@@ -115,7 +115,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
                 if (item.TagGroupId == 0)
                 {
                     string tagGroupExtId = string.Format("dimtype{0}", item.DimensionTypeId);
-                    TagGroupModel tagGroup = _tagGroups.Where(t => t.TagGroupExtId.Contains(tagGroupExtId)).FirstOrDefault();
+                    TagGroupModel tagGroup = _tagGroups.Where(t => t.TagGroupExtId.EndsWith(":" + tagGroupExtId)).FirstOrDefault();
                     if (tagGroup != null) item.TagGroupId = tagGroup.TagGroupId.Value;
                 }
 

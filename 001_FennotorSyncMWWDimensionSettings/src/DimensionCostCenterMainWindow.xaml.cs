@@ -204,7 +204,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
             }
 
             // add fails if exists already
-            if (DimensionAsCostCenter.DimensionTypeId > 0)
+            if (DimensionAsCostCenter?.DimensionTypeId > 0)
             {
                 MessageBox.Show("Modify not allowed. Delete existing configuration and add new!", "Warning");
             }
@@ -218,6 +218,8 @@ namespace Fennotor.Sync.MWW.DimensionSettings
                 {
                     // set new values
                     int DimensionType = win.DimensionTypeId;
+                    if (DimensionAsCostCenter == null)
+                        DimensionAsCostCenter = new DimensionAsCostCenterIntegrationSettingModel();
                     DimensionAsCostCenter.DimensionTypeId = DimensionType;
                     DimensionAsCostCenter.DownloadToUni = false;
                     DimensionAsCostCenter.Deactivated = false;
@@ -246,7 +248,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
             List<DimensionTypeComboItem> lst = new List<DimensionTypeComboItem>();
             foreach (var typ in _dimensionTypes)
             {
-                if (DimensionAsCostCenter.DimensionTypeId != typ.Id)
+                if (DimensionAsCostCenter?.DimensionTypeId != typ.Id)
                     lst.Add(new DimensionTypeComboItem()
                     { DimensionTypeId = typ.Id, Name = typ.Name });
             }
@@ -274,7 +276,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
                 return;
             }
 
-            if (System.Windows.Forms.MessageBox.Show("Are you sure want delete?", "Attention", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.Yes)
+            if (DimensionAsCostCenter != null && System.Windows.Forms.MessageBox.Show("Are you sure want delete?", "Attention", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.Yes)
             {
                 DimensionAsCostCenter.DimensionTypeId = 0;
                 SetupGrid();

@@ -163,7 +163,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
             }
 
             // add fails if exists already
-            if (DimensionAsDepartament.DimensionTypeId > 0)
+            if (DimensionAsDepartament?.DimensionTypeId > 0)
             {
                 MessageBox.Show("Modify not allowed. Delete existing configuration and add new!", "Warning");
             }
@@ -177,6 +177,8 @@ namespace Fennotor.Sync.MWW.DimensionSettings
                 {
                     // set new values
                     int DimensionType = win.DimensionTypeId;
+                    if (DimensionAsDepartament == null)
+                        DimensionAsDepartament = new DimensionAsDepartamentIntegrationSettingModel();
                     DimensionAsDepartament.DimensionTypeId = DimensionType;
                     DimensionAsDepartament.DownloadToUni = false;
                     DimensionAsDepartament.Deactivated = false;
@@ -201,7 +203,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
             List<DimensionTypeComboItem> lst = new List<DimensionTypeComboItem>();
             foreach (var typ in _dimensionTypes)
             {
-                if (DimensionAsDepartament.DimensionTypeId != typ.Id)
+                if (DimensionAsDepartament?.DimensionTypeId != typ.Id)
                     lst.Add(new DimensionTypeComboItem()
                     { DimensionTypeId = typ.Id, Name = typ.Name });
             }
@@ -229,7 +231,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
                 return;
             }
 
-            if (System.Windows.Forms.MessageBox.Show("Are you sure want delete?", "Attention", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.Yes)
+            if (DimensionAsDepartament != null && System.Windows.Forms.MessageBox.Show("Are you sure want delete?", "Attention", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.Yes)
             {
                 DimensionAsDepartament.DimensionTypeId = 0;
                 SetupGrid();

@@ -68,7 +68,7 @@ namespace MobileWorkerFieldMapper
         /// <param name="args"></param>
         private void OnDragInitializeDestination(object sender, Telerik.Windows.DragDrop.DragInitializeEventArgs args) {
             var i = (args.OriginalSource as FrameworkElement).DataContext as MapFieldModel;
-            if (i.SourceField == null)
+            if (i?.SourceField == null)
             {
                 return;
             }
@@ -112,7 +112,7 @@ namespace MobileWorkerFieldMapper
                 var mapFieldModelItem = (args.OriginalSource as FrameworkElement).DataContext as MapFieldModel;
 
                 // Find drop target.
-                var item = list.Where(t => t.DestinationField.FieldName == mapFieldModelItem.DestinationField.FieldName).FirstOrDefault();
+                var item = list.Where(t => t.DestinationField.FieldName == mapFieldModelItem?.DestinationField.FieldName).FirstOrDefault();
                 if (item != null)
                 {
                     if (!IsFieldTypeEqual(draggedData.FieldType, item.DestinationField.FieldType))

@@ -99,7 +99,7 @@ namespace Fennotor.Sync.MWW.TimeartsSettings
             }
 
             LoadDataFromUni();
-            if (string.IsNullOrEmpty(ApiKey) && TimeartItemList.Any(x => x.MwId != null && x.MwId > 0))
+            if (string.IsNullOrEmpty(ApiKey) && TimeartItemList != null && TimeartItemList.Any(x => x.MwId != null && x.MwId > 0))
             {
                 MessageBox.Show("Vennligst lagre API nøkkel og prøv igjen.");
                 return false;

@@ -103,5 +103,19 @@ namespace BackEnd.Tests.Ipc
             Assert.Equal(1, (int)head.SupervisorId);
             Assert.True(viewModel.OrderHeadExists);
         }
+
+        [Fact]
+        public void Save_after_a_failed_load_writes_nothing()
+        {
+            var viewModel = new TimMobileWorkerOrderTabWindowViewModel(info);
+            var folder = info.DataSource;
+            info.DataSource = null; // the database cannot be reached while order 11 loads
+            viewModel.OrderNo = 11;
+            info.DataSource = folder;
+
+            viewModel.Save();
+
+            Assert.Null(Head(11));
+        }
     }
 }

@@ -1,17 +1,22 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using Dapper;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.DimensionSettings;
+using Fennotor.Sync.MWW.DimensionSettings.CostCenter;
 using Fennotor.Sync.MWW.DimensionSettings.Enums;
+using Fennotor.Sync.MWW.Global.Common;
 using Fennotor.Sync.MWW.Global.Model;
 using Xunit;
 
 namespace BackEnd.Tests.Wpf
 {
-    /// <summary>001: the dimension types each setting window is offered (DimensionDataManager, which MainGUI builds).</summary>
+    /// <summary>001: the dimension types each setting window is offered (DimensionDataManager, which MainGUI builds), and the
+    /// cost center group picker's list.</summary>
     public class DimensionSettingsTests : WpfTestBase
     {
         [Theory]
@@ -32,6 +37,22 @@ namespace BackEnd.Tests.Wpf
             var types = (IEnumerable)managerType.GetMethod("GetAvailableDimensionTypes").Invoke(manager, new object[] { use });
 
             Assert.Equal(expected, types.Cast<object>().Select(t => (int)t.GetType().GetProperty("Id").GetValue(t)));
+        }
+
+        [Fact]
+        public void Cost_center_group_list_is_empty_when_MW_fails_to_give_it()
+        {
+            WpfMessageBoxShim.Install();
+            var settings = new StringWriter();
+            new XmlSerializer(typeof(MWWSyncConnectionInfo)).Serialize(settings, new MWWSyncConnectionInfo { CompanyMwwGUID = Dir });
+            using (var cn = Info.OpenConnection())
+                cn.Execute("INSERT INTO t..SyncSettings (SyncTypeRef, ConnectionInfo) VALUES (200, @xml)", new { xml = settings.ToString() });
+            StoreFile("CostCenterGroups", ""); // not JSON: the MW stand-in answers the call with an error
+            var viewModel = new DimensionAsCostCenterSelectMWGroupViewModel(new UniClientConnection(Info));
+
+            viewModel.GetCostCenterGroups();
+
+            Assert.Empty(viewModel.CostCenterGroups);
         }
     }
 }

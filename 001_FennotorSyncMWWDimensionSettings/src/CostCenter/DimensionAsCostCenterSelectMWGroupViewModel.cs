@@ -13,6 +13,7 @@ using MWIntegrationClient;
 using MobileWorkerUniIntegrationSyncSettingsHelper;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Windows;
 
 namespace Fennotor.Sync.MWW.DimensionSettings.CostCenter
 {
@@ -60,14 +61,17 @@ namespace Fennotor.Sync.MWW.DimensionSettings.CostCenter
         public void GetCostCenterGroups()
         {
             // Needs _syncSettings from the constructor for the company GUID and API key. Each call
-            // builds a new collection from the response data instead of refilling the old one.
+            // builds a new collection from the response data instead of refilling the old one; a
+            // failed call is shown and, like a call with no data, leaves an empty list.
             MWClient mwc = new MWClient(_syncSettings.CompanyMwwGUID, string.Empty, _syncSettings.ApiKey);
             var query = OQuery.From("/CostCenterGroups");
 
             ExecuteResult<System.Collections.Generic.List<CostCenterGroupModel>> response
                 = mwc.GET<System.Collections.Generic.List<CostCenterGroupModel>>(query.ToString());
 
-            CostCenterGroups = new ObservableCollection<CostCenterGroupModel>(response.Data);
+            if (response.Success == false)
+                MessageBox.Show("Failed get cost center groups! " + response.Message);
+            CostCenterGroups = new ObservableCollection<CostCenterGroupModel>(response.Data ?? new System.Collections.Generic.List<CostCenterGroupModel>());
         }
     }
 }

@@ -316,9 +316,8 @@ FROM
             if (!OrderHeadExists)
             {
                 // Opening an order without a head row writes one at once, using the defaults just
-                // computed.
+                // computed; a successful Save sets OrderHeadExists.
                 Save();
-                OrderHeadExists = true;
             }
         }
 
@@ -382,7 +381,8 @@ WHERE o.OrdreNr = @Ordernr";
 
         public void Save()
         {
-            if (OrderNo <= 0)
+            // No order, or its load failed: there is no loaded row to save.
+            if (OrderNo <= 0 || orderHeadData == null)
                 return;
 
             // Fills a missing threshold with 80 percent of the budget. For example, a HourBudget
@@ -463,6 +463,7 @@ END
                             HourBudget = HourBudget,
                             NotificationThreshold = NotificationThreshold
                         });
+                    OrderHeadExists = true;
                 }
             }
             catch (Exception ex)
