@@ -18,6 +18,7 @@ namespace MWUniIntegrationServiceClient
 
         #region Private stuff
         private IMWUniIntegrationServiceContract pipeProxy;
+        private DuplexChannelFactory<IMWUniIntegrationServiceContract> pipeFactory;
         private string _error;
         #endregion
 
@@ -41,6 +42,7 @@ namespace MWUniIntegrationServiceClient
             try
             {
                 pipeProxy = f.CreateChannel();
+                pipeFactory = f;
                 return true;
             }
             catch (Exception ex)
@@ -91,7 +93,9 @@ namespace MWUniIntegrationServiceClient
         }
         public void Close()
         {
-            pipeProxy.Unsubscribe();
+            pipeProxy?.Unsubscribe();
+            pipeFactory?.Close();
+            pipeProxy = null;
         }
         public void Stop()
         {
@@ -99,7 +103,9 @@ namespace MWUniIntegrationServiceClient
         }
         public void Dispose()
         {
-            pipeProxy.Unsubscribe();
+            pipeProxy?.Unsubscribe();
+            pipeFactory?.Close();
+            pipeProxy = null;
         }
     }
 }

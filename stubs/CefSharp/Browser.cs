@@ -65,11 +65,14 @@ namespace CefSharp
 
     public class LoadingStateChangedEventArgs : EventArgs
     {
-        public LoadingStateChangedEventArgs(IBrowser browser)
+        public LoadingStateChangedEventArgs(IBrowser browser, bool isLoading)
         {
             Browser = browser;
+            IsLoading = isLoading;
         }
         public IBrowser Browser { get; }
+        /// <summary>True as loading starts, false once it has ended.</summary>
+        public bool IsLoading { get; }
     }
 
     public class ConsoleMessageEventArgs : EventArgs
@@ -121,6 +124,13 @@ namespace CefSharp
         {
             ExecuteScriptAsync(browser, script);
             return Task.FromResult(new JavascriptResponse { Success = false });
+        }
+
+        /// <summary>As <see cref="EvaluateScriptAsync"/>: the script (the body of a function whose returned promise
+        /// gives the answer) is recorded and the answer is unsuccessful.</summary>
+        public static Task<JavascriptResponse> EvaluateScriptAsPromiseAsync(this IWebBrowser browser, string script)
+        {
+            return EvaluateScriptAsync(browser, script);
         }
     }
 }

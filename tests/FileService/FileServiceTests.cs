@@ -151,6 +151,14 @@ namespace BackEnd.Tests.FileService
             Assert.Contains("missing.txt", Await(error).Error);
         }
 
+        [Fact]
+        public void ClientThatNeverConnectedClosesAndDisposes()
+        {
+            var client = new ServiceClient();
+
+            Assert.Null(Record.Exception(() => { client.Close(); client.Dispose(); }));
+        }
+
         // Under Mono no client can reach StopService over the named pipe, so the exe is checked for start and open endpoint,
         // then killed; StopService is then called over TCP on ServiceApp.Run() with its named-pipe host.
         [Fact]

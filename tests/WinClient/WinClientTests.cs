@@ -3,6 +3,8 @@ using CefSharp.WinForms;
 using Fennotor.Connections.Uni;
 using Fennotor.Sync.MWW.Global.Common;
 using MobileWorkerUniIntegration;
+using MobileWorkerUniIntegration.HelpClasses;
+using MWUniIntegrationService;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,6 +51,16 @@ namespace BackEnd.Tests.WinClient
 
         private static WinNativeMethodsForJs PageObject(Form form) =>
             (WinNativeMethodsForJs)Page(form).JavascriptObjectRepository.GetBoundObject("WrapperMethodsForJs");
+
+        private static object Field(Type type, object owner, string name) =>
+            type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+        /// <summary>The window's file manager: the files it has in progress, and its 003 client.</summary>
+        private static List<FileForManageInfo> InProgress(MainForm form) =>
+            (List<FileForManageInfo>)Field(typeof(FilesManage), Field(typeof(MainForm), form, "objFilesManage"), "FileForManageList");
+
+        private static MWUniIntegrationServiceClient.MWUniIntegrationServiceClient Service(MainForm form) =>
+            (MWUniIntegrationServiceClient.MWUniIntegrationServiceClient)Field(typeof(FilesManage), Field(typeof(MainForm), form, "objFilesManage"), "integrationService");
 
         /// <summary>
         /// Runs <paramref name="action"/> and answers each dialog it opens: a folder dialog picks <paramref name="folder"/>
@@ -146,14 +158,17 @@ namespace BackEnd.Tests.WinClient
         }
 
         [Fact]
-        public void SetOrderIsSentToThePageWhenItLoads()
+        public void SetOrderIsSentToThePageOnceItHasLoaded()
         {
             MainForm form = NewWindow();
             form.SetOrder(900);
+            int sentAsLoadingStarts = -1;
+            Page(form).LoadingStateChanged += (s, e) => { if (e.IsLoading) sentAsLoadingStarts = Page(form).ExecutedScripts.Count; };
 
             Page(form).Load("https://mwwebapp.example/Assignments/Dispatcher");
 
-            Assert.Contains("Main.setOrder(0,'77:900',1);", Page(form).ExecutedScripts);
+            Assert.Equal(0, sentAsLoadingStarts);
+            Assert.Equal(new[] { "Main.setOrder(0,'77:900',1);" }, Page(form).ExecutedScripts);
         }
 
         [Fact]
@@ -228,14 +243,54 @@ namespace BackEnd.Tests.WinClient
 
             // Under Mono the file service can't be reached: the file is taken into the list as a connected EditFile takes
             // it, and the service's progress comes through the 003 client's callback.
-            object files = typeof(MainForm).GetField("objFilesManage", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            ((List<FileForManageInfo>)typeof(FilesManage).GetField("FileForManageList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(files)).Add(file);
-            ((MWUniIntegrationServiceClient.MWUniIntegrationServiceClient)typeof(FilesManage).GetField("integrationService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(files))
-                .FileDownloadProgressChanged(new MWUniIntegrationService.FileManageArgs { DropboxFileId = "id:3", Percentage = 50 });
+            InProgress(form).Add(file);
+            Service(form).FileDownloadProgressChanged(new FileManageArgs { DropboxFileId = "id:3", Percentage = 50 });
 
             Assert.Equal(new[] { "50 %", "Downloading..." }, new[] { 1, 3 }.Select(i => rows[0].SubItems[i].Text));
             Assert.Equal(50, ((ProgressBar)((EXControlListViewSubItem)rows[0].SubItems[2]).MyControl).Value);
             Assert.Contains("cb('002',{fileId:'id:3',currentProgress:50});", Page(form).ExecutedScripts);
+        }
+
+        [Fact]
+        public void NewerRevisionIsRecordedOnlyOnceItsDownloadHasFinished()
+        {
+            MainForm form = NewWindow();
+            string local = Path.Combine(Directory.CreateDirectory(appData).FullName, "plan.pdf");
+            File.WriteAllText(local, "revision 1");
+            var file = new FileForManageInfo { RemoteFileToEdit = "/plan.pdf", DropboxFileId = "id:5", LocalFileFullPath = local, OpenForEdit = true };
+            InProgress(form).Add(file);
+
+            // Under Mono the download of the newer revision can't reach the file service (an error box).
+            ClosingDialogs(() => Service(form).FileRevisionReceived(new FileManageArgs { DropboxFileId = "id:5", Revision = "rev-2" }));
+            Assert.False(XmlSerializationMethods.CheckIfLocalRevisionSame(file, "rev-2"));
+
+            ClosingDialogs(() => Service(form).FileDownloaded(new FileManageArgs { DropboxFileId = "id:5" }));
+            Assert.True(XmlSerializationMethods.CheckIfLocalRevisionSame(file, "rev-2"));
+        }
+
+        // The file service reports an error, or the downloaded copy is missing when it is opened: the file is no longer in
+        // progress, and the page's next edit of it is taken (under Mono, that edit ends at the client's connect error box).
+        [Theory]
+        [InlineData(nameof(MWUniIntegrationServiceClient.MWUniIntegrationServiceClient.ErrorFired))]
+        [InlineData(nameof(MWUniIntegrationServiceClient.MWUniIntegrationServiceClient.FileDownloaded))]
+        public void FileWhoseJobFailedIsNoLongerInProgress(string callback)
+        {
+            MainForm form = NewWindow();
+            WinNativeMethodsForJs page = PageObject(form);
+            var file = new FileForManageInfo { RemoteFileToEdit = "/Projects/12 Hall/plan.docx", DropboxFileId = "id:6", StorageServer = "dropbox" };
+            ClosingDialogs(() => page.EditFileInDropBox(file));
+            InProgress(form).Add(file);
+
+            List<string> dialogs = ClosingDialogs(() =>
+            {
+                typeof(MWUniIntegrationServiceClient.MWUniIntegrationServiceClient).GetMethod(callback)
+                    .Invoke(Service(form), new object[] { new FileManageArgs { DropboxFileId = "id:6", Error = "failed" } });
+                page.EditFileInDropBox(file);
+            });
+
+            Assert.Empty(InProgress(form));
+            Assert.Equal(2, dialogs.Count);
+            Assert.Equal("Error", dialogs.Last());
         }
 
         [Fact]

@@ -19,6 +19,8 @@ namespace MobileWorkerUniIntegration
         public event DownloadFileFromDropBoxProgressChangedInvokeHandler DownloadFileFromDropBoxProgressChangedInvoke;
         public delegate void UploadFileToDropBoxProgressChangedInvokeHandler(FileForManageInfo objFileForManageInfo);
         public event UploadFileToDropBoxProgressChangedInvokeHandler UploadFileToDropBoxProgressChangedInvoke;
+        public delegate void FileManageFailedInvokeHandler(FileForManageInfo objFileForManageInfo);
+        public event FileManageFailedInvokeHandler FileManageFailedInvoke;
         #endregion
 
         String conf_FilesDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + Properties.Settings.Default.MobileWorkerClientAppDirInUserDataFolder + @"\Files";
@@ -158,6 +160,12 @@ namespace MobileWorkerUniIntegration
             catch (Exception err)
             {
                 log.Error("File '" + objFileForManageInfo.LocalFileFullPath + "' open failed with error: " + err.ToString());
+                FileForManageList.RemoveAll(t => t.DropboxFileId == objFileForManageInfo.DropboxFileId);
+                if (FileManageFailedInvoke != null)
+                {
+                    FileManageFailedInvoke(objFileForManageInfo);
+                }
+                MessageBox.Show("File '" + objFileForManageInfo.LocalFileFullPath + "' open failed:" + "\n\n" + err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -205,9 +213,9 @@ namespace MobileWorkerUniIntegration
 
             try
             {
-                if (! IO.Directory.Exists(inFilesRoot))
+                if (! IO.Directory.Exists(curr_ProjectsRoot))
                 {
-                    IO.Directory.CreateDirectory(inFilesRoot);
+                    IO.Directory.CreateDirectory(curr_ProjectsRoot);
                 }
 
                 // Project dirs check
@@ -282,13 +290,6 @@ namespace MobileWorkerUniIntegration
             else
             {
                 if (XmlSerializationMethods.m_error != "") { this.LogError(XmlSerializationMethods.m_error); }
-
-                if (XmlSerializationMethods.SaveLocalFileMetaInfo(objFileForManageInfo) == false)
-                {
-                    this.LogError("Failed metadata file save.");
-                }
-
-                if (XmlSerializationMethods.m_error != "") { this.LogError(XmlSerializationMethods.m_error); }
             }
 
             LogDebug("Method MobileWorkerUniIntegration.FilesManage.NeedFileDownload return " + returnValue.ToString());
@@ -312,6 +313,14 @@ namespace MobileWorkerUniIntegration
             {
                 if (fileInfo.OpenForEdit)
                 {
+                    // The revision is recorded once its download has finished
+                    if (XmlSerializationMethods.SaveLocalFileMetaInfo(fileInfo) == false)
+                    {
+                        this.LogError("Failed metadata file save.");
+                    }
+
+                    if (XmlSerializationMethods.m_error != "") { this.LogError(XmlSerializationMethods.m_error); }
+
                     OpenFile(fileInfo);
                 }
                 else
@@ -344,6 +353,16 @@ namespace MobileWorkerUniIntegration
         private void OnFileManageErrorFired(FileManageArgs args)
         {
             MessageBox.Show("MWUniIntegrationService returned error: " + args.Error);
+
+            FileForManageInfo fileInfo = FileForManageList.FirstOrDefault(t => t.DropboxFileId == args.DropboxFileId);
+            if (fileInfo != null)
+            {
+                FileForManageList.RemoveAll(t => t.DropboxFileId == fileInfo.DropboxFileId);
+                if (FileManageFailedInvoke != null)
+                {
+                    FileManageFailedInvoke(fileInfo);
+                }
+            }
         }
 
         private void OnFileRevisionReceived(FileManageArgs args)

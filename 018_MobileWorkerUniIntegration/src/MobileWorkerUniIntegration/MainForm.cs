@@ -270,6 +270,7 @@ namespace MobileWorkerUniIntegration
             // Register functions for handling events
             objFilesManage.DownloadFileFromDropBoxProgressChangedInvoke += new FilesManage.DownloadFileFromDropBoxProgressChangedInvokeHandler(OnDownloadFileFromDropBoxProgressChanged);
             objFilesManage.UploadFileToDropBoxProgressChangedInvoke += new FilesManage.UploadFileToDropBoxProgressChangedInvokeHandler(OnUploadFileToDropBoxProgressChanged);
+            objFilesManage.FileManageFailedInvoke += new FilesManage.FileManageFailedInvokeHandler(OnFileManageFailed);
                         
             log.Debug("Constructor completed.");
         }
@@ -403,6 +404,19 @@ namespace MobileWorkerUniIntegration
             web_view.ExecuteScriptAsync(js);
             log.Debug("Executed JavaScript: " + js);
 
+        }
+
+        private void OnFileManageFailed(FileForManageInfo objFileForManageInfo)
+        {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new FileForManageInfoParameterDelegate(OnFileManageFailed), new object[] { objFileForManageInfo });
+                return;
+            }
+
+            //Remove from process list
+            listFileForManageInfo.RemoveAll(a => a.RemoteFileToEdit == objFileForManageInfo.RemoteFileToEdit);
+            MainForm_CheckOrAllTasksFinished(false, true);
         }
 
         void FilesProgressListNewEditBegin(string inStorageServer, string inFileToEdit)
@@ -745,6 +759,12 @@ namespace MobileWorkerUniIntegration
 
         private void Web_view_LoadingStateChanged(object sender, LoadingStateChangedEventArgs e)
         {
+            //Raised when loading starts and when it ends: act only once the page is loaded
+            if (e.IsLoading)
+            {
+                return;
+            }
+
             //Web view control loaded
             this._WebViewLoadCompleted = true;
             string currUrl = e.Browser.MainFrame.Url;
@@ -980,10 +1000,10 @@ namespace MobileWorkerUniIntegration
                 // Start
                 if ((string.IsNullOrWhiteSpace(UserName) && string.IsNullOrWhiteSpace(UserPassword)) || conf_SaveLoginInfoToLocalStorage)
                 {
-                    // Username
-                    var scriptUser = "(function()\r\n{" +
-                                     "\r\n    return $('#Username').val()\r\n})();\r\n";
-                    web_view.EvaluateScriptAsync(scriptUser).ContinueWith(x =>
+                    // Username, as typed when the login form is submitted
+                    var scriptUser = "return new Promise(function(resolve)\r\n{" +
+                                     "\r\n    $('form:first').submit(function() { resolve($('#Username').val()); });\r\n});\r\n";
+                    web_view.EvaluateScriptAsPromiseAsync(scriptUser).ContinueWith(x =>
                     {
                         var response = x.Result;
 
@@ -992,10 +1012,10 @@ namespace MobileWorkerUniIntegration
                             UserName = (string)response.Result;
                         }
                     });
-                    // Password
-                    var scriptPass = "(function()\r\n{" +
-                                     "\r\n    return $('#Password').val()\r\n})();\r\n";
-                    web_view.EvaluateScriptAsync(scriptPass).ContinueWith(x =>
+                    // Password, as typed when the login form is submitted
+                    var scriptPass = "return new Promise(function(resolve)\r\n{" +
+                                     "\r\n    $('form:first').submit(function() { resolve($('#Password').val()); });\r\n});\r\n";
+                    web_view.EvaluateScriptAsPromiseAsync(scriptPass).ContinueWith(x =>
                     {
                         var response = x.Result;
 

@@ -1,6 +1,7 @@
 // Stands in for the CefSharp renderer's WinForms control (CefSharp.WinForms.ChromiumWebBrowser): a plain control that
-// shows nothing. Loading a page asks the request handler, then raises LoadingStateChanged with the page's address;
-// the first load happens when the control's window is created, as with the real control.
+// shows nothing. Loading a page asks the request handler, then raises LoadingStateChanged with the page's address
+// twice, as the real control does: as loading starts and as it ends. The first load happens when the control's window
+// is created, as with the real control.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -28,7 +29,8 @@ namespace CefSharp.WinForms
             if (RequestHandler != null && RequestHandler.OnBeforeBrowse(this, frame, frame, frame, true, false))
                 return;
             Address = url;
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(frame));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(frame, true));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(frame, false));
         }
 
         protected override void OnHandleCreated(EventArgs e)

@@ -30,8 +30,8 @@ namespace MobileWorkerFilesManager.TestForm1
         private const string EXPLORER_LISTVIEW_CLASS = "SysListView32";
 
         /// <summary>
-        /// RENAMEITEM, like LVIS_SELECTED and the LVN_ codes further down, is compared directly
-        /// against m.Msg in WndProc.
+        /// RENAMEITEM, like the LVN_ codes further down, is compared directly against m.Msg in
+        /// WndProc.
         /// </summary>
         private const int RENAMEITEM = 1;
         private const int WM_ACTIVATEAPP = 28;
@@ -60,6 +60,7 @@ namespace MobileWorkerFilesManager.TestForm1
         private const int WM_PARENTNOTIFY = 528;
         private const int WM_CAPTURECHANGED = 533;
         private const int WM_SYSCOMMAND = 274;
+        private const int WM_DESTROY = 2;
         private const int WM_NCDESTROY = 130;
         private const int WM_ACTIVATE = 6;
         private const int WM_NCACTIVATE = 134;
@@ -285,8 +286,8 @@ namespace MobileWorkerFilesManager.TestForm1
                 case OCM_NOTIFY:
                     SysDebugLog("MESSAGE_2", "OCM_NOTIFY");
                     break;
-                case LVIS_SELECTED:
-                    SysDebugLog("MESSAGE_2", "LVNI_SELECTED");
+                case WM_DESTROY:
+                    SysDebugLog("MESSAGE_2", "WM_DESTROY");
                     break;
                 case LVM_FIRST:
                     SysDebugLog("MESSAGE_2", "LVM_FIRST");

@@ -1,8 +1,9 @@
 /*
  * Shows a fixed folder in two embedded browser controls and watches the UI thread's keyboard
- * through a Win32 keyboard hook that the constructor installs. On each key, the hook makes sure an
- * ExplorerListView exists. That wrapper is built once, around the shell folder view window found
- * inside webBrowserMain. On Delete, the hook joins the browser's local path with the selected item
+ * through a Win32 keyboard hook that the constructor installs and Dispose removes. On each key, the
+ * hook makes sure an ExplorerListView exists. That wrapper is built around the shell folder view
+ * window found inside webBrowserMain, and built again once that window is replaced (another folder
+ * is shown). On a Delete key press, the hook joins the browser's local path with the selected item
  * name and sends an existing file to the recycle bin. The wrapper's list-view message events set
  * and clear a shared editing flag, which the hook checks before deleting. Debug messages are
  * appended to a daily log, and each write starts a sweep that deletes stale log files.
@@ -27,6 +28,10 @@ namespace MobileWorkerFilesManager.TestForm1
         /// still holds it as the hook callback.
         /// </summary>
         private HookProc myCallbackDelegate = null;
+        /// <summary>
+        /// Handle of the installed hook; Dispose removes the hook with it.
+        /// </summary>
+        private IntPtr myHookHandle = IntPtr.Zero;
         /// <summary>
         /// Callback for EnumChildWindows: return nonzero to go on to the next window, zero to stop
         /// the enumeration.
@@ -53,6 +58,8 @@ namespace MobileWorkerFilesManager.TestForm1
 
 		[DllImport("user32.dll", EntryPoint = "SetWindowsHookEx")]
 		private static extern IntPtr SetWindowsHookEx(HookType code, HookProc func, IntPtr hInstance, int threadID);
+        [DllImport("user32.dll", EntryPoint = "UnhookWindowsHookEx")]
+        private static extern bool UnhookWindowsHookEx(IntPtr hhk);
         [DllImport("user32.dll", EntryPoint = "CallNextHookEx")]
 		private static extern int CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
         [DllImport("user32.dll", SetLastError = true)]
@@ -302,15 +309,15 @@ namespace MobileWorkerFilesManager.TestForm1
 
             myCallbackDelegate = new HookProc(MyCallbackFunction);
             // A thread-specific hook with a zero module handle: it receives keyboard messages only
-            // for windows of this UI thread. The returned hook handle is not kept.
-            SetWindowsHookEx(HookType.WH_KEYBOARD, myCallbackDelegate, IntPtr.Zero, AppDomain.GetCurrentThreadId());
+            // for windows of this UI thread. The returned hook handle is kept for Dispose.
+            myHookHandle = SetWindowsHookEx(HookType.WH_KEYBOARD, myCallbackDelegate, IntPtr.Zero, AppDomain.GetCurrentThreadId());
         }
 
         private void webBrowserMain_Navigating(object sender, WebBrowserNavigatingEventArgs e)
         {
             this.SysDebugLog("DEBUG", "webBrowserMain_Navigating");
             // Gives the hook a chance to find the shell view once the browser starts showing the
-            // folder; after the first success, this does nothing.
+            // folder; while the wrapper's list view lives, this does nothing.
             Prepare_m_Explorer_Object();
         }
 
@@ -327,18 +334,21 @@ namespace MobileWorkerFilesManager.TestForm1
         private int MyCallbackFunction(int code, IntPtr wParam, IntPtr lParam)
         {
             Keys key = ((Keys)wParam.ToInt32());
-            // The folder currently shown. The selected name is joined to this path, so a folder
-            // C:\Work with "a.txt" selected gives C:\Work\a.txt.
-            String currPath = webBrowserMain.Url.LocalPath;
+            // The folder currently shown (null before the first navigation has completed). The
+            // selected name is joined to this path, so a folder C:\Work with "a.txt" selected gives
+            // C:\Work\a.txt.
+            String currPath = webBrowserMain.Url?.LocalPath;
             String currSelectedFile = "";
             String FullFilePath = "";
 
             Prepare_m_Explorer_Object();
 
 
-            // Acts only when the main browser has focus and the key code is Delete; every other
-            // key falls straight through to CallNextHookEx.
-            if (webBrowserMain.Focused && key == Keys.Delete)
+            // Acts only on a key press (code HC_ACTION, transition bit 31 of lParam clear) when the
+            // main browser shows a folder and has focus and the key code is Delete; every other
+            // call, and a release or a peek (HC_NOREMOVE) of the key, falls straight through to
+            // CallNextHookEx.
+            if (code == HC_ACTION && (lParam.ToInt64() & 0x80000000) == 0 && currPath != null && webBrowserMain.Focused && key == Keys.Delete)
             {
                 currSelectedFile = GetSelectedItem();
                 if (currSelectedFile.Trim() != "")
@@ -396,14 +406,18 @@ namespace MobileWorkerFilesManager.TestForm1
 
         private void Prepare_m_Explorer_Object()
         {
-            if (m_Explorer == null)
+            // A wrapper whose list view was destroyed (the folder view is replaced when another
+            // folder is shown) has a zero Handle, and is built again around the new one.
+            if (m_Explorer == null || m_Explorer.Handle == IntPtr.Zero)
             {
-                // Reset first, so that if no shell view is found, the wrapper gets a zero handle
-                // instead of one left from an earlier search.
+                // Reset first, so that a handle left from an earlier search is not used.
                 m_ShellView = IntPtr.Zero;
                 EnumChildWindows(this.webBrowserMain.Handle, EnumChildren2, IntPtr.Zero);
-                // m_Explorer is assigned only here and never cleared, so the wrapper and its two
-                // event subscriptions are created once; later navigations reuse it.
+                // No folder view yet: the wrapper is built on a later call.
+                if (m_ShellView == IntPtr.Zero)
+                {
+                    return;
+                }
                 m_Explorer = new ExplorerListView(m_ShellView);
                 m_Explorer.ItemExecuted += new EventHandler<ExecuteEventArgs>(
                     OnExplorerItemExecuted);
@@ -413,8 +427,8 @@ namespace MobileWorkerFilesManager.TestForm1
         }
 
         /// <summary>
-        /// Returns the wrapper's selected item name, or an empty string if no wrapper exists; the
-        /// hook treats blank as nothing selected.
+        /// Returns the wrapper's selected item name, or an empty string if no wrapper exists or
+        /// nothing is selected; the hook treats blank as nothing selected.
         /// </summary>
         private String GetSelectedItem()
         {
@@ -426,7 +440,7 @@ namespace MobileWorkerFilesManager.TestForm1
             }
             else
             {
-                return m_Explorer.GetSelectedItem();
+                return m_Explorer.GetSelectedItem() ?? "";
             }
         }
 
@@ -458,6 +472,7 @@ namespace MobileWorkerFilesManager.TestForm1
         /// Window class of the shell folder view that EnumChildren2 looks for under the browser.
         /// </summary>
         private const string SHELLVIEW_CLASS = "SHELLDLL_DefView";
+        private const int HC_ACTION = 0;
         private const int WM_COMMAND = 0x0111;
         private const int SHVIEW_REPORT = 0x7002;
         private const int LVN_BEGINLABELEDITA = -105;
@@ -548,8 +563,13 @@ namespace MobileWorkerFilesManager.TestForm1
         /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
         protected override void Dispose(bool disposing)
         {
-            // Disposes the designer container; base.Dispose then releases the form and its child
-            // controls.
+            // Removes the keyboard hook, so no key reaches the callback of a disposed form; disposes
+            // the designer container; base.Dispose then releases the form and its child controls.
+            if (myHookHandle != IntPtr.Zero)
+            {
+                UnhookWindowsHookEx(myHookHandle);
+                myHookHandle = IntPtr.Zero;
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
