@@ -199,6 +199,7 @@ namespace Fennotor.Sync.MWW
                         OQuery.From("CostCenterGroups")
                             .Let("modifyDate", LastCompletedValue.ToUniversalTime())
                             .Where("item => item.ModifyDate > $modifyDate")
+                            .OrderbyDesc("CostCenterGroupId")
                             .Skip(500 * i)
                             .Take(500)
                             .ToString()

@@ -216,6 +216,7 @@ namespace Fennotor.Sync.MWW
                 OQuery query = OQuery.From("CostCenters")
                     .Let("modifyDate", LastCompletedValue.ToUniversalTime())
                     .Where("item => item.ModifyDate > $modifyDate")
+                    .OrderbyDesc("CostCenterId")
                     .Skip(500 * i)
                     .Take(500);
 

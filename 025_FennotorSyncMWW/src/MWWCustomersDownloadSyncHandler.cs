@@ -94,13 +94,15 @@ namespace Fennotor.Sync.MWW
                     int currentSkip = 0;
                     while (!overflown)
                     {
-                        queryString = OQuery.From("Customers").Let("modifyDate", lastChange.ToUniversalTime()).Where("item => item.ModifyDate > $modifyDate").Skip(500 * currentSkip).Take(500);
+                        queryString = OQuery.From("Customers").Let("modifyDate", lastChange.ToUniversalTime()).Where("item => item.ModifyDate > $modifyDate").OrderbyDesc("CustomerId").Skip(500 * currentSkip).Take(500);
 
                         var fetchCustomerResult2 = mWClient.GET<List<CustomerModel>>(queryString.ToString());
                         if (!fetchCustomerResult2.Success)
                         {
                             OnMessage("Failed download customers by modify date. Error: " + fetchCustomerResult2.Message, MSLogType.Error);
                             utcLastChange = lastChange;
+                            status = SyncHandlerStatus.Failed;
+                            statusDescription = fetchCustomerResult2.Message;
                             break;
                         }
                         if (fetchCustomerResult2.Success && fetchCustomerResult2.Data != null)
@@ -138,6 +140,11 @@ namespace Fennotor.Sync.MWW
                         }
                     }
 
+                }
+                else
+                {
+                    status = SyncHandlerStatus.Failed;
+                    statusDescription = fetchCustomerResult.Message;
                 }
 
                 if (customersList != null && customersList.Count > 0)

@@ -94,6 +94,8 @@ namespace Fennotor.Sync.MWW
                     catch (FennotorImportException e1)
                     {
                         OnMessage(e1.Message, MSLogType.ApplicationError);
+                        status = SyncHandlerStatus.Failed;
+                        statusDesc = e1.Message;
                     }
 
                     OnMessage("Dimensjon som kostnadssted gruppe ferdig.", MSLogType.Info);

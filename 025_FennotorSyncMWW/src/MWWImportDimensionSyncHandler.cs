@@ -88,6 +88,8 @@ namespace Fennotor.Sync.MWW
                     catch (Import.Data.FennotorImportException ex)
                     {
                         OnMessage(ex.Message, MSLogType.Error);
+                        status = SyncHandlerStatus.Error;
+                        statusDescription = ex.Message;
                     }
 
                     OnMessage("Dimension import ferdig.", MSLogType.Important);

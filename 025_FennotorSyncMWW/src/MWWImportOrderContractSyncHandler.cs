@@ -91,6 +91,8 @@ namespace Fennotor.Sync.MWW
                     catch (Import.Data.FennotorImportException ex)
                     {
                         OnMessage(ex.Message, Common.Utils.MSLog.MSLogType.Error);
+                        status = SyncHandlerStatus.Error;
+                        statusDescription = ex.Message;
                     }
 
                     OnMessage("Prosjekt import ferdig.", Common.Utils.MSLog.MSLogType.Important);

@@ -98,6 +98,8 @@ namespace Fennotor.Sync.MWW
                         catch (FennotorImportException ex)
                         {
                             OnMessage(ex.Message, MSLogType.Error);
+                            status = SyncHandlerStatus.Error;
+                            statusDescription = ex.Message;
                         }
 
                         OnMessage("Ordre guler lapper import ferdig.", MSLogType.Important);

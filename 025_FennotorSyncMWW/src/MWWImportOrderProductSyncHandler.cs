@@ -88,6 +88,7 @@ namespace Fennotor.Sync.MWW
                     catch (FennotorImportException ex)
                     {
                         OnMessage(ex.Message, MSLogType.Error);
+                        return new SyncRegisterResult() { Status = SyncHandlerStatus.Error, StatusDescription = ex.Message, RecordResults = em, LastChange = DateTime.Now };
                     }
 
                     OnMessage("Vare Ln Ordre import ferdig.", MSLogType.Important);

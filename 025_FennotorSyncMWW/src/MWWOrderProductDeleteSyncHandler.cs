@@ -108,7 +108,7 @@ namespace Fennotor.Sync.MWW
                 OnMessage(ex.ToString(), MSLogType.Error);
                 syncManager.DisableAllHandlersinThisSession = true;
 
-                return EmptySyncRegisterResult();
+                return new SyncRegisterResult() { Status = SyncHandlerStatus.Error, StatusDescription = ex.Message, RecordResults = new List<SyncRecordResult>(), LastChange = DateTime.Now };
             }
 
             return EmptySyncRegisterResult();

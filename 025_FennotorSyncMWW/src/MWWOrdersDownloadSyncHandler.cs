@@ -81,12 +81,15 @@ namespace Fennotor.Sync.MWW
                                                                                 .From("Orders")
                                                                                 .Let("modifyDate", lastchangedin.ToUniversalTime())
                                                                                 .Where(where)
+                                                                                .OrderbyDesc("OrderId")
                                                                                 .Skip(500 * pageCounter)
                                                                                 .Take(500).ToString());
                         if (!response.Success)
                         {
                             OnMessage($"Failed download orders by modify date. Error: {response.Message}", MSLogType.Error);
                             lastChangeOut = lastchangedin;
+                            status = SyncHandlerStatus.Failed;
+                            statusDesc = response.Message;
                             break;
 
                         }
@@ -135,6 +138,11 @@ namespace Fennotor.Sync.MWW
                     }
 
 
+                }
+                else
+                {
+                    status = SyncHandlerStatus.Failed;
+                    statusDesc = res.Message;
                 }
 
 

@@ -93,6 +93,7 @@ namespace Fennotor.Sync.MWW
                                .From("Projects")
                                .Let("modifyDate", lastChange.ToUniversalTime())
                                .Where("item => item.ModifyDate > $modifyDate")
+                               .OrderbyDesc("ProjectId")
                                .Skip(500 * i)
                                .Take(500).ToString());
 
@@ -100,6 +101,8 @@ namespace Fennotor.Sync.MWW
                         {
                             OnMessage($"Failed download projects by modify date. Error: {customersResult.Message}", MSLogType.Error);
                             outMaxModifiedDate = lastChange;
+                            syncHandlerStatus = SyncHandlerStatus.Failed;
+                            statusDescription = customersResult.Message;
                             break;
                         }
 
@@ -149,6 +152,11 @@ namespace Fennotor.Sync.MWW
 
                     }
 
+                }
+                else
+                {
+                    syncHandlerStatus = SyncHandlerStatus.Failed;
+                    statusDescription = maxResult.Message;
                 }
 
                 if (ProjectsList != null && ProjectsList.Count > 0)

@@ -134,7 +134,7 @@ from (SELECT distinct [Workstation] FROM t..[MSLog] where agentid = 1800 ) as se
             if (first > 0)
             {
                 var insertInSql = $"INSERT INTO t..MSSettings (Svalue,SKey,TimeStamp,Enabled) VALUES ('{first}','{"MobileWorker_CompanyID"}',GETDATE(),1)";
-                if (sm.Connection.Execute(insertInSql) > 0)
+                if (sm.Connection.Execute("UPDATE t..MSSettings SET SValue = @1 WHERE SKey = @2", first.ToString(), "MobileWorker_CompanyID") > 0 || sm.Connection.Execute(insertInSql) > 0)
                 {
                     sm.MobileWorker_CompanyID = first.ToString();
                 }

@@ -141,6 +141,7 @@ namespace Fennotor.Sync.MWW
                             var r2 = client.GET<List<TagModel>>(OQuery.From("tags")
                                 .Let("modifyDate", fromDt.UtcDateTime)
                                 .Where(filterLamda)
+                                .OrderbyDesc("TagId")
                                 .Skip(takeCount * 500)
                                 .Take(500)
                                 .ToString());
@@ -149,6 +150,8 @@ namespace Fennotor.Sync.MWW
                             {
                                 OnMessage("Failed download tags by modify date. Error: " + r2.Message, MSLogType.ApplicationError);
                                 toDt = fromDt;
+                                status = SyncHandlerStatus.Failed;
+                                statusDesc = r2.Message;
                                 break;
                             }
 
@@ -198,6 +201,11 @@ namespace Fennotor.Sync.MWW
                             }
                         }
                     }
+                }
+                else
+                {
+                    status = SyncHandlerStatus.Failed;
+                    statusDesc = r.Message;
                 }
 
                 if (tagList.Count > 0)

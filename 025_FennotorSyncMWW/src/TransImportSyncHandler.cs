@@ -122,6 +122,8 @@ namespace Fennotor.Sync.MWW
                     catch (FennotorImportException ex)
                     {
                         OnMessage(ex.Message, MSLogType.Error);
+                        syncStatus = SyncHandlerStatus.Faulted;
+                        syncStatusDescription = ex.Message;
                     }
                     OnMessage("Transaksjonsimport ferdig.", MSLogType.Info);
                 }

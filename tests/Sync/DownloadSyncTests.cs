@@ -73,6 +73,19 @@ namespace BackEnd.Tests.Sync
         }
 
         [Fact]
+        public void ProjectsAndOrderLinesThatMwCannotAnswerFailAndKeepTheirLastChange()
+        {
+            Settings(s => s.EnableDownloadProjectNewAndUpdatesFromMW = true);
+            var manager = OrderLineHost(OrderProductMobileWorkerSourceEnum.ProductRegistrationV2);
+            Store("Projects", "[{"); // the MW answers with a server error
+            Store("ProductRegistration", "[{");
+            var since = new DateTime(2025, 1, 1);
+
+            foreach (var download in new[] { manager.RunSyncHandler(117, since), manager.RunSyncHandler(113, since) })
+                Assert.Equal((SyncHandlerStatus.Failed, since), (download.Status, download.LastChange));
+        }
+
+        [Fact]
         public void DimensionsGoUpAsCostCenterGroupsAndTheirChildrenAsCostCentersInThem()
         {
             Settings(s => s.DimensionAsCostCenter = new DimensionAsCostCenterIntegrationSettingModel { DimensionTypeId = 3 });

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Fennotor.Sync;
 using Fennotor.Sync.MWW.Global.Common;
+using Fennotor.Sync.MWW.Global.Model;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -42,6 +43,24 @@ namespace BackEnd.Tests.Sync
             Assert.Equal(SyncHandlerStatus.OK, import.Status);
             Assert.Equal(1, _erp.GetSQL<int>("SELECT COUNT(*) FROM ty..TransMain WHERE OrderRef = 2001 AND EmployeeRef = 11 AND HourActivityRef = 300 AND Amount = 4 AND Dim3 = 12"));
             Assert.Equal(1, _erp.GetSQL<int>("SELECT Status FROM t..Import_TransMain"));
+        }
+
+        [Fact]
+        public void CostCenterDimensionTakesOverTheTagsAndOneOutsideTheFixedGroupIsLeftOut()
+        {
+            Settings(s => s.DimensionAsCostCenter = new DimensionAsCostCenterIntegrationSettingModel { DimensionTypeId = 3, FixedMWCostCenterGroup = true, MobileWorkerCostCenterGroupId = 7 });
+            _erp.Execute("INSERT INTO t..Activities (ActivityID, ActivityName, ToInvoice) VALUES (300, 'Arbeid', 1)");
+            Registry(1, RegistryHistoryTypes.Order, "2001", 70);
+            Store("Tags", "[{\"tagId\":5,\"tagExtId\":\"77:dimtype3dim12\",\"tagGroupExtId\":\"77:dimtype3\"}]");
+            Store("CostCenters", "[{\"costCenterId\":8,\"groupId\":7,\"costCenterExtId\":\"77:14\"},{\"costCenterId\":9,\"groupId\":99,\"costCenterExtId\":\"77:15\"}]");
+            string task1 = Task1.Replace("\"isApproved\":true", "\"isApproved\":true,\"costCenterId\":8");
+            Store("Tasks", "[" + task1 + "]}," + task1.Replace("\"taskId\":1", "\"taskId\":2").Replace("501", "502").Replace("\"costCenterId\":8", "\"costCenterId\":9") + "]}]");
+            var manager = Started();
+
+            Assert.Equal(SyncHandlerStatus.OK, manager.RunSyncHandler(100).Status);
+
+            const string dim3 = "SELECT Dim3 FROM t..Import_TransMain WHERE ImportExternalID = @1";
+            Assert.Equal((14, 12), (_erp.GetSQL<int>(dim3, "501"), _erp.GetSQL<int>(dim3, "502")));
         }
 
         [Fact]

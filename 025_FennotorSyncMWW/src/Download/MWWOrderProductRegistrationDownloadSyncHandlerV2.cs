@@ -102,6 +102,7 @@ namespace Fennotor.Sync.MWW.Download
                             .Where("item => item.IsExported eq false")
                             .Where("item => item.IsSynchronized eq false")
                             .Where("item => item.ProductRegistrationExtId eq null")
+                            .OrderbyDesc("ProductRegistrationId")
                             .Skip(500 * steps)
                             .Take(500)
                             .ToString());
@@ -109,6 +110,7 @@ namespace Fennotor.Sync.MWW.Download
                     if (!RegistrationResult.IsOk)
                     {
                         OnMessage("Failed download order products. Error: " + RegistrationResult.ErrorMessage, MSLogType.Error);
+                        shs = SyncHandlerStatus.Failed;
                         break;
                     }
 
@@ -165,7 +167,8 @@ namespace Fennotor.Sync.MWW.Download
                     productRegistrationList = productRegistrationList.OrderByDescending(t => t.ProductRegistrationId).ToList();
 
                     DateTimeOffset? lastChangeDtOffset = productRegistrationList.Max(x => x.AuditModifyDate);
-                    lastChange = lastChangeDtOffset.Value.LocalDateTime;
+                    if (shs == SyncHandlerStatus.OK) // after a page that failed, the next run starts where this one did
+                        lastChange = lastChangeDtOffset.Value.LocalDateTime;
 
                     ImportDataItem importData = new ImportDataItem();
                     importData.Connection = sm.Connection;

@@ -329,7 +329,7 @@ namespace Fennotor.Sync.MWW.HelpClasses
                     _tempParametersStr += " ,@ItemNo = NULL";
                 }
             }
-            if (dr["Rate"] != null)
+            if (dr.Table.Columns.Contains("Rate") && dr["Rate"].ToString().Trim() != "")
             {
                 _tempParametersStr += ",@InvoicePrice=" + ToSqlLiteral(dr["Rate"].ToString().Replace(",", "."));
             }
