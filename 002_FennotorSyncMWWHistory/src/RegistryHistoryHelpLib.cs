@@ -117,7 +117,7 @@ END
         {
             ErrorMessage = "";
 
-            var idRef = inIdRef.Trim().Replace("'", "''");
+            var idRef = inIdRef.Trim();
             var typeRef = inRegistryHistoryTypeRef;
 
             try
@@ -224,7 +224,7 @@ END
         {
             ErrorMessage = "";
 
-            var idRef = inIdRef.Trim().Replace("'", "''");
+            var idRef = inIdRef.Trim();
             var typeRef = inRegistryHistoryTypeRef;
 
             try

@@ -17,6 +17,7 @@ namespace Fennotor.Sync.MWW.ModelValidator
         public UniEmployeeToMWUserValidator(IUniClientConnection connection, bool uploadEmployeesWithoutEMail)
         {
             _connection = connection;
+            _uploadEmployeesWithoutEMail = uploadEmployeesWithoutEMail;
         }
 
         public IEnumerable<ValidationResult> Validate(UserModel user)
@@ -24,6 +25,11 @@ namespace Fennotor.Sync.MWW.ModelValidator
             if (string.IsNullOrEmpty(user.FirstName) || string.IsNullOrEmpty(user.LastName))
             {
                 yield return new ValidationResult(true, "Mangler fornavn og/eller etternavn");
+            }
+
+            if (string.IsNullOrEmpty(user.EmployeeEmail) && !_uploadEmployeesWithoutEMail)
+            {
+                yield return new ValidationResult(true, "Ingen gyldig e-mail funnet for ansatt " + user.UserKey);
             }
 
             if (!string.IsNullOrEmpty(user.EmployeeEmail))

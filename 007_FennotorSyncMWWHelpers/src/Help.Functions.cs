@@ -25,7 +25,7 @@ namespace Fennotor.Sync.MWW.Helpers
 
         public static DateTime DTString2DateTime(string inDTString)
         {
-            string DTString = inDTString; 
+            string DTString = inDTString.PadRight(19); 
 
             DTString2DateTime_ParsingError = false;
             string Year = DTString.Substring(0, 4);
@@ -90,7 +90,7 @@ namespace Fennotor.Sync.MWW.Helpers
 
         public static DateTime DTString2DateTime2(string inDTString)
         {
-            string DTString = inDTString; 
+            string DTString = inDTString.PadRight(23); 
 
             DTString2DateTime2_ParsingError = false;
             string Year = DTString.Substring(0, 4);

@@ -41,6 +41,7 @@ namespace Fennotor.Sync.MWW.ModelConverter
 
             NormalizePin(converted, uniEmployee.PID);
             NormalizeName(converted, uniEmployee.Name);
+            NormalizeUserName(converted, uniEmployee.MailAdr, uniEmployee.EmployeeNumber);
 
             return converted;
         }

@@ -107,6 +107,11 @@ namespace Fennotor.Import.MWW
             int tmpDimTall = 0;
             ManageUSTransaction objTransaction = new ManageUSTransaction(Connection);
             MobileWorkerSyncSettings objMwwSetting = new MobileWorkerSyncSettings(Connection);
+            if (objMwwSetting.Setting == null)
+            {
+                Error = objMwwSetting.Error;
+                return false;
+            }
             MWClient objCWIntegration = new MWClient(objMwwSetting.Setting.CompanyMwwGUID, objMwwSetting.IntegrationCompanyId, objMwwSetting.Setting.ApiKey);
             Error = "";
             var needsInsert = false;

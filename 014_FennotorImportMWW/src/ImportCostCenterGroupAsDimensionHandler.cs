@@ -60,7 +60,7 @@ namespace Fennotor.Import.MWW
                     }
 
                 }
-                else { DoImport = false; Error = "Could not load XML to object!"; }
+                else { DoImport = false; _sbErrors.AppendLine("Could not load XML to object!"); }
 
             }
             catch (Exception x)

@@ -50,7 +50,7 @@ namespace Fennotor.Import.MWW
                 else
                 {
                     result = false;
-                    Error = "Could not load XML to object!";
+                    sb.AppendLine("Could not load XML to object!");
                 }
             }
             catch (Exception x)
@@ -369,6 +369,8 @@ WHERE Kontonr = {m.Kontonr}
                     catch (Fennotor.Import.Data.UniV3.Customers.UniCustomerException e)
                     {
                         Error = e.Message;
+                        tr.rollbackTransaction();
+                        return false;
                     }
                 }
                 else

@@ -58,7 +58,7 @@ namespace Fennotor.Import.MWW
                 else
                 {
                     ret = false;
-                    Error = "Could not load XML to object!";
+                    sb.AppendLine("Could not load XML to object!");
                 }
             }
             catch (Exception ex)

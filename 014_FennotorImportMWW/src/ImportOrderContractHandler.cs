@@ -207,6 +207,7 @@ AND DimType = 1
                     }
                     
 
+                    mTransaction.beginTransaction();
                     if (!mwSetting.Setting.ClientNotUseContractingModule)
                     {
                         var oc = new UniOrderContract(this.Connection);
@@ -240,7 +241,6 @@ AND DimType = 1
                         if (model.finishdate != null)
                             oc.Header["finishdate"] = (DateTime)model.finishdate;
 
-                        mTransaction.beginTransaction();
                         try
                         {
                             isOk = oc.Save();

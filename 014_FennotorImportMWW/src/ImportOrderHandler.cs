@@ -62,7 +62,7 @@ namespace Fennotor.Import.MWW
                 else
                 {
                     b = false;
-                    Error = "Could not load XML to object!";
+                    sb.AppendLine("Could not load XML to object!");
                 }
             }
             catch (Exception ex)
@@ -321,13 +321,21 @@ namespace Fennotor.Import.MWW
             bool boolResult;
             bool isNewOrder = true;
             int? orderContractNumber = null;
-            int status = 0;
+            int status = objOrderModel.status ?? 0;
 
             var u = new Import.MWW.HelpClasses.ManageUSTransaction(Connection);
             u.beginTransaction();
             if (SyncSettings.Setting.ClientNotUseContractingModule == false)
             {
-                orderContractNumber = SaveOrderContract(objOrderModel);
+                try
+                {
+                    orderContractNumber = SaveOrderContract(objOrderModel);
+                }
+                catch (Exception)
+                {
+                    u.rollbackTransaction();
+                    return false;
+                }
             }
 
             //if order to dim1 not set use order contract number from OrderContract module

@@ -73,7 +73,7 @@ namespace Fennotor.Import.MWW
                 else
                 {
                     result = false;
-                    Error = "Could not load XML to object!";
+                    sb.AppendLine("Could not load XML to object!");
                 }
             }
             catch (Exception e)
@@ -210,14 +210,14 @@ namespace Fennotor.Import.MWW
                 : 0;
 
             //Log order
-            result = helpLib.UpdateOrInsertRegistryHistoryItem(orderNr.ToString(),
+            result &= helpLib.UpdateOrInsertRegistryHistoryItem(orderNr.ToString(),
                 (byte)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt) > 0
                 ? 1
                 : 0;
 
             // Update product
             if (!string.IsNullOrWhiteSpace(orderProductNr))
-                result = helpLib.UpdateOrInsertRegistryHistoryItem(orderProductNr,
+                result &= helpLib.UpdateOrInsertRegistryHistoryItem(orderProductNr,
                     (byte)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Product, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt) > 0
                     ? 1
                     : 0;

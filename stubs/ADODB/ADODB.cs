@@ -1,5 +1,6 @@
 // Stand-in for the ADODB COM library (Microsoft ActiveX Data Objects): the types that 019's interop copy lacks.
-// A Command runs its text with its `?` parameters on the connection's SQL Server stand-in, inside the connection's transaction.
+// A Command runs its text with its `?` parameters on the connection's SQL Server stand-in, inside the connection's transaction;
+// as in ADO, a parameter without a type (adEmpty) is refused.
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -72,6 +73,8 @@ namespace ADODB
             {
                 foreach (var p in _parameters.Items)
                 {
+                    if (p.Type == DataTypeEnum.adEmpty)
+                        throw new COMException("Parameter object is improperly defined. Inconsistent or incomplete information was provided.", unchecked((int)0x800A0E7C));
                     var dp = cmd.CreateParameter();
                     dp.ParameterName = "__p" + (cmd.Parameters.Count + 1);
                     dp.Value = p.Value ?? DBNull.Value;

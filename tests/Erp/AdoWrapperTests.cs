@@ -26,5 +26,22 @@ namespace BackEnd.Tests.Erp
                 Assert.Equal(0, wrapper.Update("uni_1..Notes", new Dictionary<string, object> { { "Title", "x" } }, "ID", 8));
             }
         }
+
+        [Fact]
+        public void InsertBracketsItsColumnsAndTypesBoolLongFloatAndGuidValues()
+        {
+            using (var db = new ErpDb())
+            {
+                db.Client.Execute("CREATE TABLE t..Flags (ID INT NOT NULL PRIMARY KEY, [Key] NVARCHAR(20) NULL, Enabled BIT NULL, Total BIGINT NULL, Rate REAL NULL, Ref UNIQUEIDENTIFIER NULL)");
+                var wrapper = new ADONetWrapper(db.Ado);
+
+                Assert.Equal(1, wrapper.Insert("unit_1..Flags", new Dictionary<string, object>
+                {
+                    { "ID", 1 }, { "Key", "a" }, { "Enabled", true }, { "Total", 5000000000L }, { "Rate", 1.5f }, { "Ref", Guid.NewGuid() }
+                }));
+                Assert.Equal(1, wrapper.Update("unit_1..Flags", new Dictionary<string, object> { { "Enabled", false }, { "Total", 6L } }, "ID", 1));
+                Assert.Equal("a|0|6", db.Client.GetSQL<string>("SELECT [Key] + '|' + CAST(Enabled AS varchar(5)) + '|' + CAST(Total AS varchar(20)) FROM t..Flags"));
+            }
+        }
     }
 }

@@ -36,6 +36,15 @@ namespace BackEnd.Tests.Erp
         }
 
         [Fact]
+        public void ShortDateStringsSetTheParsingErrorFlag()
+        {
+            Assert.Equal(new DateTime(), HelpFunctions.DTString2DateTime("2024-03-05"));
+            Assert.True(HelpFunctions.DTString2DateTime_ParsingError);
+            Assert.Equal(new DateTime(), HelpFunctions.DTString2DateTime2("2024-03-05 14:07:09"));
+            Assert.True(HelpFunctions.DTString2DateTime2_ParsingError);
+        }
+
+        [Fact]
         public void ErrorMessageListsTheApiErrors()
         {
             var error = new ExceptionApiModel

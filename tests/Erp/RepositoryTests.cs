@@ -24,7 +24,7 @@ namespace BackEnd.Tests.Erp
         {
             Sql("INSERT INTO c..c_Name (ID, Name) VALUES (1, 'Ola Nordmann'), (2, 'Kari'), (3, 'Per')");
             Sql("INSERT INTO c..C_Email (NameLink, Standard, MailAdr) VALUES (1, -1, 'ola@example.no')");
-            Sql("INSERT INTO c..C_Phone (NameLink, phonetype, Phone) VALUES (1, '150102', '99999999')");
+            Sql("INSERT INTO c..C_Phone (NameLink, phonetype, Phone, Standard) VALUES (1, '150102', '99999999', -1), (1, '150102', '98888888', 0), (2, '150101', '22222222', -1)");
             Sql("INSERT INTO c..Selger (Nr, Ansatt_nr) VALUES (3, '10')");
             Sql("INSERT INTO y..LN_EmployeeDetails (EmpNo, empstatus) VALUES (12, 1)");
             Sql("INSERT INTO y..Dimensjon (ID, DimTall, DimType, Navn) VALUES (1, 7, 2, 'Avdeling 7')");
@@ -38,6 +38,7 @@ namespace BackEnd.Tests.Erp
             Assert.Equal(new[] { 10, 11 }, rows.Select(r => r.EmployeeNumber).OrderBy(n => n));
             var ola = rows.Single(r => r.EmployeeNumber == 10);
             Assert.Equal(("Ola Nordmann", "ola@example.no", "99999999", 3, 500, 7), (ola.Name, ola.MailAdr, ola.MobilePhone, ola.SelgerNr.Value, ola.MwId.Value, ola.DepartmentId.Value));
+            Assert.Equal("22222222", rows.Single(r => r.EmployeeNumber == 11).Telephone);
             Assert.Equal(2, repository.GetCountEmployeesWithoutMail(_lastSync, new List<object> { 11 }));
         }
 

@@ -101,6 +101,17 @@ FROM c..ORDRE o JOIN t..OrderLink l ON l.OrderRef = o.Ordrenr JOIN t..mw_OrdreHe
         }
 
         [Fact]
+        public void CostCenterRowFailsWithTheSettingsErrorWhenTheSettingCannotBeRead()
+        {
+            _db.Client.Execute("INSERT INTO y..Dimensjonstype (ID, Navn) VALUES (3, 'Kostnadssted')");
+            _db.Client.Execute("UPDATE t..SyncSettings SET ConnectionInfo = 'ikke xml'");
+            BufferAndImport(2007, new DimensionModel { DimensionTypeId = 3, Name = "Lager" }, 5);
+
+            Assert.Equal((short)ImportDataStatusCode.ImportedFailed, _rows[0].Status);
+            Assert.StartsWith(typeof(InvalidOperationException).FullName, _rows[0].Error);
+        }
+
+        [Fact]
         public void RowThatFailsValidationGetsItsErrorWrittenBack()
         {
             BufferAndImport(2004, new CustomerModel { Kontonr = 999, Name = "Ukjent" }, 7);

@@ -37,6 +37,8 @@ namespace BackEnd.Tests.SyncService
             Assert.Equal(("Ola Jon", "Nordmann", "+47 99 99 99 99", null, null), (user.FirstName, user.LastName, user.WorkMobilePhoneNumber, user.HomePhoneNumber, user.EmployeePIN));
             Assert.Equal(DateTimeKind.Utc, user.DateOfBirth.Value.Kind);
             Assert.Equal(UserStatusEnum.Inactive, converter.Convert(new UniEmployeeModel { Name = "Kari", NotActive = true, RegHistoryId = 1 }).Status);
+            Assert.Equal("ola@x.no", user.UserName);
+            Assert.Equal("5-11", new UniEmployeeToMWUserConverter(SvcEnv.Co, "5", true).Convert(new UniEmployeeModel { EmployeeNumber = 11, Name = "Kari Nordmann" }).UserName);
         }
 
         [Fact]

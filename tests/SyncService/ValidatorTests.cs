@@ -16,7 +16,7 @@ namespace BackEnd.Tests.SyncService
         static bool Skips(System.Collections.Generic.IEnumerable<Fennotor.Sync.MWW.Global.Common.ValidationResult> results) => results.Any(r => r.SkipExecution);
 
         [Fact]
-        public void EmployeeNeedsFirstAndLastNameAndAnEmailOfItsOwn()
+        public void EmployeeNeedsFirstAndLastNameAndAnEmailOfItsOwnUnlessUploadedWithoutEmail()
         {
             _env.Sql("INSERT INTO c..c_Name (ID, Name) VALUES (1, 'Ola Nordmann'), (2, 'Kari Nordmann')");
             _env.Sql("INSERT INTO c..C_Email (NameLink, Standard, MailAdr) VALUES (1, -1, 'ola@x.no'), (2, -1, 'felles@x.no'), (1, -1, 'felles@x.no')");
@@ -28,6 +28,8 @@ namespace BackEnd.Tests.SyncService
             var shared = Assert.Single(validator.Validate(new UserModel { FirstName = "Kari", LastName = "Nordmann", EmployeeEmail = "felles@x.no" }));
             Assert.True(shared.SkipExecution);
             Assert.Contains("11 - Kari Nordmann", shared.Message);
+            Assert.True(Skips(validator.Validate(new UserModel { FirstName = "Per", LastName = "Hansen", EmployeeEmail = "" })));
+            Assert.Empty(new UniEmployeeToMWUserValidator(_env.Db.Client, true).Validate(new UserModel { FirstName = "Per", LastName = "Hansen", EmployeeEmail = "" }));
         }
 
         [Fact]

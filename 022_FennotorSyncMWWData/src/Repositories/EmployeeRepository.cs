@@ -74,11 +74,11 @@ LEFT JOIN c..c_Name cn
 LEFT JOIN c..C_Email ce
     ON (tle.nameid=ce.NameLink and ce.Standard <> 0)
 LEFT JOIN c..C_Phone as cp1
-    ON (tle.nameid=cp1.NameLink and cp1.phonetype='150101' and ce.Standard <> 0)
+    ON (tle.nameid=cp1.NameLink and cp1.phonetype='150101' and cp1.Standard <> 0)
 LEFT JOIN c..C_Phone as cp2
-    ON (tle.nameid=cp2.NameLink and cp2.phonetype='150102' and ce.Standard <> 0)
+    ON (tle.nameid=cp2.NameLink and cp2.phonetype='150102' and cp2.Standard <> 0)
 LEFT JOIN c..C_Phone as cp3
-    ON (tle.nameid=cp3.NameLink and cp3.phonetype='150103' and ce.Standard <> 0)
+    ON (tle.nameid=cp3.NameLink and cp3.phonetype='150103' and cp3.Standard <> 0)
 LEFT JOIN y..LN_EmployeeDetails LNED
     ON LNED.EmpNo = tle.EmployeeNumber
 LEFT JOIN c..Selger sel

@@ -87,7 +87,7 @@ namespace ADO.NetWrapper
                     {
                         values += ",";
                     }
-                    fields += string.Format("{0}", kvp.Key);
+                    fields += string.Format("[{0}]", kvp.Key.Replace("]", "]]"));
                     values += "?";
                     Parameter param = cmd.CreateParameter("", ADODB.DataTypeEnum.adEmpty, ADODB.ParameterDirectionEnum.adParamInput, 0);
                     param.Type = DataType(kvp.Value);
@@ -118,6 +118,10 @@ namespace ADO.NetWrapper
             if (obj is DateTime) { dataType = DataTypeEnum.adDate; }
             if (obj is double) { dataType = DataTypeEnum.adDouble; }
             if (obj is decimal) { dataType = DataTypeEnum.adDecimal; }
+            if (obj is bool) { dataType = DataTypeEnum.adBoolean; }
+            if (obj is long) { dataType = DataTypeEnum.adBigInt; }
+            if (obj is float) { dataType = DataTypeEnum.adSingle; }
+            if (obj is Guid) { dataType = DataTypeEnum.adGUID; }
             return dataType;
         }
     }
