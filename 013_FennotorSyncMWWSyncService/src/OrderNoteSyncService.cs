@@ -114,6 +114,7 @@ namespace Fennotor.Sync.MWW.SyncService
                 var query = OQuery.From("OrderNotes")
                     .Let("modifyDate", safeDateTime.ToUniversalTime())
                     .Where("item => ((item.ModifyTimestamp > $modifyDate and item.AuditDeleteDate eq null) or item.OrderNoteExtId eq null)")
+                    .OrderbyDesc("OrderNoteId")
                     .Skip(500 * i)
                     .Take(500);
 
@@ -173,6 +174,7 @@ namespace Fennotor.Sync.MWW.SyncService
                     .Let("modifyDate", safeDateTime.ToUniversalTime())
                     .Where("item => (item.AuditDeleteDate > $modifyDate)")
                     .Where("item => (item.OrderExtId ne null)")
+                    .OrderbyDesc("OrderNoteId")
                     .Skip(500 * i)
                     .Take(500);
 

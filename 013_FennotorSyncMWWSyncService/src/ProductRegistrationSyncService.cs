@@ -91,6 +91,7 @@ namespace Fennotor.Sync.MWW.SyncService
             {
                 var queryFilter = OQuery.From("productregistration")
                     .Where("m => m.IsSynchronized eq false")
+                    .OrderbyDesc("ProductRegistrationId")
                     .Skip(_take * page)
                     .Take(_take);
 
