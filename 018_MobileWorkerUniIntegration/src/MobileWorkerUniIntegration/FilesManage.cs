@@ -160,11 +160,7 @@ namespace MobileWorkerUniIntegration
             catch (Exception err)
             {
                 log.Error("File '" + objFileForManageInfo.LocalFileFullPath + "' open failed with error: " + err.ToString());
-                FileForManageList.RemoveAll(t => t.DropboxFileId == objFileForManageInfo.DropboxFileId);
-                if (FileManageFailedInvoke != null)
-                {
-                    FileManageFailedInvoke(objFileForManageInfo);
-                }
+                FileManageFailed(objFileForManageInfo);
                 MessageBox.Show("File '" + objFileForManageInfo.LocalFileFullPath + "' open failed:" + "\n\n" + err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -357,11 +353,17 @@ namespace MobileWorkerUniIntegration
             FileForManageInfo fileInfo = FileForManageList.FirstOrDefault(t => t.DropboxFileId == args.DropboxFileId);
             if (fileInfo != null)
             {
-                FileForManageList.RemoveAll(t => t.DropboxFileId == fileInfo.DropboxFileId);
-                if (FileManageFailedInvoke != null)
-                {
-                    FileManageFailedInvoke(fileInfo);
-                }
+                FileManageFailed(fileInfo);
+            }
+        }
+
+        // A failed job is no longer in progress, here or in the window's list
+        private void FileManageFailed(FileForManageInfo objFileForManageInfo)
+        {
+            FileForManageList.RemoveAll(t => t.DropboxFileId == objFileForManageInfo.DropboxFileId);
+            if (FileManageFailedInvoke != null)
+            {
+                FileManageFailedInvoke(objFileForManageInfo);
             }
         }
 
