@@ -1,4 +1,4 @@
-// The ERP's part for its two Mobile Worker tabs (012): it signs in (the login stand-in: settings UniDataSource, UniClientNo,
+// The ERP's part for its two Mobile Worker tabs (CMWUniIntegrationLib): it signs in (the login stand-in: settings UniDataSource, UniClientNo,
 // ...), gets its object `us`, creates the tabs, sets `us` and calls what the ERP calls, printing what each call returns.
 // The log lines of the sub-process come back over the IPC link to the trace output, shown here on the console.
 // Usage: ErpHost <project no> <order no>

@@ -1,4 +1,4 @@
-// Stand-in for the ADODB COM library (Microsoft ActiveX Data Objects): the types that 019's interop copy lacks.
+// Stand-in for the ADODB COM library (Microsoft ActiveX Data Objects): the types that ADO.NetWrapper's interop copy lacks.
 // A Command runs its text with its `?` parameters on the connection's SQL Server stand-in, inside the connection's transaction;
 // as in ADO, a parameter without a type (adEmpty) is refused.
 using System;
@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace ADODB
 {
-    // 019's copy marks its declarations as embedded interop types; here they are compiled as the library's own types.
+    // ADO.NetWrapper's copy marks its declarations as embedded interop types; here they are compiled as the library's own types.
     [AttributeUsage(AttributeTargets.Interface | AttributeTargets.Enum)]
     internal sealed class TypeIdentifierAttribute : Attribute
     {

@@ -20,6 +20,6 @@ namespace Dropbox.Api
 
 namespace Dropbox.Api.FileProperties
 {
-    // Stand-in: 006 imports this namespace but calls nothing in it.
+    // Stand-in: the file service imports this namespace but calls nothing in it.
     internal static class NamespaceMarker { }
 }

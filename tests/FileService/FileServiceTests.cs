@@ -16,7 +16,7 @@ using ServiceClient = MWUniIntegrationServiceClient.MWUniIntegrationServiceClien
 
 namespace BackEnd.Tests.FileService
 {
-    // The file service 006 (its internal ServiceApp) called through the 003 client. Mono's WCF can't open a duplex client
+    // The file service (its internal ServiceApp) called through its client (MWUniIntegrationServiceClient). Mono's WCF can't open a duplex client
     // over named pipes, so the same ServiceApp is also hosted on NetTcpBinding on the loopback address.
     public class FileServiceTests : IDisposable
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BackEnd.Tests.Import
 {
-    /// <summary>MW rows buffered in t..Import_Data, imported by DataImporter through the 014 plug-in registered for their Import_HandlerRef.</summary>
+    /// <summary>MW rows buffered in t..Import_Data, imported by DataImporter through the Fennotor.Import.MWW plug-in registered for their Import_HandlerRef.</summary>
     public sealed class ImportTests : IDisposable
     {
         readonly ErpDb _db = new ErpDb();

@@ -11,7 +11,7 @@ using Xunit;
 namespace BackEnd.Tests.Ipc
 {
     /// <summary>
-    /// The order tab (017) without its WPF window: its view model loads an order's MW head (t..mw_OrdreHead) and the
+    /// The order tab (TimMobileWorkerOrderTabWindow) without its WPF window: its view model loads an order's MW head (t..mw_OrdreHead) and the
     /// supervisors it may pick, and saves the head, in a database folder of the SQL Server stand-in.
     /// </summary>
     public class OrderTabViewModelTests : IDisposable

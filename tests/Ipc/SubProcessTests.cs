@@ -13,7 +13,7 @@ using Xunit;
 namespace BackEnd.Tests.Ipc
 {
     /// <summary>
-    /// The ERP's contracting tab (012) starts the sub-process (021) over the IPC link; the sub-process opens the 018 window
+    /// The ERP's contracting tab starts the sub-process (MWUniIntegrationSubProcess) over the IPC link; the sub-process opens the client's window
     /// under Xvfb. The log lines that come back over the link are caught from the trace output.
     /// </summary>
     public class SubProcessTests : IDisposable
@@ -79,7 +79,7 @@ namespace BackEnd.Tests.Ipc
 
             var master = (SubProcessIpcMaster)typeof(ContractingTab).GetField("_ipcMaster", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tab);
             var subProcess = (Process)typeof(SubProcessIpcMaster).GetField("_process", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(master);
-            // The window starts the file service 006, whose stop can't reach it under Mono (named-pipe duplex): ended here.
+            // The window starts the file service, whose stop can't reach it under Mono (named-pipe duplex): ended here.
             var fileService = ChildrenOf(subProcess.Id);
             try
             {

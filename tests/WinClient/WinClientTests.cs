@@ -18,7 +18,7 @@ using Xunit;
 namespace BackEnd.Tests.WinClient
 {
     /// <summary>
-    /// The WinForms client (018): what the window sends to the page, and the page's commands through the bound
+    /// The WinForms client (MobileWorkerUniIntegration): what the window sends to the page, and the page's commands through the bound
     /// object. The browser stand-in records the scripts; the user's folders go to a temporary folder.
     /// </summary>
     public class WinClientTests : IDisposable
@@ -55,7 +55,7 @@ namespace BackEnd.Tests.WinClient
         private static object Field(Type type, object owner, string name) =>
             type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
-        /// <summary>The window's file manager: the files it has in progress, and its 003 client.</summary>
+        /// <summary>The window's file manager: the files it has in progress, and its file service client.</summary>
         private static List<FileForManageInfo> InProgress(MainForm form) =>
             (List<FileForManageInfo>)Field(typeof(FilesManage), Field(typeof(MainForm), form, "objFilesManage"), "FileForManageList");
 
@@ -242,7 +242,7 @@ namespace BackEnd.Tests.WinClient
             Assert.Equal(new[] { "0 %", "Opening file from dropbox", file.RemoteFileToEdit }, new[] { 1, 3, 4 }.Select(i => rows[0].SubItems[i].Text));
 
             // Under Mono the file service can't be reached: the file is taken into the list as a connected EditFile takes
-            // it, and the service's progress comes through the 003 client's callback.
+            // it, and the service's progress comes through the file service client's callback.
             InProgress(form).Add(file);
             Service(form).FileDownloadProgressChanged(new FileManageArgs { DropboxFileId = "id:3", Percentage = 50 });
 

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace BackEnd.Tests.Wpf
 {
-    /// <summary>001: the dimension types each setting window is offered (DimensionDataManager, which MainGUI builds), and the
+    /// <summary>Dimension settings: the dimension types each setting window is offered (DimensionDataManager, which MainGUI builds), and the
     /// cost center group picker's list.</summary>
     public class DimensionSettingsTests : WpfTestBase
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BackEnd.Tests.Wpf
 {
-    /// <summary>015: the field mapper's map, saved as MapperWindow's Save does and applied by MapValues.</summary>
+    /// <summary>The field mapper's map, saved as MapperWindow's Save does and applied by MapValues.</summary>
     public class FieldMapperTests : WpfTestBase
     {
         public class OrderLine
@@ -25,7 +25,7 @@ namespace BackEnd.Tests.Wpf
 
         public FieldMapperTests()
         {
-            // The tables and the Order template come from 015's sql script, which the database stand-in runs.
+            // The tables and the Order template come from the field mapper's sql script, which the database stand-in runs.
             _mapper = new Mapper(new UniClientConnection(Info), new MWClient(Dir, "", ""));
             // What TemplateWindow raises when the user picks the Order template.
             Call("OnMapTemplateSelected", new MobileWorkerFieldMapperTemplateTypeModel { MobileWorkerFieldMapperTemplateId = 1, Name = "Order", ApiUrl = "ProductRegistrationFields" });

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BackEnd.Tests.Wpf
 {
-    /// <summary>016: the API key checked against the MW stand-in and the company written to t..MSSettings on first setup.</summary>
+    /// <summary>API key settings: the API key checked against the MW stand-in and the company written to t..MSSettings on first setup.</summary>
     public class SetApiKeyTests : WpfTestBase
     {
         const string Key = "0b8e6a52-8f52-4bb0-9a43-5a1f1a0c2f11";
