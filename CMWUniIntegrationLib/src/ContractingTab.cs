@@ -54,17 +54,17 @@ namespace CMWUniIntegrationLib
 		}
 		public IntPtr ActivateForDx()
 		{
-			var x = new Fennotor.Connections.USInterop.USUniConnectionInfo(us);
-			var y = new ConnectionInfo
+			var uniConnectionInfo = new Fennotor.Connections.USInterop.USUniConnectionInfo(us);
+			var connectionInfo = new ConnectionInfo
 			{
-				DataSource = x.DataSource,
-				UserId = x.UserId,
-				Password = x.Password,
-				ClientNo = x.ClientNo,
-				UniUserId = x.UniUserId
+				DataSource = uniConnectionInfo.DataSource,
+				UserId = uniConnectionInfo.UserId,
+				Password = uniConnectionInfo.Password,
+				ClientNo = uniConnectionInfo.ClientNo,
+				UniUserId = uniConnectionInfo.UniUserId
 			};
 			var logger = new DebugLogger(LogLevel.Debug);
-			_ipcMaster = new SubProcessIpcMaster(logger, y);
+			_ipcMaster = new SubProcessIpcMaster(logger, connectionInfo);
 			
 			return _ipcMaster.WaitForStartup().WindowHandle;
 		}

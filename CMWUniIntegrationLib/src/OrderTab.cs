@@ -51,20 +51,20 @@ namespace CMWUniIntegrationLib
 
 		public IntPtr ActivateForDx()
 		{
-			var x = new Fennotor.Connections.USInterop.USUniConnectionInfo(us);
-			var y = new ConnectionInfo
+			var uniConnectionInfo = new Fennotor.Connections.USInterop.USUniConnectionInfo(us);
+			var connectionInfo = new ConnectionInfo
 			{
-				DataSource = x.DataSource,
-				UserId = x.UserId,
-				Password = x.Password,
-				ClientNo = x.ClientNo,
-				UniUserId = x.UniUserId
+				DataSource = uniConnectionInfo.DataSource,
+				UserId = uniConnectionInfo.UserId,
+				Password = uniConnectionInfo.Password,
+				ClientNo = uniConnectionInfo.ClientNo,
+				UniUserId = uniConnectionInfo.UniUserId
 			};
 
 			AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 		try
 			{
-				_gui = new MainGUI(x);
+				_gui = new MainGUI(uniConnectionInfo);
 				_gui.Setup();
 				return _gui.ShowDialogDx();
 			}
