@@ -46,7 +46,7 @@ namespace MWUniIntegrationServiceApp {
 			this.CanPauseAndContinue = true;
 			this.CanShutdown = true;
 			this.CanStop = true;
-			this.ServiceName = "Mobile Worker Uni integration service";
+			this.ServiceName = GlobalConstants.SERVICE_NAME;
 			this._workerThread = new Thread(this.Run);
 		}
 
