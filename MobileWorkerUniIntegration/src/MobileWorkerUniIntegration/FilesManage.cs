@@ -399,7 +399,7 @@ namespace MobileWorkerUniIntegration
             String exePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             if(! String.IsNullOrEmpty(exePath))
             {
-                exePath = exePath + "/MWUniIntegrationServiceApp.exe";
+                exePath = exePath + "/" + GlobalConstants.EXECUTABLE_NAME + ".exe";
                 HelpMethods.StartApplication(exePath);
             }
         }
