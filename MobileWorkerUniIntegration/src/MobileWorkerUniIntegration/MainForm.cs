@@ -298,7 +298,7 @@ namespace MobileWorkerUniIntegration
             //check edit already exists
             if (!listFileForManageInfo.Any(a => a.RemoteFileToEdit == objFileForManageInfo.RemoteFileToEdit))
             {
-                objFileForManageInfo.DropboxToken = objFileForManageInfo.DropboxToken = this.conf_DropBoxToken;
+                objFileForManageInfo.DropboxToken = this.conf_DropBoxToken;
                 listFileForManageInfo.Add(objFileForManageInfo);
                 objFileForManageInfo.FileDownloadPercent = 0;
                 FilesProgressListNewEditBegin(objFileForManageInfo.StorageServer, objFileForManageInfo.RemoteFileToEdit);
@@ -834,19 +834,19 @@ namespace MobileWorkerUniIntegration
             log.Debug("WebView_DoubleClick");
         }
 
-        private void TestForm_DragLeave(object sender, EventArgs e)
+        private void MainForm_DragLeave(object sender, EventArgs e)
         {
             log.Debug("TestForm_DragLeave");
         }
 
-        private void TestForm_DragDrop(object sender, DragEventArgs e)
+        private void MainForm_DragDrop(object sender, DragEventArgs e)
         {
             log.Debug("TestForm_DragLeave");
         }
 
         //CEF part end
 
-        private void TestForm_KeyPress(object sender, KeyPressEventArgs e)
+        private void MainForm_KeyPress(object sender, KeyPressEventArgs e)
         {
             log.Debug("TestForm_DragLeave");
         }
@@ -1166,9 +1166,9 @@ namespace MobileWorkerUniIntegration
             this.Text = "Mobile Worker";
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
             this.Load += new System.EventHandler(this.MainForm_Load);
-            this.DragDrop += new System.Windows.Forms.DragEventHandler(this.TestForm_DragDrop);
-            this.DragLeave += new System.EventHandler(this.TestForm_DragLeave);
-            this.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.TestForm_KeyPress);
+            this.DragDrop += new System.Windows.Forms.DragEventHandler(this.MainForm_DragDrop);
+            this.DragLeave += new System.EventHandler(this.MainForm_DragLeave);
+            this.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.MainForm_KeyPress);
             this.Resize += new System.EventHandler(this.MainForm_Resize);
             this.ResumeLayout(false);
         }
