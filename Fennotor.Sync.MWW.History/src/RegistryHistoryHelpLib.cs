@@ -250,24 +250,24 @@ END
 
         private static readonly Dictionary<int, EndpointInfo> EndpointByTypeRef = new Dictionary<int, EndpointInfo>
         {
-            {1, new EndpointInfo("AdditionalHourTypes", "AdditionalHourTypeExtId", "additionalHourTypeId", "AdditionalHourTypeKey", "t..Activities", "ActivityId")},
-            {3, new EndpointInfo("Users", "UserExtId", "userId", "UserKey", "c..tl_Employee", "EmployeeNumber")},
-            {5, new EndpointInfo("Locations", "LocationExtId", "locationId", "LocationKey", "c..Lager", "ID")},
-            {6, new EndpointInfo("ProductTypes", "ProductTypeExtId", "productTypeId", "ProductTypeNumber", "c..VARER", "Varenr")},
-            {8, new EndpointInfo("Orders", "OrderExtId", "orderId", "OrderKey", "c..ORDRE", "Ordrenr")},
-            {10, new EndpointInfo("Products", "ProductExtId", "productId", "ProductNumber", "c..VARELNORDRE", "TrackingId")},
-            {11, new EndpointInfo("Tasks", "TaskExtId", "taskId", null, "ty..TransMain", "Id")},
-            {12, new EndpointInfo("Customers", "CustomerExtId", "customerId", "CustomerKey", "c..DEBITOR", "Kontonr")},
-            {15, new EndpointInfo("Projects", "ProjectExtId", "projectId", "ProjectKey", "c..OrderContract", "Id")},
-            {16, new EndpointInfo("Positions", "PositionExtId", "positionId", null, "c..tl_EmployeeTitles", "Id")},
-            {17, new EndpointInfo("TagGroups", "TagGroupExtId", "tagGroupId", null, "y..DimensjonsType", "Id")},
-            {18, new EndpointInfo("Tags", "TagExtId", "tagId", null, "y..Dimensjon", "DimTall")},
-            {19, new EndpointInfo("UserGroups", "UserGroupExtId", "userGroupId", null, "y..Dimensjon", "ID")},
-            {21, new EndpointInfo("CostCenterGroups", "CostCenterGroupExtId", "costCenterGroupId", null, "y..Dimensjon", "DimTall")},
-            {22, new EndpointInfo("CostCenters", "CostCenterExtId", "costCenterId", "CostCenterKey", "y..Dimensjon", "DimTall")},
-            {23, new EndpointInfo("Departments", "DepartmentExtId", "departmentId", "DepartmentKey", "y..Dimensjon", "DimTall")},
-            {25, new EndpointInfo("ProductRegistration", "ProductRegistrationExtId", "productRegistrationId", null, "c..VARELNORDRE", "TrackingId")},
-            {26, new EndpointInfo("OrderNotes", "OrderNoteExtId", "orderNoteId", null, "c..Notes", "Id")}
+            {(int)RegistryHistoryTypes.HourType, new EndpointInfo("AdditionalHourTypes", "AdditionalHourTypeExtId", "additionalHourTypeId", "AdditionalHourTypeKey", "t..Activities", "ActivityId")},
+            {(int)RegistryHistoryTypes.Employee, new EndpointInfo("Users", "UserExtId", "userId", "UserKey", "c..tl_Employee", "EmployeeNumber")},
+            {(int)RegistryHistoryTypes.Storage, new EndpointInfo("Locations", "LocationExtId", "locationId", "LocationKey", "c..Lager", "ID")},
+            {(int)RegistryHistoryTypes.Product, new EndpointInfo("ProductTypes", "ProductTypeExtId", "productTypeId", "ProductTypeNumber", "c..VARER", "Varenr")},
+            {(int)RegistryHistoryTypes.Order, new EndpointInfo("Orders", "OrderExtId", "orderId", "OrderKey", "c..ORDRE", "Ordrenr")},
+            {(int)RegistryHistoryTypes.OrderProduct, new EndpointInfo("Products", "ProductExtId", "productId", "ProductNumber", "c..VARELNORDRE", "TrackingId")},
+            {(int)RegistryHistoryTypes.Hour, new EndpointInfo("Tasks", "TaskExtId", "taskId", null, "ty..TransMain", "Id")},
+            {(int)RegistryHistoryTypes.Customer, new EndpointInfo("Customers", "CustomerExtId", "customerId", "CustomerKey", "c..DEBITOR", "Kontonr")},
+            {(int)RegistryHistoryTypes.Project, new EndpointInfo("Projects", "ProjectExtId", "projectId", "ProjectKey", "c..OrderContract", "Id")},
+            {(int)RegistryHistoryTypes.Position, new EndpointInfo("Positions", "PositionExtId", "positionId", null, "c..tl_EmployeeTitles", "Id")},
+            {(int)RegistryHistoryTypes.DimensionTypeAsTag, new EndpointInfo("TagGroups", "TagGroupExtId", "tagGroupId", null, "y..DimensjonsType", "Id")},
+            {(int)RegistryHistoryTypes.Dimension, new EndpointInfo("Tags", "TagExtId", "tagId", null, "y..Dimensjon", "DimTall")},
+            {(int)RegistryHistoryTypes.DepartmentToUserGroup, new EndpointInfo("UserGroups", "UserGroupExtId", "userGroupId", null, "y..Dimensjon", "ID")},
+            {(int)RegistryHistoryTypes.CostCenterGroupAsDimension, new EndpointInfo("CostCenterGroups", "CostCenterGroupExtId", "costCenterGroupId", null, "y..Dimensjon", "DimTall")},
+            {(int)RegistryHistoryTypes.CostCenterAsDimension, new EndpointInfo("CostCenters", "CostCenterExtId", "costCenterId", "CostCenterKey", "y..Dimensjon", "DimTall")},
+            {(int)RegistryHistoryTypes.DepartamentAsDimension, new EndpointInfo("Departments", "DepartmentExtId", "departmentId", "DepartmentKey", "y..Dimensjon", "DimTall")},
+            {(int)RegistryHistoryTypes.OrderProductRegistration, new EndpointInfo("ProductRegistration", "ProductRegistrationExtId", "productRegistrationId", null, "c..VARELNORDRE", "TrackingId")},
+            {(int)RegistryHistoryTypes.OrderNote, new EndpointInfo("OrderNotes", "OrderNoteExtId", "orderNoteId", null, "c..Notes", "Id")}
         };
 
         private class EndpointInfo
@@ -351,11 +351,11 @@ END
             
             var extId = HelpFunctions.MakeExtId(idRef, _companyNumber);
 
-            if (typeRef == 17)
+            if (typeRef == (int)RegistryHistoryTypes.DimensionTypeAsTag)
             {
                 extId = HelpFunctions.MakeExtId("dimtype" + idRef, _companyNumber);
             }
-            else if (typeRef == 18)
+            else if (typeRef == (int)RegistryHistoryTypes.Dimension)
             {
                 extId = HelpFunctions.MakeExtId("dimtype" + idRef2 + "dim" + idRef, _companyNumber);
             }
@@ -440,7 +440,7 @@ END
 
         private EndpointInfo fetchEndpointInfoFromType(int typeRef, string id)
         {
-            if (typeRef == 1)
+            if (typeRef == (int)RegistryHistoryTypes.HourType)
             {
                 int.TryParse(id, out var keyIdRef);
                 if (_mwSyncConnectionInfo.TimeartsAsHourStatusesList.Exists(x => x.Equals(keyIdRef)))
@@ -512,12 +512,12 @@ SELECT TOP 1 IdRef FROM t..MobileWorkerRegistryHistory
 
             int.TryParse(uniId, out var intId);
 
-            if (typeRef == 12)
+            if (typeRef == (int)RegistryHistoryTypes.Customer)
             {
                 mwField = "Sist_Oppdatert";
             }
 
-            if (typeRef == 15 && _mwSyncConnectionInfo.ClientNotUseContractingModule)
+            if (typeRef == (int)RegistryHistoryTypes.Project && _mwSyncConnectionInfo.ClientNotUseContractingModule)
             {
                 tableName = "y..Dimensjon";
                 tableId = "Dimtall";
@@ -541,7 +541,7 @@ WHERE " + tableId + @" = @1
 
             try
             {
-                result = ((typeRef == 6) ? Connection.Execute(uniSql, uniId, dimType) : Connection.Execute(uniSql, intId, dimType));
+                result = ((typeRef == (int)RegistryHistoryTypes.Product) ? Connection.Execute(uniSql, uniId, dimType) : Connection.Execute(uniSql, intId, dimType));
             }
             catch (Exception e)
             {
