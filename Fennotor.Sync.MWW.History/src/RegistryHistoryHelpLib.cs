@@ -21,18 +21,18 @@ namespace Fennotor.Sync.MWW.History
         private readonly MWWSyncConnectionInfo _mwSyncConnectionInfo;
         private readonly string _companyNumber;
 
-        public RegistryHistoryHelpLib(IUniClientConnection connection, MWIntegrationClient.MWClient mwClient, MWWSyncConnectionInfo mwSyncManager, string companyNumber)
+        public RegistryHistoryHelpLib(IUniClientConnection connection, MWIntegrationClient.MWClient mwClient, MWWSyncConnectionInfo mwSyncConnectionInfo, string companyNumber)
         {
             var mwConnectionInfo = new MobileWorker.Api.Client.MwConnectionInfo
             {
-                ApiKey = mwSyncManager.ApiKey,
-                Environment = new MobileWorker.Api.Client.MwEnvironment(new Uri(mwSyncManager.CompanyMwwGUID))
+                ApiKey = mwSyncConnectionInfo.ApiKey,
+                Environment = new MobileWorker.Api.Client.MwEnvironment(new Uri(mwSyncConnectionInfo.CompanyMwwGUID))
             };
 
             ErrorMessage = "";
             Connection = connection;
             _mwClient = new MobileWorker.Api.Client.MwPublicApiClient(mwConnectionInfo);
-            _mwSyncConnectionInfo = mwSyncManager;
+            _mwSyncConnectionInfo = mwSyncConnectionInfo;
             _companyNumber = companyNumber;
         }
 
