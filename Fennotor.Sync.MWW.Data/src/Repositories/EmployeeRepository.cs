@@ -38,7 +38,7 @@ namespace Fennotor.Sync.MWW.Data.Repositories {
         /// </summary>
         /// <param name="lastModify">The most recent date/time when record was downloaded</param>
         public List<UniEmployeeModel> GetSyncData(DateTime? lastModify, List<object> includeIds, MWWSyncConnectionInfo mwwSyncConnectionInfo) {
-            const int RegType = 3;
+            const int RegType = (int)RegistryHistoryTypes.Employee;
             var initialStart = IsNotInitialStart(lastModify);
             var normalizedLastModify = GetNormalizedLastModifyDate(lastModify);
             var filterRows = string.Empty;

@@ -5,6 +5,7 @@ using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.Data.UniModels;
 using Fennotor.Connections.Uni;
+using Fennotor.Sync.MWW.Global.Common;
 using Fennotor.Sync.MWW.Helpers;
 using Dapper;
 
@@ -33,7 +34,7 @@ namespace Fennotor.Sync.MWW.Data.Repositories {
         /// </summary>
         /// <param name="lastModify">The most recent date/time when record was downloaded</param>
         public List<UniOrderNoteModel> GetSyncData(DateTime? lastModify, List<object> includeIds) {
-            const int RegType = 26;
+            const int RegType = (int)RegistryHistoryTypes.OrderNote;
             var initialStart = IsNotInitialStart(lastModify);
             var normalizedLastModify = GetNormalizedLastModifyDate(lastModify);
             var filterRows = "AND (convert(datetime,n.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR n.Id IN @FailedIds)";

@@ -5,6 +5,7 @@ using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.Data.UniModels;
 using Fennotor.Connections.Uni;
+using Fennotor.Sync.MWW.Global.Common;
 using Fennotor.Sync.MWW.Helpers;
 using System.Data;
 using Dapper;
@@ -80,7 +81,7 @@ SELECT
         /// Gets records that need to be deleted
         /// </summary>
         public DataTable GetDeleteData() {
-            const int RegType = 10;
+            const int RegType = (int)RegistryHistoryTypes.OrderProduct;
             var sql = $@"
 SELECT
     IDRef as TrackingID
