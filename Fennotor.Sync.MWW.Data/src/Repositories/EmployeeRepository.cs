@@ -39,10 +39,10 @@ namespace Fennotor.Sync.MWW.Data.Repositories {
         /// <param name="lastModify">The most recent date/time when record was downloaded</param>
         public List<UniEmployeeModel> GetSyncData(DateTime? lastModify, List<object> includeIds, MWWSyncConnectionInfo mwwSyncConnectionInfo) {
             const int RegType = (int)RegistryHistoryTypes.Employee;
-            var initialStart = IsNotInitialStart(lastModify);
+            var notInitialStart = IsNotInitialStart(lastModify);
             var normalizedLastModify = GetNormalizedLastModifyDate(lastModify);
             var filterRows = string.Empty;
-            if (initialStart) {
+            if (notInitialStart) {
                 filterRows = $@" AND (convert(datetime,tle.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR tle.EmployeeNumber IN @FailedIds)
 AND (NOT EXISTS(SELECT * FROM y..LN_EmployeeDetails AS ed1 WHERE ed1.EmpNo = tle.EmployeeNumber AND ed1.empstatus <> 0)
 " + (!mwwSyncConnectionInfo.ExcludeAllInactiveEmployees ? " OR rh.ID IS NOT NULL) " : " ) ");
@@ -122,11 +122,11 @@ AND ISNULL(rh.Deleted, 0) <> 1
         /// Gets count of employees without mail attribute
         /// </summary>
         public int GetCountEmployeesWithoutMail(DateTime? lastModify, List<object> includeIds) {
-            var initialStart = IsNotInitialStart(lastModify);
+            var notInitialStart = IsNotInitialStart(lastModify);
             var normalizedLastModify = GetNormalizedLastModifyDate(lastModify);
             var filterRows = string.Empty;
 
-            if (initialStart) {
+            if (notInitialStart) {
                 filterRows = $@"AND (convert(datetime,tle.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR tle.EmployeeNumber IN @FailedIds)";
             }
             else {
@@ -145,11 +145,11 @@ WHERE 1=1
 {filterRows}
 AND ce.MailAdr IS NULL
 ";
-            var v = 0;
+            var count = 0;
             using (var c = _connectionInfo.OpenConnection()) {
-                v = c.QuerySingle<int>(sql, new { LastRegisterCompleted = HelpFunctions.DateTime2CustomStringFormat(normalizedLastModify), FailedIds = includeIds });
+                count = c.QuerySingle<int>(sql, new { LastRegisterCompleted = HelpFunctions.DateTime2CustomStringFormat(normalizedLastModify), FailedIds = includeIds });
             }
-            return v;
+            return count;
         }
         #endregion
     }

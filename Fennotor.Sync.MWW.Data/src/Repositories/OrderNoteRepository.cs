@@ -35,7 +35,7 @@ namespace Fennotor.Sync.MWW.Data.Repositories {
         /// <param name="lastModify">The most recent date/time when record was downloaded</param>
         public List<UniOrderNoteModel> GetSyncData(DateTime? lastModify, List<object> includeIds) {
             const int RegType = (int)RegistryHistoryTypes.OrderNote;
-            var initialStart = IsNotInitialStart(lastModify);
+            var notInitialStart = IsNotInitialStart(lastModify);
             var normalizedLastModify = GetNormalizedLastModifyDate(lastModify);
             var filterRows = "AND (convert(datetime,n.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR n.Id IN @FailedIds)";
             var sql = $@"
