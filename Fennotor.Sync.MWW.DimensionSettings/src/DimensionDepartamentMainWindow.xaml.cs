@@ -10,7 +10,7 @@ using System.Windows.Controls;
 namespace Fennotor.Sync.MWW.DimensionSettings
 {
     /// <summary>
-    /// Interaction logic for DimensionDepartametMainWindow.xaml
+    /// Interaction logic for DimensionDepartamentMainWindow.xaml
     /// </summary>
     public partial class DimensionDepartamentMainWindow : Window
     {
