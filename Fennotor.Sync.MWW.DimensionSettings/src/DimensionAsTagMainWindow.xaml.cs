@@ -2,6 +2,7 @@ using MWIntegration.Model;
 using MWIntegrationClient;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.DimensionSettings.Models;
+using Fennotor.Sync.MWW.Global.Common;
 using Fennotor.Sync.MWW.Global.Model;
 using System.Collections.Generic;
 using System.Data;
@@ -180,7 +181,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
             if (datagrid.SelectedIndex >= 0)
             {
                 DimensionTypeListBoxItem item = (DimensionTypeListBoxItem)datagrid.SelectedItem;
-                if (_conn.GetSQL<int>(string.Format("select count(0) from t..MobileWorkerRegistryHistory WHERE IDRef = '{0}' AND TypeRef = {1}", item.DimensionTypeId, 17)) > 0)
+                if (_conn.GetSQL<int>(string.Format("select count(0) from t..MobileWorkerRegistryHistory WHERE IDRef = '{0}' AND TypeRef = {1}", item.DimensionTypeId, (int)RegistryHistoryTypes.DimensionTypeAsTag)) > 0)
                 {
                     MessageBox.Show("Dimension type is in use already and can not be deleted!", "Warning");
                     return;
