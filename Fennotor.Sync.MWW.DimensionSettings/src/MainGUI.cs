@@ -40,11 +40,11 @@ namespace Fennotor.Sync.MWW.DimensionSettings
 
         public void StartDimensionTypeAsCostCenterConfiguration()
         {
-            var dimYTypeAsCostCenterMainWindow = new DimensionCostCenterMainWindow();
+            var dimCostCenterMainWindow = new DimensionCostCenterMainWindow();
             var dimensionTypes = _dataManager.GetAvailableDimensionTypes(DimensionMapMWItemEnum.CostCenter);
-            dimYTypeAsCostCenterMainWindow.Setup(_connection, dimensionTypes, _dimensionAsCostCenter);
-            dimYTypeAsCostCenterMainWindow.ShowDialog();
-            DimensionAsCostCenter = dimYTypeAsCostCenterMainWindow.DimensionAsCostCenter;
+            dimCostCenterMainWindow.Setup(_connection, dimensionTypes, _dimensionAsCostCenter);
+            dimCostCenterMainWindow.ShowDialog();
+            DimensionAsCostCenter = dimCostCenterMainWindow.DimensionAsCostCenter;
         }
 
         public void StartDimensionTypeAsDepartamentConfiguration()
