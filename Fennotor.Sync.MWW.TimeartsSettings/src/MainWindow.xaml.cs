@@ -18,6 +18,7 @@ using System.Collections.Generic;
 using Dapper;
 using MWIntegrationClient;
 using Fennotor.Sync.MWW.Global;
+using Fennotor.Sync.MWW.Global.Common;
 using MWIntegration.Model;
 using System.Windows.Input;
 
@@ -147,7 +148,7 @@ FROM c..varer
 WHERE ISNULL(ArticleType,-1)=3
 AND Varenr <> '-'
 AND (ISNUMERIC(Varenr + '.0e0')=1))
-ORDER BY ActivityID ASC;", 1);
+ORDER BY ActivityID ASC;", (int)RegistryHistoryTypes.HourType);
                 List<TimeartItem> tempList = new List<TimeartItem>();
                 using (var conn = _uniClient.OpenConnection())
                 {
@@ -193,7 +194,7 @@ ORDER BY ActivityID ASC;", 1);
             }
             catch (System.Data.EvaluateException ex)
             {
-                MessageBox.Show(ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
