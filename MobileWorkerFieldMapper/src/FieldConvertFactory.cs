@@ -9,13 +9,12 @@ namespace MobileWorkerFieldMapper
     {
         public static FieldModel Convert(MWIntegration.Model.FieldModel model)
         {
-            FieldModel result = new FieldModel()
+            return new FieldModel()
             {
                 FieldLabel  =  model.Name,
                 FieldName = model.FieldId.ToString(),
                 FieldType = (FieldTypeEnum)model.Type
             };
-            return result;
         }
 
         public static FieldModel Convert(DataRow item)
