@@ -154,15 +154,15 @@ namespace MobileWorkerFieldMapper
 
         private List<Model.FieldModel> GetSourceFieldList(List<Model.MapFieldModel> mappedFields) { 
             var sourceFields = _uoFieldsBuilder.GetFields(_selectedTemplate.MobileWorkerFieldMapperTemplateId);
-            var mF = new List<Model.FieldModel>();
+            var mappedSourceFields = new List<Model.FieldModel>();
 
             foreach (var sourceField in sourceFields) { 
                 if (mappedFields.Any(t => t.SourceField?.FieldName == sourceField.FieldName)) {
-                    mF.Add(sourceField);
+                    mappedSourceFields.Add(sourceField);
                 }
             }
 
-            mF.ForEach(t => sourceFields.Remove(t));
+            mappedSourceFields.ForEach(t => sourceFields.Remove(t));
 
             return sourceFields;
 
@@ -216,20 +216,20 @@ namespace MobileWorkerFieldMapper
         private List<Model.MapFieldModel> GetMapFromDatabase(int templateId) {
             var items = new List<Model.MapFieldModel>();
 
-            var temp = _connection.GetSQL<string>($@"SELECT TOP 1
+            var templateXml = _connection.GetSQL<string>($@"SELECT TOP 1
                                      Template
                                     FROM t..MobileWorkerFieldMapperTemplateDetails
                                     WHERE MobileWorkerFieldMapperTemplateId = {templateId}");
-            if (!string.IsNullOrEmpty(temp))
+            if (!string.IsNullOrEmpty(templateXml))
             {
-                items = SerializeUtils.FromXmlString<List<Model.MapFieldModel>>(temp);
+                items = SerializeUtils.FromXmlString<List<Model.MapFieldModel>>(templateXml);
 
             }
 
             return items;
         }
 
-        public void MapValues(MobileWorkerFieldMapper.Enum.MobileWorkerFieldMapperTemplateEnum type, List<MWIntegration.Model.FieldModel> valuesSource, object obj) {
+        public void MapValues(MobileWorkerFieldMapper.Enum.MobileWorkerFieldMapperTemplateEnum type, List<MWIntegration.Model.FieldModel> valuesSource, object target) {
             var template = GetSavedMapTemplate(type);
             if (template.Count > 0) { 
                 foreach (var item in valuesSource) {
@@ -240,12 +240,12 @@ namespace MobileWorkerFieldMapper
                         var sourceField = template.Where(t => t.DestinationField.FieldName == fieldId).FirstOrDefault()?.SourceField;
 
                         if (sourceField != null) {
-                            var property = obj.GetType().GetProperty(sourceField.FieldName);
+                            var property = target.GetType().GetProperty(sourceField.FieldName);
                             if (property != null)
                             {
                                 var value = TypeDescriptor.GetConverter(property.PropertyType).ConvertFromString(null, CultureInfo.InvariantCulture, item.Value);
 
-                                property.SetValue(obj, value);
+                                property.SetValue(target, value);
                             }
 
                         }
