@@ -67,18 +67,18 @@ namespace MobileWorkerFieldMapper
         /// <param name="sender"></param>
         /// <param name="args"></param>
         private void OnDragInitializeDestination(object sender, Telerik.Windows.DragDrop.DragInitializeEventArgs args) {
-            var i = (args.OriginalSource as FrameworkElement).DataContext as MapFieldModel;
-            if (i?.SourceField == null)
+            var mapField = (args.OriginalSource as FrameworkElement).DataContext as MapFieldModel;
+            if (mapField?.SourceField == null)
             {
                 return;
             }
-            args.DragVisual = new ContentControl { ContentTemplate = this.LayoutRoot.Resources["ItemTemplate"] as DataTemplate, Content = i.SourceField };
+            args.DragVisual = new ContentControl { ContentTemplate = this.LayoutRoot.Resources["ItemTemplate"] as DataTemplate, Content = mapField.SourceField };
             args.AllowedEffects = DragDropEffects.All;
 
             args.Handled = true;
 
             IDragPayload dragPayload = DragDropPayloadManager.GeneratePayload(null);
-            dragPayload.SetData(_dragDataFromDestination, i.SourceField);
+            dragPayload.SetData(_dragDataFromDestination, mapField.SourceField);
 
             args.Data = dragPayload;
         }
@@ -146,8 +146,8 @@ namespace MobileWorkerFieldMapper
         /// <param name="args"></param>
         private void OnDragInitializeSource(object sender, Telerik.Windows.DragDrop.DragInitializeEventArgs args)
         {
-            var i = (args.OriginalSource as FrameworkElement).DataContext;
-            args.DragVisual = new ContentControl { ContentTemplate = this.LayoutRoot.Resources["ItemTemplate"] as DataTemplate, Content = i };
+            var dataContext = (args.OriginalSource as FrameworkElement).DataContext;
+            args.DragVisual = new ContentControl { ContentTemplate = this.LayoutRoot.Resources["ItemTemplate"] as DataTemplate, Content = dataContext };
             args.AllowedEffects = DragDropEffects.All;
 
             args.Handled = true;
