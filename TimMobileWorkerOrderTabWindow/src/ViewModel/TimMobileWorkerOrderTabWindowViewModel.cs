@@ -186,7 +186,7 @@ LEFT JOIN t..mw_OrdreHead oh ON  o.OrdreNr = oh.OrdreNr
 WHERE o.OrdreNr = @OrderNo
 ";
 
-            string sql2 = $@"
+            string responsiblesSql = $@"
 SELECT
     0 AS EmployeeNumber
     ,'' AS Name UNION
@@ -225,7 +225,7 @@ FROM
                     }
 
                     //Data
-                    IEnumerable<ResponsibleViewModel> orderResponsibles = connection.Query<ResponsibleViewModel>(sql2,
+                    IEnumerable<ResponsibleViewModel> orderResponsibles = connection.Query<ResponsibleViewModel>(responsiblesSql,
                         buffered: true);
 
                     OrderResponsibles = new ObservableCollection<ResponsibleViewModel>(orderResponsibles);
@@ -331,7 +331,7 @@ FROM
             if (_syncSettings.EnableSetOrderResponsibleFromSeller.GetValueOrDefault(true) &&
                 ((orderHeadData.SupervisorId is null) && Supervisor<=0))
             {
-                string sql1 = $@"SELECT TOP 1
+                string sellerEmployeeSql = $@"SELECT TOP 1
    s.Ansatt_nr
 FROM c..Ordre AS o
 INNER JOIN c..Selger AS s
@@ -344,7 +344,7 @@ WHERE o.OrdreNr = @Ordernr";
                 {
                     // No matching row yields 0, which leaves Supervisor unset for the fallback in
                     // Refresh.
-                    var sellerSupervisorId = connection.QueryFirstOrDefault<int>(sql1, new {Ordernr = OrderNo});
+                    var sellerSupervisorId = connection.QueryFirstOrDefault<int>(sellerEmployeeSql, new {Ordernr = OrderNo});
                     Supervisor = sellerSupervisorId;
                 }
 
