@@ -44,18 +44,17 @@ namespace Fennotor.Import.MWW
         {
             //Data is DEDICATED XML!!!
             bool b = true; ;
-            StringBuilder sb = default(StringBuilder);
-            sb = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             try
             {
                 
-                    OrderModel acOrderToCtrm = Fennotor.Import.Data.StringsSerializationMethods.DeserializeFromString<OrderModel>(Data);
-                if (acOrderToCtrm != null)
+                    OrderModel objOrderModel = Fennotor.Import.Data.StringsSerializationMethods.DeserializeFromString<OrderModel>(Data);
+                if (objOrderModel != null)
                 {
                     
-                    if ((acOrderToCtrm.kundenr != null && Connection.GetSQL<int>($"select count(0) from c..DEBITOR where Kontonr = {(acOrderToCtrm.kundenr)};") == 0))
+                    if ((objOrderModel.kundenr != null && Connection.GetSQL<int>($"select count(0) from c..DEBITOR where Kontonr = {(objOrderModel.kundenr)};") == 0))
                     {
-                        sb.AppendLine($"Customer with ID: {(acOrderToCtrm.kundenr)} not exist in Uni!");
+                        sb.AppendLine($"Customer with ID: {(objOrderModel.kundenr)} not exist in Uni!");
                         b = false;
                     }           
                 }
@@ -104,7 +103,7 @@ namespace Fennotor.Import.MWW
                 var objOrderModel = StringsSerializationMethods.DeserializeFromString<OrderModel>(Data);
                 if (objOrderModel != null)
                 {
-                    var orderExist = false;
+                    var isNewOrder = false;
                     var successful = true;
 
                     var uniId = objRHHL.FindUniIdFromMwId(mwId);
@@ -127,9 +126,9 @@ namespace Fennotor.Import.MWW
                     }
 
                     if ((objOrderModel.ordrenr == null && string.IsNullOrEmpty(InternalID)))
-                        orderExist = true;
+                        isNewOrder = true;
 
-                    if (!orderExist)
+                    if (!isNewOrder)
                         successful = SaveOrderViaSql(objOrderModel, SyncSettings, objRHHL, mwId);
                     else
                         successful = SaveNewOrderViaUniObject(objOrderModel, SyncSettings, client, objRHHL, mwId);
