@@ -341,19 +341,19 @@ namespace Fennotor.Import.MWW
             if (objOrderModel.dim1 == null || objOrderModel.dim1 <= 0 )
                 objOrderModel.dim1 = orderContractNumber;
 
-            var orderNumberMW = new UniOrder(Connection);
-            orderNumberMW.IsOrderDelivery = false;
+            var uniOrder = new UniOrder(Connection);
+            uniOrder.IsOrderDelivery = false;
 
             //Add Ordne r header data ----------  -----------------------
             if (objOrderModel.ordrenr != null)
             {
-                orderNumberMW.Header["ordrenr"] = objOrderModel.ordrenr;
+                uniOrder.Header["ordrenr"] = objOrderModel.ordrenr;
                 InternalID = objOrderModel.ordrenr.ToString();
                 isNewOrder = false;
             }
             else if (InternalID != null && InternalID != "")
             {
-                orderNumberMW.Header["ordrenr"] = InternalID;
+                uniOrder.Header["ordrenr"] = InternalID;
                 isNewOrder = false;
             }
                                    
@@ -366,116 +366,116 @@ namespace Fennotor.Import.MWW
 
             if (objOrderModel.kundenr != null)
             {
-                orderNumberMW.Header["kundenr"] = (int)objOrderModel.kundenr;
+                uniOrder.Header["kundenr"] = (int)objOrderModel.kundenr;
 
             }
 
             if (objOrderModel.Ordredato != null)
             {
-                orderNumberMW.Header["Ordredato"] = HelpFunctions.DateTime2StringDMY((DateTime)objOrderModel.Ordredato);
+                uniOrder.Header["Ordredato"] = HelpFunctions.DateTime2StringDMY((DateTime)objOrderModel.Ordredato);
             }
 
             if (objOrderModel.deres_ref != null)
             {
-                orderNumberMW.Header["deres_ref"] = objOrderModel.deres_ref;
+                uniOrder.Header["deres_ref"] = objOrderModel.deres_ref;
             }
 
             if (objOrderModel.vaar_ref != null)
             {
-                orderNumberMW.Header["vaar_ref"] = objOrderModel.vaar_ref;
+                uniOrder.Header["vaar_ref"] = objOrderModel.vaar_ref;
             }
 
             if (objOrderModel.levering != null)
             {
-                orderNumberMW.Header["levering"] = objOrderModel.levering;
+                uniOrder.Header["levering"] = objOrderModel.levering;
             }
 
             if (objOrderModel.leveringsdato != null)
             {
-                orderNumberMW.Header["leveringsdato"] = HelpFunctions.DateTime2StringDMY((DateTime)objOrderModel.leveringsdato);
+                uniOrder.Header["leveringsdato"] = HelpFunctions.DateTime2StringDMY((DateTime)objOrderModel.leveringsdato);
             }
             else if (SyncSettings.Setting.SyncMWOrderDeliveryDateWithUOOrderMWTabDeliveryDate == false)
             {
-                orderNumberMW.Header["leveringsdato"] = "";
+                uniOrder.Header["leveringsdato"] = "";
             }
 
             if (objOrderModel.kommentarer != null)
             {
-                orderNumberMW.Header["kommentarer"] = HelpFunctions.TruncateString(objOrderModel.kommentarer, 100);
+                uniOrder.Header["kommentarer"] = HelpFunctions.TruncateString(objOrderModel.kommentarer, 100);
 
             }
 
             if (objOrderModel.fritekst != null)
             {
-                orderNumberMW.Header["fritekst"] = objOrderModel.fritekst;
+                uniOrder.Header["fritekst"] = objOrderModel.fritekst;
             }
 
             if (objOrderModel.Jobbeskrivelse != null)
             {
-                orderNumberMW.Header["jobbBeskrivelse"] = objOrderModel.Jobbeskrivelse;
+                uniOrder.Header["jobbBeskrivelse"] = objOrderModel.Jobbeskrivelse;
             }
 
             if (objOrderModel.selgernr1 != null)
             {
                 //Selger nr1',
-                orderNumberMW.Header["selgernr1"] = (int)objOrderModel.selgernr1;
+                uniOrder.Header["selgernr1"] = (int)objOrderModel.selgernr1;
             }
 
             if (objOrderModel.status != null)
             {
                 //status er deprecated bruk MWTab_OrderConfirmation'
-                orderNumberMW.Header["status"] = (int)objOrderModel.status;
+                uniOrder.Header["status"] = (int)objOrderModel.status;
             }
 
             if (objOrderModel.dim1 != null)
             {
                 //Nr på prosjektet jobben gjelder',
-                orderNumberMW.Header["dim1"] = (int)objOrderModel.dim1;
+                uniOrder.Header["dim1"] = (int)objOrderModel.dim1;
             }
 
             if (objOrderModel.dim2 != null)
             {
                 //Dim2: 'Nr på etasje/avdeling/fase pr prosjekt',
-                orderNumberMW.Header["dim2"] = (int)objOrderModel.dim2;
+                uniOrder.Header["dim2"] = (int)objOrderModel.dim2;
             }
 
             //Dim3: 'Nr på type entreprise/jobb pr prosjekt',
             if (objOrderModel.dim3 != null)
-                orderNumberMW.Header["dim3"] = (int)objOrderModel.dim3;
+                uniOrder.Header["dim3"] = (int)objOrderModel.dim3;
 
             //Dim4:'Nr på rom/rompost pr prosjekt'
             if (objOrderModel.dim4 != null)
-                orderNumberMW.Header["dim4"] = (int)objOrderModel.dim4;
+                uniOrder.Header["dim4"] = (int)objOrderModel.dim4;
 
             if (objOrderModel.finishedDate != null)
             {
-                orderNumberMW.Header["finishedDate"] = HelpFunctions.DateTime2StringDMY((DateTime)objOrderModel.finishedDate);
+                uniOrder.Header["finishedDate"] = HelpFunctions.DateTime2StringDMY((DateTime)objOrderModel.finishedDate);
             }
             else
             {
-                orderNumberMW.Header["finishedDate"] = "";
+                uniOrder.Header["finishedDate"] = "";
             }
 
             if (objOrderModel.ms_pricecollectionref != null)
-                orderNumberMW.Header["ms_pricecollectionref"] = objOrderModel.ms_pricecollectionref;
+                uniOrder.Header["ms_pricecollectionref"] = objOrderModel.ms_pricecollectionref;
 
             if (objOrderModel.Rabattavtalenr != null)
-                orderNumberMW.Header["rabattavtalenr"] = objOrderModel.Rabattavtalenr;
+                uniOrder.Header["rabattavtalenr"] = objOrderModel.Rabattavtalenr;
 
             if (objOrderModel.totalsum != null)
-                orderNumberMW.Header["totalsum"] = objOrderModel.totalsum;
+                uniOrder.Header["totalsum"] = objOrderModel.totalsum;
 
             if (objOrderModel.mvagrunnlag != null)
-                orderNumberMW.Header["mvagrunnlag"] = objOrderModel.mvagrunnlag;
+                uniOrder.Header["mvagrunnlag"] = objOrderModel.mvagrunnlag;
 
             if (objOrderModel.moms != null)
-                orderNumberMW.Header["moms"] = objOrderModel.moms;
+                uniOrder.Header["moms"] = objOrderModel.moms;
 
             if (objOrderModel.nettosum != null)
-                orderNumberMW.Header["nettosum"] = objOrderModel.nettosum;
+                uniOrder.Header["nettosum"] = objOrderModel.nettosum;
 
             if (objOrderModel.valutasum != null)
-                orderNumberMW.Header["valutasum"] = objOrderModel.valutasum;
+                uniOrder.Header["valutasum"] = objOrderModel.valutasum;
 
             //---------------------------------------------------------
 
@@ -483,7 +483,7 @@ namespace Fennotor.Import.MWW
             {
                 case Fennotor.Sync.MWW.Global.Enum.OrderNumberStyle.Standard:
                     {
-                        orderNumberMW.OrderNumberProvider = new Fennotor.Import.Data.UniV3.Orders.OrderNumberProviders.NullOrderNumberProvider();
+                        uniOrder.OrderNumberProvider = new Fennotor.Import.Data.UniV3.Orders.OrderNumberProviders.NullOrderNumberProvider();
                         break;
                     }
 
@@ -500,7 +500,7 @@ namespace Fennotor.Import.MWW
 
             try
             {
-                boolResult = orderNumberMW.Save();
+                boolResult = uniOrder.Save();
             }
             catch (Exception ex)
             {
@@ -512,13 +512,13 @@ namespace Fennotor.Import.MWW
             //if save fail return error exception
             if (boolResult == false)
             {
-                Error = orderNumberMW.m_error;
+                Error = uniOrder.m_error;
                 u.rollbackTransaction();
                 return false;
             }
 
             //Set internal ID with saved order number
-            InternalID = orderNumberMW.OrderNumber.ToString();
+            InternalID = uniOrder.OrderNumber.ToString();
 
             //Determine order Status
             if (Connection.US.db.Execute($"update c..ORDRE set Status={status} where Ordrenr={InternalID}") != true)
@@ -564,13 +564,13 @@ namespace Fennotor.Import.MWW
             }
 
             //Save in MW order head
-            if (SaveToMW_OrdreHead(objOrderModel, orderNumberMW.OrderNumber, true) == false)
+            if (SaveToMW_OrdreHead(objOrderModel, uniOrder.OrderNumber, true) == false)
             {
                 u.rollbackTransaction();
                 return false;
             }
 
-            if (SaveToMW_Reporting(objOrderModel, orderNumberMW.OrderNumber, mwId) == false)
+            if (SaveToMW_Reporting(objOrderModel, uniOrder.OrderNumber, mwId) == false)
             {
                 u.rollbackTransaction();
                 return false;
