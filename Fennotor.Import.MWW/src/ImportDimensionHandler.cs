@@ -5,6 +5,7 @@ using Fennotor.Import.MWW.HelpClasses;
 using Fennotor.Import.MWW.Model;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.History;
+using Fennotor.Sync.MWW.Global.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -76,7 +77,7 @@ namespace Fennotor.Import.MWW
             if (Validate() == false)
                 return false;
 
-            int newDimTall, dimType, dimTall, mwId, resultInsert, resultInsertReg;
+            int dimensionId, dimType, dimTall, mwId, resultInsert, resultInsertReg;
             if (!int.TryParse(ExternalID, out mwId))
             {
                 Error = $"FEIL: Klarte ikke å parse MwId {ExternalID} og kan derfor ikke mappe basert på denne verdien. Avbryter import for tags.";
@@ -121,11 +122,11 @@ namespace Fennotor.Import.MWW
                     if (isNewDim)
                     {
                         //Get an ID from Dimensjon
-                        newDimTall = Connection.US.db.GetSql("select (isnull((select max(ID) from y..Dimensjon),0) + 1) as it", "it", 0);
+                        dimensionId = Connection.US.db.GetSql("select (isnull((select max(ID) from y..Dimensjon),0) + 1) as it", "it", 0);
                         dimTall = Connection.US.db.GetSql($"select (isnull((select max(DimTall) from y..Dimensjon where DimType = {dimType}),0) + 1) as it", "it", 0);
                         columns.Add("DimTall", dimTall);
                         columns.Add("DimType", dimType);
-                        columns.Add("ID", newDimTall);
+                        columns.Add("ID", dimensionId);
 
                         resultInsert = dbw.Insert(table, columns);
 
@@ -139,9 +140,9 @@ namespace Fennotor.Import.MWW
                     else
                     {
                         //Get skeid ID
-                        newDimTall = Connection.US.db.GetSql($"select ID as it from y..Dimensjon where DimTall = {importData.DimensionId} and DimType = {dimType} ", "it", 0);
+                        dimensionId = Connection.US.db.GetSql($"select ID as it from y..Dimensjon where DimTall = {importData.DimensionId} and DimType = {dimType} ", "it", 0);
                         dimTall = (int)importData.DimensionId;
-                        resultInsert = dbw.Update(table, columns, "ID", newDimTall);
+                        resultInsert = dbw.Update(table, columns, "ID", dimensionId);
 
                         if (resultInsert <= 0)
                         {
@@ -152,13 +153,13 @@ namespace Fennotor.Import.MWW
                     }
 
                     //Set this to internal ID
-                    InternalID = newDimTall.ToString();
+                    InternalID = dimensionId.ToString();
 
                     RegistryHistoryHelpLib historyLib = new RegistryHistoryHelpLib(Connection, integrationClient, mwws.Setting, mwws.MobileWorker_CompanyNumber);
                     resultInsertReg = historyLib.UpdateOrInsertRegistryHistoryItem2(
                           dimTall.ToString(),
                           dimType.ToString(),
-                          18,
+                          (int)RegistryHistoryTypes.Dimension,
                           "1",
                           "",
                           UpdateRegistryHistoryOptions.SetDownloadedAt,
