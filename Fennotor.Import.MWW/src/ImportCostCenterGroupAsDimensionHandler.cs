@@ -41,10 +41,10 @@ namespace Fennotor.Import.MWW
         /// <returns>true if the item is ready to be imported to its final destination</returns>
         public bool Validate()
         {
-            bool DoImport;
+            bool isValid;
             System.Text.StringBuilder _sbErrors = new System.Text.StringBuilder();
 
-            DoImport = true;
+            isValid = true;
             try
             {
                 Fennotor.Import.MWW.Model.DimensionModel _DimensionModel = StringsSerializationMethods.DeserializeFromString<Fennotor.Import.MWW.Model.DimensionModel>(Data);
@@ -56,11 +56,11 @@ namespace Fennotor.Import.MWW
                     if (Connection.GetSQL<int>($"select count(0) from y..Dimensjonstype where ID = {_DimensionModel.DimensionTypeId};") == 0)
                     {
                         _sbErrors.AppendLine($"Dimension type with ID: {_DimensionModel.DimensionTypeId} not exist in Uni!");
-                        DoImport = false;
+                        isValid = false;
                     }
 
                 }
-                else { DoImport = false; _sbErrors.AppendLine("Could not load XML to object!"); }
+                else { isValid = false; _sbErrors.AppendLine("Could not load XML to object!"); }
 
             }
             catch (Exception x)
@@ -69,7 +69,7 @@ namespace Fennotor.Import.MWW
                 return false;
             }
             Error = _sbErrors.ToString();
-            return DoImport;
+            return isValid;
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace Fennotor.Import.MWW
 
                     //opprett/update history
                     var lib = new Fennotor.Sync.MWW.History.RegistryHistoryHelpLib(Connection, integrationClient, settingHandler.Setting, settingHandler.MobileWorker_CompanyNumber);
-                    int _ret = lib.UpdateOrInsertRegistryHistoryItem2(UniDimCode.ToString(), DimensionTypeID.ToString(), 21, "1", "",
+                    int _ret = lib.UpdateOrInsertRegistryHistoryItem2(UniDimCode.ToString(), DimensionTypeID.ToString(), (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension, "1", "",
                         Fennotor.Sync.MWW.History.UpdateRegistryHistoryOptions.SetDownloadedAt, MwId, null);
 
                     if (_ret <= 0)
