@@ -4,6 +4,7 @@ using Fennotor.Import.MWW.Model;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.History;
 using Fennotor.Sync.MWW.Helpers;
+using Fennotor.Sync.MWW.Global.Common;
 using MWIntegrationClient;
 using System;
 using System.Collections.Generic;
@@ -143,7 +144,7 @@ namespace Fennotor.Import.MWW
                     Dictionary<string, object> d = new Dictionary<string, object>();
                     var tableName = $"uni_{Connection.ClientNo}_{Connection.ClientYear}..Dimensjon";
 
-                    var uniId = objUnit4RegistryHistory.FindUniIdFromMwId(mwId, objDim.DimensionTypeId.ToString(), 22);
+                    var uniId = objUnit4RegistryHistory.FindUniIdFromMwId(mwId, objDim.DimensionTypeId.ToString(), (int)RegistryHistoryTypes.CostCenterAsDimension);
 
                     if (!String.IsNullOrWhiteSpace(uniId))
                     {
@@ -160,9 +161,9 @@ FROM y..Dimensjon
 WHERE DimType = {objDim.DimensionTypeId}
 AND DimTall = {objDim.DimensionId}
 ";
-                        var obj = Connection.US.db.GetSql(sql, "it", 0);
+                        var existingDimTall = Connection.US.db.GetSql(sql, "it", 0);
 
-                        objDim.DimensionId = obj > 0 ? objDim.DimensionId : null;
+                        objDim.DimensionId = existingDimTall > 0 ? objDim.DimensionId : null;
                     }
 
                     objTransaction.beginTransaction();
@@ -233,8 +234,8 @@ AND DimTall = {objDim.DimensionId}
                     InternalID = internalId.ToString();
 
                     // Opprett eller oppdater mapping for kostnadsstedet
-                    var m_retVal2 = objUnit4RegistryHistory.UpdateOrInsertRegistryHistoryItem2(tmpDimTall.ToString(), dimTypeId.ToString(), 22, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, mwId);
-                    if(m_retVal2 <= 0)
+                    var registryResult = objUnit4RegistryHistory.UpdateOrInsertRegistryHistoryItem2(tmpDimTall.ToString(), dimTypeId.ToString(), (int)RegistryHistoryTypes.CostCenterAsDimension, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, mwId);
+                    if(registryResult <= 0)
                     {
                         Error = $"Import feilet å lagre mapping for kostnadssted {tmpDimTall} under dimensjonstype {dimTypeId}. Avbryter import";
                         objTransaction.rollbackTransaction();
