@@ -8,6 +8,7 @@ using Fennotor.Import.MWW.Model;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.MWW.Helpers;
 using Fennotor.Sync.MWW.History;
+using Fennotor.Sync.MWW.Global.Common;
 
 namespace Fennotor.Import.MWW
 {
@@ -103,7 +104,7 @@ namespace Fennotor.Import.MWW
                         customer.NumberSerie = mwwConfigWrapper.Setting.CustomerNumberSerie;
                     }
 
-                    string uniIdFromMapping = rgHistLib.FindUniIdFromMwId(mwId: mwWId, idRef2: string.Empty, typeRef: 12);
+                    string uniIdFromMapping = rgHistLib.FindUniIdFromMwId(mwId: mwWId, idRef2: string.Empty, typeRef: (int)RegistryHistoryTypes.Customer);
                     if (!string.IsNullOrWhiteSpace(uniIdFromMapping))
                     {
                         if (int.TryParse(uniIdFromMapping, out var uniIdKey))
@@ -349,7 +350,7 @@ WHERE Kontonr = {m.Kontonr}
                             customer.SaveContact();
                         }
 
-                        if (rgHistLib.UpdateOrInsertRegistryHistoryItem(InternalID, 12, "1", String.Empty, UpdateRegistryHistoryOptions.SetDownloadedAt, mwId: mwWId) <= 0)
+                        if (rgHistLib.UpdateOrInsertRegistryHistoryItem(InternalID, (int)RegistryHistoryTypes.Customer, "1", String.Empty, UpdateRegistryHistoryOptions.SetDownloadedAt, mwId: mwWId) <= 0)
                         {
                             Error = $"Import feilet å lagre mapping for kundenr {m.Kontonr}. Avbryter import";
                             tr.rollbackTransaction();
