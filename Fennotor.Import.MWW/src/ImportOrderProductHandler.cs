@@ -145,10 +145,10 @@ namespace Fennotor.Import.MWW
 
                     if (syncSettings.Setting.EmployeeToOrderLineUserDefField > 0 && data.UserdefField_EmployeeNumber != null)
                     {
-                        string columnName =
+                        string columnNameSql =
                             "SELECT Navn AS ColumnName\r\nFROM c..userdefFields AS uf\r\nINNER JOIN c..UserdefType As ut ON uf.datatype = ut.ID AND ut.Type = 'int'\r\nWHERE uf.ID = @1";
                         string strFld =
-                            Connection.GetSQL<string>(columnName, syncSettings.Setting.EmployeeToOrderLineUserDefField);
+                            Connection.GetSQL<string>(columnNameSql, syncSettings.Setting.EmployeeToOrderLineUserDefField);
 
                         if (!string.IsNullOrWhiteSpace(strFld) && uniorder.Rows.Columns.Contains(strFld))
                         {
@@ -184,7 +184,7 @@ namespace Fennotor.Import.MWW
                     }
                     InternalID = uniorder.TrackinID.ToString();
 
-                    if ((int)((dynamic)Connection.US).db.GetSql("select count(0) as it from c..varelnordre where trackingid = " + this.InternalID + ";", "it", 0) == 0)
+                    if ((int)Connection.US.db.GetSql("select count(0) as it from c..varelnordre where trackingid = " + this.InternalID + ";", "it", 0) == 0)
                     {
                         this.Error = "Order product with TrackingID: " + this.InternalID + " was not found in database after creation!";
                         MUSTran.rollbackTransaction();

@@ -158,7 +158,7 @@ namespace Fennotor.Import.MWW
                 }
                 InternalID = uniorder.TrackinID.ToString();
 
-                if ((int)((dynamic)Connection.US).db.GetSql("select count(0) as it from c..varelnordre where trackingid = '" + this.InternalID + "'", "it", 0) == 0)
+                if ((int)Connection.US.db.GetSql("select count(0) as it from c..varelnordre where trackingid = '" + this.InternalID + "'", "it", 0) == 0)
                 {
                     this.Error = "Order product with TrackingID: " + this.InternalID + " was not found in database after creation!";
                     MUSTran.rollbackTransaction();
