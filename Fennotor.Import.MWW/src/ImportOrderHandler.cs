@@ -43,7 +43,7 @@ namespace Fennotor.Import.MWW
         public bool Validate()
         {
             //Data is DEDICATED XML!!!
-            bool b = true; ;
+            bool result = true;
             StringBuilder sb = new StringBuilder();
             try
             {
@@ -55,12 +55,12 @@ namespace Fennotor.Import.MWW
                     if ((objOrderModel.kundenr != null && Connection.GetSQL<int>($"select count(0) from c..DEBITOR where Kontonr = {(objOrderModel.kundenr)};") == 0))
                     {
                         sb.AppendLine($"Customer with ID: {(objOrderModel.kundenr)} not exist in Uni!");
-                        b = false;
+                        result = false;
                     }           
                 }
                 else
                 {
-                    b = false;
+                    result = false;
                     sb.AppendLine("Could not load XML to object!");
                 }
             }
@@ -71,7 +71,7 @@ namespace Fennotor.Import.MWW
             }
 
             Error = sb.ToString();
-            return b;
+            return result;
         }
 
         public bool DoImport()
