@@ -172,16 +172,16 @@ namespace Fennotor.Import.MWW
                     return false;
                 }
                 // Set order product as imported in Mww
-                var mu = client.POST("productregistration/SetExternalId", new
+                var setExtIdResult = client.POST("productregistration/SetExternalId", new
                 {
                     id = mwId,
                     extId = Sync.MWW.Helpers.HelpFunctions.MakeExtId(this.InternalID, syncSettings.MobileWorker_CompanyNumber),
                     isExported = true
                 });
 
-                if (!mu.Success)
+                if (!setExtIdResult.Success)
                 {
-                    this.Error = "Failed set idext to mobile worker order material: " + ExternalID + " " + mu.Message;
+                    this.Error = "Failed set idext to mobile worker order material: " + ExternalID + " " + setExtIdResult.Message;
                     MUSTran.rollbackTransaction();
                     return false;
                 }
