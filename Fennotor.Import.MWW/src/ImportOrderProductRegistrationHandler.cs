@@ -158,7 +158,7 @@ namespace Fennotor.Import.MWW
                 }
                 InternalID = uniorder.TrackinID.ToString();
 
-                if ((int)((dynamic)Connection.US).db.GetSql("select count(0) as it from c..varelnordre where trackingid = '" + this.InternalID + "'", "it", 0) == 0)
+                if ((int)Connection.US.db.GetSql("select count(0) as it from c..varelnordre where trackingid = '" + this.InternalID + "'", "it", 0) == 0)
                 {
                     this.Error = "Order product with TrackingID: " + this.InternalID + " was not found in database after creation!";
                     MUSTran.rollbackTransaction();
@@ -172,16 +172,16 @@ namespace Fennotor.Import.MWW
                     return false;
                 }
                 // Set order product as imported in Mww
-                var mu = client.POST("productregistration/SetExternalId", new
+                var setExtIdResult = client.POST("productregistration/SetExternalId", new
                 {
                     id = mwId,
                     extId = Sync.MWW.Helpers.HelpFunctions.MakeExtId(this.InternalID, syncSettings.MobileWorker_CompanyNumber),
                     isExported = true
                 });
 
-                if (!mu.Success)
+                if (!setExtIdResult.Success)
                 {
-                    this.Error = "Failed set idext to mobile worker order material: " + ExternalID + " " + mu.Message;
+                    this.Error = "Failed set idext to mobile worker order material: " + ExternalID + " " + setExtIdResult.Message;
                     MUSTran.rollbackTransaction();
                     return false;
                 }
