@@ -10,12 +10,12 @@ namespace Fennotor.Sync.MWW
     public class MWSyncCommonHandler : SyncHandler, Interfaces.IMWSyncCommonHandler
     {
 
-        protected List<SyncRecordResult> em;
+        protected List<SyncRecordResult> syncRecordResults;
 
         public MWSyncCommonHandler(ISyncManager syncManager)
             : base(syncManager)
         {
-            em = new List<SyncRecordResult>();
+            syncRecordResults = new List<SyncRecordResult>();
         }
         protected void OnMessage(string message, MSLogType type)
         {
@@ -44,11 +44,11 @@ namespace Fennotor.Sync.MWW
 
         protected void AddRecordResult(string pk, bool status)
         {
-            SyncRecordResult th = new SyncRecordResult();
-            th.PK = pk;
-            th.Status = status ? SyncHandlerStatus.Done : SyncHandlerStatus.Error;
-            th.StatusDescription = status ? "OK" : "Failed";
-            em.Add(th);
+            SyncRecordResult recordResult = new SyncRecordResult();
+            recordResult.PK = pk;
+            recordResult.Status = status ? SyncHandlerStatus.Done : SyncHandlerStatus.Error;
+            recordResult.StatusDescription = status ? "OK" : "Failed";
+            syncRecordResults.Add(recordResult);
         }
 
 

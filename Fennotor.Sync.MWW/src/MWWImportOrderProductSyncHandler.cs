@@ -88,7 +88,7 @@ namespace Fennotor.Sync.MWW
                     catch (FennotorImportException ex)
                     {
                         OnMessage(ex.Message, MSLogType.Error);
-                        return new SyncRegisterResult() { Status = SyncHandlerStatus.Error, StatusDescription = ex.Message, RecordResults = em, LastChange = DateTime.Now };
+                        return new SyncRegisterResult() { Status = SyncHandlerStatus.Error, StatusDescription = ex.Message, RecordResults = syncRecordResults, LastChange = DateTime.Now };
                     }
 
                     OnMessage("Vare Ln Ordre import ferdig.", MSLogType.Important);
@@ -99,7 +99,7 @@ namespace Fennotor.Sync.MWW
                 statusDescription = ex.Message.ToString();
 
                 OnMessage(ex.ToString(), MSLogType.Error);
-                return new SyncRegisterResult() { Status = SyncHandlerStatus.Error, StatusDescription = statusDescription, RecordResults = em, LastChange = DateTime.Now };
+                return new SyncRegisterResult() { Status = SyncHandlerStatus.Error, StatusDescription = statusDescription, RecordResults = syncRecordResults, LastChange = DateTime.Now };
             }
 
             return EmptySyncRegisterResult();

@@ -27,7 +27,7 @@ namespace Fennotor.Sync.MWW
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             MWWSyncManager syncManager = SyncManager as MWWSyncManager;
-            em = new List<SyncRecordResult>();
+            syncRecordResults = new List<SyncRecordResult>();
             OrderNoteRepository orderNoteRepository = new OrderNoteRepository(syncManager.Connection, syncManager.UniConnectionInfo);
             DateTime date = orderNoteRepository.GetNormalizedLastModifyDate(args.LastChange);
             DateTime biggestDT = date;
@@ -183,7 +183,7 @@ namespace Fennotor.Sync.MWW
                 {
                     Status = SyncHandlerStatus.SyncException,
                     StatusDescription = ex.Message.ToString(),
-                    RecordResults = em,
+                    RecordResults = syncRecordResults,
                     LastChange = date
                 };
             }
@@ -192,7 +192,7 @@ namespace Fennotor.Sync.MWW
             {
                 Status = SyncHandlerStatus.SyncDone,
                 StatusDescription = "",
-                RecordResults = em,
+                RecordResults = syncRecordResults,
                 LastChange = biggestDT
             };
         }
