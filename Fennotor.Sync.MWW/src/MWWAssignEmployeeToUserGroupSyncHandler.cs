@@ -15,7 +15,7 @@ namespace Fennotor.Sync.MWW
 {
     public class MWWAssignEmployeeToUserGroupSyncHandler : MWSyncCommonHandler
     {
-        public override int Type => 65;
+        public override int Type => (int)RegistryTypes.MWWAssignEmployeeToUserGroupUpload;
 
         public MWWAssignEmployeeToUserGroupSyncHandler(ISyncManager syncManager) : base(syncManager)
         {

@@ -15,7 +15,7 @@ namespace Fennotor.Sync.MWW
 {
     class MWWAutoCheckOrdersForUploadHandler : MWSyncCommonHandler
     {
-        public override int Type => 75;
+        public override int Type => (int)RegistryTypes.MWWAutoCheckOrdersForUploadToMW;
 
         public MWWAutoCheckOrdersForUploadHandler(ISyncManager syncManager) : base(syncManager)
         {

@@ -27,7 +27,7 @@ namespace Fennotor.Sync.MWW
     /// </summary>
     public class MWWCostCenterGroupToDimensionDownloadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type { get { return 180; } }
+        public override int Type { get { return (int)RegistryTypes.MWWCostCenterGroupAsDimensionDownload; } }
 
         private readonly IUniConnectionInfo _uniConnectionInfo;
         private readonly RecordSyncInfoService _recordSyncInfoService;

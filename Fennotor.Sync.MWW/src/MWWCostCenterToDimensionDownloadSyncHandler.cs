@@ -28,7 +28,7 @@ namespace Fennotor.Sync.MWW
     /// </summary>
     public class MWWCostCenterToDimensionDownloadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type { get { return 200; } }
+        public override int Type { get { return (int)RegistryTypes.MWWCostCenterAsDimensionDownload; } }
 
         private readonly IUniConnectionInfo _uniConnectionInfo;
         private readonly RecordSyncInfoService _recordSyncInfoService;

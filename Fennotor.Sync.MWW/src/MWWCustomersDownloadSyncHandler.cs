@@ -22,7 +22,7 @@ namespace Fennotor.Sync.MWW
     /// </summary>
     internal class MWWCustomersDownloadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type => 45;
+        public override int Type => (int)RegistryTypes.MWWCustomersDownload;
 
         private readonly IUniConnectionInfo _uniConnectionInfo;
         private readonly RecordSyncInfoService _recordSyncInfoService;

@@ -16,7 +16,7 @@ namespace Fennotor.Sync.MWW
 {
     class MWWCustomersUploadHandler : MWSyncCommonHandler
     {
-        public override int Type => 40;
+        public override int Type => (int)RegistryTypes.MWWCustomersUpload;
 
         public MWWCustomersUploadHandler(ISyncManager syncManager) : base(syncManager)
         {

@@ -18,7 +18,7 @@ namespace Fennotor.Sync.MWW
     {
         private const int DimensionRegHistType = 23;
 
-        public override int Type { get { return 240; } }
+        public override int Type { get { return (int)RegistryTypes.MWWDimensionAsDepartamentUpload; } }
 
         public MWWDimensionToDepartamentUploadSyncHandler(ISyncManager syncManager) : base(syncManager)
         {

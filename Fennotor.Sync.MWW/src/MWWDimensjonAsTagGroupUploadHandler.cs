@@ -32,7 +32,7 @@ namespace Fennotor.Sync.MWW
 			}
 		}
 
-		public override int Type => 130;
+		public override int Type => (int)RegistryTypes.DimensjonAsTagGroup;
 
 		public MWWDimensjonAsTagGroupUploadHandler(ISyncManager syncManager) : base(syncManager)
 		{

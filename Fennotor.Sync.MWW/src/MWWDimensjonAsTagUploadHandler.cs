@@ -31,7 +31,7 @@ namespace Fennotor.Sync.MWW
 			}
 		}
 
-		public override int Type => 140;
+		public override int Type => (int)RegistryTypes.DimensjonAsTag;
 
 		public MWWDimensjonAsTagUploadHandler(ISyncManager syncManager) : base(syncManager)
 		{

@@ -17,7 +17,7 @@ namespace Fennotor.Sync.MWW
 {
     internal class MWWEmployeesUploadHandler : MWSyncCommonHandler
     {
-        public override int Type => 60;
+        public override int Type => (int)RegistryTypes.MWWEmployeesUpload;
         List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
 
         public MWWEmployeesUploadHandler(ISyncManager syncManager) : base(syncManager)

@@ -23,7 +23,7 @@ namespace Fennotor.Sync.MWW
         private Cache<int, DepartmentModel> _departments;
 
         public override int Type
-        { get { return 100; } }
+        { get { return (int)RegistryTypes.MWWHoursDownload; } }
 
         public MWWHoursDownloadSyncHandler(ISyncManager syncManager)
             : base(syncManager)

@@ -19,7 +19,7 @@ namespace Fennotor.Sync.MWW
 {
     internal class MWWHoursTypesMashineArticlesUploadHandler : MWSyncCommonHandler
     {
-        public override int Type => 30;
+        public override int Type => (int)RegistryTypes.MWWHoursTypesMashineArticlesUpload;
 
         public MWWHoursTypesMashineArticlesUploadHandler(ISyncManager syncManager) : base(syncManager)
         {

@@ -19,7 +19,7 @@ namespace Fennotor.Sync.MWW
     {
         private const int HourTypeBridgeRef = 1;
 
-        public override int Type => 20;
+        public override int Type => (int)RegistryTypes.MWWHoursTypesUpload;
         public MWWHoursTypesUploadSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
             Name = "MWWHoursTypesUploadSyncHandler";
