@@ -99,7 +99,7 @@ namespace Fennotor.Sync.MWW
                         {
                             if (registryHistoryMWId == null || registryHistoryMWId == 0)
                             {
-                                var registryItemCheck = registryHistoryHelper.MapMwId(item.DimTall.ToString(), item.DimType.ToString(), 21);
+                                var registryItemCheck = registryHistoryHelper.MapMwId(item.DimTall.ToString(), item.DimType.ToString(), (int)Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension);
 
                                 if (registryItemCheck.IsError == true)
                                 {
@@ -112,7 +112,7 @@ namespace Fennotor.Sync.MWW
                                 }
                                 else if (registryItemCheck.IsNoDataReturned == true)
                                 {
-                                    registryHistoryHelper.DeleteRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(), 21);
+                                    registryHistoryHelper.DeleteRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(), (int)Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension);
                                     var msg2 = $"FEIL: {item.DimTall} - {mo.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                     OnMessage(msg2);
 
@@ -140,7 +140,7 @@ namespace Fennotor.Sync.MWW
                             OnMessage(currentItemText + " oppdatert.", MSLogType.Info);
                             recordResult.Status = SyncHandlerStatus.OK;
                             recordResult.StatusDescription = "OK";
-                            registryHistoryHelper.UpdateOrInsertRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(), 21, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, executeResult.Data.CostCenterGroupId, executeResult.Data.ModifyDate);
+                            registryHistoryHelper.UpdateOrInsertRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(), (int)Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, executeResult.Data.CostCenterGroupId, executeResult.Data.ModifyDate);
                         }
                         else
                         {
@@ -148,7 +148,7 @@ namespace Fennotor.Sync.MWW
                             {
                                 recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                 OnMessage($"Opplasting av dimensjon some kostnadsted grupper {item.DimTall} - {item.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-                                registryHistoryHelper.UpdateOrInsertRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(), 21, "1", "", UpdateRegistryHistoryOptions.None);
+                                registryHistoryHelper.UpdateOrInsertRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(), (int)Global.Common.RegistryHistoryTypes.CostCenterGroupAsDimension, "1", "", UpdateRegistryHistoryOptions.None);
                             }
                             else
                             {

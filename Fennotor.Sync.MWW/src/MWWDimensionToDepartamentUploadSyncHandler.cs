@@ -16,7 +16,7 @@ namespace Fennotor.Sync.MWW
 {
     class MWWDimensionToDepartamentUploadSyncHandler : MWSyncCommonHandler
     {
-        private const int DimensionRegHistType = 23;
+        private const int DimensionRegHistType = (int)Global.Common.RegistryHistoryTypes.DepartamentAsDimension;
 
         public override int Type { get { return (int)RegistryTypes.MWWDimensionAsDepartamentUpload; } }
 

@@ -89,7 +89,7 @@ Select d.ID
     ,rh.ID RegHistoryId
     , rh.MwId
 from y..Dimensjonstype d
-left join t..MobileWorkerRegistryHistory rh on rh.IDRef = d.ID AND rh.TypeRef = {17}
+left join t..MobileWorkerRegistryHistory rh on rh.IDRef = d.ID AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.DimensionTypeAsTag}
 where d.ID between 2 and 10
  AND ISNULL(rh.Deleted, 0) <> 1
 {includeFailedAndLastCompletedSchedSyncDate}
@@ -144,7 +144,7 @@ ORDER BY d.ID
 							{
 								if (mwId == null || mwId == 0)
 								{
-									var getMapping = helper.MapMwId(uniDimension.ID.ToString(), String.Empty, 17);
+									var getMapping = helper.MapMwId(uniDimension.ID.ToString(), String.Empty, (int)Global.Common.RegistryHistoryTypes.DimensionTypeAsTag);
 
 									if (getMapping.IsError)
 									{
@@ -157,7 +157,7 @@ ORDER BY d.ID
 
 									if (getMapping.IsNoDataReturned)
 									{
-										helper.DeleteRegistryHistoryItem(uniDimension.ID.ToString(), 17);
+										helper.DeleteRegistryHistoryItem(uniDimension.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.DimensionTypeAsTag);
 										var errMsg = $"FEIL: {uniDimension.ID} - {tagGroupItem.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
 										OnMessage(errMsg);
 										recordResult.StatusDescription = errMsg;
@@ -189,7 +189,7 @@ ORDER BY d.ID
 							recordResult.Status = SyncHandlerStatus.OK;
 							recordResult.StatusDescription = "OK";
 
-							helper.UpdateOrInsertRegistryHistoryItem(uniDimension.ID.ToString(), 17, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, result.Data.TagGroupId, result.Data.ModifyDate);
+							helper.UpdateOrInsertRegistryHistoryItem(uniDimension.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.DimensionTypeAsTag, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, result.Data.TagGroupId, result.Data.ModifyDate);
 						}
 						else
 						{
@@ -198,7 +198,7 @@ ORDER BY d.ID
 							{
 								recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 								OnMessage($"Opplasting av dimensjon som etikett grupper {uniDimension.ID} - {uniDimension.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-								helper.UpdateOrInsertRegistryHistoryItem(uniDimension.ID.ToString(), 17, "1", "");
+								helper.UpdateOrInsertRegistryHistoryItem(uniDimension.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.DimensionTypeAsTag, "1", "");
 							}
 							else
 							{

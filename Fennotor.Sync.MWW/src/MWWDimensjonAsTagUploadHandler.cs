@@ -94,7 +94,7 @@ Select d.ID
     , rh.MwId
 from y..Dimensjon d
 inner join y..Dimensjonstype dt on d.Dimtype = dt.ID
-left join t..MobileWorkerRegistryHistory rh on rh.IDRef = d.DimTall AND rh.IDRef2 = d.DimType AND rh.TypeRef = {18}
+left join t..MobileWorkerRegistryHistory rh on rh.IDRef = d.DimTall AND rh.IDRef2 = d.DimType AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.Dimension}
 where d.DimType between 2 and 10
     AND ISNULL(rh.Deleted, 0) <> 1
     {includeFailedAndLastCompletedSchedSyncDate}
@@ -138,11 +138,11 @@ ORDER BY d.DimType,d.DimTall";
 						tagItem.IsActive = !uniDimension.Ended;
 						tagItem.Name = uniDimension.Navn;
 						tagItem.TagExtId = HelpFunctions.MakeExtId($"dimtype{uniDimension.DimType}dim{uniDimension.DimTall}", sm.MobileWorker_CompanyNumber);
-						int? groupid = helper.FindMwIdFromUniId(uniDimension.DimType.ToString(), String.Empty, 17);
+						int? groupid = helper.FindMwIdFromUniId(uniDimension.DimType.ToString(), String.Empty, (int)Global.Common.RegistryHistoryTypes.DimensionTypeAsTag);
 
 						if (groupid == null)
 						{
-							var flag = helper.FlagRecordForSync(uniDimension.DimType.ToString(), String.Empty, 17);
+							var flag = helper.FlagRecordForSync(uniDimension.DimType.ToString(), String.Empty, (int)Global.Common.RegistryHistoryTypes.DimensionTypeAsTag);
 							var errMsg = $"FEIL: Kunne ikke finne eller parse Taggruppe {uniDimension.DimType} sin MWId for Tag {uniDimension.DimTall} - {tagItem.Name}: {flag}";
 							OnMessage(errMsg);
 							recordResult.StatusDescription = errMsg;
@@ -162,7 +162,7 @@ ORDER BY d.DimType,d.DimTall";
 						{
 							if (mwId == null || mwId == 0)
 							{
-								var getMapping = helper.MapMwId(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), 18);
+								var getMapping = helper.MapMwId(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), (int)Global.Common.RegistryHistoryTypes.Dimension);
 
 								if (getMapping.IsError)
 								{
@@ -175,7 +175,7 @@ ORDER BY d.DimType,d.DimTall";
 
 								if (getMapping.IsNoDataReturned)
 								{
-									helper.DeleteRegistryHistoryItem2(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), 18);
+									helper.DeleteRegistryHistoryItem2(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), (int)Global.Common.RegistryHistoryTypes.Dimension);
 									var errMsg = $"FEIL: {uniDimension.DimTall} - {tagItem.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
 									OnMessage(errMsg);
 									recordResult.StatusDescription = errMsg;
@@ -200,7 +200,7 @@ ORDER BY d.DimType,d.DimTall";
 							recordResult.Status = SyncHandlerStatus.OK;
 							recordResult.StatusDescription = "OK";
 
-							helper.UpdateOrInsertRegistryHistoryItem2(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), 18, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, result.Data.TagId, result.Data.ModifyDate);
+							helper.UpdateOrInsertRegistryHistoryItem2(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), (int)Global.Common.RegistryHistoryTypes.Dimension, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt, result.Data.TagId, result.Data.ModifyDate);
 						}
 						else
 						{
@@ -209,7 +209,7 @@ ORDER BY d.DimType,d.DimTall";
 							{
 								recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 								OnMessage($"Opplasting av dimensjon som etikett {uniDimension.DimTall} - {uniDimension.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-								helper.UpdateOrInsertRegistryHistoryItem2(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), 18, "1", "");
+								helper.UpdateOrInsertRegistryHistoryItem2(uniDimension.DimTall.ToString(), uniDimension.DimType.ToString(), (int)Global.Common.RegistryHistoryTypes.Dimension, "1", "");
 							}
 							else
 							{

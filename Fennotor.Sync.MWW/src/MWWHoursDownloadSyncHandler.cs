@@ -149,7 +149,7 @@ namespace Fennotor.Sync.MWW
                         #region hopp over Task hvis det finnes feil
                         int orderId;
                         RegistryHistoryHelpLib regHistService = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
-                        if (!int.TryParse(regHistService.FindUniIdFromMwId(task.OrderId.Value, String.Empty, 8), out orderId))
+                        if (!int.TryParse(regHistService.FindUniIdFromMwId(task.OrderId.Value, String.Empty, (int)Global.Common.RegistryHistoryTypes.Order), out orderId))
                         {
                             if (!int.TryParse(Helpers.HelpFunctions.ExtractIdFromExtId(task.OrderExtId), out orderId))
                             {

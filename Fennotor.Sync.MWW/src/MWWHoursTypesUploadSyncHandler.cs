@@ -17,7 +17,7 @@ namespace Fennotor.Sync.MWW
 {
     class MWWHoursTypesUploadSyncHandler : MWWSetupHandler
     {
-        private const int HourTypeBridgeRef = 1;
+        private const int HourTypeBridgeRef = (int)Global.Common.RegistryHistoryTypes.HourType;
 
         public override int Type => (int)RegistryTypes.MWWHoursTypesUpload;
         public MWWHoursTypesUploadSyncHandler(ISyncManager syncManager) : base(syncManager)

@@ -226,7 +226,7 @@ AND ExternalID=@ExternalId";
 
                             var registryHistoryHelp = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
 
-                            if (!int.TryParse(registryHistoryHelp.FindUniIdFromMwId(orderProduct.OrderId.Value, string.Empty, 8), out int orderUniId)
+                            if (!int.TryParse(registryHistoryHelp.FindUniIdFromMwId(orderProduct.OrderId.Value, string.Empty, (int)Global.Common.RegistryHistoryTypes.Order), out int orderUniId)
                                 && !int.TryParse(HelpFunctions.ExtractIdFromExtId(orderProduct.OrderExtId), out orderUniId))
                             {
                                 infomessage = $"INFO: Hopper over nedlastning av varelinje med MWId {orderProduct.ProductRegistrationId} med varenavn {orderProduct.ProductType} da ordre med MWId {orderProduct.OrderId} kunne ikke finne en tilhørende Uni id i register historien. Prøver igjen ved neste synk.";
@@ -237,7 +237,7 @@ AND ExternalID=@ExternalId";
                                 continue;
                             }
 
-                            string productUniId = registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.ProductTypeId, string.Empty, 6);
+                            string productUniId = registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.ProductTypeId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Product);
 
                             string uniproductNumber = !string.IsNullOrEmpty(productUniId) ? productUniId : HelpFunctions.ExtractIdFromExtId(orderProduct.ProductTypeExtId);
 
@@ -253,7 +253,7 @@ AND ExternalID=@ExternalId";
 
                             if (!sm.SyncConnectionInfo.AlwaysUseDefaultStorageFromProductInUni && orderProduct.LocationId != null)
                             {
-                                string storageProductUniId = registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.LocationId, string.Empty, 5);
+                                string storageProductUniId = registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.LocationId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Storage);
 
                                 if (int.TryParse(storageProductUniId, out int storageUniId)
                                     || int.TryParse(HelpFunctions.ExtractIdFromExtId(orderProduct.LocationExtId), out storageUniId))
@@ -280,7 +280,7 @@ AND ExternalID=@ExternalId";
 
                             if (ValidateUserDefFieldExists(sm, sm.SyncConnectionInfo.EmployeeToOrderLineUserDefField) && orderProduct.UserId != null && orderProduct.UserId > 0)
                             {
-                                if (!int.TryParse(registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.UserId, string.Empty, 3), out int uniUserId) &&
+                                if (!int.TryParse(registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.UserId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Employee), out int uniUserId) &&
                                     !int.TryParse(HelpFunctions.ExtractIdFromExtId(orderProduct.UserCompanyExtId), out uniUserId))
                                 {
                                     infomessage = $"INFO: Hopper over nedlastning av varelinje med MWId {orderProduct.ProductRegistrationId} med varenavn {orderProduct.ProductType} da Ansatt med MWId {orderProduct.UserId} kunne ikke finne en tilhørende Uni id i register historien. Prøver igjen ved neste synk.";
