@@ -98,8 +98,8 @@ namespace Fennotor.Sync.MWW
                     ImportDataItem multiItem = new ImportDataItem();
                     multiItem.Connection = sm.Connection;
                     multiItem.Import_SourceRef = sm.ImportSourceRef;
-                    multiItem.ImportAgentRef = 1100;
-                    multiItem.Import_HandlerRef = 2006;
+                    multiItem.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
+                    multiItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportCostCenterGroupAsDimension;
                     multiItem.Description = "Mobile Worker -> MW cost center as dimension import.";
 
                     int progressIndex = 0;

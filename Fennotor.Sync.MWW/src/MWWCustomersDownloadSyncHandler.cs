@@ -168,8 +168,8 @@ namespace Fennotor.Sync.MWW
 
                     importDataItem.Connection = syncManager.Connection;
                     importDataItem.Import_SourceRef = syncManager.ImportSourceRef;
-                    importDataItem.ImportAgentRef = 1100;
-                    importDataItem.Import_HandlerRef = 2004;
+                    importDataItem.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
+                    importDataItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportCustomer;
 
                     int progressCount = 0;
                     int totalCount = customersList.Count;

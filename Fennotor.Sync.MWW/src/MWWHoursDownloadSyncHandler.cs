@@ -268,7 +268,7 @@ namespace Fennotor.Sync.MWW
                             TaskEventModel te = etaskEvent.TaskEvent;
                             int hourActivityRef = etaskEvent.HourActivityRef;
 
-                            if (sm.Connection.GetSQL<object>("SELECT 1 WHERE EXISTS(SELECT * FROM t..Import_TransMain WHERE ImportAgentRef=@1 AND ISNULL(ImportExternalID,0) = @2);", 1100, te.TaskEventId) != null)
+                            if (sm.Connection.GetSQL<object>("SELECT 1 WHERE EXISTS(SELECT * FROM t..Import_TransMain WHERE ImportAgentRef=@1 AND ISNULL(ImportExternalID,0) = @2);", Global.Constants.MobileWorkerIntegrationImportAgent, te.TaskEventId) != null)
                             {
                                 OnMessage("Timer " + te.TaskEventId.ToString() + " - '" + te.Description + "' nedlasting for import hoppet.", MSLogType.Info);
                                 continue; // skip: already imported
@@ -603,7 +603,7 @@ namespace Fennotor.Sync.MWW
             {
                 // Opprett og oppdater sekvens
                 int ImportTransMainRecID = sm.Connection.GetSQLDefault<int>(
-      "DECLARE @XID INT; INSERT INTO t..Import_TransMain(ImportAgentRef,AdmUserRef,RegDate) VALUES (@1,@2,GETDATE()); SET @XID = SCOPE_IDENTITY(); SELECT @XID it ", -1, 1100, sm.Connection.UniUserID);
+      "DECLARE @XID INT; INSERT INTO t..Import_TransMain(ImportAgentRef,AdmUserRef,RegDate) VALUES (@1,@2,GETDATE()); SET @XID = SCOPE_IDENTITY(); SELECT @XID it ", -1, Global.Constants.MobileWorkerIntegrationImportAgent, sm.Connection.UniUserID);
                 if (ImportTransMainRecID > 0)
                 {
                     if (SaveOneTransMainRow(ImportTransMainRecID, importfields) <= 0)

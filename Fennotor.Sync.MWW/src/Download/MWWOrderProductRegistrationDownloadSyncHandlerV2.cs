@@ -173,7 +173,7 @@ namespace Fennotor.Sync.MWW.Download
                     ImportDataItem importData = new ImportDataItem();
                     importData.Connection = sm.Connection;
                     importData.Import_SourceRef = sm.ImportSourceRef;
-                    importData.ImportAgentRef = (int)Global.Constants.MobileWorkerIntegrationImportAgent;
+                    importData.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
                     importData.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderProduct;
                     importData.Description = $"Mobile Worker -> Uni order product import V2.";
 
@@ -207,7 +207,7 @@ AND ExternalID=@ExternalId";
                                 orderProductExists = connection.QueryFirst<int>(data,
                                     new
                                     {
-                                        ImportAgentRef = (int)Global.Constants.MobileWorkerIntegrationImportAgent,
+                                        ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent,
                                         Import_SourceRef = sm.ImportSourceRef,
                                         Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderProduct,
                                         Import_HandlerRef2 = (int)Global.ImportHandlersEnum.ImportProductRegistration,
