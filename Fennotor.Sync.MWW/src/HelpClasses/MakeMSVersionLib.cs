@@ -75,14 +75,14 @@ public class VersionHandler
         {
             _connection.Execute(
                 $@"USE unit_{_connection.ClientNo}
-                                EXEC sp_addextendedproperty @name =  N'{"MWUOIntegrationVersion"}'
+                                EXEC sp_addextendedproperty @name =  N'{Global.Constants.INTEGRATION_VERSION_DB_KEY}'
                                                             , @value = '{versionNew}';");
         }
         else
         {
             _connection.Execute(
                 $@"USE unit_{_connection.ClientNo}
-                                EXEC sp_updateextendedproperty @name =  N'{"MWUOIntegrationVersion"}'
+                                EXEC sp_updateextendedproperty @name =  N'{Global.Constants.INTEGRATION_VERSION_DB_KEY}'
                                                             , @value = '{versionNew}';");
 
         }
