@@ -31,22 +31,22 @@ namespace Fennotor.Sync.MWW
         {
             MWWSyncManager sm = SyncManager as MWWSyncManager;
             int DimensionTypeId = GetDimensionTypeIdFromSyncSettings(sm);
-            ContinueExecuteResult cr = ContinueExecuteHandler(DimensionTypeId);
-            if (!cr.Continue)
+            ContinueExecuteResult continueResult = ContinueExecuteHandler(DimensionTypeId);
+            if (!continueResult.Continue)
             {
-                OnMessage(cr.Message, MSLogType.Info);
+                OnMessage(continueResult.Message, MSLogType.Info);
                 return new SyncRegisterResult()
                 {
                     Status = SyncHandlerStatus.Failed,
-                    StatusDescription = cr.Message,
+                    StatusDescription = continueResult.Message,
                     RecordResults = new List<SyncRecordResult>(),
                     LastChange = args.LastChange
                 };
 
             }
-            List<SyncRecordResult> rr = new List<SyncRecordResult>();
-            string sd = "";
-            SyncHandlerStatus s = SyncHandlerStatus.Done;
+            List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
+            string statusDescription = "";
+            SyncHandlerStatus status = SyncHandlerStatus.Done;
             DateTime BiggestDT = DateTime.Now;
             List<string> UploadedItems = new List<string>();
             try
@@ -89,7 +89,7 @@ namespace Fennotor.Sync.MWW
                                 OnMessage(err);
                                 rs.StatusDescription = err;
                                 rs.Status = SyncHandlerStatus.Failed;
-                                rr.Add(rs);
+                                recordResults.Add(rs);
                                 continue;
                             }
                             else
@@ -98,7 +98,7 @@ namespace Fennotor.Sync.MWW
                             }
                         }
 
-                        int? mwId2 = item.MwId;
+                        int? itemMwId = item.MwId;
                         logPrefix = string.Format("Dimensjon som avdeling {0} - \"{1}\"", item.DimTall, item.Navn);
                         ExecuteResult<DepartmentModel> MwApiResponse;
 
@@ -120,7 +120,7 @@ namespace Fennotor.Sync.MWW
                                         OnMessage(mapRes.ErrorMessage);
                                         rs.StatusDescription = mapRes.ErrorMessage;
                                         rs.Status = SyncHandlerStatus.Failed;
-                                        rr.Add(rs);
+                                        recordResults.Add(rs);
                                         continue;
                                     }
                                     else if (mapRes.IsNoDataReturned)
@@ -129,7 +129,7 @@ namespace Fennotor.Sync.MWW
                                         OnMessage(err2);
                                         rs.StatusDescription = err2;
                                         rs.Status = SyncHandlerStatus.Done;
-                                        rr.Add(rs);
+                                        recordResults.Add(rs);
                                         continue;
                                     }
                                 }
@@ -140,27 +140,27 @@ namespace Fennotor.Sync.MWW
                                 mwItem.DepartmentExtId = HelpFunctions.MakeExtId(item.DimTall, sm.MobileWorker_CompanyNumber);
                                 if (MwApiResponse.Success)
                                 {
-                                    mwId2 = MwApiResponse.Data.DepartmentId;
+                                    itemMwId = MwApiResponse.Data.DepartmentId;
                                 }
                                 else
                                 {
-                                    mwId2 = mapRes.MwId;
+                                    itemMwId = mapRes.MwId;
                                 }
-                                var Patch = client.PATCH<DepartmentModel>(string.Format("Departments/{0}", mwId2), mwItem);
+                                var patchResult = client.PATCH<DepartmentModel>(string.Format("Departments/{0}", itemMwId), mwItem);
 
                                 //Patching the item makes sure the record has the DepartmentExtId set
 
-                                if (MwApiResponse.Success && !Patch.Success)
+                                if (MwApiResponse.Success && !patchResult.Success)
                                 {
                                     OnMessage($"INFO: {mwItem.DepartmentKey} - {mwItem.Name} ble eksportert men feilet å sette ExtId for SyncPoint");
                                 }
-                                else if (Patch.Success)
-                                    MwApiResponse = Patch;
+                                else if (patchResult.Success)
+                                    MwApiResponse = patchResult;
                             }
                         }
                         else
                         {
-                            if (!mwId2.HasValue || mwId2 == 0)
+                            if (!itemMwId.HasValue || itemMwId == 0)
                             {
                                 var mapResTemp = regHisHelper.MapMwId(
                                                     item.DimTall.ToString(),
@@ -172,7 +172,7 @@ namespace Fennotor.Sync.MWW
                                     OnMessage(mapResTemp.ErrorMessage);
                                     rs.StatusDescription = mapResTemp.ErrorMessage;
                                     rs.Status = SyncHandlerStatus.Failed;
-                                    rr.Add(rs);
+                                    recordResults.Add(rs);
                                     continue;
                                 }
                                 else if (mapResTemp.IsNoDataReturned)
@@ -184,16 +184,16 @@ namespace Fennotor.Sync.MWW
                                     OnMessage(err);
                                     rs.StatusDescription = err;
                                     rs.Status = SyncHandlerStatus.Done;
-                                    rr.Add(rs);
+                                    recordResults.Add(rs);
                                     continue;
                                 }
                                 else
                                 {
-                                    mwId2 = mapResTemp.MwId;
+                                    itemMwId = mapResTemp.MwId;
                                 }
                             }
 
-                            MwApiResponse = client.PATCH<DepartmentModel>(string.Format("Departments/{0}", mwId2), mwItem);
+                            MwApiResponse = client.PATCH<DepartmentModel>(string.Format("Departments/{0}", itemMwId), mwItem);
                         }
 
                         if (MwApiResponse.Success)
@@ -233,7 +233,7 @@ namespace Fennotor.Sync.MWW
                                 sm.DisableAllHandlersinThisSession |= MwApiResponse.FatalError;
                             }
                         }
-                        rr.Add(rs);
+                        recordResults.Add(rs);
                     }
                     var dimsLastEditMax = lstDims.Max(x => x.LastEdit ?? BiggestDT);
                     BiggestDT = dimsLastEditMax > BiggestDT ? dimsLastEditMax : BiggestDT;
@@ -241,17 +241,17 @@ namespace Fennotor.Sync.MWW
             }
             catch (Exception ex)
             {
-                s = SyncHandlerStatus.Failed;
-                sd = ex.Message.ToString();
+                status = SyncHandlerStatus.Failed;
+                statusDescription = ex.Message.ToString();
                 OnMessage(ex.ToString(), MSLogType.Error);
                 sm.DisableAllHandlersinThisSession = true;
                 BiggestDT = args.LastChange ?? DateTime.MinValue;
             }
             return new SyncRegisterResult()
             {
-                Status = s,
-                StatusDescription = sd,
-                RecordResults = rr,
+                Status = status,
+                StatusDescription = statusDescription,
+                RecordResults = recordResults,
                 LastChange = BiggestDT
             };
         }
@@ -266,7 +266,7 @@ namespace Fennotor.Sync.MWW
 
             var failedIds = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => (object)x.ID).DefaultIfEmpty(-1).ToList();
 
-            string puller = "AND (convert(datetime,d.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR d.Id IN @FailedIds)";
+            string filter = "AND (convert(datetime,d.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR d.Id IN @FailedIds)";
             string SQL = $@" SET DATEFORMAT dmy;
 Select
     d.ID
@@ -285,7 +285,7 @@ LEFT JOIN t..MobileWorkerRegistryHistory rh
 LEFT JOIN y..Dimensjon dp ON dp.ID = d.ParentID
 WHERE d.DimType = @DimType
     AND ISNULL(rh.Deleted, 0) <> 1
-    {puller}
+    {filter}
 ORDER BY d.ParentID";
             var lstItems = new List<UniDimensionToDepartmentModel>();
             using (DbConnection cn = sm.UniConnectionInfo.OpenConnection())
@@ -323,11 +323,11 @@ ORDER BY d.ParentID";
             }
 
             SystemHelpLib sh = new SystemHelpLib(SyncManager.Connection);
-            string s = sh.CheckYearEndingAndCompleting();
-            if (s.Trim() != "OK")
+            string statusMessage = sh.CheckYearEndingAndCompleting();
+            if (statusMessage.Trim() != "OK")
             {
                 ce.Continue = false;
-                ce.Message = "Handler har stoppet! Grunnet: " + s;
+                ce.Message = "Handler har stoppet! Grunnet: " + statusMessage;
             }
 
             return (ce);
