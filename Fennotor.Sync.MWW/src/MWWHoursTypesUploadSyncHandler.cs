@@ -106,27 +106,27 @@ and ISNULL(NotActive,0)=0 ";
             try
             {
                 var articleTypes = new List<string>();
-                var jobOrders = new List<UniHourTypeModel>();
+                var hourTypes = new List<UniHourTypeModel>();
                 using (var cnn = syncManager.UniConnectionInfo.OpenConnection())
                 {
-                    jobOrders = cnn.Query<UniHourTypeModel>(sql, new {
+                    hourTypes = cnn.Query<UniHourTypeModel>(sql, new {
                         LastRegisterCompleted = HelpFunctions.DateTime2CustomStringFormat(lastSync),
                         FailedIds = includedid, TimeArtAsHourStatusesList,TimeartAsExpenseTypeList}).ToList();
-                    string sql_a = "select Varenr from c..varer where ArticleType = 3";
-                    articleTypes = cnn.Query<string>(sql_a).ToList();
+                    string articleSql = "select Varenr from c..varer where ArticleType = 3";
+                    articleTypes = cnn.Query<string>(articleSql).ToList();
                 }
 
-                if (jobOrders.Count > 0)
+                if (hourTypes.Count > 0)
                 {
                     var integrationClient = syncManager.integrationClient;
                     var regHistoryHelpLib =
                         new RegistryHistoryHelpLib(syncManager.Connection, integrationClient, syncManager.SyncConnectionInfo,
                             syncManager.MobileWorker_CompanyNumber);
                     //Do stuff for each ordertype
-                    foreach (var uniHourType in jobOrders)
+                    foreach (var uniHourType in hourTypes)
                     {
                         record++;
-                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, record, jobOrders.Count, DisplayName)));
+                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, record, hourTypes.Count, DisplayName)));
 
                         if (articleTypes.Any(t => t.ToLower() == uniHourType.ActivityID.ToString().ToLower()))
                         {
@@ -144,7 +144,7 @@ and ISNULL(NotActive,0)=0 ";
                         int? mwId = uniHourType.MwId;
 
                         
-                        var record1 = new SyncRecordResult { PK = keyValue, Status = SyncHandlerStatus.Warning, StatusDescription = "Failed!" };
+                        var recordResult = new SyncRecordResult { PK = keyValue, Status = SyncHandlerStatus.Warning, StatusDescription = "Failed!" };
                         
                         try
                         {
@@ -154,9 +154,9 @@ and ISNULL(NotActive,0)=0 ";
                                 if (mappingResult.IsError)
                                 {
                                     OnMessage(mappingResult.ErrorMessage);
-                                    record1.StatusDescription = mappingResult.ErrorMessage;
-                                    record1.Status = SyncHandlerStatus.Warning;
-                                    results.Add(record1);
+                                    recordResult.StatusDescription = mappingResult.ErrorMessage;
+                                    recordResult.Status = SyncHandlerStatus.Warning;
+                                    results.Add(recordResult);
                                     continue;
                                 }
 
@@ -165,16 +165,16 @@ and ISNULL(NotActive,0)=0 ";
                                     regHistoryHelpLib.DeleteRegistryHistoryItem(keyValue, HourTypeBridgeRef);
                                     var msg = $"FEIL: {keyValue} - {uniHourType.ActivityName} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                     OnMessage(msg);
-                                    record1.StatusDescription = msg;
-                                    record1.Status = SyncHandlerStatus.Success;
-                                    results.Add(record1);
+                                    recordResult.StatusDescription = msg;
+                                    recordResult.Status = SyncHandlerStatus.Success;
+                                    results.Add(recordResult);
                                     continue;
                                 }
 
                                 mwId = mappingResult.MwId;
                             }
 
-                            ExecuteResult<object> ex;
+                            ExecuteResult<object> uploadResult;
                             string idName;
                             if (uniHourType.mw_is_hour_status)
                             {
@@ -186,17 +186,17 @@ and ISNULL(NotActive,0)=0 ";
                                 idName = "hourTypeId";
                                 if (uniHourType.RegHistoryId != null)
                                 {
-                                    ex = integrationClient.PATCH<object>($"HourTypes/{mwId}", model);
+                                    uploadResult = integrationClient.PATCH<object>($"HourTypes/{mwId}", model);
                                 }
                                 else
                                 {
                                     model.IsWorkHour = true;
-                                    ex =  integrationClient.POST<object>($"HourTypes", model);
+                                    uploadResult =  integrationClient.POST<object>($"HourTypes", model);
 
                                     RegistryHistoryHelpLib.MappingResult mappingResult = default;
-                                    if (!ex.Success)
+                                    if (!uploadResult.Success)
                                     {
-                                        if (ex.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
                                         {
                                             OnMessage($"INFO: Prøvde å opprette {model.HourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 
@@ -204,46 +204,46 @@ and ISNULL(NotActive,0)=0 ";
                                             if (mappingResult.IsError)
                                             {
                                                 OnMessage(mappingResult.ErrorMessage);
-                                                record1.StatusDescription = mappingResult.ErrorMessage;
-                                                record1.Status = SyncHandlerStatus.Warning;
-                                                results.Add(record1);
+                                                recordResult.StatusDescription = mappingResult.ErrorMessage;
+                                                recordResult.Status = SyncHandlerStatus.Warning;
+                                                results.Add(recordResult);
                                                 continue;
                                             }
                                             else if (mappingResult.IsNoDataReturned)
                                             {
                                                 var msg = $"FEIL: {model.HourTypeKey} - {model.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                                 OnMessage(msg);
-                                                record1.StatusDescription = msg;
-                                                record1.Status = SyncHandlerStatus.Success;
-                                                results.Add(record1);
+                                                recordResult.StatusDescription = msg;
+                                                recordResult.Status = SyncHandlerStatus.Success;
+                                                results.Add(recordResult);
                                                 continue;
                                             }
                                         }
                                     }
 
-                                    if (ex.Success || mappingResult.IsRetrievedSuccessfully)
+                                    if (uploadResult.Success || mappingResult.IsRetrievedSuccessfully)
                                     {
                                         model.HourTypeExtId = HelpFunctions.MakeExtId(keyValue, syncManager.MobileWorker_CompanyNumber); //Setting ext_id is used for SyncPoint Integration
 
-                                        if (ex.Success)
+                                        if (uploadResult.Success)
                                         {
-                                            (ex.Data as Dictionary<string, object>).TryGetValue(idName, out var x);
-                                            int.TryParse(x.ToString(), out var motmp);
-                                            mwId = motmp;
+                                            (uploadResult.Data as Dictionary<string, object>).TryGetValue(idName, out var idValue);
+                                            int.TryParse(idValue.ToString(), out var newMwId);
+                                            mwId = newMwId;
                                         }
                                         else
                                         {
                                             mwId = mappingResult.MwId;
                                         }
 
-                                        var rt = integrationClient.PATCH<object>($"HourTypes/{mwId}", model);
-                                        if (ex.Success && !rt.Success)
+                                        var patchResult = integrationClient.PATCH<object>($"HourTypes/{mwId}", model);
+                                        if (uploadResult.Success && !patchResult.Success)
                                         {
                                             OnMessage($"INFO: {model.HourTypeKey} - {model.Name} ble eksportert men feilet å sette ExtId for SyncPoint"); // Don't interupt
                                         }
-                                        else if (rt.Success)
+                                        else if (patchResult.Success)
                                         {
-                                            ex = rt;
+                                            uploadResult = patchResult;
                                         }
                                     }
                                 }
@@ -259,16 +259,16 @@ and ISNULL(NotActive,0)=0 ";
 
                                 if (uniHourType.RegHistoryId != null)
                                 {
-                                    ex = integrationClient.PATCH<object>($"ExpenseTypes/{mwId}", model);
+                                    uploadResult = integrationClient.PATCH<object>($"ExpenseTypes/{mwId}", model);
                                 }
                                 else
                                 {
-                                    ex =  integrationClient.POST<object>($"ExpenseTypes", model);
+                                    uploadResult =  integrationClient.POST<object>($"ExpenseTypes", model);
 
                                     RegistryHistoryHelpLib.MappingResult mappingResult = default;
-                                    if (!ex.Success)
+                                    if (!uploadResult.Success)
                                     {
-                                        if (ex.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
                                         {
                                             OnMessage($"INFO: Prøvde å opprette {model.ExpenseTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 
@@ -276,45 +276,45 @@ and ISNULL(NotActive,0)=0 ";
                                             if (mappingResult.IsError)
                                             {
                                                 OnMessage(mappingResult.ErrorMessage);
-                                                record1.StatusDescription = mappingResult.ErrorMessage;
-                                                record1.Status = SyncHandlerStatus.Warning;
-                                                results.Add(record1);
+                                                recordResult.StatusDescription = mappingResult.ErrorMessage;
+                                                recordResult.Status = SyncHandlerStatus.Warning;
+                                                results.Add(recordResult);
                                                 continue;
                                             }
                                             else if (mappingResult.IsNoDataReturned)
                                             {
                                                 var msg = $"FEIL: {model.ExpenseTypeKey} - {model.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                                 OnMessage(msg);
-                                                record1.StatusDescription = msg;
-                                                record1.Status = SyncHandlerStatus.Success;
-                                                results.Add(record1);
+                                                recordResult.StatusDescription = msg;
+                                                recordResult.Status = SyncHandlerStatus.Success;
+                                                results.Add(recordResult);
                                                 continue;
                                             }
                                         }
                                     }
-                                    if (ex.Success || mappingResult.IsRetrievedSuccessfully)
+                                    if (uploadResult.Success || mappingResult.IsRetrievedSuccessfully)
                                     {
                                         model.ExpenseTypeExtId = HelpFunctions.MakeExtId(keyValue, syncManager.MobileWorker_CompanyNumber); //Setting ext_id is used for SyncPoint Integration
 
-                                        if (ex.Success)
+                                        if (uploadResult.Success)
                                         {
-                                            (ex.Data as Dictionary<string, object>).TryGetValue(idName, out var x);
-                                            int.TryParse(x.ToString(), out var motmp);
-                                            mwId = motmp;
+                                            (uploadResult.Data as Dictionary<string, object>).TryGetValue(idName, out var idValue);
+                                            int.TryParse(idValue.ToString(), out var newMwId);
+                                            mwId = newMwId;
                                         }
                                         else
                                         {
                                             mwId = mappingResult.MwId;
                                         }
 
-                                        var rt = integrationClient.PATCH<object>($"ExpenseTypes/{mwId}", model);
-                                        if (ex.Success && !rt.Success)
+                                        var patchResult = integrationClient.PATCH<object>($"ExpenseTypes/{mwId}", model);
+                                        if (uploadResult.Success && !patchResult.Success)
                                         {
                                             OnMessage($"INFO: {model.ExpenseTypeKey} - {model.Name} ble eksportert men feilet å sette ExtId for SyncPoint"); // Don't interupt
                                         }
-                                        else if (rt.Success)
+                                        else if (patchResult.Success)
                                         {
-                                            ex = rt;
+                                            uploadResult = patchResult;
                                         }
                                     }
                                 }
@@ -330,16 +330,16 @@ and ISNULL(NotActive,0)=0 ";
 
                                 if (uniHourType.RegHistoryId != null)
                                 {
-                                    ex = integrationClient.PATCH<object>($"AdditionalHourTypes/{mwId}", model);
+                                    uploadResult = integrationClient.PATCH<object>($"AdditionalHourTypes/{mwId}", model);
                                 }
                                 else
                                 {
-                                    ex =  integrationClient.POST<object>($"AdditionalHourTypes", model);
+                                    uploadResult =  integrationClient.POST<object>($"AdditionalHourTypes", model);
 
                                     RegistryHistoryHelpLib.MappingResult mappingResult = default;
-                                    if (!ex.Success)
+                                    if (!uploadResult.Success)
                                     {
-                                        if (ex.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
                                         {
                                             OnMessage($"INFO: Prøvde å opprette {model.AdditionalHourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 
@@ -347,61 +347,61 @@ and ISNULL(NotActive,0)=0 ";
                                             if (mappingResult.IsError)
                                             {
                                                 OnMessage(mappingResult.ErrorMessage);
-                                                record1.StatusDescription = mappingResult.ErrorMessage;
-                                                record1.Status = SyncHandlerStatus.Warning;
-                                                results.Add(record1);
+                                                recordResult.StatusDescription = mappingResult.ErrorMessage;
+                                                recordResult.Status = SyncHandlerStatus.Warning;
+                                                results.Add(recordResult);
                                                 continue;
                                             }
                                             else if (mappingResult.IsNoDataReturned)
                                             {
                                                 var msg = $"FEIL: {model.AdditionalHourTypeKey} - {model.Name} kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
                                                 OnMessage(msg);
-                                                record1.StatusDescription = msg;
-                                                record1.Status = SyncHandlerStatus.Success;
-                                                results.Add(record1);
+                                                recordResult.StatusDescription = msg;
+                                                recordResult.Status = SyncHandlerStatus.Success;
+                                                results.Add(recordResult);
                                                 continue;
                                             }
                                         }
                                     }
-                                    if (ex.Success || mappingResult.IsRetrievedSuccessfully)
+                                    if (uploadResult.Success || mappingResult.IsRetrievedSuccessfully)
                                     {
                                         model.AdditionalHourTypeExtId = HelpFunctions.MakeExtId(keyValue, syncManager.MobileWorker_CompanyNumber); //Setting ext_id is used for SyncPoint Integration
 
-                                        if (ex.Success)
+                                        if (uploadResult.Success)
                                         {
-                                            (ex.Data as Dictionary<string, object>).TryGetValue(idName, out var x);
-                                            int.TryParse(x.ToString(), out var motmp);
-                                            mwId = motmp;
+                                            (uploadResult.Data as Dictionary<string, object>).TryGetValue(idName, out var idValue);
+                                            int.TryParse(idValue.ToString(), out var newMwId);
+                                            mwId = newMwId;
                                         }
                                         else
                                         {
                                             mwId = mappingResult.MwId;
                                         }
 
-                                        var rt = integrationClient.PATCH<object>($"AdditionalHourTypes/{mwId}", model);
-                                        if (ex.Success && !rt.Success)
+                                        var patchResult = integrationClient.PATCH<object>($"AdditionalHourTypes/{mwId}", model);
+                                        if (uploadResult.Success && !patchResult.Success)
                                         {
                                             OnMessage($"INFO: {model.AdditionalHourTypeKey} - {model.Name} ble eksportert men feilet å sette ExtId for SyncPoint"); // Don't interupt
                                         }
-                                        else if (rt.Success)
+                                        else if (patchResult.Success)
                                         {
-                                            ex = rt;
+                                            uploadResult = patchResult;
                                         }
                                     }
                                 }
                             }
 
 
-                            if (ex.Success)
+                            if (uploadResult.Success)
                             {
                                 OnMessage($"Timeart {keyValue} - {uniHourType.ActivityName} oppdatert.", MSLogType.Success);
                                 
-                                record1.Status = SyncHandlerStatus.Success;
-                                record1.StatusDescription = "OK";
+                                recordResult.Status = SyncHandlerStatus.Success;
+                                recordResult.StatusDescription = "OK";
 
-                                var responseObj = ex.Data as Dictionary<string, object>;
+                                var responseObj = uploadResult.Data as Dictionary<string, object>;
                                 responseObj.TryGetValue(idName,out var objId);
-                                int.TryParse(objId.ToString(), out var motmp);
+                                int.TryParse(objId.ToString(), out var newMwId);
 
                                 DateTimeOffset? modifyDate = null;
                                 if (responseObj.TryGetValue("ModifyDate", out var modifyDateObject))
@@ -409,21 +409,21 @@ and ISNULL(NotActive,0)=0 ";
                                     modifyDate = (DateTimeOffset)modifyDateObject;
                                 }
 
-                                regHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniHourType.ActivityID.ToString(), HourTypeBridgeRef, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, motmp, modifyDate); //Update the Registry Bridge file. 
+                                regHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniHourType.ActivityID.ToString(), HourTypeBridgeRef, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, newMwId, modifyDate); //Update the Registry Bridge file. 
                             }
                             else
                             {
                                 
-                                if (ex.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
+                                if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
                                 {
-                                    record1.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
+                                    recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                     OnMessage($"Opplasting av timeart {uniHourType.ActivityID} - {uniHourType.ActivityName} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
                                     regHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(uniHourType.ActivityID.ToString(), HourTypeBridgeRef,"1","",UpdateRegistryHistoryOptions.None);
                                 }
                                 else
                                 {
-                                    OnMessage($"Timeart {keyValue} - {uniHourType.ActivityName} opplasting feilet: {ex.Message}", MSLogType.Error);
-                                    syncManager.DisableAllHandlersinThisSession |= ex.FatalError;
+                                    OnMessage($"Timeart {keyValue} - {uniHourType.ActivityName} opplasting feilet: {uploadResult.Message}", MSLogType.Error);
+                                    syncManager.DisableAllHandlersinThisSession |= uploadResult.FatalError;
                                 }
                             }
                         }
@@ -432,11 +432,11 @@ and ISNULL(NotActive,0)=0 ";
                             string exMsg =
                                 $"FEIL: En generell feil oppstod under opplastning av ordre {uniHourType.ActivityID}: {ex.ToString()}";
                             OnMessage(exMsg);
-                            record1.StatusDescription = ex.Message;
-                            record1.Status = SyncHandlerStatus.Warning;
+                            recordResult.StatusDescription = ex.Message;
+                            recordResult.Status = SyncHandlerStatus.Warning;
                         }
 
-                        results.Add(record1);
+                        results.Add(recordResult);
 
                         if (record % 10 == 0)
                         {
@@ -451,7 +451,7 @@ and ISNULL(NotActive,0)=0 ";
                         }
                     }
 
-                    var maxDate = jobOrders.Max(x => x.LastEdit ?? BiggestDT);
+                    var maxDate = hourTypes.Max(x => x.LastEdit ?? BiggestDT);
                     BiggestDT = maxDate > BiggestDT ? maxDate : BiggestDT;
                 }
             }
