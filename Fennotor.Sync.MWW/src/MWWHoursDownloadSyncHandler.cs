@@ -41,14 +41,14 @@ namespace Fennotor.Sync.MWW
             #region Cache Departments
             _departments = new QCache<int, DepartmentModel>("Department", (key) =>
             {
-                ExecuteResult<List<DepartmentModel>> ePaResult = client.GET<List<DepartmentModel>>(OQuery.From("Departments").Where($"m => m.DepartmentId eq {key}").ToString());
+                ExecuteResult<List<DepartmentModel>> departmentResult = client.GET<List<DepartmentModel>>(OQuery.From("Departments").Where($"m => m.DepartmentId eq {key}").ToString());
 
-                if (!ePaResult.Success || (ePaResult.Data == null) || (ePaResult.Data.Count < 1))
+                if (!departmentResult.Success || (departmentResult.Data == null) || (departmentResult.Data.Count < 1))
                 {
-                    throw new Exception($"Failed retrieve Departament. DepartamentId {key}. {ePaResult.Message}");
+                    throw new Exception($"Failed retrieve Departament. DepartamentId {key}. {departmentResult.Message}");
                 }
 
-                return ePaResult.Data.First();
+                return departmentResult.Data.First();
             });
             #endregion
             //
@@ -135,7 +135,7 @@ namespace Fennotor.Sync.MWW
                 {
                     #region convenient variables and data structures
                     Dictionary<string, object> fields = new Dictionary<string, object>();
-                    Dictionary<string, object> dictionaryToFillUp1 = new Dictionary<string, object>();
+                    Dictionary<string, object> dictionaryToFillUpTags = new Dictionary<string, object>();
                     Dictionary<string, int> dictionaryToFillUpTagAsDim = new Dictionary<string, int>();
                     Dictionary<string, int> dictionaryToFillUpDepartament = new Dictionary<string, int>();
                     int dimensionTypeIdForCostCenterAsDimension = GetCostCenterAsDimensionTypeIdFromSyncSettings(sm);
@@ -170,15 +170,15 @@ namespace Fennotor.Sync.MWW
                             }
                         }
                         //
-                        ProccesResult proRes1 = ExtractFromTags(task.Tags, dictionaryToFillUp1, client);
-                        if (proRes1.IsSuccess)
+                        ProccesResult proTagRes = ExtractFromTags(task.Tags, dictionaryToFillUpTags, client);
+                        if (proTagRes.IsSuccess)
                         {
                             // do nothing
                         }
                         else
                         {
                             results.Add(new SyncRecordResult { PK = task.TaskId, Status = SyncHandlerStatus.Error, StatusDescription = "Retrieve Tag info failed!" });
-                            OnMessage("Timer " + task.TaskId.ToString() + " - '" + task.Description + "' nedlasting feilet: " + proRes1.Message, MSLogType.Error);
+                            OnMessage("Timer " + task.TaskId.ToString() + " - '" + task.Description + "' nedlasting feilet: " + proTagRes.Message, MSLogType.Error);
                             continue; // skip this hour
                         }
                         //
@@ -351,7 +351,7 @@ namespace Fennotor.Sync.MWW
                             // maskin eller time art
 
                             // set Tag info
-                            foreach (KeyValuePair<string, object> item in dictionaryToFillUp1)
+                            foreach (KeyValuePair<string, object> item in dictionaryToFillUpTags)
                             {
                                 fields[item.Key] = item.Value;
                             }
