@@ -204,8 +204,8 @@ ORDER BY d.DimType,d.DimTall";
 						}
 						else
 						{
-							var mwismain = result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011 || x.ErrorCode == 10029);
-							if (mwismain != null && (bool)mwismain)
+							var missingInRegistryHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011 || x.ErrorCode == 10029);
+							if (missingInRegistryHistory != null && (bool)missingInRegistryHistory)
 							{
 								recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 								OnMessage($"Opplasting av dimensjon som etikett {uniDimension.DimTall} - {uniDimension.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
