@@ -51,14 +51,14 @@ namespace Fennotor.Sync.MWW {
                 if (dimensionCostCenters.Count > 0) {
                     MWClient integrationClient = sm.integrationClient;
 
-                    int k = 0;
-                    int kn = dimensionCostCenters.Count;
+                    int progressIndex = 0;
+                    int progressTotal = dimensionCostCenters.Count;
 
-                    String item = string.Empty;
+                    String itemText = string.Empty;
 
 
                     foreach (UniDimensionToCostCenterModel dimensionCostCenter in dimensionCostCenters) {
-                        k++;
+                        progressIndex++;
 
                         var helpLib = new RegistryHistoryHelpLib(sm.Connection, integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
 
@@ -66,7 +66,7 @@ namespace Fennotor.Sync.MWW {
                             continue;
                         }
 
-                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, k, kn, DisplayName)));
+                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, progressIndex, progressTotal, DisplayName)));
 
                         SyncRecordResult recResult = new SyncRecordResult
                         {
@@ -105,7 +105,7 @@ namespace Fennotor.Sync.MWW {
                         int? mwId = dimensionCostCenter.MwId;
 
 
-                        item = $"Dimensjon som kostnadssted {dimensionCostCenter.DimTall} - \"{dimensionCostCenter.Navn}\"";
+                        itemText = $"Dimensjon som kostnadssted {dimensionCostCenter.DimTall} - \"{dimensionCostCenter.Navn}\"";
 
                         //Save/Update
 
@@ -197,7 +197,7 @@ namespace Fennotor.Sync.MWW {
 
 
                         if (executeResult.Success) {
-                            OnMessage(item + " oppdatert.", Fennotor.Common.Utils.MSLog.MSLogType.Info);
+                            OnMessage(itemText + " oppdatert.", Fennotor.Common.Utils.MSLog.MSLogType.Info);
 
                             recResult.Status = SyncHandlerStatus.Ok;
                             recResult.StatusDescription = "OK";
@@ -214,7 +214,7 @@ namespace Fennotor.Sync.MWW {
 
                                 helpLib.UpdateOrInsertRegistryHistoryItem2($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension, "1", "", UpdateRegistryHistoryOptions.None);
                             } else {
-                                OnMessage(item + " opplasting feilet: " + executeResult.Message, Fennotor.Common.Utils.MSLog.MSLogType.Exception);
+                                OnMessage(itemText + " opplasting feilet: " + executeResult.Message, Fennotor.Common.Utils.MSLog.MSLogType.Exception);
                                 recResult.StatusDescription = executeResult.Message;
 
                                 sm.DisableAllHandlersinThisSession |= executeResult.FatalError;

@@ -68,7 +68,7 @@ namespace Fennotor.Sync.MWW.Download
         {
             MWWSyncManager sm = SyncManager as MWWSyncManager;
 
-            SyncHandlerStatus shs = SyncHandlerStatus.OK;
+            SyncHandlerStatus status = SyncHandlerStatus.OK;
             string statusdescription = "Status description";
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
             DateTime lastChange = args.LastChange ?? new DateTime(1999, 1, 1, 0, 0, 0, 0);
@@ -110,7 +110,7 @@ namespace Fennotor.Sync.MWW.Download
                     if (!RegistrationResult.IsOk)
                     {
                         OnMessage("Failed download order products. Error: " + RegistrationResult.ErrorMessage, MSLogType.Error);
-                        shs = SyncHandlerStatus.Failed;
+                        status = SyncHandlerStatus.Failed;
                         break;
                     }
 
@@ -167,7 +167,7 @@ namespace Fennotor.Sync.MWW.Download
                     productRegistrationList = productRegistrationList.OrderByDescending(t => t.ProductRegistrationId).ToList();
 
                     DateTimeOffset? lastChangeDtOffset = productRegistrationList.Max(x => x.AuditModifyDate);
-                    if (shs == SyncHandlerStatus.OK) // after a page that failed, the next run starts where this one did
+                    if (status == SyncHandlerStatus.OK) // after a page that failed, the next run starts where this one did
                         lastChange = lastChangeDtOffset.Value.LocalDateTime;
 
                     ImportDataItem importData = new ImportDataItem();
@@ -193,10 +193,10 @@ namespace Fennotor.Sync.MWW.Download
                             var orderProductExists = false;
 
                             //Sjekk om registeret allerede har blitt importert.
-                            string data = string.Empty;
+                            string query = string.Empty;
                             using (DbConnection connection = sm.UniConnectionInfo.OpenConnection())
                             {
-                                data = @"
+                                query = @"
 SELECT COUNT(0)
 FROM t..Import_Data
 WHERE ImportAgentRef=@ImportAgentRef
@@ -204,7 +204,7 @@ AND Import_SourceRef=@Import_SourceRef
 AND (Import_HandlerRef=@Import_HandlerRef OR Import_HandlerRef = @Import_HandlerRef2)
 AND ExternalID=@ExternalId";
 
-                                orderProductExists = connection.QueryFirst<int>(data,
+                                orderProductExists = connection.QueryFirst<int>(query,
                                     new
                                     {
                                         ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent,
@@ -341,11 +341,11 @@ AND ExternalID=@ExternalId";
             }
             catch (Exception e)
             {
-                shs = SyncHandlerStatus.Failed;
+                status = SyncHandlerStatus.Failed;
                 statusdescription = e.Message.ToString();
                 OnMessage(e.ToString(), MSLogType.Error);
             }
-            return new SyncRegisterResult { Status = shs, StatusDescription = statusdescription, RecordResults = recordResults, LastChange = lastChange };
+            return new SyncRegisterResult { Status = status, StatusDescription = statusdescription, RecordResults = recordResults, LastChange = lastChange };
         }
 
         private string SetOrderLineDescription(ProductRegistrationModel orderProduct, MWWSyncManager sm)
