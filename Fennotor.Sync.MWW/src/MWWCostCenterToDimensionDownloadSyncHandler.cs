@@ -179,14 +179,13 @@ namespace Fennotor.Sync.MWW
                 sm.DisableAllHandlersinThisSession = true;
             }
 
-            SyncRegisterResult res1 = new SyncRegisterResult
+            return new SyncRegisterResult
             {
                 Status = status,
                 StatusDescription = statusDescription,
                 RecordResults = recordResults,
                 LastChange = lastChange.LocalDateTime
             };
-            return res1;
         }
 
         private int GetDimensionTypeIdFromSyncSettings(MWWSyncManager sm)
@@ -293,12 +292,12 @@ namespace Fennotor.Sync.MWW
 
             //Check if we are allowed to continue executing, not in locked year etc.
             var sysHelpLib = new SystemHelpLib(SyncManager.Connection);
-            var check1 = sysHelpLib.CheckYearEndingAndCompleting();
+            var yearEndStatus = sysHelpLib.CheckYearEndingAndCompleting();
 
-            if (check1.Trim() != "OK")
+            if (yearEndStatus.Trim() != "OK")
             {
                 res.Continue = false;
-                res.Message = "Handler har stoppet! Grunnet: " + check1;
+                res.Message = "Handler har stoppet! Grunnet: " + yearEndStatus;
             }
 
             return res;
