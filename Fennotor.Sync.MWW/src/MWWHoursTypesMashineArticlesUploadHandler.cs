@@ -71,7 +71,7 @@ from c..varer vr
 left join t..MobileWorkerRegistryHistory rh on rh.IDRef COLLATE DATABASE_DEFAULT = vr.Varenr COLLATE DATABASE_DEFAULT AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.HourType}
 where ISNULL(vr.ArticleType,-1)=3
     and vr.Varenr not in (select cast(ActivityID as varchar(25)) from t..Activities)
-    AND ISNULL(rh.Deleted, 0) <> {1}
+    AND ISNULL(rh.Deleted, 0) <> 1
     {sqlWhere}
 order by vr.LastEdit asc;";
 
