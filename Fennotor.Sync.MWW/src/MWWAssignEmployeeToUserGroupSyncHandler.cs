@@ -129,7 +129,7 @@ where 1 = 1
                         }
                         else
                         {
-                            var unableToUploadBecauseMissingItemsInRegisterHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011 || x.ErrorCode == 10029);
+                            var unableToUploadBecauseMissingItemsInRegisterHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists || x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed);
                             if (unableToUploadBecauseMissingItemsInRegisterHistory == true)
                             {
                                 resultRecord.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";

@@ -196,7 +196,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
 
                             if (!result.Success)
                             {
-                                var keyAlreadyTaken = result.Exception?.Errors?.Exists(x => x.ErrorCode == 10029);
+                                var keyAlreadyTaken = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed);
                                 if (keyAlreadyTaken == true)
                                 {
                                     // restore
@@ -260,7 +260,7 @@ AND ISNULL(rh.Deleted, 0) <> 1
                         }
                         else
                         {
-                            var unableToUploadBecauseMissingItemsInRegisterHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011);
+                            var unableToUploadBecauseMissingItemsInRegisterHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists);
                             if (unableToUploadBecauseMissingItemsInRegisterHistory == true)
                             {
                                 resultRecord.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";

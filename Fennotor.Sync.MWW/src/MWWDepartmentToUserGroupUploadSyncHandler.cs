@@ -174,7 +174,7 @@ ORDER BY d.DimType, d.DimTall ", (int)Global.Common.RegistryHistoryTypes.Departm
                         }
                         else
                         {
-                            if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011/*10011 - UpdateError*/) == true)
+                            if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true)
                             {
                                 recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                 OnMessage($"Opplasting av avdeling til ansatt gruppe {item.DimTall} - {item.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");

@@ -144,7 +144,7 @@ namespace Fennotor.Sync.MWW
                         }
                         else
                         {
-                            if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011/*10011 - UpdateError*/) == true)
+                            if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true)
                             {
                                 recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                 OnMessage($"Opplasting av dimensjon some kostnadsted grupper {item.DimTall} - {item.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");

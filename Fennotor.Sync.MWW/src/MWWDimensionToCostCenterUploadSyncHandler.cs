@@ -148,7 +148,7 @@ namespace Fennotor.Sync.MWW {
                             RegistryHistoryHelpLib.MappingResult fromKeyResult = new RegistryHistoryHelpLib.MappingResult();
 
                             //If new and error because of key already exist
-                            if (!executeResult.Success && executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true) {
+                            if (!executeResult.Success && executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true) {
                                 OnMessage("INFO: Prøvde å opprette " + costCenter.CostCenterKey + " - " + costCenter.Name + " men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
                                 //Get the existing Id based on matching Key
 
@@ -207,7 +207,7 @@ namespace Fennotor.Sync.MWW {
                         } else {
                             //error
 
-                            if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true) {
+                            if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true) {
                                 recResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 
                                 OnMessage($"Opplasting av dimensjon some kostnadsted {dimensionCostCenter.DimTall} - {dimensionCostCenter.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");

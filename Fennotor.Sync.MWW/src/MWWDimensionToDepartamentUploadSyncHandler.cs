@@ -110,7 +110,7 @@ namespace Fennotor.Sync.MWW
                             mapRes = new RegistryHistoryHelpLib.MappingResult();
                             if (MwApiResponse.Success == false)
                             {
-                                var multipleKeysFound = MwApiResponse.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) ?? false;
+                                var multipleKeysFound = MwApiResponse.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) ?? false;
                                 if (multipleKeysFound)
                                 {
                                     OnMessage("INFO: Prøvde å opprette " + mwItem.DepartmentKey + " - " + mwItem.Name + " men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
@@ -214,7 +214,7 @@ namespace Fennotor.Sync.MWW
                         }
                         else
                         {
-                            var itemDoesNotExist = MwApiResponse.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) ?? false;
+                            var itemDoesNotExist = MwApiResponse.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) ?? false;
                             if (itemDoesNotExist)
                             {
                                 rs.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";

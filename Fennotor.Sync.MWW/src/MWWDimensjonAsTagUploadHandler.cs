@@ -204,7 +204,7 @@ ORDER BY d.DimType,d.DimTall";
 						}
 						else
 						{
-							var missingInRegistryHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011 || x.ErrorCode == 10029);
+							var missingInRegistryHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists || x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed);
 							if (missingInRegistryHistory != null && (bool)missingInRegistryHistory)
 							{
 								recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";

@@ -114,14 +114,14 @@ namespace Fennotor.Sync.MWW
 
                                 
                             }
-                            else if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
+                            else if (result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true)
                             {
                                 OnMessage($"Opplasting av ansatt {employee.EmployeeNumber} - {employee.Name} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
                                 historyItemHelper.UpdateOrInsertRegistryHistoryItem(employee.EmployeeNumber.ToString(), (int)Global.Common.RegistryHistoryTypes.Employee, "1", "");
                             }
                             else
                             {
-                                if (employee.NotActive && result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+                                if (employee.NotActive && result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
                                 {
                                     OnMessage($"INFO: Ansatt {employee.EmployeeNumber} - {employee.Name} kunne ikke oppdateres i Mobile Worker da bruker ikke finnes og er deaktivert i Uni Økonomi V3. For å synkronisere endringer vennligst sett ansatt som aktivert i Uni.", MSLogType.Information);
                                     AddRecordResult(employee.EmployeeNumber.ToString(), true);

@@ -159,7 +159,7 @@ order by vr.LastEdit asc;";
                         {
                             hourTypeResult = integrationClient.POST<AdditionalHourTypeModel>("AdditionalHourTypes", model); //Insert
                             MWW.History.RegistryHistoryHelpLib.MappingResult mwIdFromKey = new MWW.History.RegistryHistoryHelpLib.MappingResult();
-                            if (!hourTypeResult.Success && hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                            if (!hourTypeResult.Success && hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true)
                             {
                                 OnMessage($"INFO: Prøvde å opprette {model.AdditionalHourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
                                 mwIdFromKey = historyItemHelper.MapMwIdFromKey(model.AdditionalHourTypeKey, (int)Global.Common.RegistryHistoryTypes.HourType);
@@ -207,7 +207,7 @@ order by vr.LastEdit asc;";
                             recordResult.StatusDescription = "OK";
                             historyItemHelper.UpdateOrInsertRegistryHistoryItem(row.Varenr, (int)Global.Common.RegistryHistoryTypes.HourType, "1", "", MWW.History.UpdateRegistryHistoryOptions.SetUploadedAt,
                                 hourTypeResult.Data.AdditionalHourTypeId, hourTypeResult.Data.ModifyDate);
-                        } else if (hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
+                        } else if (hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true)
                         {
                             recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                             OnMessage($"Opplasting av maskinvare {row.Varenr} - {row.Varenavn1} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");

@@ -196,7 +196,7 @@ and ISNULL(NotActive,0)=0 ";
                                     RegistryHistoryHelpLib.MappingResult mappingResult = default;
                                     if (!uploadResult.Success)
                                     {
-                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true)
                                         {
                                             OnMessage($"INFO: Prøvde å opprette {model.HourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 
@@ -268,7 +268,7 @@ and ISNULL(NotActive,0)=0 ";
                                     RegistryHistoryHelpLib.MappingResult mappingResult = default;
                                     if (!uploadResult.Success)
                                     {
-                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true)
                                         {
                                             OnMessage($"INFO: Prøvde å opprette {model.ExpenseTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 
@@ -339,7 +339,7 @@ and ISNULL(NotActive,0)=0 ";
                                     RegistryHistoryHelpLib.MappingResult mappingResult = default;
                                     if (!uploadResult.Success)
                                     {
-                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                        if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true)
                                         {
                                             OnMessage($"INFO: Prøvde å opprette {model.AdditionalHourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 
@@ -414,7 +414,7 @@ and ISNULL(NotActive,0)=0 ";
                             else
                             {
                                 
-                                if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
+                                if (uploadResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true)
                                 {
                                     recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                     OnMessage($"Opplasting av timeart {uniHourType.ActivityID} - {uniHourType.ActivityName} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
