@@ -65,17 +65,17 @@ namespace Fennotor.Sync.MWW
             string statusDescription = "Status description";
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
 
-            var currentTasck = args.LastChange != null ? (DateTimeOffset)args.LastChange : new DateTime(1999, 1, 1);
-            DateTimeOffset lastChange = currentTasck;
+            var syncFromDate = args.LastChange != null ? (DateTimeOffset)args.LastChange : new DateTime(1999, 1, 1);
+            DateTimeOffset lastChange = syncFromDate;
 
             var client = sm.integrationClient;
 
             try
             {
-                OnMessage($"{DisplayName} fra {currentTasck.ToString("yyyy/MM/dd HH:mm:ss.fff")}", MSLogType.Info);
+                OnMessage($"{DisplayName} fra {syncFromDate.ToString("yyyy/MM/dd HH:mm:ss.fff")}", MSLogType.Info);
 
                 /* Innhent kostnadssted gruppe fra MW */
-                var costCenterGroupList = GetCostCenterGroupsFromMobileWorker(client, currentTasck.UtcDateTime, (List<object>)args.IncludeIDs);
+                var costCenterGroupList = GetCostCenterGroupsFromMobileWorker(client, syncFromDate.UtcDateTime, (List<object>)args.IncludeIDs);
                 if (costCenterGroupList.Count > 0)
                 {
                     OnMessage("Nedlasting dimensjon som kostnadssted gruppe registre startet.", MSLogType.Info);

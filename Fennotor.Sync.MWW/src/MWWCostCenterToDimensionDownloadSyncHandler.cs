@@ -66,17 +66,17 @@ namespace Fennotor.Sync.MWW
             string statusDescription = "Status description";
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
 
-            var currentTasck = args.LastChange != null ? (DateTime)args.LastChange : new DateTime(1999, 1, 1);
-            DateTimeOffset lastChange = currentTasck;
+            var syncFromDate = args.LastChange != null ? (DateTime)args.LastChange : new DateTime(1999, 1, 1);
+            DateTimeOffset lastChange = syncFromDate;
 
             var client = sm.integrationClient;
 
             try
             {
-                OnMessage($"{DisplayName} fra {currentTasck.ToString("yyyy/MM/dd HH:mm:ss.fff")}", MSLogType.Info);
+                OnMessage($"{DisplayName} fra {syncFromDate.ToString("yyyy/MM/dd HH:mm:ss.fff")}", MSLogType.Info);
 
                 /* Innhent kostnadssted fra MW */
-                var costCenterList = GetCostCentersFromMobileWorker(client, currentTasck, (List<object>)args.IncludeIDs, sm);
+                var costCenterList = GetCostCentersFromMobileWorker(client, syncFromDate, (List<object>)args.IncludeIDs, sm);
                 if (costCenterList.Count > 0)
                 {
                     OnMessage("Nedlasting dimensjon som kostnadssted registre startet.", MSLogType.Info);
