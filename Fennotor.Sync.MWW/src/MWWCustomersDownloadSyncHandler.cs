@@ -96,19 +96,19 @@ namespace Fennotor.Sync.MWW
                     {
                         queryString = OQuery.From("Customers").Let("modifyDate", lastChange.ToUniversalTime()).Where("item => item.ModifyDate > $modifyDate").OrderbyDesc("CustomerId").Skip(500 * currentSkip).Take(500);
 
-                        var fetchCustomerResult2 = mWClient.GET<List<CustomerModel>>(queryString.ToString());
-                        if (!fetchCustomerResult2.Success)
+                        var fetchPageResult = mWClient.GET<List<CustomerModel>>(queryString.ToString());
+                        if (!fetchPageResult.Success)
                         {
-                            OnMessage("Failed download customers by modify date. Error: " + fetchCustomerResult2.Message, MSLogType.Error);
+                            OnMessage("Failed download customers by modify date. Error: " + fetchPageResult.Message, MSLogType.Error);
                             utcLastChange = lastChange;
                             status = SyncHandlerStatus.Failed;
-                            statusDescription = fetchCustomerResult2.Message;
+                            statusDescription = fetchPageResult.Message;
                             break;
                         }
-                        if (fetchCustomerResult2.Success && fetchCustomerResult2.Data != null)
+                        if (fetchPageResult.Success && fetchPageResult.Data != null)
                         {
-                            fetchCustomerResult2.Data.ForEach(t => customersList.Add(t));
-                            if (fetchCustomerResult2.Data.Count < 500)
+                            fetchPageResult.Data.ForEach(t => customersList.Add(t));
+                            if (fetchPageResult.Data.Count < 500)
                                 break;
                         }
 

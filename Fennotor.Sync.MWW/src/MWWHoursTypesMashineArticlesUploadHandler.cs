@@ -38,10 +38,10 @@ namespace Fennotor.Sync.MWW
             string sqlScript = "";
             string sqlScriptIdsWithIssues = "";
             DateTime baseDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
-            DateTime forloopStoppDT = args.LastChange ?? DateTime.MinValue;
+            DateTime lastSync = args.LastChange ?? DateTime.MinValue;
             DateTime BiggestDT = DateTime.Now;
-            if (forloopStoppDT < baseDate) { forloopStoppDT = baseDate; }
-            BiggestDT = forloopStoppDT;
+            if (lastSync < baseDate) { lastSync = baseDate; }
+            BiggestDT = lastSync;
             int progressCounter = 0;
 
             OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, 1, 1, this.DisplayName)));
@@ -88,7 +88,7 @@ order by vr.LastEdit asc;";
                     data = conn.Query<UniHourTypeMachineModel>(sqlScript,
                         new
                         {
-                            LastRegisterCompleted = Helpers.HelpFunctions.DateTime2CustomStringFormat(forloopStoppDT),
+                            LastRegisterCompleted = Helpers.HelpFunctions.DateTime2CustomStringFormat(lastSync),
                             FailedIds = IncludeIDs
                         }).ToList();
                     dataIdsWithIssues = conn.Query<UniHourTypeMachineModel>(sqlScriptIdsWithIssues).ToList();
@@ -243,7 +243,7 @@ order by vr.LastEdit asc;";
                 statusDescription = ex.Message.ToString();
                 OnMessage(ex.ToString(), MSLogType.Error);
                 sm.DisableAllHandlersinThisSession = true;
-                BiggestDT = forloopStoppDT;
+                BiggestDT = lastSync;
 
             }
 
