@@ -15,7 +15,7 @@ namespace Fennotor.Sync.MWW
 {
     public class MWWAssignEmployeeToUserGroupSyncHandler : MWSyncCommonHandler
     {
-        public override int Type => 65;
+        public override int Type => (int)RegistryTypes.MWWAssignEmployeeToUserGroupUpload;
 
         public MWWAssignEmployeeToUserGroupSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -129,7 +129,7 @@ where 1 = 1
                         }
                         else
                         {
-                            var unableToUploadBecauseMissingItemsInRegisterHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011 || x.ErrorCode == 10029);
+                            var unableToUploadBecauseMissingItemsInRegisterHistory = result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists || x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed);
                             if (unableToUploadBecauseMissingItemsInRegisterHistory == true)
                             {
                                 resultRecord.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";

@@ -27,7 +27,7 @@ namespace Fennotor.Sync.MWW
     /// </summary>
     public class MWWCostCenterGroupToDimensionDownloadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type { get { return 180; } }
+        public override int Type { get { return (int)RegistryTypes.MWWCostCenterGroupAsDimensionDownload; } }
 
         private readonly IUniConnectionInfo _uniConnectionInfo;
         private readonly RecordSyncInfoService _recordSyncInfoService;
@@ -65,17 +65,17 @@ namespace Fennotor.Sync.MWW
             string statusDescription = "Status description";
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
 
-            var currentTasck = args.LastChange != null ? (DateTimeOffset)args.LastChange : new DateTime(1999, 1, 1);
-            DateTimeOffset lastChange = currentTasck;
+            var syncFromDate = args.LastChange != null ? (DateTimeOffset)args.LastChange : new DateTime(1999, 1, 1);
+            DateTimeOffset lastChange = syncFromDate;
 
             var client = sm.integrationClient;
 
             try
             {
-                OnMessage($"{DisplayName} fra {currentTasck.ToString("yyyy/MM/dd HH:mm:ss.fff")}", MSLogType.Info);
+                OnMessage($"{DisplayName} fra {syncFromDate.ToString("yyyy/MM/dd HH:mm:ss.fff")}", MSLogType.Info);
 
                 /* Innhent kostnadssted gruppe fra MW */
-                var costCenterGroupList = GetCostCenterGroupsFromMobileWorker(client, currentTasck.UtcDateTime, (List<object>)args.IncludeIDs);
+                var costCenterGroupList = GetCostCenterGroupsFromMobileWorker(client, syncFromDate.UtcDateTime, (List<object>)args.IncludeIDs);
                 if (costCenterGroupList.Count > 0)
                 {
                     OnMessage("Nedlasting dimensjon som kostnadssted gruppe registre startet.", MSLogType.Info);
@@ -98,8 +98,8 @@ namespace Fennotor.Sync.MWW
                     ImportDataItem multiItem = new ImportDataItem();
                     multiItem.Connection = sm.Connection;
                     multiItem.Import_SourceRef = sm.ImportSourceRef;
-                    multiItem.ImportAgentRef = 1100;
-                    multiItem.Import_HandlerRef = 2006;
+                    multiItem.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
+                    multiItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportCostCenterGroupAsDimension;
                     multiItem.Description = "Mobile Worker -> MW cost center as dimension import.";
 
                     int progressIndex = 0;
@@ -162,14 +162,13 @@ namespace Fennotor.Sync.MWW
                 sm.DisableAllHandlersinThisSession = true;
             }
 
-            SyncRegisterResult res1 = new SyncRegisterResult
+            return new SyncRegisterResult
             {
                 Status = status,
                 StatusDescription = statusDescription,
                 RecordResults = recordResults,
                 LastChange = lastChange.LocalDateTime
             };
-            return res1;
         }
 
         private int GetDimensionTypeIdFromSyncSettings(MWWSyncManager sm)
@@ -270,12 +269,12 @@ namespace Fennotor.Sync.MWW
 
             //Check if we are allowed to continue executing, not in locked year etc.
             var sysHelpLib = new SystemHelpLib(SyncManager.Connection);
-            var check1 = sysHelpLib.CheckYearEndingAndCompleting();
+            var yearEndStatus = sysHelpLib.CheckYearEndingAndCompleting();
 
-            if (check1.Trim() != "OK")
+            if (yearEndStatus.Trim() != "OK")
             {
                 res.Continue = false;
-                res.Message = "Handler har stoppet! Grunnet: " + check1;
+                res.Message = "Handler har stoppet! Grunnet: " + yearEndStatus;
             }
 
             return res;

@@ -28,7 +28,7 @@ namespace Fennotor.Sync.MWW
     /// </summary>
     public class MWWCostCenterToDimensionDownloadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type { get { return 200; } }
+        public override int Type { get { return (int)RegistryTypes.MWWCostCenterAsDimensionDownload; } }
 
         private readonly IUniConnectionInfo _uniConnectionInfo;
         private readonly RecordSyncInfoService _recordSyncInfoService;
@@ -66,17 +66,17 @@ namespace Fennotor.Sync.MWW
             string statusDescription = "Status description";
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
 
-            var currentTasck = args.LastChange != null ? (DateTime)args.LastChange : new DateTime(1999, 1, 1);
-            DateTimeOffset lastChange = currentTasck;
+            var syncFromDate = args.LastChange != null ? (DateTime)args.LastChange : new DateTime(1999, 1, 1);
+            DateTimeOffset lastChange = syncFromDate;
 
             var client = sm.integrationClient;
 
             try
             {
-                OnMessage($"{DisplayName} fra {currentTasck.ToString("yyyy/MM/dd HH:mm:ss.fff")}", MSLogType.Info);
+                OnMessage($"{DisplayName} fra {syncFromDate.ToString("yyyy/MM/dd HH:mm:ss.fff")}", MSLogType.Info);
 
                 /* Innhent kostnadssted fra MW */
-                var costCenterList = GetCostCentersFromMobileWorker(client, currentTasck, (List<object>)args.IncludeIDs, sm);
+                var costCenterList = GetCostCentersFromMobileWorker(client, syncFromDate, (List<object>)args.IncludeIDs, sm);
                 if (costCenterList.Count > 0)
                 {
                     OnMessage("Nedlasting dimensjon som kostnadssted registre startet.", MSLogType.Info);
@@ -98,8 +98,8 @@ namespace Fennotor.Sync.MWW
                     ImportDataItem multiItem = new ImportDataItem();
                     multiItem.Connection = sm.Connection;
                     multiItem.Import_SourceRef = sm.ImportSourceRef;
-                    multiItem.ImportAgentRef = 1100;
-                    multiItem.Import_HandlerRef = 2007;
+                    multiItem.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
+                    multiItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportCostCenterAsDimension;
                     multiItem.Description = "Mobile Worker -> MW cost center as dimension import.";
 
                     int progressIndex = 0;
@@ -179,14 +179,13 @@ namespace Fennotor.Sync.MWW
                 sm.DisableAllHandlersinThisSession = true;
             }
 
-            SyncRegisterResult res1 = new SyncRegisterResult
+            return new SyncRegisterResult
             {
                 Status = status,
                 StatusDescription = statusDescription,
                 RecordResults = recordResults,
                 LastChange = lastChange.LocalDateTime
             };
-            return res1;
         }
 
         private int GetDimensionTypeIdFromSyncSettings(MWWSyncManager sm)
@@ -293,12 +292,12 @@ namespace Fennotor.Sync.MWW
 
             //Check if we are allowed to continue executing, not in locked year etc.
             var sysHelpLib = new SystemHelpLib(SyncManager.Connection);
-            var check1 = sysHelpLib.CheckYearEndingAndCompleting();
+            var yearEndStatus = sysHelpLib.CheckYearEndingAndCompleting();
 
-            if (check1.Trim() != "OK")
+            if (yearEndStatus.Trim() != "OK")
             {
                 res.Continue = false;
-                res.Message = "Handler har stoppet! Grunnet: " + check1;
+                res.Message = "Handler har stoppet! Grunnet: " + yearEndStatus;
             }
 
             return res;

@@ -22,7 +22,7 @@ namespace Fennotor.Sync.MWW
     /// </summary>
     internal class MWWCustomersDownloadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type => 45;
+        public override int Type => (int)RegistryTypes.MWWCustomersDownload;
 
         private readonly IUniConnectionInfo _uniConnectionInfo;
         private readonly RecordSyncInfoService _recordSyncInfoService;
@@ -96,19 +96,19 @@ namespace Fennotor.Sync.MWW
                     {
                         queryString = OQuery.From("Customers").Let("modifyDate", lastChange.ToUniversalTime()).Where("item => item.ModifyDate > $modifyDate").OrderbyDesc("CustomerId").Skip(500 * currentSkip).Take(500);
 
-                        var fetchCustomerResult2 = mWClient.GET<List<CustomerModel>>(queryString.ToString());
-                        if (!fetchCustomerResult2.Success)
+                        var fetchPageResult = mWClient.GET<List<CustomerModel>>(queryString.ToString());
+                        if (!fetchPageResult.Success)
                         {
-                            OnMessage("Failed download customers by modify date. Error: " + fetchCustomerResult2.Message, MSLogType.Error);
+                            OnMessage("Failed download customers by modify date. Error: " + fetchPageResult.Message, MSLogType.Error);
                             utcLastChange = lastChange;
                             status = SyncHandlerStatus.Failed;
-                            statusDescription = fetchCustomerResult2.Message;
+                            statusDescription = fetchPageResult.Message;
                             break;
                         }
-                        if (fetchCustomerResult2.Success && fetchCustomerResult2.Data != null)
+                        if (fetchPageResult.Success && fetchPageResult.Data != null)
                         {
-                            fetchCustomerResult2.Data.ForEach(t => customersList.Add(t));
-                            if (fetchCustomerResult2.Data.Count < 500)
+                            fetchPageResult.Data.ForEach(t => customersList.Add(t));
+                            if (fetchPageResult.Data.Count < 500)
                                 break;
                         }
 
@@ -168,8 +168,8 @@ namespace Fennotor.Sync.MWW
 
                     importDataItem.Connection = syncManager.Connection;
                     importDataItem.Import_SourceRef = syncManager.ImportSourceRef;
-                    importDataItem.ImportAgentRef = 1100;
-                    importDataItem.Import_HandlerRef = 2004;
+                    importDataItem.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
+                    importDataItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportCustomer;
 
                     int progressCount = 0;
                     int totalCount = customersList.Count;

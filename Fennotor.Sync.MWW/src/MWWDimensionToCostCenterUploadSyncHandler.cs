@@ -51,14 +51,14 @@ namespace Fennotor.Sync.MWW {
                 if (dimensionCostCenters.Count > 0) {
                     MWClient integrationClient = sm.integrationClient;
 
-                    int k = 0;
-                    int kn = dimensionCostCenters.Count;
+                    int progressIndex = 0;
+                    int progressTotal = dimensionCostCenters.Count;
 
-                    String item = string.Empty;
+                    String itemText = string.Empty;
 
 
                     foreach (UniDimensionToCostCenterModel dimensionCostCenter in dimensionCostCenters) {
-                        k++;
+                        progressIndex++;
 
                         var helpLib = new RegistryHistoryHelpLib(sm.Connection, integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
 
@@ -66,7 +66,7 @@ namespace Fennotor.Sync.MWW {
                             continue;
                         }
 
-                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, k, kn, DisplayName)));
+                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, progressIndex, progressTotal, DisplayName)));
 
                         SyncRecordResult recResult = new SyncRecordResult
                         {
@@ -105,7 +105,7 @@ namespace Fennotor.Sync.MWW {
                         int? mwId = dimensionCostCenter.MwId;
 
 
-                        item = $"Dimensjon som kostnadssted {dimensionCostCenter.DimTall} - \"{dimensionCostCenter.Navn}\"";
+                        itemText = $"Dimensjon som kostnadssted {dimensionCostCenter.DimTall} - \"{dimensionCostCenter.Navn}\"";
 
                         //Save/Update
 
@@ -148,7 +148,7 @@ namespace Fennotor.Sync.MWW {
                             RegistryHistoryHelpLib.MappingResult fromKeyResult = new RegistryHistoryHelpLib.MappingResult();
 
                             //If new and error because of key already exist
-                            if (!executeResult.Success && executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true) {
+                            if (!executeResult.Success && executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true) {
                                 OnMessage("INFO: Prøvde å opprette " + costCenter.CostCenterKey + " - " + costCenter.Name + " men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
                                 //Get the existing Id based on matching Key
 
@@ -197,7 +197,7 @@ namespace Fennotor.Sync.MWW {
 
 
                         if (executeResult.Success) {
-                            OnMessage(item + " oppdatert.", Fennotor.Common.Utils.MSLog.MSLogType.Info);
+                            OnMessage(itemText + " oppdatert.", Fennotor.Common.Utils.MSLog.MSLogType.Info);
 
                             recResult.Status = SyncHandlerStatus.Ok;
                             recResult.StatusDescription = "OK";
@@ -207,14 +207,14 @@ namespace Fennotor.Sync.MWW {
                         } else {
                             //error
 
-                            if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true) {
+                            if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true) {
                                 recResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 
                                 OnMessage($"Opplasting av dimensjon some kostnadsted {dimensionCostCenter.DimTall} - {dimensionCostCenter.Navn} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
 
                                 helpLib.UpdateOrInsertRegistryHistoryItem2($"{dimensionCostCenter.DimTall}", $"{dimensionCostCenter.DimType}", (int)Global.Common.RegistryHistoryTypes.CostCenterAsDimension, "1", "", UpdateRegistryHistoryOptions.None);
                             } else {
-                                OnMessage(item + " opplasting feilet: " + executeResult.Message, Fennotor.Common.Utils.MSLog.MSLogType.Exception);
+                                OnMessage(itemText + " opplasting feilet: " + executeResult.Message, Fennotor.Common.Utils.MSLog.MSLogType.Exception);
                                 recResult.StatusDescription = executeResult.Message;
 
                                 sm.DisableAllHandlersinThisSession |= executeResult.FatalError;

@@ -23,7 +23,7 @@ namespace Fennotor.Sync.MWW
         private Cache<int, DepartmentModel> _departments;
 
         public override int Type
-        { get { return 100; } }
+        { get { return (int)RegistryTypes.MWWHoursDownload; } }
 
         public MWWHoursDownloadSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -41,14 +41,14 @@ namespace Fennotor.Sync.MWW
             #region Cache Departments
             _departments = new QCache<int, DepartmentModel>("Department", (key) =>
             {
-                ExecuteResult<List<DepartmentModel>> ePaResult = client.GET<List<DepartmentModel>>(OQuery.From("Departments").Where($"m => m.DepartmentId eq {key}").ToString());
+                ExecuteResult<List<DepartmentModel>> departmentResult = client.GET<List<DepartmentModel>>(OQuery.From("Departments").Where($"m => m.DepartmentId eq {key}").ToString());
 
-                if (!ePaResult.Success || (ePaResult.Data == null) || (ePaResult.Data.Count < 1))
+                if (!departmentResult.Success || (departmentResult.Data == null) || (departmentResult.Data.Count < 1))
                 {
-                    throw new Exception($"Failed retrieve Departament. DepartamentId {key}. {ePaResult.Message}");
+                    throw new Exception($"Failed retrieve Departament. DepartamentId {key}. {departmentResult.Message}");
                 }
 
-                return ePaResult.Data.First();
+                return departmentResult.Data.First();
             });
             #endregion
             //
@@ -135,7 +135,7 @@ namespace Fennotor.Sync.MWW
                 {
                     #region convenient variables and data structures
                     Dictionary<string, object> fields = new Dictionary<string, object>();
-                    Dictionary<string, object> dictionaryToFillUp1 = new Dictionary<string, object>();
+                    Dictionary<string, object> dictionaryToFillUpTags = new Dictionary<string, object>();
                     Dictionary<string, int> dictionaryToFillUpTagAsDim = new Dictionary<string, int>();
                     Dictionary<string, int> dictionaryToFillUpDepartament = new Dictionary<string, int>();
                     int dimensionTypeIdForCostCenterAsDimension = GetCostCenterAsDimensionTypeIdFromSyncSettings(sm);
@@ -149,7 +149,7 @@ namespace Fennotor.Sync.MWW
                         #region hopp over Task hvis det finnes feil
                         int orderId;
                         RegistryHistoryHelpLib regHistService = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
-                        if (!int.TryParse(regHistService.FindUniIdFromMwId(task.OrderId.Value, String.Empty, 8), out orderId))
+                        if (!int.TryParse(regHistService.FindUniIdFromMwId(task.OrderId.Value, String.Empty, (int)Global.Common.RegistryHistoryTypes.Order), out orderId))
                         {
                             if (!int.TryParse(Helpers.HelpFunctions.ExtractIdFromExtId(task.OrderExtId), out orderId))
                             {
@@ -170,15 +170,15 @@ namespace Fennotor.Sync.MWW
                             }
                         }
                         //
-                        ProccesResult proRes1 = ExtractFromTags(task.Tags, dictionaryToFillUp1, client);
-                        if (proRes1.IsSuccess)
+                        ProccesResult proTagRes = ExtractFromTags(task.Tags, dictionaryToFillUpTags, client);
+                        if (proTagRes.IsSuccess)
                         {
                             // do nothing
                         }
                         else
                         {
                             results.Add(new SyncRecordResult { PK = task.TaskId, Status = SyncHandlerStatus.Error, StatusDescription = "Retrieve Tag info failed!" });
-                            OnMessage("Timer " + task.TaskId.ToString() + " - '" + task.Description + "' nedlasting feilet: " + proRes1.Message, MSLogType.Error);
+                            OnMessage("Timer " + task.TaskId.ToString() + " - '" + task.Description + "' nedlasting feilet: " + proTagRes.Message, MSLogType.Error);
                             continue; // skip this hour
                         }
                         //
@@ -268,7 +268,7 @@ namespace Fennotor.Sync.MWW
                             TaskEventModel te = etaskEvent.TaskEvent;
                             int hourActivityRef = etaskEvent.HourActivityRef;
 
-                            if (sm.Connection.GetSQL<object>("SELECT 1 WHERE EXISTS(SELECT * FROM t..Import_TransMain WHERE ImportAgentRef=@1 AND ISNULL(ImportExternalID,0) = @2);", 1100, te.TaskEventId) != null)
+                            if (sm.Connection.GetSQL<object>("SELECT 1 WHERE EXISTS(SELECT * FROM t..Import_TransMain WHERE ImportAgentRef=@1 AND ISNULL(ImportExternalID,0) = @2);", Global.Constants.MobileWorkerIntegrationImportAgent, te.TaskEventId) != null)
                             {
                                 OnMessage("Timer " + te.TaskEventId.ToString() + " - '" + te.Description + "' nedlasting for import hoppet.", MSLogType.Info);
                                 continue; // skip: already imported
@@ -351,7 +351,7 @@ namespace Fennotor.Sync.MWW
                             // maskin eller time art
 
                             // set Tag info
-                            foreach (KeyValuePair<string, object> item in dictionaryToFillUp1)
+                            foreach (KeyValuePair<string, object> item in dictionaryToFillUpTags)
                             {
                                 fields[item.Key] = item.Value;
                             }
@@ -603,7 +603,7 @@ namespace Fennotor.Sync.MWW
             {
                 // Opprett og oppdater sekvens
                 int ImportTransMainRecID = sm.Connection.GetSQLDefault<int>(
-      "DECLARE @XID INT; INSERT INTO t..Import_TransMain(ImportAgentRef,AdmUserRef,RegDate) VALUES (@1,@2,GETDATE()); SET @XID = SCOPE_IDENTITY(); SELECT @XID it ", -1, 1100, sm.Connection.UniUserID);
+      "DECLARE @XID INT; INSERT INTO t..Import_TransMain(ImportAgentRef,AdmUserRef,RegDate) VALUES (@1,@2,GETDATE()); SET @XID = SCOPE_IDENTITY(); SELECT @XID it ", -1, Global.Constants.MobileWorkerIntegrationImportAgent, sm.Connection.UniUserID);
                 if (ImportTransMainRecID > 0)
                 {
                     if (SaveOneTransMainRow(ImportTransMainRecID, importfields) <= 0)

@@ -19,7 +19,7 @@ namespace Fennotor.Sync.MWW
 {
     internal class MWWHoursTypesMashineArticlesUploadHandler : MWSyncCommonHandler
     {
-        public override int Type => 30;
+        public override int Type => (int)RegistryTypes.MWWHoursTypesMashineArticlesUpload;
 
         public MWWHoursTypesMashineArticlesUploadHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -38,10 +38,10 @@ namespace Fennotor.Sync.MWW
             string sqlScript = "";
             string sqlScriptIdsWithIssues = "";
             DateTime baseDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
-            DateTime forloopStoppDT = args.LastChange ?? DateTime.MinValue;
+            DateTime lastSync = args.LastChange ?? DateTime.MinValue;
             DateTime BiggestDT = DateTime.Now;
-            if (forloopStoppDT < baseDate) { forloopStoppDT = baseDate; }
-            BiggestDT = forloopStoppDT;
+            if (lastSync < baseDate) { lastSync = baseDate; }
+            BiggestDT = lastSync;
             int progressCounter = 0;
 
             OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, 1, 1, this.DisplayName)));
@@ -71,7 +71,7 @@ from c..varer vr
 left join t..MobileWorkerRegistryHistory rh on rh.IDRef COLLATE DATABASE_DEFAULT = vr.Varenr COLLATE DATABASE_DEFAULT AND rh.TypeRef = {(int)Global.Common.RegistryHistoryTypes.HourType}
 where ISNULL(vr.ArticleType,-1)=3
     and vr.Varenr not in (select cast(ActivityID as varchar(25)) from t..Activities)
-    AND ISNULL(rh.Deleted, 0) <> {1}
+    AND ISNULL(rh.Deleted, 0) <> 1
     {sqlWhere}
 order by vr.LastEdit asc;";
 
@@ -88,7 +88,7 @@ order by vr.LastEdit asc;";
                     data = conn.Query<UniHourTypeMachineModel>(sqlScript,
                         new
                         {
-                            LastRegisterCompleted = Helpers.HelpFunctions.DateTime2CustomStringFormat(forloopStoppDT),
+                            LastRegisterCompleted = Helpers.HelpFunctions.DateTime2CustomStringFormat(lastSync),
                             FailedIds = IncludeIDs
                         }).ToList();
                     dataIdsWithIssues = conn.Query<UniHourTypeMachineModel>(sqlScriptIdsWithIssues).ToList();
@@ -159,7 +159,7 @@ order by vr.LastEdit asc;";
                         {
                             hourTypeResult = integrationClient.POST<AdditionalHourTypeModel>("AdditionalHourTypes", model); //Insert
                             MWW.History.RegistryHistoryHelpLib.MappingResult mwIdFromKey = new MWW.History.RegistryHistoryHelpLib.MappingResult();
-                            if (!hourTypeResult.Success && hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                            if (!hourTypeResult.Success && hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true)
                             {
                                 OnMessage($"INFO: Prøvde å opprette {model.AdditionalHourTypeKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
                                 mwIdFromKey = historyItemHelper.MapMwIdFromKey(model.AdditionalHourTypeKey, (int)Global.Common.RegistryHistoryTypes.HourType);
@@ -207,7 +207,7 @@ order by vr.LastEdit asc;";
                             recordResult.StatusDescription = "OK";
                             historyItemHelper.UpdateOrInsertRegistryHistoryItem(row.Varenr, (int)Global.Common.RegistryHistoryTypes.HourType, "1", "", MWW.History.UpdateRegistryHistoryOptions.SetUploadedAt,
                                 hourTypeResult.Data.AdditionalHourTypeId, hourTypeResult.Data.ModifyDate);
-                        } else if (hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
+                        } else if (hourTypeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists) == true)
                         {
                             recordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                             OnMessage($"Opplasting av maskinvare {row.Varenr} - {row.Varenavn1} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
@@ -243,7 +243,7 @@ order by vr.LastEdit asc;";
                 statusDescription = ex.Message.ToString();
                 OnMessage(ex.ToString(), MSLogType.Error);
                 sm.DisableAllHandlersinThisSession = true;
-                BiggestDT = forloopStoppDT;
+                BiggestDT = lastSync;
 
             }
 

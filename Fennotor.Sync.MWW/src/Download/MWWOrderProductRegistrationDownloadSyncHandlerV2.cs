@@ -68,7 +68,7 @@ namespace Fennotor.Sync.MWW.Download
         {
             MWWSyncManager sm = SyncManager as MWWSyncManager;
 
-            SyncHandlerStatus shs = SyncHandlerStatus.OK;
+            SyncHandlerStatus status = SyncHandlerStatus.OK;
             string statusdescription = "Status description";
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
             DateTime lastChange = args.LastChange ?? new DateTime(1999, 1, 1, 0, 0, 0, 0);
@@ -110,7 +110,7 @@ namespace Fennotor.Sync.MWW.Download
                     if (!RegistrationResult.IsOk)
                     {
                         OnMessage("Failed download order products. Error: " + RegistrationResult.ErrorMessage, MSLogType.Error);
-                        shs = SyncHandlerStatus.Failed;
+                        status = SyncHandlerStatus.Failed;
                         break;
                     }
 
@@ -167,13 +167,13 @@ namespace Fennotor.Sync.MWW.Download
                     productRegistrationList = productRegistrationList.OrderByDescending(t => t.ProductRegistrationId).ToList();
 
                     DateTimeOffset? lastChangeDtOffset = productRegistrationList.Max(x => x.AuditModifyDate);
-                    if (shs == SyncHandlerStatus.OK) // after a page that failed, the next run starts where this one did
+                    if (status == SyncHandlerStatus.OK) // after a page that failed, the next run starts where this one did
                         lastChange = lastChangeDtOffset.Value.LocalDateTime;
 
                     ImportDataItem importData = new ImportDataItem();
                     importData.Connection = sm.Connection;
                     importData.Import_SourceRef = sm.ImportSourceRef;
-                    importData.ImportAgentRef = (int)Global.Constants.MobileWorkerIntegrationImportAgent;
+                    importData.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
                     importData.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderProduct;
                     importData.Description = $"Mobile Worker -> Uni order product import V2.";
 
@@ -193,10 +193,10 @@ namespace Fennotor.Sync.MWW.Download
                             var orderProductExists = false;
 
                             //Sjekk om registeret allerede har blitt importert.
-                            string data = string.Empty;
+                            string query = string.Empty;
                             using (DbConnection connection = sm.UniConnectionInfo.OpenConnection())
                             {
-                                data = @"
+                                query = @"
 SELECT COUNT(0)
 FROM t..Import_Data
 WHERE ImportAgentRef=@ImportAgentRef
@@ -204,10 +204,10 @@ AND Import_SourceRef=@Import_SourceRef
 AND (Import_HandlerRef=@Import_HandlerRef OR Import_HandlerRef = @Import_HandlerRef2)
 AND ExternalID=@ExternalId";
 
-                                orderProductExists = connection.QueryFirst<int>(data,
+                                orderProductExists = connection.QueryFirst<int>(query,
                                     new
                                     {
-                                        ImportAgentRef = (int)Global.Constants.MobileWorkerIntegrationImportAgent,
+                                        ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent,
                                         Import_SourceRef = sm.ImportSourceRef,
                                         Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderProduct,
                                         Import_HandlerRef2 = (int)Global.ImportHandlersEnum.ImportProductRegistration,
@@ -226,7 +226,7 @@ AND ExternalID=@ExternalId";
 
                             var registryHistoryHelp = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
 
-                            if (!int.TryParse(registryHistoryHelp.FindUniIdFromMwId(orderProduct.OrderId.Value, string.Empty, 8), out int orderUniId)
+                            if (!int.TryParse(registryHistoryHelp.FindUniIdFromMwId(orderProduct.OrderId.Value, string.Empty, (int)Global.Common.RegistryHistoryTypes.Order), out int orderUniId)
                                 && !int.TryParse(HelpFunctions.ExtractIdFromExtId(orderProduct.OrderExtId), out orderUniId))
                             {
                                 infomessage = $"INFO: Hopper over nedlastning av varelinje med MWId {orderProduct.ProductRegistrationId} med varenavn {orderProduct.ProductType} da ordre med MWId {orderProduct.OrderId} kunne ikke finne en tilhørende Uni id i register historien. Prøver igjen ved neste synk.";
@@ -237,7 +237,7 @@ AND ExternalID=@ExternalId";
                                 continue;
                             }
 
-                            string productUniId = registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.ProductTypeId, string.Empty, 6);
+                            string productUniId = registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.ProductTypeId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Product);
 
                             string uniproductNumber = !string.IsNullOrEmpty(productUniId) ? productUniId : HelpFunctions.ExtractIdFromExtId(orderProduct.ProductTypeExtId);
 
@@ -253,7 +253,7 @@ AND ExternalID=@ExternalId";
 
                             if (!sm.SyncConnectionInfo.AlwaysUseDefaultStorageFromProductInUni && orderProduct.LocationId != null)
                             {
-                                string storageProductUniId = registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.LocationId, string.Empty, 5);
+                                string storageProductUniId = registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.LocationId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Storage);
 
                                 if (int.TryParse(storageProductUniId, out int storageUniId)
                                     || int.TryParse(HelpFunctions.ExtractIdFromExtId(orderProduct.LocationExtId), out storageUniId))
@@ -280,7 +280,7 @@ AND ExternalID=@ExternalId";
 
                             if (ValidateUserDefFieldExists(sm, sm.SyncConnectionInfo.EmployeeToOrderLineUserDefField) && orderProduct.UserId != null && orderProduct.UserId > 0)
                             {
-                                if (!int.TryParse(registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.UserId, string.Empty, 3), out int uniUserId) &&
+                                if (!int.TryParse(registryHistoryHelp.FindUniIdFromMwId((int)orderProduct.UserId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Employee), out int uniUserId) &&
                                     !int.TryParse(HelpFunctions.ExtractIdFromExtId(orderProduct.UserCompanyExtId), out uniUserId))
                                 {
                                     infomessage = $"INFO: Hopper over nedlastning av varelinje med MWId {orderProduct.ProductRegistrationId} med varenavn {orderProduct.ProductType} da Ansatt med MWId {orderProduct.UserId} kunne ikke finne en tilhørende Uni id i register historien. Prøver igjen ved neste synk.";
@@ -341,11 +341,11 @@ AND ExternalID=@ExternalId";
             }
             catch (Exception e)
             {
-                shs = SyncHandlerStatus.Failed;
+                status = SyncHandlerStatus.Failed;
                 statusdescription = e.Message.ToString();
                 OnMessage(e.ToString(), MSLogType.Error);
             }
-            return new SyncRegisterResult { Status = shs, StatusDescription = statusdescription, RecordResults = recordResults, LastChange = lastChange };
+            return new SyncRegisterResult { Status = status, StatusDescription = statusdescription, RecordResults = recordResults, LastChange = lastChange };
         }
 
         private string SetOrderLineDescription(ProductRegistrationModel orderProduct, MWWSyncManager sm)
