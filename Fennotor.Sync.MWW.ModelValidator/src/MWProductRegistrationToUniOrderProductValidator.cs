@@ -52,9 +52,9 @@ namespace Fennotor.Sync.MWW.ModelValidator
                             COUNT(0) it
                         FROM t..Import_Data
                         WHERE
-                            ImportAgentRef={1100} AND
+                            ImportAgentRef={Global.Constants.MobileWorkerIntegrationImportAgent} AND
                             Import_SourceRef={_importSourceRef} AND
-                            Import_HandlerRef={2008} AND
+                            Import_HandlerRef={(int)Global.ImportHandlersEnum.ImportProductRegistration} AND
                             ExternalID='{externalId}'";
             if (_connection.GetSQL<int>(sqlDoubleCheck) > 0)
             {
