@@ -38,12 +38,12 @@ namespace Fennotor.Sync.MWW.ModelConverter
             var hlp = new RegistryHistoryHelpLib(_connection, _client, _settings, _companyNumber);
 
             int ordrenr;
-            if (int.TryParse(hlp.FindUniIdFromMwId(item.OrderId.Value, string.Empty, 8), out ordrenr))
+            if (int.TryParse(hlp.FindUniIdFromMwId(item.OrderId.Value, string.Empty, (int)RegistryHistoryTypes.Order), out ordrenr))
                 modelConvert.ordrenr = ordrenr;
             else if (int.TryParse(HelpFunctions.ExtractIdFromExtId(item.OrderExtId), out ordrenr))
                 modelConvert.ordrenr = ordrenr;
 
-            string varenrFromUni = hlp.FindUniIdFromMwId(item.ProductTypeId.Value, string.Empty, 6);
+            string varenrFromUni = hlp.FindUniIdFromMwId(item.ProductTypeId.Value, string.Empty, (int)RegistryHistoryTypes.Product);
             modelConvert.varenr = string.IsNullOrWhiteSpace(varenrFromUni) ? HelpFunctions.ExtractIdFromExtId(item.ProductTypeExtId) : (varenrFromUni);
             switch (this._settings.OrderLineTextSource)
             {
@@ -55,7 +55,7 @@ namespace Fennotor.Sync.MWW.ModelConverter
                     modelConvert.varetekst = string.IsNullOrWhiteSpace(item.Description) ? item.ProductType : (item.ProductType + " - " + item.Description); break;
             }
             modelConvert.varetekst = HelpFunctions.TruncateString(modelConvert.varetekst, 150);
-            var lagerFromUni = item.LocationId.HasValue ? hlp.FindUniIdFromMwId(item.LocationId.Value, string.Empty, 5) : ("none");
+            var lagerFromUni = item.LocationId.HasValue ? hlp.FindUniIdFromMwId(item.LocationId.Value, string.Empty, (int)RegistryHistoryTypes.Storage) : "none";
             if (!this._settings.AlwaysUseDefaultStorageFromProductInUni)
             {
                 int lager;
