@@ -57,10 +57,10 @@ namespace Fennotor.Sync.MWW.SyncService
 
             if (uniEmployee.DepartmentId != null)
             {
-                int? depMwId = objRHHL.FindMwIdFromUniId(uniEmployee.DepartmentId.ToString(), _settings.DimensionAsDepartament.DimensionTypeId.ToString(), 23);
+                int? depMwId = objRHHL.FindMwIdFromUniId(uniEmployee.DepartmentId.ToString(), _settings.DimensionAsDepartament.DimensionTypeId.ToString(), (int)RegistryHistoryTypes.DepartamentAsDimension);
                 if (depMwId == null)
                 {
-                    string retval = objRHHL.FlagRecordForSync(uniEmployee.DepartmentId.ToString(), _settings.DimensionAsDepartament.DimensionTypeId.ToString(), 23);
+                    string retval = objRHHL.FlagRecordForSync(uniEmployee.DepartmentId.ToString(), _settings.DimensionAsDepartament.DimensionTypeId.ToString(), (int)RegistryHistoryTypes.DepartamentAsDimension);
                     string errorMsg = string.Format("FEIL: Kunne ikke finne eller parse ansatt {0} + {1} {2} sin avdeling {3} MwId fra dim{4}: {5}", user.UserKey, user.FirstName, user.LastName, uniEmployee.DepartmentId, _settings.DimensionAsDepartament.DimensionTypeId, retval);
                     result.Success = false;
                     result.Message = errorMsg;
@@ -77,10 +77,10 @@ namespace Fennotor.Sync.MWW.SyncService
                 }
                 else
                 {
-                    int? posiMwId = objRHHL.FindMwIdFromUniId(uniEmployee.TitleRef.ToString(), string.Empty, 16);
+                    int? posiMwId = objRHHL.FindMwIdFromUniId(uniEmployee.TitleRef.ToString(), string.Empty, (int)RegistryHistoryTypes.Position);
                     if (posiMwId == null)
                     {
-                        string retval = objRHHL.FlagRecordForSync(uniEmployee.TitleRef.ToString(), string.Empty, 16);
+                        string retval = objRHHL.FlagRecordForSync(uniEmployee.TitleRef.ToString(), string.Empty, (int)RegistryHistoryTypes.Position);
                         string errorMsg = string.Format("FEIL: Kunne ikke finne eller parse ansatt {0} + {1} {2} sin stilling {3} MwId: {4}", user.UserKey, user.FirstName, user.LastName, uniEmployee.TitleRef, retval);
                         result.Success = false;
                         result.Message = errorMsg;

@@ -59,10 +59,10 @@ namespace Fennotor.Sync.MWW.SyncService
 
             ExecuteResult<OrderNoteModel> result = new ExecuteResult<OrderNoteModel>();
 
-            int? EmployeeMwID = objRhhl.FindMwIdFromUniId(_employeeNumber, string.Empty, 3);
+            int? EmployeeMwID = objRhhl.FindMwIdFromUniId(_employeeNumber, string.Empty, (int)RegistryHistoryTypes.Employee);
             if (EmployeeMwID == null)
             {
-                var retval = objRhhl.FlagRecordForSync(_employeeNumber, string.Empty, 3);
+                var retval = objRhhl.FlagRecordForSync(_employeeNumber, string.Empty, (int)RegistryHistoryTypes.Employee);
                 var errorMsg = string.Format("FEIL: Kunne ikke finne eller parse ansatt {0} sin MwId for Notat {1} - {2} som ligger i ordrenummer {3}: {4}", _employeeNumber, uniOrderNote.ID, orderNote.Title, uniOrderNote.OrderRef, retval);
                 result.Success = false;
                 result.Message = errorMsg;
@@ -70,10 +70,10 @@ namespace Fennotor.Sync.MWW.SyncService
             }
             orderNote.UserId = EmployeeMwID.Value;
 
-            int? orderMwID = objRhhl.FindMwIdFromUniId(uniOrderNote.OrderRef.ToString(), string.Empty, 8);
+            int? orderMwID = objRhhl.FindMwIdFromUniId(uniOrderNote.OrderRef.ToString(), string.Empty, (int)RegistryHistoryTypes.Order);
             if (orderMwID == null)
             {
-                var retval = objRhhl.FlagRecordForSync(uniOrderNote.OrderRef.ToString(), string.Empty, 8);
+                var retval = objRhhl.FlagRecordForSync(uniOrderNote.OrderRef.ToString(), string.Empty, (int)RegistryHistoryTypes.Order);
                 var errorMsg = string.Format("FEIL: Kunne ikke finne eller parse ansatt {0} sin MwId for Notat {1} - {2}: {3}", uniOrderNote.OrderRef, uniOrderNote.ID, orderNote.Title, retval);
                 result.Success = false;
                 result.Message = errorMsg;
@@ -206,7 +206,7 @@ namespace Fennotor.Sync.MWW.SyncService
                 convertedItem = _modelConverter.Convert(item);
 
                 int intFK;
-                string strFK = registryHistory.FindUniIdFromMwId(item.OrderId.Value, string.Empty, 8);
+                string strFK = registryHistory.FindUniIdFromMwId(item.OrderId.Value, string.Empty, (int)RegistryHistoryTypes.Order);
 
                 if (!int.TryParse(strFK, out intFK))
                 {
