@@ -115,7 +115,7 @@ namespace Fennotor.Sync.MWW.SyncService
                 var userSearchResult = new ExecuteResult<List<UserModel>>();
                 if (!result.Success && 
                     ((result.Exception?.Errors?.Exists(x=> x.ErrorCode == 19017) ?? false) 
-                     || (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011 && x.MemberName == "userName") ?? false))
+                     || (result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ItemAlreadyExists && x.MemberName == "userName") ?? false))
                     )
                 {
                     var query = OQuery.From("Users").Let("userName", user.UserName).Where("m => m.UserName eq $userName").Take(1);
@@ -173,7 +173,7 @@ namespace Fennotor.Sync.MWW.SyncService
 
                 result = _client.PATCH($"Users/{mwId}", updateUser);
 
-                if (!result.Success && !uniEmployee.NotActive && result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+                if (!result.Success && !uniEmployee.NotActive && result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
                 {
                     //prøv å insert
 

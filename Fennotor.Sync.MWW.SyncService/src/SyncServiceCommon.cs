@@ -7,6 +7,7 @@ using MWIntegrationClient;
 using Fennotor.Sync.MWW.Helpers;
 using Fennotor.Sync.MWW.History;
 using MWIntegration.Model;
+using MWIntegration.Model.Enums;
 
 namespace Fennotor.Sync.MWW.SyncService
 {
@@ -23,7 +24,7 @@ namespace Fennotor.Sync.MWW.SyncService
         protected void DeleteFromHistory(string id, ExecuteResult<object> result, RegistryHistoryTypes registryHistoryType)
         {
             //The read-only error code is not an actual error, and will just delete item from the history registry.
-            if (result.Success || result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+            if (result.Success || result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
             {
                 _historyReg.DeleteRegistryHistoryItem(id, (int)registryHistoryType);
             }
