@@ -46,7 +46,7 @@ namespace Fennotor.Sync.MWW.SyncService
         public ExecuteResult<object> ImportToBuffer(ProductRegistrationModel item)
         {
 
-            var success = new ExecuteResult<object>()
+            var result = new ExecuteResult<object>()
             {
                 Success = true
             };
@@ -63,22 +63,22 @@ namespace Fennotor.Sync.MWW.SyncService
 
                 if (!_importData.AddToImportData(convertedItem))
                 {
-                    success.Success = false;
-                    success.Message = _importData.m_error;
+                    result.Success = false;
+                    result.Message = _importData.m_error;
                 }
                 else
                 {
-                    success = _client.POST("/productregistration/MarkAsSynchronized", new { ProductRegistrationId = item.ProductRegistrationId });
+                    result = _client.POST("/productregistration/MarkAsSynchronized", new { ProductRegistrationId = item.ProductRegistrationId });
                 }
 
             }
             catch(Exception ex)
             {
-                success.Success = false;
-                success.Message = ex.Message;
+                result.Success = false;
+                result.Message = ex.Message;
             }
 
-            return success;
+            return result;
         }
 
         public ExecuteResult<List<ProductRegistrationModel>> GetProductRegistrations()
