@@ -44,7 +44,7 @@ namespace Fennotor.Sync.MWW.ModelConverter
                 modelConvert.ordrenr = ordrenr;
 
             string varenrFromUni = hlp.FindUniIdFromMwId(item.ProductTypeId.Value, string.Empty, (int)RegistryHistoryTypes.Product);
-            modelConvert.varenr = string.IsNullOrWhiteSpace(varenrFromUni) ? HelpFunctions.ExtractIdFromExtId(item.ProductTypeExtId) : (varenrFromUni);
+            modelConvert.varenr = string.IsNullOrWhiteSpace(varenrFromUni) ? HelpFunctions.ExtractIdFromExtId(item.ProductTypeExtId) : varenrFromUni;
             switch (this._settings.OrderLineTextSource)
             {
                 case OrderLineTextSource.Description:
