@@ -11,7 +11,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 170;
+        public override int Type => (int)RegistryTypes.MWWImportDimension;
 
         public MWWImportDimensionSyncHandler(ISyncManager syncManager)
             : base(syncManager)

@@ -9,7 +9,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 119;
+        public override int Type => (int)RegistryTypes.MWWProjectsImport;
 
         public MWWImportOrderContractSyncHandler(ISyncManager syncManager)
             : base(syncManager)

@@ -10,7 +10,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 280;
+        public override int Type => (int)RegistryTypes.MWWOrderNotesImport;
 
         public MWWImportOrderNoteSyncHandler(ISyncManager syncManager)
             : base(syncManager)

@@ -11,7 +11,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 115;
+        public override int Type => (int)RegistryTypes.MWWImportOrderProduct;
 
         public MWWImportOrderProductSyncHandler(ISyncManager syncManager)
             : base(syncManager)

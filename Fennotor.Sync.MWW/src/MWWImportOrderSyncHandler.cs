@@ -8,7 +8,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 125;
+        public override int Type => (int)RegistryTypes.MWWImportOrder;
 
         public MWWImportOrderSyncHandler(ISyncManager syncManager)
             : base(syncManager)

@@ -14,7 +14,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 290;
+                return (int)RegistryTypes.MWWOrderNoteDelete;
             }
         }
         public MWWOrderNoteDeleteSyncHandler(ISyncManager syncManager) : base(syncManager)

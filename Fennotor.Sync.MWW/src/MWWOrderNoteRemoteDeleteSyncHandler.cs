@@ -28,7 +28,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 291;
+                return (int)RegistryTypes.MWWOrderNoteRemoteDelete;
             }
         }
 

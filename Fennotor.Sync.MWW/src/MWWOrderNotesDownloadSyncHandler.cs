@@ -20,7 +20,7 @@ namespace Fennotor.Sync.MWW
 
         public override int Type
         {
-            get { return 270; }
+            get { return (int)RegistryTypes.MWWOrderNotesDownload; }
         }
 
         public MWWOrderNotesDownloadSyncHandler(ISyncManager syncManager)

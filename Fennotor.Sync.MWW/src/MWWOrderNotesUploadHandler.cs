@@ -14,7 +14,7 @@ namespace Fennotor.Sync.MWW
         /// <summary>
         /// SyncType identifier.
         /// </summary>
-        public override int Type { get { return 260; } }
+        public override int Type { get { return (int)RegistryTypes.MWWOrderNotesUpload; } }
 
         public MWWOrderNotesUploadHandler(ISyncManager syncManager)
                 : base(syncManager)

@@ -18,7 +18,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 116;
+                return (int)RegistryTypes.MWWDeleteOrderProduct;
             }
         }
 

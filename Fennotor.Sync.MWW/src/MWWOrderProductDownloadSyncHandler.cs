@@ -11,7 +11,7 @@ namespace Fennotor.Sync.MWW
     {
         public override int Type
         {
-            get { return 112; }
+            get { return (int)RegistryTypes.MWWOrderProductDownload; }
         }
 
         public MWWOrderProductDownloadSyncHandler(ISyncManager syncManager)

@@ -15,7 +15,7 @@ namespace Fennotor.Sync.MWW
     {
         public override int Type
         {
-            get { return 114; }
+            get { return (int)RegistryTypes.MWWOrderProductRegistrationDownload; }
         }
 
         public MWWOrderProductRegistrationDownloadSyncHandler(ISyncManager syncManager)

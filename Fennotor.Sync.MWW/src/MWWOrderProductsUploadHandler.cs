@@ -12,7 +12,7 @@ namespace Fennotor.Sync.MWW
         /// <summary>
         /// SyncType identifier.
         /// </summary>
-        public override int Type { get { return 111; } }
+        public override int Type { get { return (int)RegistryTypes.MMWOrderProductsUpload; } }
 
         public MWWOrderProductsUploadHandler(ISyncManager syncManager)
                 : base(syncManager)

@@ -28,7 +28,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 120;
+                return (int)RegistryTypes.MWWOrdersDownload;
             }
         }
 

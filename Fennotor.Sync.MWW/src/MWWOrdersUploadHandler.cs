@@ -21,7 +21,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Statics
 
-        public override int Type => 90;
+        public override int Type => (int)RegistryTypes.MWWOrdersUpload;
 
         #endregion
 

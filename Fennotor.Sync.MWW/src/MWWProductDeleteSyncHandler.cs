@@ -23,7 +23,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 95;
+                return (int)RegistryTypes.MWWProductsDelete;
             }
         }
 

@@ -22,7 +22,7 @@ namespace Fennotor.Sync.MWW
 
 		public override int Type
 		{
-			get { return 80; }
+			get { return (int)RegistryTypes.MWWProjectUpload; }
 		}
 
 		public MWWProjectUploadHandler(ISyncManager syncManager)

@@ -19,7 +19,7 @@ namespace Fennotor.Sync.MWW
 {
     internal class MWWProjectsDownloadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type => 117;
+        public override int Type => (int)RegistryTypes.MWWProjectsDownload;
         private readonly Fennotor.Connections.Uni.IUniConnectionInfo _uniConnectionInfo;
         private readonly Fennotor.Sync.MWW.Services.RecordSyncInfoService _recordSyncInfoService;
 

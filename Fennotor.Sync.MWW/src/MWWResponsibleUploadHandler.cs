@@ -13,7 +13,7 @@ namespace Fennotor.Sync.MWW
 
 		public override int Type
 		{
-			get { return 70; }
+			get { return (int)RegistryTypes.MWWResponsibleUpload; }
 		}
 
 		public MWWResponsibleUploadHandler(ISyncManager syncManager)

@@ -18,7 +18,7 @@ namespace Fennotor.Sync.MWW
 
 		public override int Type
 		{
-			get { return 250; }
+			get { return (int)RegistryTypes.MWWSettingsUpload; }
 		}
 
 		public MWWSettingsUploadHandler(ISyncManager syncManager)

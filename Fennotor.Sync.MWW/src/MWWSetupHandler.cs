@@ -14,7 +14,7 @@ namespace Fennotor.Sync.MWW
 {
     internal class MWWSetupHandler : MWSyncCommonHandler
     {
-        public override int Type { get { return 10; } }
+        public override int Type { get { return (int)RegistryTypes.MWWSetup; } }
 
         public MWWSetupHandler(ISyncManager syncManager)
             : base(syncManager)

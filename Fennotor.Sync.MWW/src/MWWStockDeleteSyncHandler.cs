@@ -10,7 +10,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 97;
+                return (int)RegistryTypes.MWWStorageProductDelete;
             }
         }
         public MWWStockDeleteSyncHandler(ISyncManager syncManager) : base(syncManager)

@@ -12,7 +12,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 93;
+                return (int)RegistryTypes.MWWStoragesDelete;
             }
         }
         public MWWStorageDeleteSyncHandler(ISyncManager syncManager) : base(syncManager)

@@ -14,7 +14,7 @@ namespace Fennotor.Sync.MWW
     {
         public override int Type
         {
-            get { return 92; }
+            get { return (int)RegistryTypes.MWWStoragesUpload; }
         }
 
         public MWWStorageUploadHandler(ISyncManager syncManager) : base(syncManager)

@@ -32,7 +32,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 110;
+                return (int)RegistryTypes.MWWTransImportSync;
                 //returnere kode for handler type
             }
         }

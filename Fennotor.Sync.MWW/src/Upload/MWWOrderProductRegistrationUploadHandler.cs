@@ -15,7 +15,7 @@ namespace Fennotor.Sync.MWW.Upload
 {
     class MWWOrderProductRegistrationUploadHandler : MWSyncCommonHandler
     {
-        public override int Type { get { return 300; } }
+        public override int Type { get { return (int)RegistryTypes.MMWOrderProductRegistrationUpload; } }
 
         public MWWOrderProductRegistrationUploadHandler(ISyncManager syncManager) :
             base(syncManager)
