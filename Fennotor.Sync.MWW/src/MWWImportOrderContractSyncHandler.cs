@@ -72,7 +72,7 @@ namespace Fennotor.Sync.MWW
                 //Legger til filter for kontraktor data og oppretter med det som er nytt eller endret.
                 List<string> additionalFilter = new List<string>();
                 additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
-                additionalFilter.Add("Import_HandlerRef = " + 2003.ToString());
+                additionalFilter.Add("Import_HandlerRef = " + ((int)Global.ImportHandlersEnum.ImportOrderContract).ToString());
                 di.AdditionalFilter = (IList<string>)additionalFilter;
 
                 di.RowImported += di_RowImported;

@@ -161,8 +161,8 @@ namespace Fennotor.Sync.MWW
             {
                 Connection = sm.Connection,
                 Import_SourceRef = sm.ImportSourceRef,
-                ImportAgentRef = 1100,
-                Import_HandlerRef = 2009,
+                ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent,
+                Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderNote,
                 Description = "Mobile Worker -> Uni order note import."
             };
             

@@ -167,8 +167,8 @@ namespace Fennotor.Sync.MWW
                     ImportDataItem importDataItem = new ImportDataItem();
                     importDataItem.Connection = manager.Connection;
                     importDataItem.Import_SourceRef = manager.ImportSourceRef;
-                    importDataItem.ImportAgentRef = 1100;
-                    importDataItem.Import_HandlerRef = 2002;
+                    importDataItem.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
+                    importDataItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrder;
 
                     foreach (OrderModel order in ordersList)
                     {

@@ -182,8 +182,8 @@ namespace Fennotor.Sync.MWW
                     {
                         Connection = sm.Connection,
                         Import_SourceRef = sm.ImportSourceRef,
-                        ImportAgentRef = 1100,
-                        Import_HandlerRef = 2003,
+                        ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent,
+                        Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderContract,
                     };
 
                     _registryHistory = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);

@@ -218,7 +218,7 @@ namespace Fennotor.Sync.MWW
                     ImportDataItem iDataItem = new ImportDataItem();
                     iDataItem.Connection = sm.Connection;
                     iDataItem.Import_SourceRef = sm.ImportSourceRef;
-                    iDataItem.ImportAgentRef = (int)Global.Constants.MobileWorkerIntegrationImportAgent;
+                    iDataItem.ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent;
                     iDataItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportTagAsDimension;
 
                     int i = 0;

@@ -100,7 +100,7 @@ namespace Fennotor.Sync.MWW
             {
                 List<string> wheres = new List<string>();
                 wheres.Add("Status IN (0,-1)");
-                wheres.Add(string.Format("ImportAgentRef = {0}", 1100));
+                wheres.Add(string.Format("ImportAgentRef = {0}", Global.Constants.MobileWorkerIntegrationImportAgent));
                 TransImport ti = new TransImport(new USUniConnectionInfo(SyncManager.Connection.US));
                 ti.ImportProgress += ti_ImportProgress;
                 ti.Where = wheres;
