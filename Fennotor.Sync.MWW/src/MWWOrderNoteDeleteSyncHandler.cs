@@ -75,7 +75,7 @@ WHERE l.ID IS NULL
 
                         if (result.Success)
                         {
-                            registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), 26);
+                            registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote);
                             avoidDeleteOrderNotes.Add(dr["ID"].ToString());
 
                             OnMessage("Håndtering ID: " + dr.Field<string>("ID") + " - OK", MSLogType.Info);
@@ -84,7 +84,7 @@ WHERE l.ID IS NULL
                         {
                             if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
                             {
-                                registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), 26);
+                                registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote);
                                 avoidDeleteOrderNotes.Add(dr["ID"].ToString());
 
                                 OnMessage("Håndtering ID: " + dr.Field<string>("ID") + " - Finnes ikke eller er allerede slettet på Mobile Worker", MSLogType.Info);

@@ -77,7 +77,7 @@ namespace Fennotor.Sync.MWW
                                 }
 
                             }
-                            registryHistoryLib.DeleteRegistryHistoryItem(trackingId, 10);
+                            registryHistoryLib.DeleteRegistryHistoryItem(trackingId, (int)Global.Common.RegistryHistoryTypes.OrderProduct);
                             OnMessage($"Vare ln ordre {trackingId} slett ok", MSLogType.Info);
                         }
                         catch (Exception ex)

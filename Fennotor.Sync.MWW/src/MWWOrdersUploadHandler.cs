@@ -206,10 +206,10 @@ projectStatuses
 
                             if (item.SupervisorId > 0)
                             {
-                                int? supId = objRhhl.FindMwIdFromUniId(item.SupervisorId.ToString(), string.Empty, 3);
+                                int? supId = objRhhl.FindMwIdFromUniId(item.SupervisorId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Employee);
                                 if (supId == null)
                                 {
-                                    string outt = objRhhl.FlagRecordForSync(item.SupervisorId.ToString(), string.Empty, 3);
+                                    string outt = objRhhl.FlagRecordForSync(item.SupervisorId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Employee);
                                     string text = string.Format("FEIL: Kunne ikke finne eller parse ansatt {0} sin MwId for Ordre {1} - {2}: {3}", item.SupervisorId, model.OrderKey, model.Name, outt); 
                                     OnMessage(text);
                                     recResItem.StatusDescription = text;

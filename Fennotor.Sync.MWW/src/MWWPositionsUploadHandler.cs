@@ -127,7 +127,7 @@ WHERE 1=1
                             syncRecordResult.Status = SyncHandlerStatus.OK;
                             syncRecordResult.StatusDescription = "OK";
                             // Update the registry history table
-                            historyHelper.UpdateOrInsertRegistryHistoryItem(p.ID.ToString(), 16, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, result.Data.PositionId, result.Data.ModifyDate);
+                            historyHelper.UpdateOrInsertRegistryHistoryItem(p.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.Position, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, result.Data.PositionId, result.Data.ModifyDate);
                         }
                         else
                         {

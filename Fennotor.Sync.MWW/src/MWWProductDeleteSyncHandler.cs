@@ -79,7 +79,7 @@ WHERE v.Varenr IS NULL
                         RegistryHistoryHelpLib.MappingResult result;
                         if (!deletedUniProduct.MwId.HasValue)
                         {
-                            result = registryLib.MapMwId(deletedUniProduct.ProductID, "", 6);
+                            result = registryLib.MapMwId(deletedUniProduct.ProductID, "", (int)Global.Common.RegistryHistoryTypes.Product);
 
                             if (result.IsError)
                             {
@@ -89,7 +89,7 @@ WHERE v.Varenr IS NULL
                             else if (result.IsNoDataReturned)
                             {
                                 //idref er tom, vil være null, feilet eller tom, tilgjengelig.. Ingenting å gjøre, slett registry og neste
-                                registryLib.DeleteRegistryHistoryItem(deletedUniProduct.ProductID, 6);
+                                registryLib.DeleteRegistryHistoryItem(deletedUniProduct.ProductID, (int)Global.Common.RegistryHistoryTypes.Product);
                                 continue;
                             }
 
@@ -126,7 +126,7 @@ WHERE v.Varenr IS NULL
                             }
                         }
 
-                        registryLib.DeleteRegistryHistoryItem(deletedUniProduct.ProductID, 6);
+                        registryLib.DeleteRegistryHistoryItem(deletedUniProduct.ProductID, (int)Global.Common.RegistryHistoryTypes.Product);
 
                         OnMessage($"Håndtering ID: {deletedUniProduct.ProductID} - OK", MSLogType.Info);
 

@@ -107,7 +107,7 @@ namespace Fennotor.Sync.MWW
  left join t..MobileWorkerRegistryHistory rh on rh.IDRef = oc.ID AND rh.TypeRef = {0}
  where ((isnull((select count(0) from c..Ordre o inner join t..mw_OrdreHead oh on o.Ordrenr = oh.Ordrenr where o.Dim1 = oc.ID and oh.Export <> 0),0)>0
     OR rh.MWId IS NOT NULL) AND ISNULL(rh.Deleted, 0) <> 1)
-    {1}", 15, failedClause);
+    {1}", (int)Global.Common.RegistryHistoryTypes.Project, failedClause);
 				}
 				else
 				{
@@ -207,10 +207,10 @@ namespace Fennotor.Sync.MWW
 
 						if (rec.CaseWorker > 0 && mwwSyncManager.SyncConnectionInfo.SyncProjectResponsible)
 						{
-							int? workerIDfromMW = libReg.FindMwIdFromUniId(rec.CaseWorker.ToString(), string.Empty, 3);
+							int? workerIDfromMW = libReg.FindMwIdFromUniId(rec.CaseWorker.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Employee);
 							if (workerIDfromMW == null)
 							{
-								string errorLine = libReg.FlagRecordForSync(rec.CaseWorker.ToString(), string.Empty, 3);
+								string errorLine = libReg.FlagRecordForSync(rec.CaseWorker.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Employee);
 								string description = string.Format("FEIL: Kunne ikke finne eller parse ansatt {0} sin MwId for Prosjektnummer {1} - {2}. {3}", rec.CaseWorker, projectModel.ProjectKey, projectModel.Name,errorLine);
 								OnMessage(description);
 								currSyncRecordResult.StatusDescription = description;
@@ -221,11 +221,11 @@ namespace Fennotor.Sync.MWW
 							projectModel.SupervisorId = workerIDfromMW;
 						}
 
-						int? customerIdfromMw = libReg.FindMwIdFromUniId(rec.MainCustomerNo.ToString(), string.Empty, 12);
+						int? customerIdfromMw = libReg.FindMwIdFromUniId(rec.MainCustomerNo.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Customer);
 
 						if (customerIdfromMw == null && rec.MainCustomerNo > 0)
 						{
-							string errorLine = libReg.FlagRecordForSync(rec.MainCustomerNo.ToString(), string.Empty, 12);
+							string errorLine = libReg.FlagRecordForSync(rec.MainCustomerNo.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Customer);
 							string description = string.Format("FEIL: Kunne ikke finne eller parse kunde {0} sin MwId for Prosjektnummer {1} - {2}. {3}", rec.MainCustomerNo, projectModel.ProjectKey, projectModel.Name, errorLine);
 							OnMessage(description);
 							currSyncRecordResult.StatusDescription = description;
@@ -252,7 +252,7 @@ namespace Fennotor.Sync.MWW
 
 						if (rec.RegHistoryId != null && (rec.MwId == null || rec.MwId == 0))
 						{
-							RegistryHistoryHelpLib.MappingResult mappingResult = libReg.MapMwId(projectModel.ProjectKey, string.Empty, 15);
+							RegistryHistoryHelpLib.MappingResult mappingResult = libReg.MapMwId(projectModel.ProjectKey, string.Empty, (int)Global.Common.RegistryHistoryTypes.Project);
 							if (mappingResult.IsError)
 							{
 								OnMessage(mappingResult.ErrorMessage);
@@ -264,7 +264,7 @@ namespace Fennotor.Sync.MWW
 
 							if (mappingResult.IsNoDataReturned)
 							{
-								libReg.DeleteRegistryHistoryItem(projectModel.ProjectKey, 15);
+								libReg.DeleteRegistryHistoryItem(projectModel.ProjectKey, (int)Global.Common.RegistryHistoryTypes.Project);
 								string description = "FEIL: " + projectModel.ProjectKey + " - " + projectModel.Name + " kunne ikke bli funnet i Mobile Worker da data har blitt slettet.";
 
 								OnMessage(description);
@@ -305,7 +305,7 @@ namespace Fennotor.Sync.MWW
 								if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
 								{
 									OnMessage("INFO: Prøvde å opprette " + projectModel.ProjectKey + " - " + projectModel.Name + " men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
-									mappingResult = libReg.MapMwIdFromKey(projectModel.ProjectKey, 15);
+									mappingResult = libReg.MapMwIdFromKey(projectModel.ProjectKey, (int)Global.Common.RegistryHistoryTypes.Project);
 									if (mappingResult.IsError)
 									{
 										OnMessage(mappingResult.ErrorMessage);
@@ -350,12 +350,12 @@ namespace Fennotor.Sync.MWW
 							OnMessage($"Prosjekt {rec.ID} - {name} oppdatert.", MSLogType.Information);
 							currSyncRecordResult.Status = SyncHandlerStatus.DONE_WITHOUT_ERROR;
 							currSyncRecordResult.StatusDescription = "OK";
-							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), 15, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, executeResult.Data.ProjectId, executeResult.Data.ModifyDate);
+							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.Project, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, executeResult.Data.ProjectId, executeResult.Data.ModifyDate);
 						} else if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
 						{
 							currSyncRecordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 							OnMessage($"Opplasting av prosjekt {rec.ID} - {name} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
-							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), 15, "1", "", UpdateRegistryHistoryOptions.None, null, null);
+							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.Project, "1", "", UpdateRegistryHistoryOptions.None, null, null);
 						} else
 						{
 							OnMessage($"Prosjekt \"{rec.ID} - {name}\" opplasting feilet: " + executeResult.Message, MSLogType.Error);

@@ -72,7 +72,7 @@ WHERE l.ID IS NULL
 
                         if (result.Success)
                         {
-                            registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), 5);
+                            registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.Storage);
 
                             OnMessage("Håndtering ID: " + dr.Field<string>("ID") + " - OK", Common.Utils.MSLog.MSLogType.Info);
                         }
@@ -80,7 +80,7 @@ WHERE l.ID IS NULL
                         {
                             if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
                             {
-                                registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), 5);
+                                registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.Storage);
                                 OnMessage("Håndtering ID: " + dr.Field<string>("ID") + " - Finnes ikke eller er allerede slettet fra Mobile Worker", Common.Utils.MSLog.MSLogType.Info);
                             }
                             else

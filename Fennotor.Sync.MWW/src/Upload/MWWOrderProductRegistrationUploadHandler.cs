@@ -197,7 +197,7 @@ namespace Fennotor.Sync.MWW.Upload
                         {
                             if (mwId == null || mwId == 0) // ble utslettet i MW?
                             {
-                                RegistryHistoryHelpLib.MappingResult mapping = registryHistoryHelpLib.MapMwId(trackingId.ToString(), string.Empty, 25);
+                                RegistryHistoryHelpLib.MappingResult mapping = registryHistoryHelpLib.MapMwId(trackingId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.OrderProductRegistration);
                                 if (mapping.IsError)
                                 {
                                     recordResult.Status = SyncHandlerStatus.Error;
