@@ -82,7 +82,7 @@ WHERE l.ID IS NULL
                         }
                         else
                         {
-                            if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+                            if (result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
                             {
                                 registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote);
                                 avoidDeleteOrderNotes.Add(dr["ID"].ToString());

@@ -66,7 +66,7 @@ namespace Fennotor.Sync.MWW
                             var response = orderProductSyncService.Delete(dr);
                             if (!response.Success)
                             {
-                                if (response.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+                                if (response.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
                                 {
                                     OnMessage($"INFO: Vare ln ordre {trackingId} finnes ikke eller er allerede slettet på Mobile Worker");
                                 }

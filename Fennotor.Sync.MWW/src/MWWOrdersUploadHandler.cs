@@ -385,7 +385,7 @@ projectStatuses
                                     orderMWID = mapRes.MwId;
                                 }
                                 result = client.PATCH<OrderModel>($"Orders/{orderMWID}", model);
-                                if (result.Success == false && result.Exception?.Errors?.Exists(x => x.ErrorCode == 17001) == true)
+                                if (result.Success == false && result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ValidationMsgStartDateCannotBeGreaterThanFinish) == true)
                                 {
                                     string outt = $"INFO: {model.OrderKey} - '{model.Name}' Uni Start dato er høyere en Mobile Worker Slutt dato og er blokkert fra opplastning.\r\nFor å synkronisere slutt og start dato, definer begge feltene i Uni, nullstill sluttdato funnet i Mobile Worker eller sett Uni Start dato til lavere dato en Slutt dato i Mobile Worker.\r\nPrøver å eksportere ordre på nytt uten Start og Slutt dato...";
                                     OnMessage(outt);
@@ -401,7 +401,7 @@ projectStatuses
                                 RegistryHistoryHelpLib.MappingResult res = new RegistryHistoryHelpLib.MappingResult();
                                 if (result.Success == false)
                                 {
-                                    if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+                                    if (result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true)
                                     {
                                         OnMessage($"INFO: Prøvde å opprette {model.OrderKey} - {model.Name} men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 
@@ -490,13 +490,13 @@ projectStatuses
                             }
                             else
                             {
-                                if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
+                                if (result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ItemAlreadyExists) == true)
                                 {
                                     recResItem.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
                                     OnMessage($"Opplasting av ordre {item.Ordrenr} - {item.Name} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");
                                     objRhhl.UpdateOrInsertRegistryHistoryItem(item.Ordrenr.ToString(), (int)Global.Common.RegistryHistoryTypes.Order, "1", "");
                                 }
-                                else if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+                                else if (result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
                                 {
                                     recResItem.StatusDescription = "Item is deleted on MobileWorker and is marked as deleted in Uni";
                                     OnMessage($"Opplasting av ordre {item.Ordrenr} - {model.Name} feilet på grun av orderen er slettet på MobileWorker. Da orderen er også merket som slettet i Uni blir den herved bli eksludert fra synkronisering.");

@@ -104,13 +104,13 @@ WHERE v.Varenr IS NULL
                         var patchResult = iClient.PATCH($"ProductTypes/{model.ProductTypeId}", model);
 
                         if (!patchResult.Success
-                            && patchResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) != true)
+                            && patchResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) != true)
                         {
                             OnMessage($"Deaktivering av ID: {deletedUniProduct.ProductID} feilet: HTTP kode: {patchResult.StatusCode}\nMW Melding: {patchResult.Message}", MSLogType.Error);
                             continue;
                         }
 
-                        if (syncManager.SyncConnectionInfo.DeleteMwProductTypeOnUoProductTypeDelete && (patchResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) != true))
+                        if (syncManager.SyncConnectionInfo.DeleteMwProductTypeOnUoProductTypeDelete && (patchResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) != true))
                         {
 
                             var deleteResult = iClient.DELETE("ProductTypes", model);
@@ -118,7 +118,7 @@ WHERE v.Varenr IS NULL
                             if (!deleteResult.Success)
                             {
                                 //Do not throw an error if uni product type with mw id not found on mw
-                                if (deleteResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) != true)
+                                if (deleteResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) != true)
                                 {
                                     OnMessage($"Sletting av ID: {deletedUniProduct.ProductID} feilet: {deleteResult.Message}", MSLogType.Error);
                                     continue;

@@ -282,7 +282,7 @@ namespace Fennotor.Sync.MWW
 						{
 							// patch
 							executeResult = client.PATCH<ProjectModel>($"Projects/{mwIdIfFound}", projectModel);
-							if (!executeResult.Success && executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 17001) == true)
+							if (!executeResult.Success && executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ValidationMsgStartDateCannotBeGreaterThanFinish) == true)
 							{
 								// ugyldig start/slutt dato -> prøv å patch uten Start/Sluttdato
 								string message = "INFO: " + projectModel.ProjectKey + " - '" + projectModel.Name + "' Uni Start dato er høyere en Mobile Worker Slutt dato og er blokkert fra opplastning.\r\n" +
@@ -302,7 +302,7 @@ namespace Fennotor.Sync.MWW
 							RegistryHistoryHelpLib.MappingResult mappingResult = new RegistryHistoryHelpLib.MappingResult();
 							if (!executeResult.Success)
 							{
-								if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10029) == true)
+								if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ExtIdAlreadyUsed) == true)
 								{
 									OnMessage("INFO: Prøvde å opprette " + projectModel.ProjectKey + " - " + projectModel.Name + " men nøkkelen er allerede i bruk. Forsøker å mappe data opp mot eksisterende Key på Mobile Worker.");
 									mappingResult = libReg.MapMwIdFromKey(projectModel.ProjectKey, (int)Global.Common.RegistryHistoryTypes.Project);
@@ -351,7 +351,7 @@ namespace Fennotor.Sync.MWW
 							currSyncRecordResult.Status = SyncHandlerStatus.DONE_WITHOUT_ERROR;
 							currSyncRecordResult.StatusDescription = "OK";
 							libReg.UpdateOrInsertRegistryHistoryItem(rec.ID.ToString(), (int)Global.Common.RegistryHistoryTypes.Project, "1", "", UpdateRegistryHistoryOptions.SetUploadedAt, executeResult.Data.ProjectId, executeResult.Data.ModifyDate);
-						} else if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10011) == true)
+						} else if (executeResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)ValidationErrorCodeEnum.ItemAlreadyExists) == true)
 						{
 							currSyncRecordResult.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 							OnMessage($"Opplasting av prosjekt {rec.ID} - {name} feilet på grun av Register historie mangler. Prøver igjen ved neste synk");

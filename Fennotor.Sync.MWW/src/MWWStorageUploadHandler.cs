@@ -166,7 +166,7 @@ WHERE 1=1
                             // PUSH NEW ITEM TO MOBILE WORKER
                             eRes = client.POST<StorageModel>("Locations", mwItem);
                             var mr = new RegistryHistoryHelpLib.MappingResult();
-                            if (!eRes.Success && (eRes.Exception?.Errors?.Exists(x => x.ErrorCode == 10029)) is true)
+                            if (!eRes.Success && (eRes.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ExtIdAlreadyUsed)) is true)
                             {
                                 // MOBILE WORKER REPLIED LOCATION KEY CONFLICT.
                                 // RETRIEVE THE REMOTE DATASET VIA ITS LOCATION KEY AND MAP THE RETRIEVED MWID
@@ -232,7 +232,7 @@ WHERE 1=1
                                 , optionalDate: eRes.Data.ModifyDate
                             );
                         }
-                        else if ((eRes.Exception?.Errors?.Exists(x => x.ErrorCode == 10011)) is true)
+                        else if ((eRes.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ItemAlreadyExists)) is true)
                         {
                             result.StatusDescription = "Item does not exists in MobileWorkerRegistryhistory table, but exists on MobileWorker";
 
