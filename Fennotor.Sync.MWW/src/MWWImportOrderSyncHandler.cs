@@ -54,7 +54,7 @@ namespace Fennotor.Sync.MWW
                 List<string> additionalFilter = new List<string>();
                 additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
                 additionalFilter.Add("Import_HandlerRef = " + ((int)Global.ImportHandlersEnum.ImportOrder).ToString());
-                di.AdditionalFilter = (IList<string>)additionalFilter;
+                di.AdditionalFilter = additionalFilter;
 
                 di.RowImported += di_RowImported;
                 di.ImportProgress += di_ImportProgress;

@@ -35,7 +35,7 @@ namespace Fennotor.Sync.MWW
         public MWWOrdersDownloadSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
             Name = nameof(MWWOrdersDownloadSyncHandler);
-            this.DisplayName = DisplayName = "Ordrer - Nedlasting";
+            this.DisplayName = "Ordrer - Nedlasting";
             this.Description = DisplayName;
 
             _uniConnectionInfo = (syncManager as MWWSyncManager).UniConnectionInfo;
@@ -241,11 +241,11 @@ namespace Fennotor.Sync.MWW
 
                             if (order.ProjectId.HasValue)
                             {
-                                message = "Order: \"" + ((OrderModel)order).Name + "\" project MW ID:  " + ((int)order.ProjectId).ToString() + " is not imported to Uni Økonomi yet! Skipping import order!";
+                                message = "Order: \"" + order.Name + "\" project MW ID:  " + ((int)order.ProjectId).ToString() + " is not imported to Uni Økonomi yet! Skipping import order!";
                             }
                             else
                             {
-                                message = "Order: \"" + ((OrderModel)order).Name + "\" is not assigned to project! Skipping import order!";
+                                message = "Order: \"" + order.Name + "\" is not assigned to project! Skipping import order!";
                             }
                         }
 
@@ -262,11 +262,11 @@ namespace Fennotor.Sync.MWW
 
                                 if (order.CustomerId.HasValue)
                                 {
-                                    message = "Order: \"" + ((OrderModel)order).Name + "\" customer MW ID: + " + ((int)order.CustomerId).ToString() + " is not imported to Uni Økonomi yet! Skipping import order!";
+                                    message = "Order: \"" + order.Name + "\" customer MW ID: + " + ((int)order.CustomerId).ToString() + " is not imported to Uni Økonomi yet! Skipping import order!";
                                 }
                                 else
                                 {
-                                    message = "Order: \"" + ((OrderModel)order).Name + "\" is not assigned to customer! Skipping import order!";
+                                    message = "Order: \"" + order.Name + "\" is not assigned to customer! Skipping import order!";
                                 }
                             }
                         }

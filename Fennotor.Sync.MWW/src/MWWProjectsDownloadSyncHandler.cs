@@ -310,8 +310,8 @@ namespace Fennotor.Sync.MWW
             catch (Exception e)
             {
                 syncHandlerStatus = SyncHandlerStatus.Failed;
-                statusDescription = ((e as Exception).Message).ToString();
-                OnMessage(((e as Exception).ToString()), MSLogType.Error);
+                statusDescription = e.Message.ToString();
+                OnMessage(e.ToString(), MSLogType.Error);
                 sm.DisableAllHandlersinThisSession = true;
                 outMaxModifiedDate = lastChange;
                 return new SyncRegisterResult
