@@ -119,15 +119,15 @@ namespace Fennotor.Sync.MWW
 
             switch (e.Status)
             {
-                case 1:
+                case (short)Import.Data.ImportDataStatusCode.ImportedSuccsess:
 
                     s = "OK.";
                     break;
-                case -4:
+                case (short)Import.Data.ImportDataStatusCode.ImportSkipped:
 
                     s = "skipped.";
                     break;
-                case -1:
+                case (short)Import.Data.ImportDataStatusCode.ImportedFailed:
 
                     s = "failed. Error: " + e.Error.TrimEnd();
                     messageType = MSLogType.Error;

@@ -122,15 +122,15 @@ namespace Fennotor.Sync.MWW
 
             switch (e.Status)
             {
-                case 1:
+                case (short)ImportDataStatusCode.ImportedSuccsess:
 
                     s = "OK.";
                     break;
-                case -4:
+                case (short)ImportDataStatusCode.ImportSkipped:
 
                     s = "skipped.";
                     break;
-                case -1:
+                case (short)ImportDataStatusCode.ImportedFailed:
 
                     s = "failed. Error: " + e.Error.TrimEnd();
                     messageType = Common.Utils.MSLog.MSLogType.Error;
