@@ -40,9 +40,9 @@ namespace Fennotor.Sync.MWW
                 return EmptySyncRegisterResult();
             }
 
-            sm.MobileWorker_CompanyNumber = sm.Connection.GetSQL<string>(string.Format("select SValue from t..MSSettings where SKey='{0}';", "MobileWorker_CompanyNumber"));
-            sm.MobileWorker_CompanyGUID = sm.Connection.GetSQL<string>(string.Format("select SValue from t..MSSettings where SKey='{0}';", "MobileWorker_CompanyGUID"));
-            sm.MobileWorker_CompanyID = sm.Connection.GetSQL<string>(string.Format("select SValue from t..MSSettings where SKey='{0}';", "MobileWorker_CompanyID"));
+            sm.MobileWorker_CompanyNumber = sm.Connection.GetSQL<string>(string.Format("select SValue from t..MSSettings where SKey='{0}';", Global.Constants.MOBILE_WORKER_COMPANY_NUMBER));
+            sm.MobileWorker_CompanyGUID = sm.Connection.GetSQL<string>(string.Format("select SValue from t..MSSettings where SKey='{0}';", Global.Constants.MOBILE_WORKER_COMPANY_GUID));
+            sm.MobileWorker_CompanyID = sm.Connection.GetSQL<string>(string.Format("select SValue from t..MSSettings where SKey='{0}';", Global.Constants.MOBILE_WORKER_COMPANY_ID));
 
             NormalizeUpgradeToVersion3(sm);
 
@@ -67,7 +67,7 @@ namespace Fennotor.Sync.MWW
         private void LogAndShowIntegrationVersion(MWWSyncManager sm)
         {
             var version = String.Empty;
-            version = "4.16.3";
+            version = ProjectVersion.FullVersion;
             var syncLibraryVersion = String.Format("Sync ver. {0}", version);
             OnMessage(String.Format("Current machine: {0} {1}", System.Environment.MachineName, syncLibraryVersion));
             var logEntry = new MSLogEntry();
@@ -88,7 +88,7 @@ from (SELECT distinct [Workstation] FROM t..[MSLog] where agentid = 1800 ) as se
         {
             if (sm.SyncConnectionInfo.LogErrorsToDB)
             {
-                var deleteInSql = $"DELETE FROM t..MSLOG WHERE AgentID = {1800} AND Message = '{"MW UO integration message"}'";
+                var deleteInSql = $"DELETE FROM t..MSLOG WHERE AgentID = {Global.Constants.INTEGRATION_MSLOG_AGENT_ID} AND Message = '{Global.Constants.INTEGRATION_MSLOG_ENTRY_MESSAGE}'";
                 sm.Connection.Execute(deleteInSql);
             }
         }
@@ -104,14 +104,14 @@ from (SELECT distinct [Workstation] FROM t..[MSLog] where agentid = 1800 ) as se
 
         private void CoruptSettingsThatIntegrationV2StopRun(MWWSyncManager sm)
         {
-            var getSqlSettings = $"SELECT ConnectionInfo FROM t..SyncSettings WHERE SyncTypeRef = {200}";
+            var getSqlSettings = $"SELECT ConnectionInfo FROM t..SyncSettings WHERE SyncTypeRef = {Global.Constants.MobileWorkerIntegrationSyncTypeId}";
             var curentConnectionInfo = sm.Connection.GetSQL<string>(getSqlSettings);
             var currentConnectionInSettings = curentConnectionInfo.IndexOf("MwwServicesUrl");
             if (currentConnectionInSettings > 1)
             {
                 sm.SyncConnectionInfo.CompanyMwwGUID = "https://api.fieldapp.example";
                 var newSettings = Helpers.HelpFunctions.SerializeToString(sm.SyncConnectionInfo);
-                var updateSettingSql = $"UPDATE t..SyncSettings SET ConnectionInfo = '{newSettings?.Replace("'", "''")}' WHERE SyncTypeRef = {200}";
+                var updateSettingSql = $"UPDATE t..SyncSettings SET ConnectionInfo = '{newSettings?.Replace("'", "''")}' WHERE SyncTypeRef = {Global.Constants.MobileWorkerIntegrationSyncTypeId}";
                 sm.Connection.Execute(updateSettingSql);
             }
         }
@@ -133,8 +133,8 @@ from (SELECT distinct [Workstation] FROM t..[MSLog] where agentid = 1800 ) as se
 
             if (first > 0)
             {
-                var insertInSql = $"INSERT INTO t..MSSettings (Svalue,SKey,TimeStamp,Enabled) VALUES ('{first}','{"MobileWorker_CompanyID"}',GETDATE(),1)";
-                if (sm.Connection.Execute("UPDATE t..MSSettings SET SValue = @1 WHERE SKey = @2", first.ToString(), "MobileWorker_CompanyID") > 0 || sm.Connection.Execute(insertInSql) > 0)
+                var insertInSql = $"INSERT INTO t..MSSettings (Svalue,SKey,TimeStamp,Enabled) VALUES ('{first}','{Global.Constants.MOBILE_WORKER_COMPANY_ID}',GETDATE(),1)";
+                if (sm.Connection.Execute("UPDATE t..MSSettings SET SValue = @1 WHERE SKey = @2", first.ToString(), Global.Constants.MOBILE_WORKER_COMPANY_ID) > 0 || sm.Connection.Execute(insertInSql) > 0)
                 {
                     sm.MobileWorker_CompanyID = first.ToString();
                 }
@@ -143,7 +143,7 @@ from (SELECT distinct [Workstation] FROM t..[MSLog] where agentid = 1800 ) as se
 
         private bool StopIntegrationRunBecauseOfVersion(MWWSyncManager sm)
         {
-            var versionInVersionTable = new Version("4.16.3");
+            var versionInVersionTable = new Version(ProjectVersion.FullVersion);
             var versionHandler = new HelpClasses.VersionHandler(sm.Connection, versionInVersionTable);
             if (!versionHandler.IsVersionOK)
             {

@@ -206,7 +206,7 @@ namespace Fennotor.Sync.MWW
 
         public void InitLogObject()
         {
-            MSLog = new MSLog(this.Connection, 1800, "1.0");
+            MSLog = new MSLog(this.Connection, Global.Constants.INTEGRATION_MSLOG_AGENT_ID, "1.0");
         }
 
         protected override bool SyncStarting()
