@@ -128,7 +128,7 @@ namespace Fennotor.Sync.MWW
         }
 
 
-        bool DeleteOrderNoteInUni(int uOOrdernoteId)
+        bool DeleteOrderNoteInUni(int orderNoteId)
         {
             string sql;
 
@@ -136,7 +136,7 @@ namespace Fennotor.Sync.MWW
 DELETE c..Notes
 WHERE ID = @1;";
 
-            return this.SyncManager.Connection.Execute(sql, uOOrdernoteId) > 0;
+            return this.SyncManager.Connection.Execute(sql, orderNoteId) > 0;
         }
 
 

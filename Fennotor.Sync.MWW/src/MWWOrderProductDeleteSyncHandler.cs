@@ -37,7 +37,7 @@ namespace Fennotor.Sync.MWW
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             var syncManager = SyncManager as MWWSyncManager;
-            var _repository = new OrderProductRepository(syncManager.Connection, syncManager.UniConnectionInfo);
+            var repository = new OrderProductRepository(syncManager.Connection, syncManager.UniConnectionInfo);
 
             string statusDescription = "";
 
@@ -50,7 +50,7 @@ namespace Fennotor.Sync.MWW
 
             try
             {
-                var deletedRows = _repository.GetDeleteData();
+                var deletedRows = repository.GetDeleteData();
                 if (deletedRows != null && deletedRows.Rows.Count > 0)
                 {
                     var registryHistoryLib = new RegistryHistoryHelpLib(syncManager.Connection, syncManager.integrationClient, syncManager.SyncConnectionInfo, syncManager.MobileWorker_CompanyNumber);

@@ -89,7 +89,7 @@ namespace Fennotor.Sync.MWW
                     int i = 0;
                     while (!finished)
                     {
-                        var customersResult = client.GET<List<ProjectModel>>(OQuery
+                        var projectsResult = client.GET<List<ProjectModel>>(OQuery
                                .From("Projects")
                                .Let("modifyDate", lastChange.ToUniversalTime())
                                .Where("item => item.ModifyDate > $modifyDate")
@@ -97,19 +97,19 @@ namespace Fennotor.Sync.MWW
                                .Skip(500 * i)
                                .Take(500).ToString());
 
-                        if (!customersResult.Success)
+                        if (!projectsResult.Success)
                         {
-                            OnMessage($"Failed download projects by modify date. Error: {customersResult.Message}", MSLogType.Error);
+                            OnMessage($"Failed download projects by modify date. Error: {projectsResult.Message}", MSLogType.Error);
                             outMaxModifiedDate = lastChange;
                             syncHandlerStatus = SyncHandlerStatus.Failed;
-                            statusDescription = customersResult.Message;
+                            statusDescription = projectsResult.Message;
                             break;
                         }
 
-                        if (customersResult.Success && customersResult.Data != null)
+                        if (projectsResult.Success && projectsResult.Data != null)
                         {
-                            customersResult.Data.ForEach(t => ProjectsList.Add(t));
-                            if (customersResult.Data.Count < 500)
+                            projectsResult.Data.ForEach(t => ProjectsList.Add(t));
+                            if (projectsResult.Data.Count < 500)
                             {
                                 break;
                             }

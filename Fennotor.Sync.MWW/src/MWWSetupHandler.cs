@@ -78,9 +78,9 @@ select (SELECT top 1 Description FROM t..[MSLog] where Message = 'Mobile Worker 
 from (SELECT distinct [Workstation] FROM t..[MSLog] where agentid = 1800 ) as servers
 ";
             var otherWorkstationVersions = sm.Connection.GetList<string>(allLibraryVersionSql);
-            foreach (var version2 in otherWorkstationVersions)
+            foreach (var workstationVersion in otherWorkstationVersions)
             {
-                OnMessage(version2);
+                OnMessage(workstationVersion);
             }
         }
 

@@ -222,7 +222,7 @@ namespace Fennotor.Sync.MWW
                     iDataItem.Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportTagAsDimension;
 
                     int i = 0;
-                    int zeResults = tagList.Count();
+                    int tagCount = tagList.Count();
 
                     //Go through all tags retrived
                     foreach (TagModel currTag in tagList)
@@ -231,7 +231,7 @@ namespace Fennotor.Sync.MWW
 
                         string err = "";
 
-                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, i, zeResults, DisplayName)));
+                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, i, tagCount, DisplayName)));
 
 
                         SyncRecordResult recordResult = new SyncRecordResult();

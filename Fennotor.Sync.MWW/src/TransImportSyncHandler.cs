@@ -48,15 +48,15 @@ namespace Fennotor.Sync.MWW
 
             SystemHelpLib helpLib = new SystemHelpLib(SyncManager.Connection)
                 ;
-            string duped = helpLib.CheckYearEndingAndCompleting();
-            if (duped.Trim() != "OK")
+            string yearCheckResult = helpLib.CheckYearEndingAndCompleting();
+            if (yearCheckResult.Trim() != "OK")
             {
-                OnMessage("Handler har stoppet! Grunnet: " + duped, MSLogType.Info);
+                OnMessage("Handler har stoppet! Grunnet: " + yearCheckResult, MSLogType.Info);
                 List<SyncRecordResult> emptyList = new List<SyncRecordResult>();
                 return new SyncRegisterResult()
                 {
                     Status = SyncHandlerStatus.Faulted,
-                    StatusDescription = duped,
+                    StatusDescription = yearCheckResult,
                     RecordResults = emptyList,
                     LastChange = DateTime.Now
                 };

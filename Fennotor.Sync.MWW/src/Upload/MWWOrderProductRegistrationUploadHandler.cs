@@ -122,21 +122,21 @@ namespace Fennotor.Sync.MWW.Upload
 
                             if (locationId == null)
                             {
-                                string width = string.Empty;
+                                string errorText = string.Empty;
                                 if (storageId == 0)
                                 {
-                                    width = $"FEIL: Kunne ikke finne eller parse lager 0 sin MWid for varelinje med TrackingId {trackingId} " +
+                                    errorText = $"FEIL: Kunne ikke finne eller parse lager 0 sin MWid for varelinje med TrackingId {trackingId} " +
                                         $"som ligger på Ordrenummer {uniOrderProduct.Ordrenr}. For å få mappet lager 0 sin MWId anbefales det å resynkronisere lager registeret i sin helhet gjennom Resynkroniser -> Opplasting - Lager";
                                 }
                                 else
                                 {
                                     string errorMessage = registryHistoryHelpLib.FlagRecordForSync(storageId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Storage);
 
-                                    width = string.Format("FEIL: Kunne ikke finne eller parse lager {0} sin MwId for varelinje med TrackingId {1} som ligger på Ordrenummer {2}: {3}", storageId, trackingId, uniOrderProduct.Ordrenr, errorMessage);
+                                    errorText = string.Format("FEIL: Kunne ikke finne eller parse lager {0} sin MwId for varelinje med TrackingId {1} som ligger på Ordrenummer {2}: {3}", storageId, trackingId, uniOrderProduct.Ordrenr, errorMessage);
                                 }
 
-                                OnMessage(width);
-                                recordResult.StatusDescription = width;
+                                OnMessage(errorText);
+                                recordResult.StatusDescription = errorText;
                                 recordResult.Status = SyncHandlerStatus.Error;
                                 continue;
                             }
@@ -151,10 +151,10 @@ namespace Fennotor.Sync.MWW.Upload
                         {
                             string errorMessage = registryHistoryHelpLib.FlagRecordForSync(orderNum.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.Order);
 
-                            string width = string.Format("FEIL: Kunne ikke finne eller parse ordre {0} sin MwId for varelinje med TrackingId {1}: {2}", orderNum, trackingId, errorMessage);
+                            string errorText = string.Format("FEIL: Kunne ikke finne eller parse ordre {0} sin MwId for varelinje med TrackingId {1}: {2}", orderNum, trackingId, errorMessage);
 
-                            OnMessage(width);
-                            recordResult.StatusDescription = width;
+                            OnMessage(errorText);
+                            recordResult.StatusDescription = errorText;
                             recordResult.Status = SyncHandlerStatus.Error;
                             continue;
                         }
@@ -166,10 +166,10 @@ namespace Fennotor.Sync.MWW.Upload
                         if (productTypeIdMW == null)
                         {
                             string errorMessage = registryHistoryHelpLib.FlagRecordForSync(productTypeId, string.Empty, (int)Global.Common.RegistryHistoryTypes.Product);
-                            string width = string.Format("FEIL: Kunne ikke finne eller parse varenr {0} sin MwId for varelinje med TrackingId {1} som ligger på Ordrenummer {2}: {3}", productTypeId, trackingId, orderNum, errorMessage);
+                            string errorText = string.Format("FEIL: Kunne ikke finne eller parse varenr {0} sin MwId for varelinje med TrackingId {1} som ligger på Ordrenummer {2}: {3}", productTypeId, trackingId, orderNum, errorMessage);
 
-                            OnMessage(width);
-                            recordResult.StatusDescription = width;
+                            OnMessage(errorText);
+                            recordResult.StatusDescription = errorText;
                             recordResult.Status = SyncHandlerStatus.Error;
                             continue;
                         }
