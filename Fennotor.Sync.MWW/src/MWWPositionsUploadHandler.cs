@@ -27,7 +27,7 @@ namespace Fennotor.Sync.MWW
 
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
-            var MWWSyncManager = this.SyncManager as MWWSyncManager;
+            var syncManager = this.SyncManager as MWWSyncManager;
 
             var statusCode = SyncHandlerStatus.Success;
             var statusMessage = "Status description";
@@ -64,15 +64,15 @@ WHERE 1=1
             {
                 var positions = new List<UniPositionModel>();
 
-                using (var uniConnection = MWWSyncManager.UniConnectionInfo.OpenConnection())
+                using (var uniConnection = syncManager.UniConnectionInfo.OpenConnection())
                 {
                     positions = uniConnection.Query<UniPositionModel>(sqlGetPositions, new { LastRegisterCompleted = lastChange.DateTime2CustomStringFormat(), FailedIds = IDTosync }).ToList();
                 }
 
                 if (positions.Count > 0)
                 {
-                    var client = MWWSyncManager.integrationClient;
-                    var historyHelper = new RegistryHistoryHelpLib(MWWSyncManager.Connection, client, MWWSyncManager.SyncConnectionInfo, MWWSyncManager.MobileWorker_CompanyNumber);
+                    var client = syncManager.integrationClient;
+                    var historyHelper = new RegistryHistoryHelpLib(syncManager.Connection, client, syncManager.SyncConnectionInfo, syncManager.MobileWorker_CompanyNumber);
 
                     #region Position UPLOAD
                     var count = 0;
@@ -88,7 +88,7 @@ WHERE 1=1
 
                         var mwPosition = new MWIntegration.Model.PositionModel();
                         mwPosition.Name = p.Description;
-                        mwPosition.PositionExtId = HelpFunctions.MakeExtId(p.ID, MWWSyncManager.MobileWorker_CompanyNumber);
+                        mwPosition.PositionExtId = HelpFunctions.MakeExtId(p.ID, syncManager.MobileWorker_CompanyNumber);
 
                         if (p.RegHistoryId != null && (p.MwId == null || p.MwId == 0))
                         {
@@ -153,7 +153,7 @@ WHERE 1=1
                         {
                             try
                             {
-                                MWWSyncManager.SettingProvider.GetLock(); ;
+                                syncManager.SettingProvider.GetLock(); ;
                             }
                             catch (Exception ex)
                             {
@@ -174,7 +174,7 @@ WHERE 1=1
                 statusCode = SyncHandlerStatus.Error;
                 statusMessage = ex.Message.ToString();
                 OnMessage(ex.ToString(), MSLog.MSLogType.Error);
-                MWWSyncManager.DisableAllHandlersinThisSession = true;
+                syncManager.DisableAllHandlersinThisSession = true;
                 BiggestDT = lastChange;
             }
             return new SyncRegisterResult()

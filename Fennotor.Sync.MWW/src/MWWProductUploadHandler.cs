@@ -28,7 +28,7 @@ namespace Fennotor.Sync.MWW
 
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
-            var MWWSyncManager = this.SyncManager as MWWSyncManager;
+            var syncManager = this.SyncManager as MWWSyncManager;
 
             var recordResults = new List<SyncRecordResult>();
             var syncStatusText = string.Empty;
@@ -47,7 +47,7 @@ namespace Fennotor.Sync.MWW
             }
             BiggestDT = lastChange;
 
-            if (!MWWSyncManager.SyncConnectionInfo.ProductsRegisteringActivated)
+            if (!syncManager.SyncConnectionInfo.ProductsRegisteringActivated)
             {
                 syncStatusText = "Handler ikke aktivert!";
                 OnMessage(syncStatusText, MSLog.MSLogType.Informational);
@@ -61,9 +61,9 @@ namespace Fennotor.Sync.MWW
             }
             #endregion
 
-            var exportAllProducts = MWWSyncManager.SyncConnectionInfo.exportAllProducts;
+            var exportAllProducts = syncManager.SyncConnectionInfo.exportAllProducts;
             #region settup event trigger for registering all products once.
-            using (var uniConnection = MWWSyncManager.UniConnectionInfo.OpenConnection())
+            using (var uniConnection = syncManager.UniConnectionInfo.OpenConnection())
             {
 
                 if (exportAllProducts)
@@ -98,9 +98,9 @@ update t..MSSettings set SValue = '0' where SKey = 'MobileWorker_InitExportAllPr
             var list = new List<string>();
             if (!exportAllProducts)
             {
-                if (MWWSyncManager.SyncConnectionInfo.UploadProductsFromProductGroups != null && MWWSyncManager.SyncConnectionInfo.UploadProductsFromProductGroups.Count > 0)
+                if (syncManager.SyncConnectionInfo.UploadProductsFromProductGroups != null && syncManager.SyncConnectionInfo.UploadProductsFromProductGroups.Count > 0)
                 {
-                    list = MWWSyncManager.SyncConnectionInfo.UploadProductsFromProductGroups.DefaultIfEmpty(string.Empty).ToList();
+                    list = syncManager.SyncConnectionInfo.UploadProductsFromProductGroups.DefaultIfEmpty(string.Empty).ToList();
                     whereIn += @"
 AND vr.Varegruppe IN @ProductGroupsFilter";
                 }
@@ -137,7 +137,7 @@ where (1=1)
 
                 var products = new List<UniProductModel>();
 
-                using (var uniConnection = MWWSyncManager.UniConnectionInfo.OpenConnection())
+                using (var uniConnection = syncManager.UniConnectionInfo.OpenConnection())
                 {
 
                     products = uniConnection.Query<UniProductModel>(sqlGetProduct, new { LastRegisterCompleted = lastChange.DateTime2CustomStringFormat(), FailedIds = IDTosync, ProductGroupsFilter = list }).ToList();
@@ -147,8 +147,8 @@ where (1=1)
                 {
                     OnMessage("Opplasting av Varer startet.", MSLog.MSLogType.Informational);
                     #region Product Loop
-                    var client = MWWSyncManager.integrationClient;
-                    var historyHelper = new RegistryHistoryHelpLib(MWWSyncManager.Connection, client, MWWSyncManager.SyncConnectionInfo, MWWSyncManager.MobileWorker_CompanyNumber);
+                    var client = syncManager.integrationClient;
+                    var historyHelper = new RegistryHistoryHelpLib(syncManager.Connection, client, syncManager.SyncConnectionInfo, syncManager.MobileWorker_CompanyNumber);
 
                     var index = 0;
                     var progrssTotalCount = products.Count;
@@ -265,7 +265,7 @@ where (1=1)
                             {
                                 // We need to set the SyncPoint ExtId aswell as the ProductId
                                 // We need to use a patch as it does not save SyncPointNumber otherwise
-                                mwvare.ProductTypeExtId = HelpFunctions.MakeExtId(p.ProductID, MWWSyncManager.MobileWorker_CompanyNumber);
+                                mwvare.ProductTypeExtId = HelpFunctions.MakeExtId(p.ProductID, syncManager.MobileWorker_CompanyNumber);
 
                                 mwProductId = result.Success ? result.Data.ProductTypeId : keyIssue.MwId;
 
@@ -310,7 +310,7 @@ where (1=1)
                             else
                             {
                                 OnMessage($"Error syncronizing product ID: {p.ProductID} {result.Message}", MSLog.MSLogType.Error);
-                                MWWSyncManager.DisableAllHandlersinThisSession |= result.FatalError;
+                                syncManager.DisableAllHandlersinThisSession |= result.FatalError;
                             }
                         }
 
@@ -321,7 +321,7 @@ where (1=1)
                             // Report back locked status
                             try
                             {
-                                MWWSyncManager.SettingProvider.GetLock();
+                                syncManager.SettingProvider.GetLock();
                             }
                             catch (Exception ex)
                             {
@@ -346,7 +346,7 @@ where (1=1)
                 syncStatus = SyncHandlerStatus.Error;
                 syncStatusText = ex.Message;
                 OnMessage(ex.ToString(), MSLog.MSLogType.Error);
-                MWWSyncManager.DisableAllHandlersinThisSession = true;
+                syncManager.DisableAllHandlersinThisSession = true;
                 BiggestDT = lastChange;
 
             }
