@@ -101,15 +101,15 @@ namespace Fennotor.Sync.MWW
                 List<TagModel> tagList = new List<TagModel>();
 
                 //get max date
-                var r = client.GET<List<TagModel>>(OQuery.From("tags").OrderbyDesc("ModifyDate").Take(1).ToString());
+                var maxResult = client.GET<List<TagModel>>(OQuery.From("tags").OrderbyDesc("ModifyDate").Take(1).ToString());
 
-                if (r.Success)
+                if (maxResult.Success)
                 {
-                    List<TagModel> d = r.Data!;
+                    List<TagModel> maxData = maxResult.Data!;
 
-                    if (d != null && d.Count > 0)
+                    if (maxData != null && maxData.Count > 0)
                     {
-                        DateTimeOffset? maxModifyDate = d.Max(t => t.ModifyDate);
+                        DateTimeOffset? maxModifyDate = maxData.Max(t => t.ModifyDate);
                         toDt = maxModifyDate!.Value;
                     }
                     else
@@ -138,7 +138,7 @@ namespace Fennotor.Sync.MWW
 
                         while (!softFailed)
                         {
-                            var r2 = client.GET<List<TagModel>>(OQuery.From("tags")
+                            var tagsResult = client.GET<List<TagModel>>(OQuery.From("tags")
                                 .Let("modifyDate", fromDt.UtcDateTime)
                                 .Where(filterLamda)
                                 .OrderbyDesc("TagId")
@@ -146,20 +146,20 @@ namespace Fennotor.Sync.MWW
                                 .Take(500)
                                 .ToString());
 
-                            if (!r2.Success)
+                            if (!tagsResult.Success)
                             {
-                                OnMessage("Failed download tags by modify date. Error: " + r2.Message, MSLogType.ApplicationError);
+                                OnMessage("Failed download tags by modify date. Error: " + tagsResult.Message, MSLogType.ApplicationError);
                                 toDt = fromDt;
                                 status = SyncHandlerStatus.Failed;
-                                statusDesc = r2.Message;
+                                statusDesc = tagsResult.Message;
                                 break;
                             }
 
-                            if (r2.Success && r2.Data != null)
+                            if (tagsResult.Success && tagsResult.Data != null)
                             {
-                                r2.Data.ForEach(t => { tagList.Add(t); });
+                                tagsResult.Data.ForEach(t => { tagList.Add(t); });
 
-                                if (r2.Data.Count < 500)
+                                if (tagsResult.Data.Count < 500)
                                 {
                                     break;
                                 }
@@ -187,15 +187,15 @@ namespace Fennotor.Sync.MWW
                             {
                                 if (!tagList.Where(t => t.TagId == failId).Any())
                                 {
-                                    var r3 = client.GET<List<TagModel>>(OQuery.From("tags").Let("failId", failId).Where("item => item.TagId eq $failId").ToString());
-                                    if (!r3.Success)
+                                    var failedTagsResult = client.GET<List<TagModel>>(OQuery.From("tags").Let("failId", failId).Where("item => item.TagId eq $failId").ToString());
+                                    if (!failedTagsResult.Success)
                                     {
-                                        OnMessage("Failed download tag by tagId. Error: " + r3.Message, MSLogType.ApplicationError);
+                                        OnMessage("Failed download tag by tagId. Error: " + failedTagsResult.Message, MSLogType.ApplicationError);
                                     }
 
-                                    if (r3.Success && r3.Data != null)
+                                    if (failedTagsResult.Success && failedTagsResult.Data != null)
                                     {
-                                        r3.Data.ForEach(t => { tagList.Add(t); });
+                                        failedTagsResult.Data.ForEach(t => { tagList.Add(t); });
                                     }
                                 }
                             }
@@ -205,7 +205,7 @@ namespace Fennotor.Sync.MWW
                 else
                 {
                     status = SyncHandlerStatus.Failed;
-                    statusDesc = r.Message;
+                    statusDesc = maxResult.Message;
                 }
 
                 if (tagList.Count > 0)
