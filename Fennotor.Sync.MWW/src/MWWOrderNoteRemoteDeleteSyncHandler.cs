@@ -59,8 +59,8 @@ namespace Fennotor.Sync.MWW
 
             try
             {
-                Fennotor.Sync.MWW.SyncService.OrderNoteSyncService ons = new Fennotor.Sync.MWW.SyncService.OrderNoteSyncService(mm.Connection, mm.SyncConnectionInfo, mm.integrationClient, mm.MobileWorker_CompanyNumber, mm.MobileWorker_CompanyID, null);
-                var listResult = ons.GetDeletedOrderNotes(lastChange);
+                Fennotor.Sync.MWW.SyncService.OrderNoteSyncService orderNoteSyncService = new Fennotor.Sync.MWW.SyncService.OrderNoteSyncService(mm.Connection, mm.SyncConnectionInfo, mm.integrationClient, mm.MobileWorker_CompanyNumber, mm.MobileWorker_CompanyID, null);
+                var listResult = orderNoteSyncService.GetDeletedOrderNotes(lastChange);
 
                 if (listResult.Success && listResult.Data != null)
                 {

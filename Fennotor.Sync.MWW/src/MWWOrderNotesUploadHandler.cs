@@ -83,23 +83,23 @@ namespace Fennotor.Sync.MWW
                         importData: null);
                     int count = 0;
 
-                    foreach (var on in orderNotes)
+                    foreach (var orderNote in orderNotes)
                     {
                         count++;
                         var rhHelpLib = new RegistryHistoryHelpLib(syncManager.Connection, syncManager.integrationClient,
                             syncManager.SyncConnectionInfo, syncManager.MobileWorker_CompanyNumber);
 
                         // skip if order note is already uploaded succesfully and has not been modified since.
-                        if (on.DownloadedAt != null && on.LastEdit != null && on.DownloadedAt.Value.LocalDateTime >= on.LastEdit.Value)
+                        if (orderNote.DownloadedAt != null && orderNote.LastEdit != null && orderNote.DownloadedAt.Value.LocalDateTime >= orderNote.LastEdit.Value)
                             continue;
 
                         syncProgressEventArgs = new SyncProgressEventArgs(new SyncProgress(0, 0, count, orderNotes.Count, DisplayName));
                         OnProgress(syncProgressEventArgs);
 
-                        var orderNoteId = on.ID;
-                        var orderNoteTitle = on.Title;
-                        int? orderNoteMobileWorkerId = on.MwId;
-                        if (on.RegHistoryId != null && (orderNoteMobileWorkerId == null || orderNoteMobileWorkerId == 0))
+                        var orderNoteId = orderNote.ID;
+                        var orderNoteTitle = orderNote.Title;
+                        int? orderNoteMobileWorkerId = orderNote.MwId;
+                        if (orderNote.RegHistoryId != null && (orderNoteMobileWorkerId == null || orderNoteMobileWorkerId == 0))
                         {
                             // Register history is present but order note does not have mobileworkerid, get from MW
                             var mappingResult = rhHelpLib.MapMwId(orderNoteId.ToString(), string.Empty, (int)Global.Common.RegistryHistoryTypes.OrderNote);
@@ -127,7 +127,7 @@ namespace Fennotor.Sync.MWW
                             orderNoteMobileWorkerId = mappingResult.MwId;
                         }
 
-                        var uploadData = orderNoteSyncService.Upload(on, orderNoteMobileWorkerId, rhHelpLib);
+                        var uploadData = orderNoteSyncService.Upload(orderNote, orderNoteMobileWorkerId, rhHelpLib);
 
                         if (uploadData.Success == true)
                         {
@@ -152,7 +152,7 @@ namespace Fennotor.Sync.MWW
                             }
                             else
                             {
-                                OnMessage($"FEIL: Ordre gule lapper med ID {orderNoteId} og tittel '{orderNoteTitle}' under ordre {on.OrderRef} opplasting feilet: {uploadData.Message}", MSLog.MSLogType.Error);
+                                OnMessage($"FEIL: Ordre gule lapper med ID {orderNoteId} og tittel '{orderNoteTitle}' under ordre {orderNote.OrderRef} opplasting feilet: {uploadData.Message}", MSLog.MSLogType.Error);
                                 syncManager.DisableAllHandlersinThisSession |= uploadData.FatalError;
                             }
                         }

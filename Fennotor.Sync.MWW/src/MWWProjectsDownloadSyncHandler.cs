@@ -178,7 +178,7 @@ namespace Fennotor.Sync.MWW
                     var projInfo = _recordSyncInfoService.FetchRecordSyncInfos(ids, RegistryHistoryTypes.Project);
 
                     // ImportDataItem to UniEconomy (Oppdrag)
-                    var ido = new ImportDataItem()
+                    var importDataItem = new ImportDataItem()
                     {
                         Connection = sm.Connection,
                         Import_SourceRef = sm.ImportSourceRef,
@@ -282,13 +282,13 @@ namespace Fennotor.Sync.MWW
                                     objProject.caseworker = sm.Connection.GetSQL<int?>("select Top 1 Nr from c..Selger where Ansatt_nr=" + supervisorNr + ";");
                             }
 
-                            ido.Description = "Mobile Worker -> Uni project import.";
-                            ido.ExternalID = project.ProjectId.ToString();
+                            importDataItem.Description = "Mobile Worker -> Uni project import.";
+                            importDataItem.ExternalID = project.ProjectId.ToString();
 
-                            if (!ido.AddToImportData(objProject))
+                            if (!importDataItem.AddToImportData(objProject))
                             {
                                 bRes = false;
-                                strError = ido.m_error;
+                                strError = importDataItem.m_error;
                             }
                         }
                         if (bRes)
