@@ -11,7 +11,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 170;
+        public override int Type => (int)RegistryTypes.MWWImportDimension;
 
         public MWWImportDimensionSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -70,7 +70,7 @@ namespace Fennotor.Sync.MWW
                 List<string> additionalFilter = new List<string>();
                 additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
                 additionalFilter.Add("Import_HandlerRef = " + ((int)Global.ImportHandlersEnum.ImportTagAsDimension).ToString());
-                di.AdditionalFilter = (IList<string>)additionalFilter;
+                di.AdditionalFilter = additionalFilter;
 
                 di.RowImported += di_RowImported;
                 di.ImportProgress += di_ImportProgress;
@@ -119,15 +119,15 @@ namespace Fennotor.Sync.MWW
 
             switch (e.Status)
             {
-                case 1:
+                case (short)Import.Data.ImportDataStatusCode.ImportedSuccsess:
 
                     s = "OK.";
                     break;
-                case -4:
+                case (short)Import.Data.ImportDataStatusCode.ImportSkipped:
 
                     s = "skipped.";
                     break;
-                case -1:
+                case (short)Import.Data.ImportDataStatusCode.ImportedFailed:
 
                     s = "failed. Error: " + e.Error.TrimEnd();
                     messageType = MSLogType.Error;

@@ -9,7 +9,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 119;
+        public override int Type => (int)RegistryTypes.MWWProjectsImport;
 
         public MWWImportOrderContractSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -72,8 +72,8 @@ namespace Fennotor.Sync.MWW
                 //Legger til filter for kontraktor data og oppretter med det som er nytt eller endret.
                 List<string> additionalFilter = new List<string>();
                 additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
-                additionalFilter.Add("Import_HandlerRef = " + 2003.ToString());
-                di.AdditionalFilter = (IList<string>)additionalFilter;
+                additionalFilter.Add("Import_HandlerRef = " + ((int)Global.ImportHandlersEnum.ImportOrderContract).ToString());
+                di.AdditionalFilter = additionalFilter;
 
                 di.RowImported += di_RowImported;
                 di.ImportProgress += di_ImportProgress;
@@ -122,15 +122,15 @@ namespace Fennotor.Sync.MWW
 
             switch (e.Status)
             {
-                case 1:
+                case (short)ImportDataStatusCode.ImportedSuccsess:
 
                     s = "OK.";
                     break;
-                case -4:
+                case (short)ImportDataStatusCode.ImportSkipped:
 
                     s = "skipped.";
                     break;
-                case -1:
+                case (short)ImportDataStatusCode.ImportedFailed:
 
                     s = "failed. Error: " + e.Error.TrimEnd();
                     messageType = Common.Utils.MSLog.MSLogType.Error;

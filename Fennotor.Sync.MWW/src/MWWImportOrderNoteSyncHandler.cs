@@ -10,7 +10,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 280;
+        public override int Type => (int)RegistryTypes.MWWOrderNotesImport;
 
         public MWWImportOrderNoteSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -77,7 +77,7 @@ namespace Fennotor.Sync.MWW
                 List<string> additionalFilter = new List<string>();
                     additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
                     additionalFilter.Add("Import_HandlerRef = " + ((int)Global.ImportHandlersEnum.ImportOrderNote).ToString());
-                    di.AdditionalFilter = (IList<string>)additionalFilter;
+                    di.AdditionalFilter = additionalFilter;
 
                     di.RowImported += di_RowImported;
                     di.ImportProgress += di_ImportProgress;
@@ -130,15 +130,15 @@ namespace Fennotor.Sync.MWW
 
             switch (e.Status)
             {
-                case 1:
+                case (short)ImportDataStatusCode.ImportedSuccsess:
 
                     s = "OK.";
                     break;
-                case -4:
+                case (short)ImportDataStatusCode.ImportSkipped:
 
                     s = "skipped.";
                     break;
-                case -1:
+                case (short)ImportDataStatusCode.ImportedFailed:
 
                     s = "failed. Error: " + e.Error.TrimEnd();
                     messageType = MSLogType.Error;

@@ -11,7 +11,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 115;
+        public override int Type => (int)RegistryTypes.MWWImportOrderProduct;
 
         public MWWImportOrderProductSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -70,7 +70,7 @@ namespace Fennotor.Sync.MWW
                 List<string> additionalFilter = new List<string>();
                 additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
                 additionalFilter.Add($"Import_HandlerRef = {orderProductHandlerId}");
-                di.AdditionalFilter = (IList<string>)additionalFilter;
+                di.AdditionalFilter = additionalFilter;
 
                 di.RowImported += di_RowImported;
                 di.ImportProgress += di_ImportProgress;
@@ -112,15 +112,15 @@ namespace Fennotor.Sync.MWW
 
             switch (e.Status)
             {
-                case 1:
+                case (short)ImportDataStatusCode.ImportedSuccsess:
 
                     s = "OK.";
                     break;
-                case -4:
+                case (short)ImportDataStatusCode.ImportSkipped:
 
                     s = "skipped.";
                     break;
-                case -1:
+                case (short)ImportDataStatusCode.ImportedFailed:
 
                     s = "failed. Error: " + e.Error.TrimEnd();
                     messageType = MSLogType.Error;

@@ -8,7 +8,7 @@ namespace Fennotor.Sync.MWW
     {
         #region Overrides of SyncHandler
 
-        public override int Type => 125;
+        public override int Type => (int)RegistryTypes.MWWImportOrder;
 
         public MWWImportOrderSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -54,7 +54,7 @@ namespace Fennotor.Sync.MWW
                 List<string> additionalFilter = new List<string>();
                 additionalFilter.Add($"Import_SourceRef = {sm.ImportSourceRef}");
                 additionalFilter.Add("Import_HandlerRef = " + ((int)Global.ImportHandlersEnum.ImportOrder).ToString());
-                di.AdditionalFilter = (IList<string>)additionalFilter;
+                di.AdditionalFilter = additionalFilter;
 
                 di.RowImported += di_RowImported;
                 di.ImportProgress += di_ImportProgress;
@@ -103,15 +103,15 @@ namespace Fennotor.Sync.MWW
 
             switch (e.Status)
             {
-                case 1:
+                case (short)Import.Data.ImportDataStatusCode.ImportedSuccsess:
 
                     s = "OK.";
                     break;
-                case -4:
+                case (short)Import.Data.ImportDataStatusCode.ImportSkipped:
 
                     s = "skipped.";
                     break;
-                case -1:
+                case (short)Import.Data.ImportDataStatusCode.ImportedFailed:
 
                     s = "failed. Error: " + e.Error.TrimEnd();
                     messageType = Common.Utils.MSLog.MSLogType.Error;

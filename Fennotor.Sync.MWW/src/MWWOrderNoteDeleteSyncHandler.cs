@@ -14,7 +14,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 290;
+                return (int)RegistryTypes.MWWOrderNoteDelete;
             }
         }
         public MWWOrderNoteDeleteSyncHandler(ISyncManager syncManager) : base(syncManager)
@@ -75,16 +75,16 @@ WHERE l.ID IS NULL
 
                         if (result.Success)
                         {
-                            registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), 26);
+                            registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote);
                             avoidDeleteOrderNotes.Add(dr["ID"].ToString());
 
                             OnMessage("Håndtering ID: " + dr.Field<string>("ID") + " - OK", MSLogType.Info);
                         }
                         else
                         {
-                            if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+                            if (result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
                             {
-                                registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), 26);
+                                registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.OrderNote);
                                 avoidDeleteOrderNotes.Add(dr["ID"].ToString());
 
                                 OnMessage("Håndtering ID: " + dr.Field<string>("ID") + " - Finnes ikke eller er allerede slettet på Mobile Worker", MSLogType.Info);

@@ -28,7 +28,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 291;
+                return (int)RegistryTypes.MWWOrderNoteRemoteDelete;
             }
         }
 
@@ -59,8 +59,8 @@ namespace Fennotor.Sync.MWW
 
             try
             {
-                Fennotor.Sync.MWW.SyncService.OrderNoteSyncService ons = new Fennotor.Sync.MWW.SyncService.OrderNoteSyncService(mm.Connection, mm.SyncConnectionInfo, mm.integrationClient, mm.MobileWorker_CompanyNumber, mm.MobileWorker_CompanyID, null);
-                var listResult = ons.GetDeletedOrderNotes(lastChange);
+                Fennotor.Sync.MWW.SyncService.OrderNoteSyncService orderNoteSyncService = new Fennotor.Sync.MWW.SyncService.OrderNoteSyncService(mm.Connection, mm.SyncConnectionInfo, mm.integrationClient, mm.MobileWorker_CompanyNumber, mm.MobileWorker_CompanyID, null);
+                var listResult = orderNoteSyncService.GetDeletedOrderNotes(lastChange);
 
                 if (listResult.Success && listResult.Data != null)
                 {
@@ -128,7 +128,7 @@ namespace Fennotor.Sync.MWW
         }
 
 
-        bool DeleteOrderNoteInUni(int uOOrdernoteId)
+        bool DeleteOrderNoteInUni(int orderNoteId)
         {
             string sql;
 
@@ -136,7 +136,7 @@ namespace Fennotor.Sync.MWW
 DELETE c..Notes
 WHERE ID = @1;";
 
-            return this.SyncManager.Connection.Execute(sql, uOOrdernoteId) > 0;
+            return this.SyncManager.Connection.Execute(sql, orderNoteId) > 0;
         }
 
 

@@ -18,7 +18,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 116;
+                return (int)RegistryTypes.MWWDeleteOrderProduct;
             }
         }
 
@@ -37,7 +37,7 @@ namespace Fennotor.Sync.MWW
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             var syncManager = SyncManager as MWWSyncManager;
-            var _repository = new OrderProductRepository(syncManager.Connection, syncManager.UniConnectionInfo);
+            var repository = new OrderProductRepository(syncManager.Connection, syncManager.UniConnectionInfo);
 
             string statusDescription = "";
 
@@ -50,7 +50,7 @@ namespace Fennotor.Sync.MWW
 
             try
             {
-                var deletedRows = _repository.GetDeleteData();
+                var deletedRows = repository.GetDeleteData();
                 if (deletedRows != null && deletedRows.Rows.Count > 0)
                 {
                     var registryHistoryLib = new RegistryHistoryHelpLib(syncManager.Connection, syncManager.integrationClient, syncManager.SyncConnectionInfo, syncManager.MobileWorker_CompanyNumber);
@@ -66,7 +66,7 @@ namespace Fennotor.Sync.MWW
                             var response = orderProductSyncService.Delete(dr);
                             if (!response.Success)
                             {
-                                if (response.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+                                if (response.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
                                 {
                                     OnMessage($"INFO: Vare ln ordre {trackingId} finnes ikke eller er allerede slettet på Mobile Worker");
                                 }
@@ -77,7 +77,7 @@ namespace Fennotor.Sync.MWW
                                 }
 
                             }
-                            registryHistoryLib.DeleteRegistryHistoryItem(trackingId, 10);
+                            registryHistoryLib.DeleteRegistryHistoryItem(trackingId, (int)Global.Common.RegistryHistoryTypes.OrderProduct);
                             OnMessage($"Vare ln ordre {trackingId} slett ok", MSLogType.Info);
                         }
                         catch (Exception ex)

@@ -23,7 +23,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 95;
+                return (int)RegistryTypes.MWWProductsDelete;
             }
         }
 
@@ -79,7 +79,7 @@ WHERE v.Varenr IS NULL
                         RegistryHistoryHelpLib.MappingResult result;
                         if (!deletedUniProduct.MwId.HasValue)
                         {
-                            result = registryLib.MapMwId(deletedUniProduct.ProductID, "", 6);
+                            result = registryLib.MapMwId(deletedUniProduct.ProductID, "", (int)Global.Common.RegistryHistoryTypes.Product);
 
                             if (result.IsError)
                             {
@@ -89,7 +89,7 @@ WHERE v.Varenr IS NULL
                             else if (result.IsNoDataReturned)
                             {
                                 //idref er tom, vil være null, feilet eller tom, tilgjengelig.. Ingenting å gjøre, slett registry og neste
-                                registryLib.DeleteRegistryHistoryItem(deletedUniProduct.ProductID, 6);
+                                registryLib.DeleteRegistryHistoryItem(deletedUniProduct.ProductID, (int)Global.Common.RegistryHistoryTypes.Product);
                                 continue;
                             }
 
@@ -104,13 +104,13 @@ WHERE v.Varenr IS NULL
                         var patchResult = iClient.PATCH($"ProductTypes/{model.ProductTypeId}", model);
 
                         if (!patchResult.Success
-                            && patchResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) != true)
+                            && patchResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) != true)
                         {
                             OnMessage($"Deaktivering av ID: {deletedUniProduct.ProductID} feilet: HTTP kode: {patchResult.StatusCode}\nMW Melding: {patchResult.Message}", MSLogType.Error);
                             continue;
                         }
 
-                        if (syncManager.SyncConnectionInfo.DeleteMwProductTypeOnUoProductTypeDelete && (patchResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) != true))
+                        if (syncManager.SyncConnectionInfo.DeleteMwProductTypeOnUoProductTypeDelete && (patchResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) != true))
                         {
 
                             var deleteResult = iClient.DELETE("ProductTypes", model);
@@ -118,7 +118,7 @@ WHERE v.Varenr IS NULL
                             if (!deleteResult.Success)
                             {
                                 //Do not throw an error if uni product type with mw id not found on mw
-                                if (deleteResult.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) != true)
+                                if (deleteResult.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) != true)
                                 {
                                     OnMessage($"Sletting av ID: {deletedUniProduct.ProductID} feilet: {deleteResult.Message}", MSLogType.Error);
                                     continue;
@@ -126,7 +126,7 @@ WHERE v.Varenr IS NULL
                             }
                         }
 
-                        registryLib.DeleteRegistryHistoryItem(deletedUniProduct.ProductID, 6);
+                        registryLib.DeleteRegistryHistoryItem(deletedUniProduct.ProductID, (int)Global.Common.RegistryHistoryTypes.Product);
 
                         OnMessage($"Håndtering ID: {deletedUniProduct.ProductID} - OK", MSLogType.Info);
 

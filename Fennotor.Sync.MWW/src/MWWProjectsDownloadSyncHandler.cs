@@ -19,7 +19,7 @@ namespace Fennotor.Sync.MWW
 {
     internal class MWWProjectsDownloadSyncHandler : MWSyncCommonHandler
     {
-        public override int Type => 117;
+        public override int Type => (int)RegistryTypes.MWWProjectsDownload;
         private readonly Fennotor.Connections.Uni.IUniConnectionInfo _uniConnectionInfo;
         private readonly Fennotor.Sync.MWW.Services.RecordSyncInfoService _recordSyncInfoService;
 
@@ -89,7 +89,7 @@ namespace Fennotor.Sync.MWW
                     int i = 0;
                     while (!finished)
                     {
-                        var customersResult = client.GET<List<ProjectModel>>(OQuery
+                        var projectsResult = client.GET<List<ProjectModel>>(OQuery
                                .From("Projects")
                                .Let("modifyDate", lastChange.ToUniversalTime())
                                .Where("item => item.ModifyDate > $modifyDate")
@@ -97,19 +97,19 @@ namespace Fennotor.Sync.MWW
                                .Skip(500 * i)
                                .Take(500).ToString());
 
-                        if (!customersResult.Success)
+                        if (!projectsResult.Success)
                         {
-                            OnMessage($"Failed download projects by modify date. Error: {customersResult.Message}", MSLogType.Error);
+                            OnMessage($"Failed download projects by modify date. Error: {projectsResult.Message}", MSLogType.Error);
                             outMaxModifiedDate = lastChange;
                             syncHandlerStatus = SyncHandlerStatus.Failed;
-                            statusDescription = customersResult.Message;
+                            statusDescription = projectsResult.Message;
                             break;
                         }
 
-                        if (customersResult.Success && customersResult.Data != null)
+                        if (projectsResult.Success && projectsResult.Data != null)
                         {
-                            customersResult.Data.ForEach(t => ProjectsList.Add(t));
-                            if (customersResult.Data.Count < 500)
+                            projectsResult.Data.ForEach(t => ProjectsList.Add(t));
+                            if (projectsResult.Data.Count < 500)
                             {
                                 break;
                             }
@@ -178,12 +178,12 @@ namespace Fennotor.Sync.MWW
                     var projInfo = _recordSyncInfoService.FetchRecordSyncInfos(ids, RegistryHistoryTypes.Project);
 
                     // ImportDataItem to UniEconomy (Oppdrag)
-                    var ido = new ImportDataItem()
+                    var importDataItem = new ImportDataItem()
                     {
                         Connection = sm.Connection,
                         Import_SourceRef = sm.ImportSourceRef,
-                        ImportAgentRef = 1100,
-                        Import_HandlerRef = 2003,
+                        ImportAgentRef = Global.Constants.MobileWorkerIntegrationImportAgent,
+                        Import_HandlerRef = (int)Global.ImportHandlersEnum.ImportOrderContract,
                     };
 
                     _registryHistory = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
@@ -282,13 +282,13 @@ namespace Fennotor.Sync.MWW
                                     objProject.caseworker = sm.Connection.GetSQL<int?>("select Top 1 Nr from c..Selger where Ansatt_nr=" + supervisorNr + ";");
                             }
 
-                            ido.Description = "Mobile Worker -> Uni project import.";
-                            ido.ExternalID = project.ProjectId.ToString();
+                            importDataItem.Description = "Mobile Worker -> Uni project import.";
+                            importDataItem.ExternalID = project.ProjectId.ToString();
 
-                            if (!ido.AddToImportData(objProject))
+                            if (!importDataItem.AddToImportData(objProject))
                             {
                                 bRes = false;
-                                strError = ido.m_error;
+                                strError = importDataItem.m_error;
                             }
                         }
                         if (bRes)
@@ -310,8 +310,8 @@ namespace Fennotor.Sync.MWW
             catch (Exception e)
             {
                 syncHandlerStatus = SyncHandlerStatus.Failed;
-                statusDescription = ((e as Exception).Message).ToString();
-                OnMessage(((e as Exception).ToString()), MSLogType.Error);
+                statusDescription = e.Message.ToString();
+                OnMessage(e.ToString(), MSLogType.Error);
                 sm.DisableAllHandlersinThisSession = true;
                 outMaxModifiedDate = lastChange;
                 return new SyncRegisterResult

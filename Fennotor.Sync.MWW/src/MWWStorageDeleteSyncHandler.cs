@@ -12,7 +12,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 93;
+                return (int)RegistryTypes.MWWStoragesDelete;
             }
         }
         public MWWStorageDeleteSyncHandler(ISyncManager syncManager) : base(syncManager)
@@ -72,15 +72,15 @@ WHERE l.ID IS NULL
 
                         if (result.Success)
                         {
-                            registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), 5);
+                            registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.Storage);
 
                             OnMessage("Håndtering ID: " + dr.Field<string>("ID") + " - OK", Common.Utils.MSLog.MSLogType.Info);
                         }
                         else
                         {
-                            if (result.Exception?.Errors?.Exists(x => x.ErrorCode == 10012) == true)
+                            if (result.Exception?.Errors?.Exists(x => x.ErrorCode == (int)MWIntegration.Model.Enums.ValidationErrorCodeEnum.ValidationMsgItemNotExists) == true)
                             {
-                                registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), 5);
+                                registryLib.DeleteRegistryHistoryItem(dr.Field<string>("ID").ToString(), (int)Global.Common.RegistryHistoryTypes.Storage);
                                 OnMessage("Håndtering ID: " + dr.Field<string>("ID") + " - Finnes ikke eller er allerede slettet fra Mobile Worker", Common.Utils.MSLog.MSLogType.Info);
                             }
                             else

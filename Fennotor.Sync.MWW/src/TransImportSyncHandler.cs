@@ -32,7 +32,7 @@ namespace Fennotor.Sync.MWW
         {
             get
             {
-                return 110;
+                return (int)RegistryTypes.MWWTransImportSync;
                 //returnere kode for handler type
             }
         }
@@ -48,15 +48,15 @@ namespace Fennotor.Sync.MWW
 
             SystemHelpLib helpLib = new SystemHelpLib(SyncManager.Connection)
                 ;
-            string duped = helpLib.CheckYearEndingAndCompleting();
-            if (duped.Trim() != "OK")
+            string yearCheckResult = helpLib.CheckYearEndingAndCompleting();
+            if (yearCheckResult.Trim() != "OK")
             {
-                OnMessage("Handler har stoppet! Grunnet: " + duped, MSLogType.Info);
+                OnMessage("Handler har stoppet! Grunnet: " + yearCheckResult, MSLogType.Info);
                 List<SyncRecordResult> emptyList = new List<SyncRecordResult>();
                 return new SyncRegisterResult()
                 {
                     Status = SyncHandlerStatus.Faulted,
-                    StatusDescription = duped,
+                    StatusDescription = yearCheckResult,
                     RecordResults = emptyList,
                     LastChange = DateTime.Now
                 };
@@ -100,7 +100,7 @@ namespace Fennotor.Sync.MWW
             {
                 List<string> wheres = new List<string>();
                 wheres.Add("Status IN (0,-1)");
-                wheres.Add(string.Format("ImportAgentRef = {0}", 1100));
+                wheres.Add(string.Format("ImportAgentRef = {0}", Global.Constants.MobileWorkerIntegrationImportAgent));
                 TransImport ti = new TransImport(new USUniConnectionInfo(SyncManager.Connection.US));
                 ti.ImportProgress += ti_ImportProgress;
                 ti.Where = wheres;
