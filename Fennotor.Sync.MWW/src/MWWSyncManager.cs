@@ -29,61 +29,61 @@ namespace Fennotor.Sync.MWW
         public override int[] GetSupportedSyncHandlerTypes()
         {
             return new int[]
-                { 10,
-                20,
-                30,
+                { (int)RegistryTypes.MWWSetup,
+                (int)RegistryTypes.MWWHoursTypesUpload,
+                (int)RegistryTypes.MWWHoursTypesMashineArticlesUpload,
 
-                40,
-                45,
-                47,
+                (int)RegistryTypes.MWWCustomersUpload,
+                (int)RegistryTypes.MWWCustomersDownload,
+                (int)RegistryTypes.MWWCustomersImport,
 
-                50,
-                53,
-                240,
+                (int)RegistryTypes.MWWPositionsUpload,
+                (int)RegistryTypes.MWWDepartmentToUserGroupUpload,
+                (int)RegistryTypes.MWWDimensionAsDepartamentUpload,
 
-                60,
-                65,
+                (int)RegistryTypes.MWWEmployeesUpload,
+                (int)RegistryTypes.MWWAssignEmployeeToUserGroupUpload,
 
-                94,
-                95,
-                92,
-                93,
+                (int)RegistryTypes.MWWProductsUpload,
+                (int)RegistryTypes.MWWProductsDelete,
+                (int)RegistryTypes.MWWStoragesUpload,
+                (int)RegistryTypes.MWWStoragesDelete,
 
-                75,
-                80,
-                90,
-                260,
+                (int)RegistryTypes.MWWAutoCheckOrdersForUploadToMW,
+                (int)RegistryTypes.MWWProjectUpload,
+                (int)RegistryTypes.MWWOrdersUpload,
+                (int)RegistryTypes.MWWOrderNotesUpload,
 
-                130,
-                140,
-                160,
-                170,
-                220,
-                230,
-                180,
-                190,
-                200,
-                210,
+                (int)RegistryTypes.DimensjonAsTagGroup,
+                (int)RegistryTypes.DimensjonAsTag,
+                (int)RegistryTypes.MWWDimensionAsTagDownload,
+                (int)RegistryTypes.MWWImportDimension,
+                (int)RegistryTypes.MWWDimensionAsCostCenterGroupUpload,
+                (int)RegistryTypes.MWWDimensionAsCostCenterUpload,
+                (int)RegistryTypes.MWWCostCenterGroupAsDimensionDownload,
+                (int)RegistryTypes.MWWImportCostCenterGroupAsDimension,
+                (int)RegistryTypes.MWWCostCenterAsDimensionDownload,
+                (int)RegistryTypes.MWWImportCostCenterAsDimension,
 
-                117,
-                119,
-                120,
-                125,
+                (int)RegistryTypes.MWWProjectsDownload,
+                (int)RegistryTypes.MWWProjectsImport,
+                (int)RegistryTypes.MWWOrdersDownload,
+                (int)RegistryTypes.MWWImportOrder,
 
-                270,
-                280,
-                290,
-                291,
+                (int)RegistryTypes.MWWOrderNotesDownload,
+                (int)RegistryTypes.MWWOrderNotesImport,
+                (int)RegistryTypes.MWWOrderNoteDelete,
+                (int)RegistryTypes.MWWOrderNoteRemoteDelete,
 
-                100,
-                110,
-                111,
-                300,
-                116,
-                112,
-                113,
-                114,
-                115,
+                (int)RegistryTypes.MWWHoursDownload,
+                (int)RegistryTypes.MWWTransImportSync,
+                (int)RegistryTypes.MMWOrderProductsUpload,
+                (int)RegistryTypes.MMWOrderProductRegistrationUpload,
+                (int)RegistryTypes.MWWDeleteOrderProduct,
+                (int)RegistryTypes.MWWOrderProductDownload,
+                (int)RegistryTypes.MWWOrderProductRegistrationDownloadV2,
+                (int)RegistryTypes.MWWOrderProductRegistrationDownload,
+                (int)RegistryTypes.MWWImportOrderProduct,
                 };
         }
 
@@ -91,113 +91,113 @@ namespace Fennotor.Sync.MWW
         {
             switch (type)
             {
-                case 10:
+                case (int)RegistryTypes.MWWSetup:
                     return new MWWSetupHandler(this);
-                case 20:
+                case (int)RegistryTypes.MWWHoursTypesUpload:
                     return new MWWHoursTypesUploadSyncHandler(this);
 
-                case 40:
+                case (int)RegistryTypes.MWWCustomersUpload:
                     return new MWWCustomersUploadHandler(this);
-                case 45:
+                case (int)RegistryTypes.MWWCustomersDownload:
                     return new MWWCustomersDownloadSyncHandler(this);
-                case 47:
+                case (int)RegistryTypes.MWWCustomersImport:
                     return new MWWImportCustomerSyncHandler(this);
 
-                case 50:
+                case (int)RegistryTypes.MWWPositionsUpload:
                     return new MWWPositionsUploadHandler(this);
 
-                case 53:
+                case (int)RegistryTypes.MWWDepartmentToUserGroupUpload:
                     return new MWWDepartmentToUserGroupUploadSyncHandler(this);
 
-                case 60:
+                case (int)RegistryTypes.MWWEmployeesUpload:
                     return new MWWEmployeesUploadHandler(this);
-                case 65:
+                case (int)RegistryTypes.MWWAssignEmployeeToUserGroupUpload:
                     return new MWWAssignEmployeeToUserGroupSyncHandler(this);
 
-                case 75:
+                case (int)RegistryTypes.MWWAutoCheckOrdersForUploadToMW:
                     return new MWWAutoCheckOrdersForUploadHandler(this);
 
-                case 94:
+                case (int)RegistryTypes.MWWProductsUpload:
                     return new MWWProductUploadHandler(this);
-                case 92:
+                case (int)RegistryTypes.MWWStoragesUpload:
                     return new MWWStorageUploadHandler(this);
 
-                case 80:
+                case (int)RegistryTypes.MWWProjectUpload:
                     return new MWWProjectUploadHandler(this);
-                case 90:
+                case (int)RegistryTypes.MWWOrdersUpload:
                     return new MWWOrdersUploadHandler(this);
-                case 100:
+                case (int)RegistryTypes.MWWHoursDownload:
                     return new MWWHoursDownloadSyncHandler(this);
-                case 110:
+                case (int)RegistryTypes.MWWTransImportSync:
                     return new TransImportSyncHandler(this);
 
-                case 111:
+                case (int)RegistryTypes.MMWOrderProductsUpload:
                     return new MWWOrderProductsUploadHandler(this);
-                case 300:
+                case (int)RegistryTypes.MMWOrderProductRegistrationUpload:
                     return new Upload.MWWOrderProductRegistrationUploadHandler(this);
-                case 116:
+                case (int)RegistryTypes.MWWDeleteOrderProduct:
                     return new MWWOrderProductDeleteSyncHandler(this);
-                case 112:
+                case (int)RegistryTypes.MWWOrderProductDownload:
                     return new MWWOrderProductDownloadSyncHandler(this);
-                case 113:
+                case (int)RegistryTypes.MWWOrderProductRegistrationDownloadV2:
                     return new Download.MWWOrderProductRegistrationDownloadSyncHandlerV2(this);
-                case 114:
+                case (int)RegistryTypes.MWWOrderProductRegistrationDownload:
                     return new MWWOrderProductRegistrationDownloadSyncHandler(this);
-                case 115:
+                case (int)RegistryTypes.MWWImportOrderProduct:
                     return new MWWImportOrderProductSyncHandler(this);
 
-                case 30:
+                case (int)RegistryTypes.MWWHoursTypesMashineArticlesUpload:
                     return new MWWHoursTypesMashineArticlesUploadHandler(this);
-                case 117:
+                case (int)RegistryTypes.MWWProjectsDownload:
                     return new MWWProjectsDownloadSyncHandler(this);
-                case 119:
+                case (int)RegistryTypes.MWWProjectsImport:
                     return new MWWImportOrderContractSyncHandler(this);
-                case 120:
+                case (int)RegistryTypes.MWWOrdersDownload:
                     return new MWWOrdersDownloadSyncHandler(this);
-                case 125:
+                case (int)RegistryTypes.MWWImportOrder:
                     return new MWWImportOrderSyncHandler(this);
 
-                case 130:
+                case (int)RegistryTypes.DimensjonAsTagGroup:
                     return new MWWDimensjonAsTagGroupUploadHandler(this);
-                case 140:
+                case (int)RegistryTypes.DimensjonAsTag:
                     return new MWWDimensjonAsTagUploadHandler(this);
-                case 160:
+                case (int)RegistryTypes.MWWDimensionAsTagDownload:
                     return new MWWTagToDimensionDownloadSyncHandler(this);
-                case 170:
+                case (int)RegistryTypes.MWWImportDimension:
                     return new MWWImportDimensionSyncHandler(this);
-                case 220:
+                case (int)RegistryTypes.MWWDimensionAsCostCenterGroupUpload:
                     return new MWWDimensionToCostCenterGroupUploadSyncHandler(this);
-                case 230:
+                case (int)RegistryTypes.MWWDimensionAsCostCenterUpload:
                     return new MWWDimensionToCostCenterUploadSyncHandler(this);
 
-                case 180:
+                case (int)RegistryTypes.MWWCostCenterGroupAsDimensionDownload:
                     return new MWWCostCenterGroupToDimensionDownloadSyncHandler(this);
-                case 190:
+                case (int)RegistryTypes.MWWImportCostCenterGroupAsDimension:
                     return new MWWImportCostCenterGroupAsDimensionSyncHandler(this);
 
-                case 200:
+                case (int)RegistryTypes.MWWCostCenterAsDimensionDownload:
                     return new MWWCostCenterToDimensionDownloadSyncHandler(this);
-                case 210:
+                case (int)RegistryTypes.MWWImportCostCenterAsDimension:
                     return new MWWImportCostCenterAsDimensionSyncHandler(this);
-                case 240:
+                case (int)RegistryTypes.MWWDimensionAsDepartamentUpload:
                     return new MWWDimensionToDepartamentUploadSyncHandler(this);
 
-                case 95:
+                case (int)RegistryTypes.MWWProductsDelete:
                     return new MWWProductDeleteSyncHandler(this);
-                case 93:
+                case (int)RegistryTypes.MWWStoragesDelete:
                     return new MWWStorageDeleteSyncHandler(this);
-                case 250:
+                case (int)RegistryTypes.MWWSettingsUpload:
                     return new MWWSettingsUploadHandler(this);
 
-                case 260:
+                case (int)RegistryTypes.MWWOrderNotesUpload:
                     return new MWWOrderNotesUploadHandler(this);
-                case 270:
+                case (int)RegistryTypes.MWWOrderNotesDownload:
                     return new MWWOrderNotesDownloadSyncHandler(this);
-                case 280:
+                case (int)RegistryTypes.MWWOrderNotesImport:
                     return new MWWImportOrderNoteSyncHandler(this);
-                case 290:
+                case (int)RegistryTypes.MWWOrderNoteDelete:
                     return new MWWOrderNoteDeleteSyncHandler(this);
-                case 291:
+                case (int)RegistryTypes.MWWOrderNoteRemoteDelete:
                     return new MWWOrderNoteRemoteDeleteSyncHandler(this);
                 default:
                     throw new SyncHandlerTypeNotSupportedException();
