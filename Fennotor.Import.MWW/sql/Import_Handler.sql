@@ -1,5 +1,5 @@
 -- Registers this program's import plug-ins with the ERP's import framework: t..Import_Handler.ID is the Import_HandlerRef
--- of the t..Import_Data rows (ImportHandlersEnum in 008), ClassName the plug-in class that imports them.
+-- of the t..Import_Data rows (ImportHandlersEnum in Fennotor.Sync.MWW.Global), ClassName the plug-in class that imports them.
 DELETE FROM t..Import_Handler WHERE ID BETWEEN 2001 AND 2009;
 INSERT INTO t..Import_Handler (ID, Name, ClassName) VALUES
 (2001, 'ImportOrderProduct', 'Fennotor.Import.MWW.ImportOrderProductHandler, FennotorImportMWW'),
