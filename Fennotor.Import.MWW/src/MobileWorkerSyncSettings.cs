@@ -26,8 +26,8 @@ namespace Fennotor.Import.MWW
         {
             try
             {
-                string json = Connection.GetSQL<string>("select top 1 ConnectionInfo from t..SyncSettings where SyncTypeRef = 200");
-                Setting = Data.StringsSerializationMethods.DeserializeFromString<MWWSyncConnectionInfo>(json);
+                string connectionInfoXml = Connection.GetSQL<string>("select top 1 ConnectionInfo from t..SyncSettings where SyncTypeRef = 200");
+                Setting = Data.StringsSerializationMethods.DeserializeFromString<MWWSyncConnectionInfo>(connectionInfoXml);
                 MobileWorker_CompanyNumber = Connection.GetSQL<string>("select SValue from t..MSSettings where SKey='MobileWorker_CompanyNumber';");
                 IntegrationCompanyId = Connection.GetSQL<string>("select SValue from t..MSSettings where SKey='MobileWorker_CompanyID';");
             }
