@@ -113,12 +113,12 @@ namespace Fennotor.Import.MWW
                 Error = objMwwSetting.Error;
                 return false;
             }
-            MWClient objCWIntegration = new MWClient(objMwwSetting.Setting.CompanyMwwGUID, objMwwSetting.IntegrationCompanyId, objMwwSetting.Setting.ApiKey);
+            MWClient integrationClient = new MWClient(objMwwSetting.Setting.CompanyMwwGUID, objMwwSetting.IntegrationCompanyId, objMwwSetting.Setting.ApiKey);
             Error = "";
             var needsInsert = false;
 
 
-            RegistryHistoryHelpLib objUnit4RegistryHistory = new RegistryHistoryHelpLib(Connection, objCWIntegration, objMwwSetting.Setting, objMwwSetting.MobileWorker_CompanyNumber);
+            RegistryHistoryHelpLib objUnit4RegistryHistory = new RegistryHistoryHelpLib(Connection, integrationClient, objMwwSetting.Setting, objMwwSetting.MobileWorker_CompanyNumber);
 
             if(!int.TryParse(this.ExternalID, out var mwId))
             {
@@ -263,7 +263,7 @@ AND DimTall = {objDim.DimensionId}
             {
                 // Annotere kostnadsstedet med UniExtId
                 var uniExtId = HelpFunctions.MakeExtId(tmpDimTall, objMwwSetting.MobileWorker_CompanyNumber);
-                objCWIntegration.PATCH<object>($"CostCenters/{mwId}", new CostCenterExtIdDTO { CostCenterExtId = uniExtId, CostCenterKey = tmpDimTall.ToString() });
+                integrationClient.PATCH<object>($"CostCenters/{mwId}", new CostCenterExtIdDTO { CostCenterExtId = uniExtId, CostCenterKey = tmpDimTall.ToString() });
             }
             
             return true;
