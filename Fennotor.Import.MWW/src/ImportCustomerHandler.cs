@@ -117,12 +117,12 @@ namespace Fennotor.Import.MWW
                         //Har vi fått kontonr ser vi først om dette finnes, ellers henter vi nytt
                         if (m.Kontonr != null)
                         {
-                            var isExtsingUniCustomer = Connection.US.db.GetSql($@"
+                            var existingKontonr = Connection.US.db.GetSql($@"
 SELECT Kontonr AS it
 FROM c..DEBITOR
 WHERE Kontonr = {m.Kontonr}
 ", "it", 0);
-                            m.Kontonr = isExtsingUniCustomer > 0 ? m.Kontonr : null;
+                            m.Kontonr = existingKontonr > 0 ? m.Kontonr : null;
                         }
                     }
                     if (m.Kontonr != null)
