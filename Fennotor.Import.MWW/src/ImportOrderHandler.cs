@@ -52,9 +52,9 @@ namespace Fennotor.Import.MWW
                 if (objOrderModel != null)
                 {
                     
-                    if ((objOrderModel.kundenr != null && Connection.GetSQL<int>($"select count(0) from c..DEBITOR where Kontonr = {(objOrderModel.kundenr)};") == 0))
+                    if (objOrderModel.kundenr != null && Connection.GetSQL<int>($"select count(0) from c..DEBITOR where Kontonr = {objOrderModel.kundenr};") == 0)
                     {
-                        sb.AppendLine($"Customer with ID: {(objOrderModel.kundenr)} not exist in Uni!");
+                        sb.AppendLine($"Customer with ID: {objOrderModel.kundenr} not exist in Uni!");
                         result = false;
                     }           
                 }
@@ -119,13 +119,13 @@ namespace Fennotor.Import.MWW
                     else if (objOrderModel.ordrenr != null)
                     {
                         string sql;
-                        sql = $"\r\nSELECT Ordrenr AS it\r\nFROM c..ORDRE\r\nWHERE Ordrenr = {(objOrderModel.ordrenr)}\r\n";
+                        sql = $"\r\nSELECT Ordrenr AS it\r\nFROM c..ORDRE\r\nWHERE Ordrenr = {objOrderModel.ordrenr}\r\n";
    
                         var res = Connection.US.db.GetSql(sql, "it", 0);
                         objOrderModel.ordrenr = res > 0 ? objOrderModel.ordrenr : null;
                     }
 
-                    if ((objOrderModel.ordrenr == null && string.IsNullOrEmpty(InternalID)))
+                    if (objOrderModel.ordrenr == null && string.IsNullOrEmpty(InternalID))
                         isNewOrder = true;
 
                     if (!isNewOrder)
@@ -174,12 +174,12 @@ namespace Fennotor.Import.MWW
                     objOrderModel.dim1 = orderContractNumber;
 
                 //Check order can view it with Uni objects
-                var sql = $"select top 1 username + ' ' + cast(stamp as varchar(20)) as it from c..syncUser where register = 'ordre' and fkey={(InternalID)}";
+                var sql = $"select top 1 username + ' ' + cast(stamp as varchar(20)) as it from c..syncUser where register = 'ordre' and fkey={InternalID}";
 
                 var userUsingOrder = Convert.ToString(Connection.US.db.GetSql(sql, "it", ""));
                 if (!string.IsNullOrEmpty(userUsingOrder))
                 {
-                    Error = $"Order {(InternalID)} is locked by {(userUsingOrder)}. Import skipped!";
+                    Error = $"Order {InternalID} is locked by {userUsingOrder}. Import skipped!";
                     u.rollbackTransaction();
                     return false;
                 }
@@ -631,7 +631,7 @@ namespace Fennotor.Import.MWW
                 ht.Add("SyncDate", DateTime.Now);
 
 
-                string sql = $"SELECT COUNT(0) FROM t..mw_OrdreHead WHERE Ordrenr = {(orderNr)}";
+                string sql = $"SELECT COUNT(0) FROM t..mw_OrdreHead WHERE Ordrenr = {orderNr}";
                 if (Connection.GetSQL<int?>(sql) > 0)
                 {
                     result = adoWrapper.Update(tableName, ht, "OrdreNr", orderNr);
