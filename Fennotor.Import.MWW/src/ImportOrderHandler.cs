@@ -684,24 +684,24 @@ namespace Fennotor.Import.MWW
 
         private int SaveOrderContract(OrderModel objOrderModel)
         {
-            var uniOrderContact = new UniOrderContract(Connection);
+            var uniOrderContract = new UniOrderContract(Connection);
             if (objOrderModel.dim1 > 0)
             {
                 if (objOrderModel.ProjectFinishDate != null)
                 {
-                    uniOrderContact.Header["id"] = objOrderModel.dim1;
-                    uniOrderContact.Header["finishdate"] = objOrderModel.ProjectFinishDate;
+                    uniOrderContract.Header["id"] = objOrderModel.dim1;
+                    uniOrderContract.Header["finishdate"] = objOrderModel.ProjectFinishDate;
 
                     //save new order contact or alter
-                    if (uniOrderContact.Save() == false)
+                    if (uniOrderContract.Save() == false)
                     {
-                        Error = uniOrderContact.m_error;
+                        Error = uniOrderContract.m_error;
                         throw new Exception();
                     }
                 }
             }
 
-            return uniOrderContact.OrderContractNumber;
+            return uniOrderContract.OrderContractNumber;
         }
     }
 }
