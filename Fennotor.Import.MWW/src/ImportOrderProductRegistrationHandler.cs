@@ -204,21 +204,21 @@ namespace Fennotor.Import.MWW
             var result = 0;
             // Log order material
             result = helpLib.UpdateOrInsertRegistryHistoryItem(InternalID,
-                (byte)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.OrderProductRegistration, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt,
+                (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.OrderProductRegistration, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt,
                 mwId) > 0
                 ? 1
                 : 0;
 
             //Log order
             result &= helpLib.UpdateOrInsertRegistryHistoryItem(orderNr.ToString(),
-                (byte)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt) > 0
+                (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt) > 0
                 ? 1
                 : 0;
 
             // Update product
             if (!string.IsNullOrWhiteSpace(orderProductNr))
                 result &= helpLib.UpdateOrInsertRegistryHistoryItem(orderProductNr,
-                    (byte)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Product, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt) > 0
+                    (int)Fennotor.Sync.MWW.Global.Common.RegistryHistoryTypes.Product, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt) > 0
                     ? 1
                     : 0;
 
