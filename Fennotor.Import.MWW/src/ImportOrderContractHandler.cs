@@ -358,8 +358,8 @@ AND DimType = 1
 
         private int GetProjectNumber()
         {
-            dynamic NF = System.Activator.CreateInstance(System.Type.GetTypeFromProgID("uniSyncLib.uniSync"));
-            if (!NF.Setup(Connection.US))
+            dynamic uniSync = System.Activator.CreateInstance(System.Type.GetTypeFromProgID("uniSyncLib.uniSync"));
+            if (!uniSync.Setup(Connection.US))
             {
                 this.Error = "Could not create uniSyncLib.uniSync";
                 return 0;
@@ -369,8 +369,8 @@ AND DimType = 1
             dynamic newProNo = 0;
             while(true) {
 
-            newProNo = NF.GetSerie("ordre", 5, 0, "c..ordre,ordrenr");
-            NF.Release(true);
+            newProNo = uniSync.GetSerie("ordre", 5, 0, "c..ordre,ordrenr");
+            uniSync.Release(true);
 
                 if(!(Connection.US.db.GetSql("select count(0) as it from y..Dimensjon where DimTall = " + newProNo.ToString() + " and DimType = 1 ", "it", 0) > 0
                     || Connection.US.db.GetSql("select count(0) as it from c..Ordre where OrdreNr = " + newProNo.ToString(), "it", 0) > 0)) {
