@@ -393,7 +393,7 @@ ORDER BY ActivityID ASC;", (int)RegistryHistoryTypes.HourType);
                 if (!response.Success)
                 {
                     // A failure whose message contains this code is treated the same as success.
-                    if(response.Message.Contains("10012"))
+                    if(response.Message.Contains(Constants.ITEM_DOES_NOT_EXIST))
                     {
                         wasChanged = true;
                     } 
