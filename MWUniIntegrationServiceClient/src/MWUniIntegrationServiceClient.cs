@@ -38,11 +38,11 @@ namespace MWUniIntegrationServiceClient
         public bool Connect()
         {
             string pipeEndpoint = CreateEndPointUrl();
-            var f = new DuplexChannelFactory<IMWUniIntegrationServiceContract>(new InstanceContext(this), new NetNamedPipeBinding(), pipeEndpoint);
+            var factory = new DuplexChannelFactory<IMWUniIntegrationServiceContract>(new InstanceContext(this), new NetNamedPipeBinding(), pipeEndpoint);
             try
             {
-                pipeProxy = f.CreateChannel();
-                pipeFactory = f;
+                pipeProxy = factory.CreateChannel();
+                pipeFactory = factory;
                 return true;
             }
             catch (Exception ex)
