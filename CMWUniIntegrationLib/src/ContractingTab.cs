@@ -17,7 +17,7 @@ namespace CMWUniIntegrationLib
 		private static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
 		{
 			// Get the directory where my dlls are
-			var Path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+			var dllDirectory = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
 			// Parse the assembly name so
 			var asmbName = new AssemblyName(args.Name);
@@ -30,7 +30,7 @@ namespace CMWUniIntegrationLib
 				return null;
 			}
 
-			string dllPath = System.IO.Path.Combine(Path, string.Format("{0}.dll", dllName));
+			string dllPath = System.IO.Path.Combine(dllDirectory, string.Format("{0}.dll", dllName));
 
 			try
 			{

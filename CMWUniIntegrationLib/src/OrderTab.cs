@@ -18,7 +18,7 @@ namespace CMWUniIntegrationLib
 		private static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
 		{
 			// Get the directory where my dlls are
-			var Path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+			var dllDirectory = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
 			// Parse the assembly name so
 			var asmbName = new AssemblyName(args.Name);
@@ -31,7 +31,7 @@ namespace CMWUniIntegrationLib
 				return null;
 			}
 
-			string dllPath = System.IO.Path.Combine(Path, dllName + ".dll");
+			string dllPath = System.IO.Path.Combine(dllDirectory, dllName + ".dll");
 
 			try
 			{
