@@ -28,7 +28,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
         }
 
         private MWClient _client;
-        public string _integrationHost { get; set; }
+        public string IntegrationHost { get; set; }
         private string _integrationCompanyId = "";
         private List<TagGroupModel> _tagGroups = new List<TagGroupModel>();
 
@@ -141,7 +141,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
 
         private void GetTagGroupsFromMobileWorker()
         {
-            _client = new MWClient(_integrationHost, _integrationCompanyId, ApiKey);
+            _client = new MWClient(IntegrationHost, _integrationCompanyId, ApiKey);
             OQuery q = OQuery.From("TagGroups");
             var res = _client.GET<List<TagGroupModel>>(q.ToString());
             if (res.Success == false)

@@ -30,7 +30,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings
         public void StartDimensionTypeAsTagConfiguration(string inIntegrationHost, string apiKey)
         {
             var dimAsTagMainWindow = new DimensionAsTagMainWindow();
-            dimAsTagMainWindow._integrationHost = inIntegrationHost;
+            dimAsTagMainWindow.IntegrationHost = inIntegrationHost;
             dimAsTagMainWindow.ApiKey = apiKey;
             var dimensionTypes = _dataManager.GetAvailableDimensionTypes(DimensionMapMWItemEnum.Tag);
             dimAsTagMainWindow.Setup(_connection, dimensionTypes, _dimensionTagGroupList);
