@@ -38,7 +38,7 @@ namespace Fennotor.Sync.MWW.DimensionSettings.CostCenter
 
         void SetConnectionInfoFromClientConnection(IUniClientConnection clientConnection)
         {
-            UniConnectionInfo connectionInfo = new UniConnectionInfo()
+            _connectionInfo = new UniConnectionInfo()
             {
                 ClientNo = clientConnection.ClientNo,
                 ClientYear = clientConnection.ClientYear,
@@ -48,8 +48,6 @@ namespace Fennotor.Sync.MWW.DimensionSettings.CostCenter
                 DataSource = clientConnection.DataSource,
                 UniUserId = clientConnection.UniUserID
             };
-
-            _connectionInfo = connectionInfo;
         }
 
         private void GetSettings()
