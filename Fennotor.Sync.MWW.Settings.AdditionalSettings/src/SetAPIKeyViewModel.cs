@@ -268,7 +268,7 @@ VALUES (@CompanyIdKey, @CompanyId, 1, GETDATE(), 'Mobile Worker Company ID retri
 
                 // Opens a fresh connection through the same Uni connection info as LoadMSSettings
                 // and passes all keys and values as parameters.
-                var result = cn.Execute(updateQuery, 
+                cn.Execute(updateQuery, 
                     new
                     {
                         CompanyIdKey = "MobileWorker_CompanyID",
