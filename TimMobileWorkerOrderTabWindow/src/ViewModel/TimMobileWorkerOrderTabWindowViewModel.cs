@@ -344,8 +344,7 @@ WHERE o.OrdreNr = @Ordernr";
                 {
                     // No matching row yields 0, which leaves Supervisor unset for the fallback in
                     // Refresh.
-                    var sellerSupervisorId = connection.QueryFirstOrDefault<int>(sellerEmployeeSql, new {Ordernr = OrderNo});
-                    Supervisor = sellerSupervisorId;
+                    Supervisor = connection.QueryFirstOrDefault<int>(sellerEmployeeSql, new {Ordernr = OrderNo});
                 }
 
             }
