@@ -17,7 +17,6 @@ namespace MWUniIntegrationSubProcess
             try
             {
                 var cancellationSource = new CancellationTokenSource();
-                var cancellationToken = cancellationSource.Token;
 
                 using (var subProcessIpcSlave = new SubProcessIpcSlave(args[0], cancellationSource))
                 {
