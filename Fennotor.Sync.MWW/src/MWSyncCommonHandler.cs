@@ -26,7 +26,7 @@ namespace Fennotor.Sync.MWW
                 if (type == MSLogType.Error || type == MSLogType.Warning)
                 {
                     var logEntry = new MSLogEntry() { Description = message };
-                    sm.MSLog.Write(type, 0, 0, "MW UO integration message", logEntry);
+                    sm.MSLog.Write(type, 0, 0, Global.Constants.INTEGRATION_MSLOG_ENTRY_MESSAGE, logEntry);
                 }
             }
         }
