@@ -189,9 +189,9 @@ namespace Fennotor.Sync.MWW
             List<MWIntegration.Model.CostCenterGroupModel> costCenterGroupList = new List<MWIntegration.Model.CostCenterGroupModel>();
 
             /* Innhent ved dato */
-            bool ismore = false;
+            bool pageLimitReached = false;
             int i = 0;
-            while (!ismore)
+            while (!pageLimitReached)
             {
                 var resultModifyDates = client.GET<List<MWIntegration.Model.CostCenterGroupModel>>
                     (
@@ -216,7 +216,7 @@ namespace Fennotor.Sync.MWW
                     if (resultModifyDates.Data.Count < 500) break;
                 }
                 i++;
-                if (i >= 500) ismore = true;
+                if (i >= 500) pageLimitReached = true;
             }
 
             /* Innhent med rekordnummer */

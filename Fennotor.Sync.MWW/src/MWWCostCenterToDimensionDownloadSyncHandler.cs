@@ -208,9 +208,9 @@ namespace Fennotor.Sync.MWW
             bool fixedGroup = sm.SyncConnectionInfo.DimensionAsCostCenter.FixedMWCostCenterGroup;
 
             /* Innhent ved dato */
-            bool ismore = false;
+            bool pageLimitReached = false;
             int i = 0;
-            while (!ismore)
+            while (!pageLimitReached)
             {
                 OQuery query = OQuery.From("CostCenters")
                     .Let("modifyDate", LastCompletedValue.ToUniversalTime())
@@ -239,7 +239,7 @@ namespace Fennotor.Sync.MWW
                     if (resultModifyDates.Data.Count < 500) break;
                 }
                 i++;
-                if (i >= 500) ismore = true;
+                if (i >= 500) pageLimitReached = true;
             }
 
             /* Innhent med rekordnummer */
