@@ -258,12 +258,12 @@ WHERE d.DimType = @DimType AND
             else
             {
                 var sh = new SystemHelpLib(SyncManager.Connection);
-                var canContinue = sh.CheckYearEndingAndCompleting();
+                var yearEndStatus = sh.CheckYearEndingAndCompleting();
 
-                if (canContinue.Trim() != "OK")
+                if (yearEndStatus.Trim() != "OK")
                 {
                     result.Continue = false;
-                    result.Message = $"Handler har stoppet! Grunnet: {canContinue}";
+                    result.Message = $"Handler har stoppet! Grunnet: {yearEndStatus}";
                 }
             }
             return result;
