@@ -135,7 +135,7 @@ ORDER BY d.ID
 							tagGroupItem.TagGroupId = tgId;
 
 						int? mwId = uniDimension.MwId;
-						var errorMsg = $"Dimensjonstype som etikett grupper {uniDimension.ID} - \"{uniDimension.Navn}\"";
+						var itemText = $"Dimensjonstype som etikett grupper {uniDimension.ID} - \"{uniDimension.Navn}\"";
 
 						// update in mobileworker
 						if (uniDimension.RegHistoryId != null || tgId > 0)
@@ -185,7 +185,7 @@ ORDER BY d.ID
 
 						if (result.Success)
 						{
-							OnMessage($"{errorMsg} oppdatert.", MSLogType.Information);
+							OnMessage($"{itemText} oppdatert.", MSLogType.Information);
 							recordResult.Status = SyncHandlerStatus.OK;
 							recordResult.StatusDescription = "OK";
 
@@ -202,7 +202,7 @@ ORDER BY d.ID
 							}
 							else
 							{
-								OnMessage($"{errorMsg} opplasting feilet: {result.Message}", MSLogType.Error);
+								OnMessage($"{itemText} opplasting feilet: {result.Message}", MSLogType.Error);
 								recordResult.StatusDescription = result.Message;
 								sm.DisableAllHandlersinThisSession |= result.FatalError;
 							}

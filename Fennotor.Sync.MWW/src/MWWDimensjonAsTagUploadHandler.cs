@@ -155,7 +155,7 @@ ORDER BY d.DimType,d.DimTall";
 
 						// update or create in mobileworker
 						int? mwId = uniDimension.MwId;
-						var errorMsg = $"Dimensjon som etikett {uniDimension.DimensjonTypeName} {uniDimension.DimTall} - \"{uniDimension.Navn}\"";
+						var itemText = $"Dimensjon som etikett {uniDimension.DimensjonTypeName} {uniDimension.DimTall} - \"{uniDimension.Navn}\"";
 
 						ExecuteResult<TagModel> result;
 						if (uniDimension.RegHistoryId != null)
@@ -196,7 +196,7 @@ ORDER BY d.DimType,d.DimTall";
 
 						if (result.Success)
 						{
-							OnMessage($"{errorMsg} oppdatert.", MSLogType.Information);
+							OnMessage($"{itemText} oppdatert.", MSLogType.Information);
 							recordResult.Status = SyncHandlerStatus.OK;
 							recordResult.StatusDescription = "OK";
 
@@ -213,7 +213,7 @@ ORDER BY d.DimType,d.DimTall";
 							}
 							else
 							{
-								OnMessage($"{errorMsg} opplasting feilet: {result.Message}", MSLogType.Error);
+								OnMessage($"{itemText} opplasting feilet: {result.Message}", MSLogType.Error);
 								sm.DisableAllHandlersinThisSession |= result.FatalError;
 								recordResult.StatusDescription = result.Message;
 							}
