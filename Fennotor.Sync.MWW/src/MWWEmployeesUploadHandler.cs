@@ -31,11 +31,11 @@ namespace Fennotor.Sync.MWW
         {
             MWWSyncManager sm = this.SyncManager as MWWSyncManager;
             recordResults = new List<SyncRecordResult>();
-            var _repoEmployee = new Fennotor.Sync.MWW.Data.Repositories.EmployeeRepository(sm.Connection, sm.UniConnectionInfo);
-            _repoEmployee.ExcludeNotValidRecords = !sm.SyncConnectionInfo.ShowSeparateMessagesForNotHandledRecords && !sm.SyncConnectionInfo.UploadEmployeesWithoutEMail;
+            var employeeRepository = new Fennotor.Sync.MWW.Data.Repositories.EmployeeRepository(sm.Connection, sm.UniConnectionInfo);
+            employeeRepository.ExcludeNotValidRecords = !sm.SyncConnectionInfo.ShowSeparateMessagesForNotHandledRecords && !sm.SyncConnectionInfo.UploadEmployeesWithoutEMail;
             if(sm.SyncConnectionInfo.UploadEmployeeDepartment && sm.SyncConnectionInfo.DimensionAsDepartament != null && !sm.SyncConnectionInfo.DimensionAsDepartament.Deactivated)
             {
-                _repoEmployee.DimensionTypeAsDepartamentId = sm.SyncConnectionInfo.DimensionAsDepartament?.DimensionTypeId;
+                employeeRepository.DimensionTypeAsDepartamentId = sm.SyncConnectionInfo.DimensionAsDepartament?.DimensionTypeId;
             }
 
             //Here we will trigger updates for Employees In Uni that previously did not show upp due to mail filtering. Avoid need to manually change these employees versjon!
@@ -44,7 +44,7 @@ namespace Fennotor.Sync.MWW
 
             List<object> failedIds = (args.IncludeIDs as List<object>).Cast<SyncFailedRecord>().Select(x => x.ID).DefaultIfEmpty(-1).ToList();
 
-            DateTime normalizedLastModifyDate = _repoEmployee.GetNormalizedLastModifyDate(args.LastChange);
+            DateTime normalizedLastModifyDate = employeeRepository.GetNormalizedLastModifyDate(args.LastChange);
             DateTime BiggestDT = normalizedLastModifyDate;
 
             OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, 1, 1, this.DisplayName)));
@@ -55,14 +55,14 @@ namespace Fennotor.Sync.MWW
 
                 if (!sm.SyncConnectionInfo.ShowSeparateMessagesForNotHandledRecords && !sm.SyncConnectionInfo.UploadEmployeesWithoutEMail)
                 {
-                    var countExcludeDueToMissingMail = _repoEmployee.GetCountEmployeesWithoutMail(args.LastChange, failedIds);
+                    var countExcludeDueToMissingMail = employeeRepository.GetCountEmployeesWithoutMail(args.LastChange, failedIds);
                     if (countExcludeDueToMissingMail > 0)
                     {
                         OnMessage($"{countExcludeDueToMissingMail} ansatte mangler e-post, og vil hoppet for opplasting");
                     }
                 }
 
-                var rows = _repoEmployee.GetSyncData(args.LastChange, failedIds, sm.SyncConnectionInfo);
+                var rows = employeeRepository.GetSyncData(args.LastChange, failedIds, sm.SyncConnectionInfo);
 
                 if (rows.Count > 0)
                 {
