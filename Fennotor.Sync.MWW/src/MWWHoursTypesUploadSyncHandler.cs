@@ -105,7 +105,7 @@ and ISNULL(NotActive,0)=0 ";
             }
             try
             {
-                var articleTypes = new List<string>();
+                var machineArticleNumbers = new List<string>();
                 var hourTypes = new List<UniHourTypeModel>();
                 using (var cnn = syncManager.UniConnectionInfo.OpenConnection())
                 {
@@ -113,7 +113,7 @@ and ISNULL(NotActive,0)=0 ";
                         LastRegisterCompleted = HelpFunctions.DateTime2CustomStringFormat(lastSync),
                         FailedIds = includedid, TimeArtAsHourStatusesList,TimeartAsExpenseTypeList}).ToList();
                     string articleSql = "select Varenr from c..varer where ArticleType = 3";
-                    articleTypes = cnn.Query<string>(articleSql).ToList();
+                    machineArticleNumbers = cnn.Query<string>(articleSql).ToList();
                 }
 
                 if (hourTypes.Count > 0)
@@ -128,7 +128,7 @@ and ISNULL(NotActive,0)=0 ";
                         record++;
                         OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, record, hourTypes.Count, DisplayName)));
 
-                        if (articleTypes.Any(t => t.ToLower() == uniHourType.ActivityID.ToString().ToLower()))
+                        if (machineArticleNumbers.Any(t => t.ToLower() == uniHourType.ActivityID.ToString().ToLower()))
                         {
                             OnMessage($"Timeart \"{uniHourType.ActivityID} - {uniHourType.ActivityName}\" har dårlig id.", MSLogType.Success);
                             continue;
