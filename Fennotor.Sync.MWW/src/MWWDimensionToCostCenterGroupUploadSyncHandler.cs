@@ -192,7 +192,7 @@ namespace Fennotor.Sync.MWW
                 dateTimeLastChange = DefaultDateTimeFrom;
             }
 
-            var includedIds = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => (object)x.ID).DefaultIfEmpty(-1).ToList();
+            var includedIds = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => x.ID).DefaultIfEmpty(-1).ToList();
 
 
             var filter = @"AND (convert(datetime,d.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR d.Id IN @FailedIds)";

@@ -257,7 +257,7 @@ namespace Fennotor.Sync.MWW {
                 lastRegisterCompletedDate = minDate;
 
             //args.IncludeIDs contains the items with an error for each item. This we need to fetch for later.
-            List<object> includedIDs = ((List<object>)args.IncludeIDs).Select(x => (object)((SyncFailedRecord)x).ID).DefaultIfEmpty(-1).ToList();
+            List<object> includedIDs = ((List<object>)args.IncludeIDs).Select(x => ((SyncFailedRecord)x).ID).DefaultIfEmpty(-1).ToList();
 
             //handle so that older items will be uploaded when parent is updated/ changed retroactivly.
             string whereExtension = @"AND (convert(datetime,d.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR d.Id IN @FailedIds)";

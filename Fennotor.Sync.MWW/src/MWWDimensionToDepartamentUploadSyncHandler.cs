@@ -264,7 +264,7 @@ namespace Fennotor.Sync.MWW
             if (lastRegisterCompleted <= defaultDate)
                 lastRegisterCompleted = defaultDate;
 
-            var failedIds = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => (object)x.ID).DefaultIfEmpty(-1).ToList();
+            var failedIds = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => x.ID).DefaultIfEmpty(-1).ToList();
 
             string filter = "AND (convert(datetime,d.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR d.Id IN @FailedIds)";
             string SQL = $@" SET DATEFORMAT dmy;

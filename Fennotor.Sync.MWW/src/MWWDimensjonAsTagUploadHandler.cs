@@ -78,7 +78,7 @@ namespace Fennotor.Sync.MWW
 			}
 
 			// merge with failed
-			var fails = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => (object)x.ID).ToList().DefaultIfEmpty(-1).ToList();
+			var fails = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => x.ID).ToList().DefaultIfEmpty(-1).ToList();
 
 			var includeFailedAndLastCompletedSchedSyncDate = @"AND (convert(datetime,d.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR d.Id IN @FailedIds)";
 			string query = $@" set dateformat dmy;

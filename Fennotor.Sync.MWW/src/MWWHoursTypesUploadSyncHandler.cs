@@ -51,7 +51,7 @@ namespace Fennotor.Sync.MWW
 
             OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, 1, 1, DisplayName))); //Start the progress bar
 
-            var includedid = ((List<object>)args.IncludeIDs).Cast<SyncFailedRecord>().Select(x => (object)x.ID).ToList().DefaultIfEmpty(-1).ToList();
+            var includedid = ((List<object>)args.IncludeIDs).Cast<SyncFailedRecord>().Select(x => x.ID).ToList().DefaultIfEmpty(-1).ToList();
             var IncludeIdsSql = "AND (convert(datetime,ac.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR ac.ActivityId IN @FailedIds)";
             var TimeArtAsHourStatusesList = new List<int>();
             if (syncManager.SyncConnectionInfo.TimeartsAsHourStatusesList != null && syncManager.SyncConnectionInfo.TimeartsAsHourStatusesList.Count > 0)
