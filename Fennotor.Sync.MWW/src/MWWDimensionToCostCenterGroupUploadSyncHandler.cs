@@ -192,7 +192,7 @@ namespace Fennotor.Sync.MWW
                 dateTimeLastChange = DefaultDateTimeFrom;
             }
 
-            var includedIds = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => (object)x.ID).DefaultIfEmpty(-1).ToList();
+            var includedIds = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => x.ID).DefaultIfEmpty(-1).ToList();
 
 
             var filter = @"AND (convert(datetime,d.LastEdit,121)>convert(datetime, @LastRegisterCompleted,121) OR d.Id IN @FailedIds)";
@@ -258,12 +258,12 @@ WHERE d.DimType = @DimType AND
             else
             {
                 var sh = new SystemHelpLib(SyncManager.Connection);
-                var canContinue = sh.CheckYearEndingAndCompleting();
+                var yearEndStatus = sh.CheckYearEndingAndCompleting();
 
-                if (canContinue.Trim() != "OK")
+                if (yearEndStatus.Trim() != "OK")
                 {
                     result.Continue = false;
-                    result.Message = $"Handler har stoppet! Grunnet: {canContinue}";
+                    result.Message = $"Handler har stoppet! Grunnet: {yearEndStatus}";
                 }
             }
             return result;
