@@ -69,17 +69,17 @@ namespace Fennotor.Sync.MWW
                         var registryHistoryHelpLib = new RegistryHistoryHelpLib(sm.Connection, sm.integrationClient, sm.SyncConnectionInfo, sm.MobileWorker_CompanyNumber);
 
                         //Cache lastest sync. history in a list to spare sql calls later
-                        List<int> mwIdsToCheckInSyncHistory = new List<int>();
+                        List<int> uniIdsToCheckInSyncHistory = new List<int>();
                         foreach (OrderNoteModel orderNote in mwOrderNotes)
                         {
                             int orderNoteId;
                             if (int.TryParse(registryHistoryHelpLib.FindUniIdFromMwId(orderNote.OrderNoteId.Value, string.Empty, (int)RegistryHistoryTypes.OrderNote), out orderNoteId) ||
                                 int.TryParse(HelpFunctions.ExtractIdFromExtId(orderNote.OrderNoteExtId), out orderNoteId))
                             {
-                                mwIdsToCheckInSyncHistory.Add(orderNoteId);
+                                uniIdsToCheckInSyncHistory.Add(orderNoteId);
                             }
                         }
-                        RecordSyncInfo[] orderNoteSyncInfos = _recordSyncInfoService.FetchRecordSyncInfos(mwIdsToCheckInSyncHistory, RegistryHistoryTypes.OrderNote);
+                        RecordSyncInfo[] orderNoteSyncInfos = _recordSyncInfoService.FetchRecordSyncInfos(uniIdsToCheckInSyncHistory, RegistryHistoryTypes.OrderNote);
 
                         int noteCounter = 0;
                         int orderNoteCount = mwOrderNotes.Count();
@@ -157,7 +157,7 @@ namespace Fennotor.Sync.MWW
 
         private OrderNoteSyncService CreateOrderNoteSyncService(MWWSyncManager sm)
         {
-            var userImport = new Fennotor.Import.Data.ImportDataItem
+            var orderNoteImport = new Fennotor.Import.Data.ImportDataItem
             {
                 Connection = sm.Connection,
                 Import_SourceRef = sm.ImportSourceRef,
@@ -166,7 +166,7 @@ namespace Fennotor.Sync.MWW
                 Description = "Mobile Worker -> Uni order note import."
             };
             
-            return new OrderNoteSyncService(sm.Connection, sm.SyncConnectionInfo, sm.integrationClient, sm.MobileWorker_CompanyNumber, sm.MobileWorker_CompanyID, userImport);
+            return new OrderNoteSyncService(sm.Connection, sm.SyncConnectionInfo, sm.integrationClient, sm.MobileWorker_CompanyNumber, sm.MobileWorker_CompanyID, orderNoteImport);
         }
     }
 }
