@@ -150,10 +150,10 @@ namespace Fennotor.Sync.MWW
         private List<int> GetTagGroupsDownloadItemsAsDimensionsList(MWWSyncManager sm)
         {
             var set = sm.SyncConnectionInfo.DimensionAsTagGroupUploadList
-                .Where((DimensionAsTagGroupIntegrationSettingModel t) => !t.Deactivated && t.TagGroupId > 0)
-                .Select((DimensionAsTagGroupIntegrationSettingModel m) => m.TagGroupId);
+                .Where(t => !t.Deactivated && t.TagGroupId > 0)
+                .Select(m => m.TagGroupId);
 
-            return set.ToList<int>();
+            return set.ToList();
         }
     } //end class
 }
